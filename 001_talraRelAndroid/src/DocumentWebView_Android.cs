@@ -1,0 +1,17 @@
+using Android.Content;
+using Android.Graphics;
+using Xamarin.Forms.Platform.Android;
+
+namespace talraRel.Android
+{
+    /// <summary>
+    /// A web view renderer with the default behaviour.
+    /// </summary>
+    public class DocumentWebView_Android : WebViewRenderer
+    {
+        public DocumentWebView_Android(Context context) : base(context)
+        {
+                         
+        }
+    }
+}

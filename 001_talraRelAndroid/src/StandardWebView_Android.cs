@@ -1,0 +1,16 @@
+using Android.Content;
+using Android.Graphics;
+using Xamarin.Forms.Platform.Android;
+
+namespace talraRel.Android
+{
+    /// <summary>
+    /// A web view renderer with the default behaviour.
+    /// </summary>
+    public class StandardWebView_Android : WebViewRenderer
+    {
+        public StandardWebView_Android(Context context) : base(context)
+        {            
+        }
+    }
+}

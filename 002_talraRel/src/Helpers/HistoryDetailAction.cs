@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+
+namespace talraRel.Helpers
+{
+    /// <summary>
+    /// Shared base for the history-detail actions, each run against a HistoryDetailModel.
+    /// </summary>
+    public abstract class HistoryDetailAction : ContextAction<HistoryDetailModel>
+    {
+        protected HistoryDetailAction()
+        {
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace talraRel {
+    public interface IGAHelper {
+        void TrackScreen (string screen_name);
+        /// <summary>
+        /// Dimensions are passed as params, but the metrics overload needs an explicit array.
+        /// </summary>
+        void TrackEvent (string category, string action, string label, long number);
+        void TrackEvent (string category, string action, string label, long number, params CustomDimension[] extras);
+        void TrackEvent (string category, string action, string label, long number, CustomMetric[] metrics);
+        void TrackError(string description, bool fatal);
+        void TrackTiming (string category, long millis, string name, string label);
+        void TrackTiming (string category, long millis, string name, string label, params CustomDimension[] extras);
+        void IdentifyUser ();
+        void SetLaunchMethod(AppLaunchMethod method = AppLaunchMethod.basic);
+        /// <summary>
+        /// Reads back the tracker value for one dimension type.
+        /// </summary>
+        string GetTrackerValue(CustomDimensionType type);
+    }
+
+}
