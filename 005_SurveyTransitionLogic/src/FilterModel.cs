@@ -25,7 +25,7 @@ namespace Survey.TransitionLogic
 					return -1;
 				}
 
-				return 1;
+				return x == RULE_DONT_SHOW ? 1 : 0;
 			}
 		}
 
