@@ -8,7 +8,502 @@ namespace talraRel.Android {
 	///</summary>
 	public partial class Resource {
 		
+		public partial class Array {
+			
+			// aapt resource value: 0x7F060000
+			public const int iso_3166_countries = 2131099648;
+			
+			static Array() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Array() {
+			}
+		}
+		
+		public partial class Color {
+			
+			// aapt resource value: 0x7F070001
+			public const int ButtonRedColor = 2131165185;
+			
+			// aapt resource value: 0x7F070000
+			public const int primaryColor = 2131165184;
+			
+			static Color() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Color() {
+			}
+		}
+		
+		public partial class Drawable {
+			
+			// aapt resource value: 0x7F020008
+			public const int Icon = 2130837512;
+			
+			// aapt resource value: 0x7F020000
+			public const int baseline_flash_off_black_24dp = 2130837504;
+			
+			// aapt resource value: 0x7F020001
+			public const int baseline_flash_on_black_24dp = 2130837505;
+			
+			// aapt resource value: 0x7F020002
+			public const int btn_notification_reply = 2130837506;
+			
+			// aapt resource value: 0x7F020003
+			public const int comments_emailbg = 2130837507;
+			
+			// aapt resource value: 0x7F02008B
+			public const int editor_background = 2130837643;
+			
+			// aapt resource value: 0x7F02008C
+			public const int editor_background_focused = 2130837644;
+			
+			// aapt resource value: 0x7F020004
+			public const int ic_free_pin = 2130837508;
+			
+			// aapt resource value: 0x7F020005
+			public const int ic_my_place_pin = 2130837509;
+			
+			// aapt resource value: 0x7F02017D
+			public const int ic_notify = 2130837885;
+			
+			// aapt resource value: 0x7F020006
+			public const int ic_requested_pin = 2130837510;
+			
+			// aapt resource value: 0x7F020007
+			public const int ic_share = 2130837511;
+			
+			// aapt resource value: 0x7F020009
+			public const int icon_48x48 = 2130837513;
+			
+			// aapt resource value: 0x7F02000A
+			public const int qrtest = 2130837514;
+			
+			// aapt resource value: 0x7F02000B
+			public const int rec = 2130837515;
+			
+			// aapt resource value: 0x7F02000C
+			public const int shadow = 2130837516;
+			
+			// aapt resource value: 0x7F02000D
+			public const int stop = 2130837517;
+			
+			static Drawable() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Drawable() {
+			}
+		}
+		
+		public partial class Id {
+			
+			// aapt resource value: 0x7F090034
+			public const int MagicButton = 2131296308;
+			
+			// aapt resource value: 0x7F090035
+			public const int SwitchButton = 2131296309;
+			
+			// aapt resource value: 0x7F090032
+			public const int TimerLayout = 2131296306;
+			
+			// aapt resource value: 0x7F090033
+			public const int TimerText = 2131296307;
+			
+			// aapt resource value: 0x7F090017
+			public const int addMore_button = 2131296279;
+			
+			// aapt resource value: 0x7F090041
+			public const int area = 2131296321;
+			
+			// aapt resource value: 0x7F090021
+			public const int border = 2131296289;
+			
+			// aapt resource value: 0x7F09001E
+			public const int btnTestAlert = 2131296286;
+			
+			// aapt resource value: 0x7F09003E
+			public const int button = 2131296318;
+			
+			// aapt resource value: 0x7F09003F
+			public const int button_2 = 2131296319;
+			
+			// aapt resource value: 0x7F09001B
+			public const int button_capture = 2131296283;
+			
+			// aapt resource value: 0x7F09002B
+			public const int cancelBtn = 2131296299;
+			
+			// aapt resource value: 0x7F09001A
+			public const int cancelText = 2131296282;
+			
+			// aapt resource value: 0x7F09002C
+			public const int captureButtonView = 2131296300;
+			
+			// aapt resource value: 0x7F09002A
+			public const int captureLayout = 2131296298;
+			
+			// aapt resource value: 0x7F090023
+			public const int check = 2131296291;
+			
+			// aapt resource value: 0x7F090042
+			public const int container = 2131296322;
+			
+			// aapt resource value: 0x7F090016
+			public const int delete_button = 2131296278;
+			
+			// aapt resource value: 0x7F09002D
+			public const int finishBtn = 2131296301;
+			
+			// aapt resource value: 0x7F09001D
+			public const int finishText = 2131296285;
+			
+			// aapt resource value: 0x7F090019
+			public const int flashView = 2131296281;
+			
+			// aapt resource value: 0x7F090025
+			public const int guideBackground = 2131296293;
+			
+			// aapt resource value: 0x7F090029
+			public const int guideController = 2131296297;
+			
+			// aapt resource value: 0x7F090027
+			public const int guideImages = 2131296295;
+			
+			// aapt resource value: 0x7F090028
+			public const int guidePadding = 2131296296;
+			
+			// aapt resource value: 0x7F090026
+			public const int guideScroll = 2131296294;
+			
+			// aapt resource value: 0x7F090022
+			public const int image = 2131296290;
+			
+			// aapt resource value: 0x7F09001C
+			public const int imageCountText = 2131296284;
+			
+			// aapt resource value: 0x7F090020
+			public const int listSelection = 2131296288;
+			
+			// aapt resource value: 0x7F090040
+			public const int local_result_text = 2131296320;
+			
+			// aapt resource value: 0x7F09000C
+			public const int multi_image_camera_goto_count = 2131296268;
+			
+			// aapt resource value: 0x7F09000A
+			public const int multi_image_camera_goto_layout = 2131296266;
+			
+			// aapt resource value: 0x7F09000F
+			public const int multi_image_cancel = 2131296271;
+			
+			// aapt resource value: 0x7F090008
+			public const int multi_image_capture = 2131296264;
+			
+			// aapt resource value: 0x7F09000D
+			public const int multi_image_capture_controls = 2131296269;
+			
+			// aapt resource value: 0x7F090000
+			public const int multi_image_capture_layout = 2131296256;
+			
+			// aapt resource value: 0x7F090010
+			public const int multi_image_finish = 2131296272;
+			
+			// aapt resource value: 0x7F090009
+			public const int multi_image_flash = 2131296265;
+			
+			// aapt resource value: 0x7F090002
+			public const int multi_image_flash_view = 2131296258;
+			
+			// aapt resource value: 0x7F09000E
+			public const int multi_image_goto_capture_layout = 2131296270;
+			
+			// aapt resource value: 0x7F09000B
+			public const int multi_image_goto_icon = 2131296267;
+			
+			// aapt resource value: 0x7F090007
+			public const int multi_image_grid_controls = 2131296263;
+			
+			// aapt resource value: 0x7F090004
+			public const int multi_image_grid_layout = 2131296260;
+			
+			// aapt resource value: 0x7F090005
+			public const int multi_image_grid_title = 2131296261;
+			
+			// aapt resource value: 0x7F090006
+			public const int multi_image_grid_view = 2131296262;
+			
+			// aapt resource value: 0x7F090003
+			public const int multi_image_question_title = 2131296259;
+			
+			// aapt resource value: 0x7F090001
+			public const int multi_image_texture_view = 2131296257;
+			
+			// aapt resource value: 0x7F090011
+			public const int overlay = 2131296273;
+			
+			// aapt resource value: 0x7F090015
+			public const int pager = 2131296277;
+			
+			// aapt resource value: 0x7F090024
+			public const int previewView = 2131296292;
+			
+			// aapt resource value: 0x7F090030
+			public const int scanner_availability_notice = 2131296304;
+			
+			// aapt resource value: 0x7F09003D
+			public const int spinner_country = 2131296317;
+			
+			// aapt resource value: 0x7F090018
+			public const int surfaceView = 2131296280;
+			
+			// aapt resource value: 0x7F090014
+			public const int textView_image_count = 2131296276;
+			
+			// aapt resource value: 0x7F090013
+			public const int textView_question_title = 2131296275;
+			
+			// aapt resource value: 0x7F090012
+			public const int textView_section_title = 2131296274;
+			
+			// aapt resource value: 0x7F090038
+			public const int text_address = 2131296312;
+			
+			// aapt resource value: 0x7F090039
+			public const int text_address2 = 2131296313;
+			
+			// aapt resource value: 0x7F09003A
+			public const int text_city = 2131296314;
+			
+			// aapt resource value: 0x7F090037
+			public const int text_prompt = 2131296311;
+			
+			// aapt resource value: 0x7F09003B
+			public const int text_state = 2131296315;
+			
+			// aapt resource value: 0x7F09003C
+			public const int text_zipcode = 2131296316;
+			
+			// aapt resource value: 0x7F09002E
+			public const int tiltLayout = 2131296302;
+			
+			// aapt resource value: 0x7F09002F
+			public const int tiltText = 2131296303;
+			
+			// aapt resource value: 0x7F09001F
+			public const int txtDialogTitle = 2131296287;
+			
+			// aapt resource value: 0x7F090031
+			public const int videoView1 = 2131296305;
+			
+			// aapt resource value: 0x7F090036
+			public const int webView = 2131296310;
+			
+			static Id() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Id() {
+			}
+		}
+		
+		public partial class Layout {
+			
+			// aapt resource value: 0x7F040001
+			public const int ActivityFullSizeImage = 2130968577;
+			
+			// aapt resource value: 0x7F040002
+			public const int ActivityMultiImage = 2130968578;
+			
+			// aapt resource value: 0x7F040005
+			public const int GridItemMultiImage = 2130968581;
+			
+			// aapt resource value: 0x7F04000C
+			public const int VideoRecordActivity = 2130968588;
+			
+			// aapt resource value: 0x7F040000
+			public const int activity_legacy_multi_image = 2130968576;
+			
+			// aapt resource value: 0x7F040003
+			public const int alert_test = 2130968579;
+			
+			// aapt resource value: 0x7F040004
+			public const int answer_content_dialog = 2130968580;
+			
+			// aapt resource value: 0x7F040006
+			public const int listview_detail = 2130968582;
+			
+			// aapt resource value: 0x7F040007
+			public const int panoramic = 2130968583;
+			
+			// aapt resource value: 0x7F040008
+			public const int scanner_layout = 2130968584;
+			
+			// aapt resource value: 0x7F040009
+			public const int shipping_test_dialog = 2130968585;
+			
+			// aapt resource value: 0x7F04000A
+			public const int tabs = 2130968586;
+			
+			// aapt resource value: 0x7F04000B
+			public const int toolbar = 2130968587;
+			
+			// aapt resource value: 0x7F04000D
+			public const int view_badge_webview = 2130968589;
+			
+			// aapt resource value: 0x7F04000E
+			public const int view_generic_address_form = 2130968590;
+			
+			// aapt resource value: 0x7F04000F
+			public const int vision_barcode = 2130968591;
+			
+			static Layout() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Layout() {
+			}
+		}
+		
+		public partial class Mipmap {
+			
+			// aapt resource value: 0x7F030000
+			public const int Pin_Accepted = 2130903040;
+			
+			// aapt resource value: 0x7F030001
+			public const int Pin_Business = 2130903041;
+			
+			// aapt resource value: 0x7F030002
+			public const int Pin_Coverage = 2130903042;
+			
+			// aapt resource value: 0x7F030003
+			public const int Pin_GreenTag = 2130903043;
+			
+			// aapt resource value: 0x7F030004
+			public const int Pin_LastStop = 2130903044;
+			
+			// aapt resource value: 0x7F030005
+			public const int Pin_LoadedContact = 2130903045;
+			
+			// aapt resource value: 0x7F030006
+			public const int Pin_LoadedCoverage = 2130903046;
+			
+			// aapt resource value: 0x7F030007
+			public const int Pin_LoadedObjective = 2130903047;
+			
+			// aapt resource value: 0x7F030008
+			public const int Pin_Message = 2130903048;
+			
+			// aapt resource value: 0x7F030009
+			public const int Pin_SalesForceMember = 2130903049;
+			
+			// aapt resource value: 0x7F03000A
+			public const int Pin_Waypoint = 2130903050;
+			
+			static Mipmap() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Mipmap() {
+			}
+		}
+		
+		public partial class String {
+			
+			// aapt resource value: 0x7F080003
+			public const int shortcut_history = 2131230723;
+			
+			// aapt resource value: 0x7F080001
+			public const int shortcut_messages = 2131230721;
+			
+			// aapt resource value: 0x7F080002
+			public const int shortcut_payments = 2131230722;
+			
+			// aapt resource value: 0x7F080000
+			public const int shortcut_upload = 2131230720;
+			
+			static String() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private String() {
+			}
+		}
+		
+		public partial class Xml {
+			
+			// aapt resource value: 0x7F050000
+			public const int app_shortcuts = 2131034112;
+			
+			// aapt resource value: 0x7F050001
+			public const int file_paths = 2131034113;
+			
+			static Xml() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Xml() {
+			}
+		}
+		
 		public partial class Styleable {
+			
+			public static int[] ActionBar;
+			public static int[] ActionBarLayout;
+			public static int[] ActionMenuItemView;
+			public static int[] ActionMode;
+			public static int[] ActivityChooserView;
+			public static int[] AlertDialog;
+			public static int[] AppBarLayout;
+			public static int[] AppBarLayoutStates;
+			public static int[] AppBarLayout_Layout;
+			public static int[] AppCompatImageView;
+			public static int[] AppCompatSeekBar;
+			public static int[] AppCompatTextHelper;
+			public static int[] AppCompatTextView;
+			public static int[] AppCompatTheme;
+			public static int[] BottomNavigationView;
+			public static int[] BottomSheetBehavior_Layout;
+			public static int[] ButtonBarLayout;
+			public static int[] CardView;
+			public static int[] CirclePageIndicator;
+			public static int[] CollapsingToolbarLayout;
+			public static int[] CollapsingToolbarLayout_Layout;
+			public static int[] ColorStateListItem;
+			public static int[] CompoundButton;
+			public static int[] CoordinatorLayout;
+			public static int[] CoordinatorLayout_Layout;
+			public static int[] DesignTheme;
+			public static int[] DrawerArrowToggle;
+			public static int[] FloatingActionButton;
+			public static int[] FloatingActionButton_Behavior_Layout;
+			public static int[] FontFamily;
+			public static int[] FontFamilyFont;
+			public static int[] ForegroundLinearLayout;
+			public static int[] LinearLayoutCompat;
+			public static int[] LinearLayoutCompat_Layout;
+			public static int[] ListPopupWindow;
+			public static int[] LoadingImageView;
+			public static int[] MapAttrs;
+			public static int[] MediaRouteButton;
+			public static int[] MenuGroup;
+			public static int[] MenuItem;
+			public static int[] MenuView;
+			public static int[] NavigationView;
+			public static int[] PopupWindow;
+			public static int[] PopupWindowBackgroundState;
+			public static int[] RecycleListView;
+			public static int[] RecyclerView;
+			public static int[] ScrimInsetsFrameLayout;
+			public static int[] ScrollingViewBehavior_Layout;
+			public static int[] SearchView;
+			public static int[] SignInButton;
+			public static int[] SnackbarLayout;
+			public static int[] Spinner;
+			public static int[] SwitchCompat;
+			public static int[] TabItem;
+			public static int[] TabLayout;
+			public static int[] TextAppearance;
+			public static int[] TextInputLayout;
+			public static int[] Toolbar;
+			public static int[] View;
+			public static int[] ViewBackgroundHelper;
+			public static int[] ViewPagerIndicator;
+			public static int[] ViewStubCompat;
 			
 			static Styleable() {
 				ActionBar = new int[] {

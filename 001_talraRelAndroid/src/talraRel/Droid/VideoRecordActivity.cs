@@ -10,6 +10,7 @@ using Android.Media;
 using Java.IO;
 using Android.Util;
 using Android.Content.PM;
+using Resource = talraRel.Android.Resource;
 
 namespace talraRel.Droid
 {
