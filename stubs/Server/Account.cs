@@ -34,7 +34,11 @@ namespace Server
             Call.Map(app, db, "POST", "diagnostic", c => Event(c, "diagnostics_sent", new JsonObject { ["is_auto"] = c.Flag("is_auto") == true }));
             Call.Map(app, db, "PUT", "diagnostic", c => Event(c, "logs_sent", new JsonObject()));
             Call.Map(app, db, "POST", "cheat", c => Event(c, "cheat", new JsonObject { ["reason"] = c.Q("reason") }));
-            Call.Map(app, db, "POST", "location", c => Event(c, "location", new JsonObject { ["reason"] = c.Q("reason"), ["locations"] = c.Body?.DeepClone() }));
+            // The app reads the answer as the list of locations it sent.
+            Call.Map(app, db, "POST", "location", c => {
+                Event(c, "location", new JsonObject { ["reason"] = c.Q("reason"), ["locations"] = c.Body?.DeepClone() });
+                return c.Body?.DeepClone();
+            });
         }
 
         /// <summary>The profile as the app sees it: without the password and the server's own notes.</summary>

@@ -126,7 +126,7 @@ namespace Server
                 var end = deadlineTicks > 0 ? new DateTime(deadlineTicks, DateTimeKind.Utc) : now + Store.Deadline(survey);
                 mine = new JsonObject {
                     ["_id"] = Store.NewId(), ["user_id"] = c.UserId, ["survey_id"] = surveyId, ["place_id"] = placeId,
-                    ["assignment_slot_id"] = slotId, ["offer_batch_id"] = batchId,
+                    ["assignment_slot_id"] = string.IsNullOrEmpty(slotId) ? null : slotId, ["offer_batch_id"] = batchId,
                     ["status"] = line.Count == 0 && (offered || !request && !prevented) ? "assigned" : "requested",
                     ["line_count"] = line.Count + 1, ["is_waitlisted"] = line.Count > 0,
                     ["start_time"] = Store.Stamp(now), ["end_time"] = Store.Stamp(end), ["soft_end_time"] = Store.Stamp(end),

@@ -99,8 +99,9 @@ namespace Server
 
         /// <summary>
         /// Maps one method and path under /api/ (routes match case-insensitively). Without a known
-        /// x-auth-token the call gets 401, unless it is open. The handler's JSON is the answer;
-        /// a status it sets above 299 is sent with no body. Changes are saved at once.
+        /// x-auth-token the call gets 401, unless it is open. The handler's JSON (a fresh document,
+        /// pruned of nulls) is the answer; a status it sets above 299 is sent with no body.
+        /// Changes are saved at once.
         /// </summary>
         public static void Map(WebApplication app, Store db, string method, string path, Func<Call, JsonNode> handler, bool open = false)
         {
@@ -120,7 +121,7 @@ namespace Server
                 context.Response.StatusCode = call.Status;
                 if (call.Status < 300) {
                     context.Response.ContentType = "application/json";
-                    await context.Response.WriteAsync(result?.ToJsonString(J.Options) ?? "null");
+                    await context.Response.WriteAsync(J.Prune(result)?.ToJsonString(J.Options) ?? "null");
                 }
             };
             app.MapMethods("/api/" + path, new[] { method }, run);

@@ -102,7 +102,7 @@ namespace Server
             foreach (var report in c.Body.Items()) {
                 var a = c.Db.Assignments.Where(x => x.S("user_id") == c.UserId).ById(report.S("assignment_id"));
                 if (a == null) continue;
-                var progress = (a["progress"] ??= new JsonArray()).AsArray();
+                var progress = (a["progress_reports"] ??= new JsonArray()).AsArray();
                 foreach (var step in report.List("progress")) progress.Add(step.Copy());
             }
             return true;

@@ -147,6 +147,22 @@ namespace Server
         public static List<string> Strings(this JsonNode array) =>
             (array as JsonArray)?.OfType<JsonValue>().Where(v => v.GetValueKind() == JsonValueKind.String).Select(v => v.GetValue<string>()).ToList() ?? new List<string>();
 
+        /// <summary>
+        /// Drops null fields, in place: the app reads a missing field as its default, while a
+        /// null would not convert to a DateTime, int or bool field.
+        /// </summary>
+        public static JsonNode Prune(JsonNode node)
+        {
+            if (node is JsonObject o)
+                foreach (var field in o.ToList()) {
+                    if (field.Value == null) o.Remove(field.Key);
+                    else Prune(field.Value);
+                }
+            else if (node is JsonArray a)
+                foreach (var item in a) Prune(item);
+            return node;
+        }
+
         public static JsonObject ById(this IEnumerable<JsonObject> list, string id) =>
             string.IsNullOrEmpty(id) ? null : list.FirstOrDefault(x => x.S("_id") == id);
 

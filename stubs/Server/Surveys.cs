@@ -16,7 +16,12 @@ namespace Server
             // The ids asked for, as the user may see them now; ids left out are gone for the app.
             Call.Map(app, db, "POST", "survey", c => J.Array(c.Body.Strings().Select(id => c.Db.Survey(id))
                 .Where(s => s != null && Visible(c, s)).Select(s => View(c, s, c.Num("latitude"), c.Num("longitude")))));
-            Call.Map(app, db, "DELETE", "survey", c => Archive(c, c.Q("id"), true));
+            // The app reads the answer as a SurveyModel (and ignores it).
+            Call.Map(app, db, "DELETE", "survey", c => {
+                if (c.Db.Survey(c.Q("id")) == null) return c.Fail(404);
+                Account.Mark(c.User, "archived", c.Q("id"), true);
+                return new JsonObject { ["_id"] = c.Q("id"), ["is_deleted"] = true };
+            });
             Call.Map(app, db, "PUT", "survey", c => {
                 if (c.Db.Survey(c.Q("id")) == null) return c.Fail(404);
                 Account.Mark(c.User, "read", c.Q("id"), c.Flag("markasread") != false);
