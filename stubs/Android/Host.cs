@@ -1,0 +1,151 @@
+// Stands in for the device itself (what Android's system server and the user provide): the data folder, the app's package, the activity stack, what was shown, and the device feeds a host program sets.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using Android.App;
+using Android.Content;
+
+namespace Android
+{
+	public static class Host
+	{
+		static string dataDir;
+
+		// The app's private data folder (/data/data/<package> on a device): files/, databases/,
+		// shared_prefs/, cache/ and sdcard/ under it. One setting for the whole stand-in, shared
+		// with PCLStorage's LocalStorage (= files/): the environment variable TALRAREL_DATA, else
+		// the user's local application data folder + "/talraRel".
+		public static string DataDir
+		{
+			get => dataDir ??= System.Environment.GetEnvironmentVariable("TALRAREL_DATA") is string s && s.Length > 0 ? s
+				: Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "talraRel");
+			set { dataDir = value; System.Environment.SetEnvironmentVariable("TALRAREL_DATA", value); }
+		}
+
+		internal static string Dir(string name)
+		{
+			var d = Path.Combine(DataDir, name);
+			Directory.CreateDirectory(d);
+			return d;
+		}
+
+		internal static Java.IO.File Mkdirs(Java.IO.File f) { f.Mkdirs(); return f; }
+
+		static Assembly appAssembly;
+
+		// The app: the assembly holding the [Activity(MainLauncher = true)] activity, unless set.
+		public static Assembly AppAssembly
+		{
+			get => appAssembly ??= AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => !a.IsDynamic && MainActivityType(a) != null);
+			set { appAssembly = value; manifest = null; }
+		}
+
+		static Type MainActivityType(Assembly a)
+		{
+			if (!a.GetReferencedAssemblies().Any(n => n.Name == typeof(Host).Assembly.GetName().Name)) return null;
+			try { return a.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true); }
+			catch (ReflectionTypeLoadException) { return null; }
+		}
+
+		// The activity a launcher starts.
+		public static Type LauncherActivity => AppAssembly == null ? null : MainActivityType(AppAssembly);
+
+		// The app's Resources folder (copied beside the program), read for layouts and values.
+		public static string ResourcesDir { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
+
+		static XDocument manifest;
+		static readonly XNamespace android = "http://schemas.android.com/apk/res/android";
+		static XElement Manifest
+		{
+			get
+			{
+				if (manifest == null)
+				{
+					var path = Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml");
+					manifest = File.Exists(path) ? XDocument.Load(path) : new XDocument(new XElement("manifest"));
+				}
+				return manifest.Root;
+			}
+		}
+
+		// The package name: the manifest's, else the namespace of the launcher activity's Java name.
+		public static string PackageName =>
+			(string)Manifest.Attribute("package")
+			?? (LauncherActivity?.GetCustomAttribute<ActivityAttribute>()?.Name is string n && n.Contains('.') ? n.Substring(0, n.LastIndexOf('.')) : null)
+			?? AppAssembly?.GetName().Name ?? "app";
+
+		// The version name: the manifest's, else the app assembly's informational version.
+		public static string VersionName =>
+			(string)Manifest.Attribute(android + "versionName")
+			?? AppAssembly?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion?.Split('+')[0]
+			?? AppAssembly?.GetName().Version?.ToString(3);
+
+		public static string[] RequestedPermissions =>
+			Manifest.Elements("uses-permission").Select(e => (string)e.Attribute(android + "name")).Where(s => s != null).ToArray();
+
+		// The Application object of the process.
+		public static Application Application => Application.Instance;
+
+		// ----- Activities -----
+
+		// The activity stack, bottom first; the last one is in front.
+		public static IReadOnlyList<Activity> Activities { get { lock (stack) return stack.ToList(); } }
+		internal static readonly List<Activity> stack = new List<Activity>();
+		public static Activity CurrentActivity { get { lock (stack) return stack.LastOrDefault(); } }
+
+		// Raised on the main loop after an activity was created, resumed, paused or destroyed.
+		public static event Action<Activity, string> ActivityChanged;
+		internal static void OnActivityChanged(Activity a, string what) { ActivityChanged?.Invoke(a, what); Record("activity " + a.GetType().Name + " " + what); }
+
+		// Starts the launcher activity as a home-screen tap does (posted to the main loop).
+		public static void Launch(Intent intent = null)
+		{
+			var type = LauncherActivity ?? throw new InvalidOperationException("No [Activity(MainLauncher = true)] in the app");
+			intent ??= new Intent(Intent.ActionMain);
+			intent.SetComponentType(type);
+			intent.AddCategory(Intent.CategoryLauncher);
+			Application.ApplicationContext.StartActivity(intent);
+		}
+
+		// Presses the back key: the front activity's OnBackPressed (which finishes it by default).
+		public static void Back() => OS.Looper.MainLooper.Post(() => CurrentActivity?.OnBackPressed(), 0);
+
+		// ----- What was shown or done outside the app -----
+
+		// One line per thing a user would have seen or the system would have done (toasts, dialogs, notifications,
+		// alarms, started services, intents no app here answers, vibrations, ...), oldest first.
+		public static readonly List<string> Events = new List<string>();
+		public static event Action<string> Event;
+		internal static void Record(string line)
+		{
+			lock (Events) Events.Add(line);
+			Event?.Invoke(line);
+		}
+
+		// Intents sent to other apps (browser, mail, settings, maps, share sheets, ...).
+		public static readonly List<Intent> ExternalIntents = new List<Intent>();
+
+		// ----- Device feeds -----
+
+		// The network the device is on (null = none).
+		public static Net.ConnectivityType? Network { get; set; } = Net.ConnectivityType.Wifi;
+
+		// The position the GPS reports; null = no fix. Setting it delivers it to the location listeners.
+		public static Locations.Location Location
+		{
+			get => location;
+			set { location = value; Locations.LocationManager.Deliver(value); }
+		}
+		static Locations.Location location;
+
+		// The picture file the camera takes (a JPEG); the camera app and the camera devices copy it.
+		public static string CameraPicture { get; set; }
+		// The video file the camera records.
+		public static string CameraVideo { get; set; }
+		// The files a user picks in the gallery or file chooser.
+		public static List<string> PickedFiles { get; } = new List<string>();
+	}
+}
