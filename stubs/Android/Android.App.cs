@@ -233,8 +233,9 @@ namespace Android.App
 			var type = intent.ComponentType;
 			if (type == null)
 			{
-				ExternalApps.Start(from, intent, requestCode, caller);
-				return;
+				// An implicit intent: another app answers it.
+				lock (Host.ExternalIntents) Host.ExternalIntents.Add(intent);
+				type = typeof(ExternalActivity);
 			}
 			if (!typeof(Activity).IsAssignableFrom(type))
 				throw new ActivityNotFoundException("Unable to find explicit activity class " + type.FullName);

@@ -14,6 +14,7 @@ namespace Android.Net
 
 		public static readonly Uri Empty = new Uri("");
 		public static Uri Parse(string uriString) => new Uri(uriString);
+		public static string Encode(string s) => System.Uri.EscapeDataString(s ?? "");
 		public static Uri FromFile(Java.IO.File file) => new Uri("file://" + file.AbsolutePath);
 		public static Uri FromParts(string scheme, string ssp, string fragment) =>
 			new Uri(scheme + ":" + System.Uri.EscapeDataString(ssp ?? "").Replace("%2F", "/").Replace("%40", "@") + (fragment != null ? "#" + System.Uri.EscapeDataString(fragment) : ""));

@@ -666,7 +666,9 @@ namespace Android.Views.Animations
 
 	public class DecelerateInterpolator : Java.Lang.Object, IInterpolator
 	{
+		readonly float factor = 1f;
 		public DecelerateInterpolator() { }
-		public float GetInterpolation(float input) => 1f - (1f - input) * (1f - input);
+		public DecelerateInterpolator(float factor) { this.factor = factor; }
+		public float GetInterpolation(float input) => factor == 1f ? 1f - (1f - input) * (1f - input) : 1f - (float)Math.Pow(1f - input, 2 * factor);
 	}
 }

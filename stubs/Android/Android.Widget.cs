@@ -248,6 +248,8 @@ namespace Android.Widget
 	{
 		public TimePicker(Context context) : base(context) { }
 		public TimePicker(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public int Hour { get; set; }
+		public int Minute { get; set; }
 	}
 
 	// ----- Adapters and adapter views -----

@@ -12,17 +12,13 @@ namespace Android
 {
 	public static class Host
 	{
-		static string dataDir;
-
-		// The app's private data folder (/data/data/<package> on a device): files/, databases/,
-		// shared_prefs/, cache/ and sdcard/ under it. One setting for the whole stand-in, shared
-		// with PCLStorage's LocalStorage (= files/): the environment variable TALRAREL_DATA, else
-		// the user's local application data folder + "/talraRel".
+		// The app's private data folder (/data/data/<package> on a device): files/ (= PCLStorage's
+		// LocalStorage and Context.FilesDir), databases/, shared_prefs/, cache/ and sdcard/ under it.
+		// One setting for the whole device: PCLStorage's FileSystem.AppDataFolder ($TALRAREL_DATA, else ~/.talraRel).
 		public static string DataDir
 		{
-			get => dataDir ??= System.Environment.GetEnvironmentVariable("TALRAREL_DATA") is string s && s.Length > 0 ? s
-				: Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "talraRel");
-			set { dataDir = value; System.Environment.SetEnvironmentVariable("TALRAREL_DATA", value); }
+			get => PCLStorage.FileSystem.AppDataFolder;
+			set => PCLStorage.FileSystem.AppDataFolder = value;
 		}
 
 		internal static string Dir(string name)

@@ -41,6 +41,7 @@ namespace Java.Lang
 		public static explicit operator long(Object value) => Convert.ToInt64(Unbox(value));
 		public static explicit operator bool(Object value) => Convert.ToBoolean(Unbox(value));
 		public static explicit operator double(Object value) => Convert.ToDouble(Unbox(value));
+		public static explicit operator float(Object value) => Convert.ToSingle(Unbox(value));
 
 		internal static object Unbox(object value) => value is Boxed b ? b.Value : value is String s ? s.ToString() : value;
 		internal static Object Box(object value) => value == null ? null : value as Object ?? (value is string s ? new String(s) : value is int i ? new Integer(i) : new Boxed(value));

@@ -1,5 +1,0 @@
-// Stands in for Android.Print.
-namespace Android.Print
-{
-	public class PrintManager : Java.Lang.Object { }
-}
