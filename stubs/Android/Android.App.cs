@@ -443,7 +443,9 @@ namespace Android.App
 		public Android.Graphics.Drawables.Drawable StackedBackground { get; private set; }
 		public Android.Graphics.Drawables.Drawable SplitBackground { get; private set; }
 		public int Icon { get; private set; }
+		public Android.Graphics.Drawables.Drawable IconDrawable { get; private set; }
 		public void SetIcon(int resId) => Icon = resId;
+		public void SetIcon(Android.Graphics.Drawables.Drawable icon) => IconDrawable = icon;
 		public void SetStackedBackgroundDrawable(Android.Graphics.Drawables.Drawable d) => StackedBackground = d;
 		public void SetSplitBackgroundDrawable(Android.Graphics.Drawables.Drawable d) => SplitBackground = d;
 	}

@@ -189,7 +189,7 @@ namespace Android.Graphics
 			{
 				canvas.Clear(SKColors.Transparent);
 				canvas.Translate(-bounds.Left, -bounds.Top);
-				canvas.Concat(ref matrix);
+				canvas.Concat(in matrix);
 				using var paint = new SKPaint { IsAntialias = filter };
 				using var image = SKImage.FromBitmap(source.sk);
 				canvas.DrawImage(image, new SKRect(x, y, x + width, y + height), new SKRect(0, 0, width, height),
@@ -325,7 +325,7 @@ namespace Android.Graphics
 			using var p = paint?.Sk;
 			C.Save();
 			var m = matrix?.sk ?? SKMatrix.Identity;
-			C.Concat(ref m);
+			C.Concat(in m);
 			C.DrawBitmap(bitmap.sk, 0, 0, p);
 			C.Restore();
 		}

@@ -110,7 +110,8 @@ namespace Android.OS
 		public Bundle() { }
 		public Bundle(Bundle other) { if (other != null) foreach (var kv in other.map) map[kv.Key] = kv.Value; }
 
-		public float GetFloat(string key) => map.TryGetValue(key, out var v) && v is float f ? f : 0f;
+		public float GetFloat(string key) => GetFloat(key, 0f);
+		public float GetFloat(string key, float defaultValue) => map.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
 		public void PutFloat(string key, float value) => map[key] = value;
 		public string GetCharSequence(string key) => map.TryGetValue(key, out var v) ? v?.ToString() : null;
 		public void PutCharSequence(string key, string value) => map[key] = value;

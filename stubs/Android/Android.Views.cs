@@ -634,6 +634,8 @@ namespace Android.Views
 			base.OnDetachedFromWindow();
 		}
 
+		public Bitmap GetBitmap(int width, int height) => GetBitmap(Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888));
+
 		// The frame now shown: the camera's last preview picture scaled into the bitmap, else blank.
 		public Bitmap GetBitmap(Bitmap bitmap)
 		{
