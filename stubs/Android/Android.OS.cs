@@ -221,7 +221,7 @@ namespace Android.OS
 		// Runs now on the main thread: inline when called there, else posted and waited for.
 		public void Invoke(Action action)
 		{
-			if (IsCurrentThread || thread == null) { action(); return; }
+			if (IsCurrentThread || !looping) { action(); return; }
 			var done = new ManualResetEventSlim();
 			System.Exception error = null;
 			Post(() => { try { action(); } catch (System.Exception e) { error = e; } finally { done.Set(); } }, 0);
@@ -251,37 +251,49 @@ namespace Android.OS
 			}
 		}
 
-		void Bind()
+		volatile bool looping;
+
+		// The pumping thread becomes the main thread; await continuations started there come back to the loop.
+		SynchronizationContext Bind()
 		{
 			var current = System.Threading.Thread.CurrentThread;
-			if (thread != null && thread != current && thread.IsAlive && thread.IsBackground && !quit)
-				throw new InvalidOperationException("The main looper runs on another thread");
+			if (looping && thread != current) throw new InvalidOperationException("The main looper runs on another thread");
 			thread = current;
+			var previous = SynchronizationContext.Current;
 			SynchronizationContext.SetSynchronizationContext(LooperSynchronizationContext.Main);
+			return previous;
 		}
 
 		// Runs every message that is due now, on the calling thread; returns how many ran.
 		public int RunPending()
 		{
-			Bind();
-			int n = 0;
-			for (Message m; (m = Next(false, 0)) != null; n++) m.Action();
-			return n;
+			var previous = Bind();
+			try
+			{
+				int n = 0;
+				for (Message m; (m = Next(false, 0)) != null; n++) m.Action();
+				return n;
+			}
+			finally { SynchronizationContext.SetSynchronizationContext(previous); }
 		}
 
 		// Pumps messages on the calling thread until done() holds or the timeout passes; returns done().
 		public bool RunUntil(Func<bool> done, TimeSpan timeout)
 		{
-			Bind();
-			var end = clock.ElapsedMilliseconds + skipped + (long)timeout.TotalMilliseconds;
-			while (!done())
+			var previous = Bind();
+			try
 			{
-				var now = clock.ElapsedMilliseconds + skipped;
-				if (now >= end) return done();
-				var m = Next(true, Math.Min(end, now + 50));
-				m?.Action();
+				var end = clock.ElapsedMilliseconds + skipped + (long)timeout.TotalMilliseconds;
+				while (!done())
+				{
+					var now = clock.ElapsedMilliseconds + skipped;
+					if (now >= end) return done();
+					var m = Next(true, Math.Min(end, now + 50));
+					m?.Action();
+				}
+				return true;
 			}
-			return true;
+			finally { SynchronizationContext.SetSynchronizationContext(previous); }
 		}
 
 		// Moves the loop's clock forward, so that delayed messages fall due sooner.
@@ -292,6 +304,12 @@ namespace Android.OS
 		{
 			quit = false;
 			Bind();
+			looping = true;
+			try { Run(); } finally { looping = false; quit = false; }
+		}
+
+		void Run()
+		{
 			while (!quit)
 			{
 				var m = Next(true, long.MaxValue);
