@@ -106,8 +106,14 @@ namespace Android
 			Application.ApplicationContext.StartActivity(intent);
 		}
 
-		// Presses the back key: the front activity's OnBackPressed (which finishes it by default).
-		public static void Back() => OS.Looper.MainLooper.Post(() => CurrentActivity?.OnBackPressed(), 0);
+		// Presses the back key: the dialog in front takes it (a cancelable one is cancelled), else the front
+		// activity's OnBackPressed (which finishes it by default).
+		public static void Back() => OS.Looper.MainLooper.Post(() =>
+		{
+			var dialog = Dialog.Showing.LastOrDefault();
+			if (dialog != null) dialog.OnBackPressed();
+			else CurrentActivity?.OnBackPressed();
+		}, 0);
 
 		// ----- What was shown or done outside the app -----
 
