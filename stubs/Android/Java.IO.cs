@@ -1,4 +1,4 @@
-// Stands in for Java.IO: File over the host's file system, and the byte streams 001 writes and reads.
+// Stands in for Java.IO, Java.Nio and Java.Net: File over the host's file system, the byte streams and file channels 001 writes and reads, and content types by file name.
 using System;
 using System.IO;
 using System.Linq;

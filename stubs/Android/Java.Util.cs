@@ -1,4 +1,4 @@
-// Stands in for Java.Util: Calendar, Date, TimeZone and Locale over .NET time and culture, Timer, ArrayList and the list interfaces.
+// Stands in for Java.Util and Java.Text: Calendar, Date, TimeZone and Locale over .NET time and culture, Timer, ArrayList and the list interfaces.
 using System;
 using System.Collections;
 using System.Collections.Generic;
