@@ -119,19 +119,18 @@ namespace Android.Gms.Location
 
 		void OnDeviceLocation(global::Android.Locations.Location location)
 		{
-			new Handler(Looper.MainLooper).Post(() =>
 			{
 				List<ILocationListener> due;
 				lock (listeners)
 				{
-					due = listeners.Where(l => l.Value.last == null || l.Value.last.DistanceTo(location) >= l.Value.request.SmallestDisplacement)
+					due = listeners.Where(l => l.Value.last == null || DeviceGps.Distance(l.Value.last, location) >= l.Value.request.SmallestDisplacement)
 						.Select(l => l.Key).ToList();
 					foreach (ILocationListener listener in due)
 						listeners[listener] = (listeners[listener].request, location);
 				}
 				foreach (ILocationListener listener in due)
 					listener.OnLocationChanged(location);
-			});
+			}
 		}
 	}
 
@@ -162,8 +161,7 @@ namespace Android.Gms.Location
 
 		public bool Contains(global::Android.Locations.Location location)
 		{
-			var center = new global::Android.Locations.Location("geofence") { Latitude = Latitude, Longitude = Longitude };
-			return center.DistanceTo(location) <= Radius;
+			return DeviceGps.Distance(Latitude, Longitude, location.Latitude, location.Longitude) <= Radius;
 		}
 
 		public override string ToString() => $"Geofence[CIRCLE id:{RequestId} transitions:{TransitionTypes} {Latitude:F6}, {Longitude:F6} {Radius:F0}m]";
@@ -284,7 +282,6 @@ namespace Android.Gms.Location
 		{
 			public CircularGeofence Geofence;
 			public PendingIntent Intent;
-			public Context Context;
 			public DateTime Added;
 			public DateTime? InsideSince;
 			public bool DwellSent;
@@ -300,7 +297,7 @@ namespace Android.Gms.Location
 
 		public Geofencing()
 		{
-			DeviceGps.LocationChanged += location => new Handler(Looper.MainLooper).Post(() => Check(location, 0));
+			DeviceGps.LocationChanged += location => Check(location, 0);
 		}
 
 		public PendingResult AddGeofences(GoogleApiClient client, GeofencingRequest geofencingRequest, PendingIntent pendingIntent)
@@ -317,7 +314,6 @@ namespace Android.Gms.Location
 					{
 						Geofence = geofence,
 						Intent = pendingIntent,
-						Context = client.Context,
 						Added = DateTime.UtcNow,
 						InsideSince = inside ? DateTime.UtcNow : (DateTime?)null,
 					};
@@ -390,7 +386,6 @@ namespace Android.Gms.Location
 			}
 			foreach (var group in events.Where(e => (e.watch.Geofence.TransitionTypes & e.transition) != 0).GroupBy(e => (e.watch.Intent, e.transition)))
 			{
-				Watch first = group.First().watch;
 				var fillIn = new Intent();
 				fillIn.PutExtra(ExtraTransition, group.Key.transition);
 				fillIn.PutExtra(ExtraGeofenceIds, group.Select(e => e.watch.Geofence.RequestId).ToArray());
@@ -398,7 +393,7 @@ namespace Android.Gms.Location
 				fillIn.PutExtra(ExtraLongitude, location.Longitude);
 				fillIn.PutExtra(ExtraAccuracy, location.Accuracy);
 				fillIn.PutExtra(ExtraTime, location.Time);
-				group.Key.Intent.Send(first.Context, 0, fillIn);
+				group.Key.Intent.Send(fillIn);
 			}
 		}
 	}
@@ -417,9 +412,9 @@ namespace Android.Gms.Location
 				TriggeringGeofences = ids.Select(id => (IGeofence)(Geofencing.Find(id) ?? new CircularGeofence { RequestId = id })).ToList(),
 				TriggeringLocation = new global::Android.Locations.Location("fused")
 				{
-					Latitude = intent.GetDoubleExtra(Geofencing.ExtraLatitude, 0),
-					Longitude = intent.GetDoubleExtra(Geofencing.ExtraLongitude, 0),
-					Accuracy = intent.GetFloatExtra(Geofencing.ExtraAccuracy, 0),
+					Latitude = intent.Extras.GetDouble(Geofencing.ExtraLatitude),
+					Longitude = intent.Extras.GetDouble(Geofencing.ExtraLongitude),
+					Accuracy = intent.Extras.GetFloat(Geofencing.ExtraAccuracy),
 					Time = intent.GetLongExtra(Geofencing.ExtraTime, 0),
 				},
 			};
@@ -434,5 +429,73 @@ namespace Android.Gms.Location
 		public IList<IGeofence> TriggeringGeofences { get; private set; }
 
 		public global::Android.Locations.Location TriggeringLocation { get; private set; }
+	}
+}
+
+namespace Android.Gms.Location
+{
+	/// <summary>The device's GPS as Play services read it: the fixes the device's LocationManager gives, on the main loop.</summary>
+	static class DeviceGps
+	{
+		static readonly global::Android.Locations.LocationManager manager = new global::Android.Locations.LocationManager();
+		static Listener listener;
+		static event Action<global::Android.Locations.Location> changed;
+
+		public static global::Android.Locations.Location LastLocation => manager.GetLastKnownLocation("fused");
+
+		public static event Action<global::Android.Locations.Location> LocationChanged
+		{
+			add
+			{
+				lock (manager)
+				{
+					if (listener == null)
+					{
+						listener = new Listener();
+						new Handler(Looper.MainLooper).Post(() => manager.RequestLocationUpdates(global::Android.Locations.LocationManager.GpsProvider, 0, 0, listener));
+					}
+					changed += value;
+				}
+			}
+			remove
+			{
+				lock (manager)
+					changed -= value;
+			}
+		}
+
+		/// <summary>Metres between two positions on a sphere of the earth's mean radius.</summary>
+		public static double Distance(double latitude1, double longitude1, double latitude2, double longitude2)
+		{
+			const double EarthRadius = 6371008.8;
+			double f1 = latitude1 * Math.PI / 180, f2 = latitude2 * Math.PI / 180;
+			double df = f2 - f1, dl = (longitude2 - longitude1) * Math.PI / 180;
+			double a = Math.Sin(df / 2) * Math.Sin(df / 2) + Math.Cos(f1) * Math.Cos(f2) * Math.Sin(dl / 2) * Math.Sin(dl / 2);
+			return 2 * EarthRadius * Math.Asin(Math.Min(1, Math.Sqrt(a)));
+		}
+
+		public static double Distance(global::Android.Locations.Location from, global::Android.Locations.Location to) =>
+			Distance(from.Latitude, from.Longitude, to.Latitude, to.Longitude);
+
+		class Listener : Java.Lang.Object, global::Android.Locations.ILocationListener
+		{
+			public void OnLocationChanged(global::Android.Locations.Location location)
+			{
+				var fix = new global::Android.Locations.Location(location) { Provider = "fused" };
+				changed?.Invoke(fix);
+			}
+
+			public void OnProviderDisabled(string provider)
+			{
+			}
+
+			public void OnProviderEnabled(string provider)
+			{
+			}
+
+			public void OnStatusChanged(string provider, global::Android.Locations.Availability status, Bundle extras)
+			{
+			}
+		}
 	}
 }

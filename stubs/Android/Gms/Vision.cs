@@ -171,7 +171,7 @@ namespace Android.Gms.Vision
 			Frame frame = null;
 			while (running)
 			{
-				string picture = DeviceCamera.PicturePath;
+				string picture = Host.CameraPicture;
 				if (picture != shownPicture)
 				{
 					shownPicture = picture;
