@@ -34,11 +34,6 @@ namespace Xamarin.Forms
 			FormsScreen.ListenForDialogs();
 			IsInitialized = true;
 		}
-
-		internal static void SendViewInitialized(VisualElement view, global::Android.Views.View nativeView)
-		{
-			ViewInitialized?.Invoke(view, new ViewInitializedEventArgs { View = view, NativeView = nativeView });
-		}
 	}
 
 	public class ViewInitializedEventArgs : EventArgs
