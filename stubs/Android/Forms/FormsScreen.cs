@@ -105,8 +105,9 @@ namespace Xamarin.Forms.Platform.Android
 		}
 
 		/// <summary>
-		/// The back key: it closes the topmost alert (false) or sheet (its cancel text), else goes
-		/// to the top page (a modal page not handling it is popped). False when nothing took it,
+		/// The back key: it closes the topmost alert (false) or sheet (its cancel text), else an
+		/// open MasterDetailPage menu, else goes to the top page (a modal page not handling it is
+		/// popped). False when nothing took it,
 		/// and the activity then goes back itself.
 		/// </summary>
 		public static bool Back()
@@ -123,6 +124,15 @@ namespace Xamarin.Forms.Platform.Android
 			Page top = navigation.Top;
 			if (top == null)
 				return false;
+			// An open MasterDetailPage menu (a drawer) closes first.
+			for (Page page = top; page != null; page = page is FlyoutPage f ? f.Detail : page is NavigationPage n ? n.CurrentPage : (page as MultiPage<Page>)?.CurrentPage)
+			{
+				if (page is FlyoutPage flyout && flyout.IsPresented && flyout.CanChangeIsPresented)
+				{
+					flyout.IsPresented = false;
+					return true;
+				}
+			}
 			if (top.SendBackButtonPressed())
 				return true;
 			if (navigation.ModalStack.Count > 0)

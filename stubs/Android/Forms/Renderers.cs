@@ -210,7 +210,7 @@ namespace Xamarin.Forms.Platform.Android
 		}
 	}
 
-	public class WebViewRenderer : ViewRenderer<WebView, global::Android.Widget.FrameLayout> /*WEBKIT*/
+	public class WebViewRenderer : ViewRenderer<WebView, global::Android.Webkit.WebView>
 	{
 		public WebViewRenderer(Context context) : base(context)
 		{

@@ -162,20 +162,11 @@ namespace Android.Support.V4.Content
 		}
 	}
 
-	/// <summary>
-	/// Shares the app's files with other apps by content URIs: content://authority/files/path
-	/// for a file under the app's data folder, content://authority/root/path for any other.
-	/// </summary>
+	/// <summary>Shares the app's files with other apps by content URIs, by the paths its manifest's provider names.</summary>
 	public class FileProvider : Java.Lang.Object
 	{
-		public static global::Android.Net.Uri GetUriForFile(Context context, string authority, Java.IO.File file)
-		{
-			string path = System.IO.Path.GetFullPath(file.AbsolutePath);
-			string data = System.IO.Path.GetFullPath(Host.DataDir).TrimEnd('/') + "/";
-			string root = path.StartsWith(data, StringComparison.Ordinal) ? "files/" + path.Substring(data.Length) : "root" + path;
-			string encoded = string.Join("/", root.Split('/').Select(Uri.EscapeDataString));
-			return global::Android.Net.Uri.Parse($"content://{authority}/{encoded}");
-		}
+		public static global::Android.Net.Uri GetUriForFile(Context context, string authority, Java.IO.File file) =>
+			FileProviderPaths.ToUri(authority, file);
 	}
 }
 
