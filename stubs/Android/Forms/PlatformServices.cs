@@ -201,7 +201,7 @@ namespace Xamarin.Forms.Platform.Android
 			Task.FromResult<Stream>(File.Open(Full(path), mode, access, share));
 	}
 
-	/// <summary>A phone screen as the device's display metrics give it.</summary>
+	/// <summary>The phone's screen as its display metrics give it.</summary>
 	class AndroidDeviceInfo : DeviceInfo
 	{
 		readonly double density;
@@ -209,9 +209,9 @@ namespace Xamarin.Forms.Platform.Android
 
 		public AndroidDeviceInfo(Context context)
 		{
-			var metrics = context.Resources?.DisplayMetrics;
-			density = metrics != null && metrics.Density > 0 ? metrics.Density : 1;
-			pixels = new Size(Math.Round(360 * density), Math.Round(640 * density));
+			var metrics = context.Resources.DisplayMetrics;
+			density = metrics.Density;
+			pixels = new Size(metrics.WidthPixels, metrics.HeightPixels);
 			CurrentOrientation = DeviceOrientation.Portrait;
 		}
 
