@@ -171,6 +171,8 @@ namespace talraRel
             return success;
         }
 
+        public Task CancelSyncCalendarEvents() { calendar_sync_enabled = false; return Save(true, false, null, nameof(CancelSyncCalendarEvents)); }
+
         public async Task<bool> RemoveCalendarAndEvents()
         {
             if (!string.IsNullOrEmpty(calendar_id))

@@ -3,6 +3,8 @@ namespace talraRel
 {
 	public class CustomLabel : Label
 	{
+		public static class Size { public const NamedSize small = NamedSize.Small, medium = NamedSize.Medium; }
+
 		public CustomLabel(NamedSize size = NamedSize.Medium, Color color = default(Color))
 		{
 			Style = UI.Styles.LabelDefault;

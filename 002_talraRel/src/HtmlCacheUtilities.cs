@@ -138,7 +138,7 @@ namespace talraRel
 		/// Inverse of ExtractMediaUrls: collects src values that already point to local copies.
 		/// Uses the document passed in rather than the shared one.
 		/// </summary>
-		public static List<string> ExtractSavedMediaPaths(string htmlText, HtmlDocument doc)
+		public static List<string> ExtractSavedMediaPaths(this string htmlText, HtmlDocument doc)
 		{
 			htmlText = UI.FormatAsHtml(htmlText, false);
 			doc.LoadHtml(htmlText);

@@ -110,6 +110,8 @@ namespace talraRel
             });
         }
 
+        public Task Archive(bool runAsync, bool archive, string sourceFile = null) => Save(runAsync, archive, sourceFile ?? local_archive_file_name, "archive");
+
         /// <summary>
         /// local_archive_file_name - the prefix of the quickly created file name
         /// Updating this won't change the working name of the file (although making it more descriptive seems like a good idea)

@@ -171,6 +171,9 @@ namespace talraRel
 		public bool is_onetime_places { get; set; }
 		public bool is_recurring { get; set; }
 		public bool is_geo_notify { get; set; }
+		public DateTime geo_last_notify_time { get; set; }
+		public List<string> geo_notify_times { get; set; } = new List<string>();
+		public int geo_notify_count { get; set; }
 		public bool is_nearby_required { get; set; }
 		public bool is_learning_center { get; set; }
 		public bool is_read { get; set; }

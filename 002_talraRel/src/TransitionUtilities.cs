@@ -446,7 +446,7 @@ namespace talraRel
         /// Null or empty returns an empty string; "a/b/c" returns "c", and a trailing slash yields
         /// an empty string.
         /// </summary>
-        public static string GetCleanValue(string value)
+        public static string GetCleanValue(this string value)
         {
             if (string.IsNullOrEmpty(value))
             {

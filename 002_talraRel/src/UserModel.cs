@@ -11,6 +11,8 @@ namespace talraRel
     /// </summary>
     public class UserModel : Model
     {
+        public static string PropertyName<T>(System.Linq.Expressions.Expression<Func<UserModel, T>> property) => ((System.Linq.Expressions.MemberExpression)property.Body).Member.Name;
+
         public static System.TimeSpan CACHE_TIME = System.TimeSpan.FromDays(366);
 
         /// <summary>

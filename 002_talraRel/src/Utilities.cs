@@ -1049,7 +1049,7 @@ namespace talraRel
 			return reasons;
         }
 
-		public static List<string> IsValidCanadianZip (string zip_code)
+		public static List<string> IsValidCanadianZip (this string zip_code)
         {
 			//Check the zip code to see if the format is valid, could potentially be more specific but shouldn't be worth stricter checks
 			var reasons = new List<string>();

@@ -1,0 +1,14 @@
+using System;
+
+namespace talraRel
+{
+    /// <summary>
+    /// Reported when sharing cannot start, e.g. without a share helper or a user.
+    /// </summary>
+    public class ShareException : Exception
+    {
+        public ShareException(string message) : base(message)
+        {
+        }
+    }
+}
