@@ -1,4 +1,3 @@
-using CallistoDataModel;
 using Newtonsoft.Json;
 using Survey.Helper;
 using System;

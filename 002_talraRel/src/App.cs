@@ -14,7 +14,6 @@ using PCLStorage;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
-using talraRel.lib;
 
 namespace talraRel
 {

@@ -6,7 +6,6 @@ using Plugin.Connectivity;
 
 using Survey;
 
-using SimpleGPS.Helpers;
 using talraRel.Helpers;
 
 using Color = Xamarin.Forms.Color;

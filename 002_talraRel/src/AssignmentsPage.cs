@@ -10,7 +10,7 @@ using Survey.Helper;
 using Xamarin.Forms.Maps;
 using static talraRel.MapPage;
 using static talraRel.Model;
-using GoogleModels;
+using static talraRel.GoogleModels;
 
 using Rectangle = Xamarin.Forms.Rectangle;
 
@@ -93,13 +93,13 @@ namespace talraRel
 						// records it; later taps toggle the stored value.
 						if (App.Surveys.assignments_sorts.ContainsKey (shift.title))
 						{
-							App.Surveys.assignments_sorts [shift.title] = App.Surveys.assignments_sorts [shift.title] == SurveyPlaceSort.Descending 
-																? SurveyPlaceSort.Ascending 
-																: SurveyPlaceSort.Descending;
+							App.Surveys.assignments_sorts [shift.title] = App.Surveys.assignments_sorts [shift.title] == SurveyPlaceSort.due_date 
+																? SurveyPlaceSort.distance 
+																: SurveyPlaceSort.due_date;
 						}
 						else
 						{
-							shift.sort = shift.sort == SurveyPlaceSort.Descending ? SurveyPlaceSort.Ascending : SurveyPlaceSort.Descending;
+							shift.sort = shift.sort == SurveyPlaceSort.due_date ? SurveyPlaceSort.distance : SurveyPlaceSort.due_date;
 							App.Surveys.assignments_sorts.Add (shift.title, shift.sort);
 						}
 

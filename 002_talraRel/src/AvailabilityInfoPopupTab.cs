@@ -5,7 +5,6 @@ using Plugin.Connectivity;
 
 using Survey;
 
-using SimpleGPS.Helpers;
 using System.Collections.Generic;
 
 using Color = Xamarin.Forms.Color;

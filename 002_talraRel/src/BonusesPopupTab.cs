@@ -32,7 +32,7 @@ namespace talraRel
                 grid.Children.Add(type_label, 0, count);
                 switch (bonus)
                 {
-                    case AssignmentBonusModel.AssignmentBonusType.OFFERED:
+                    case AssignmentBonusModel.AssignmentBonusType.BONUS:
                         grid.Children.Add(new CustomLabel { Style = UI.Styles.LabelCondensedMedium, Text = "An extra amount that is offered in addition to the regular payout." }, 1, count);
                         break;
                     case AssignmentBonusModel.AssignmentBonusType.MILEAGE:

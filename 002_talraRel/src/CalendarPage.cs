@@ -12,7 +12,6 @@ using Plugin.Toasts;
 
 using PCLStorage;
 
-using SurveyFramework;
 using NGraphics;
 using HtmlAgilityPack;
 using CarouselView.FormsPlugin.Abstractions;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using talraRel.Controls;
 using talraRel.Standard;
-using GoogleModels;
+using static talraRel.GoogleModels;
 using static talraRel.ImagePage;
 using talraRel;
 

@@ -1,7 +1,7 @@
 using CarouselView.FormsPlugin.Abstractions;
 using Survey.TransitionLogic;
 using System;
-using GoogleModels;
+using static talraRel.GoogleModels;
 using Xamarin.Forms;
 using talraRel;
 

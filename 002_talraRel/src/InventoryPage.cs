@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Model;
+using static talraRel.Model;
 using NControl.Abstractions;
 using Plugin.Connectivity;
 using Plugin.Toasts;

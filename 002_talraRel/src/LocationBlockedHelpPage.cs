@@ -18,7 +18,7 @@ namespace talraRel
 
         private PlaceModel place;
 
-        private TalraRelPlace surveyPlace;
+        private ISurveyPlace surveyPlace;
 
         private AssignmentModel assignment;
 
@@ -58,7 +58,7 @@ namespace talraRel
         private readonly int RESOLVE_POSITION_TIMEOUT_MS = 5000;
         #endregion
 
-        public LocationBlockedHelpPage(AssignmentModel assignment, TalraRelPlace surveyPlace = null)
+        public LocationBlockedHelpPage(AssignmentModel assignment, ISurveyPlace surveyPlace = null)
         {
             notificator = DependencyService.Get<IToastNotificator>();
             this.surveyPlace = surveyPlace;

@@ -4,7 +4,7 @@ using System.Linq;
 using Plugin.Connectivity;
 using Plugin.Settings;
 using Xamarin.Forms;
-using UI = talraRel.Standard.UIHelper;
+using UI = talraRel.UI;
 using System.Net.Http;
 using Plugin.Toasts;
 using CarouselView.FormsPlugin.Abstractions;
@@ -136,7 +136,7 @@ namespace talraRel
                             BarTextColor = UI.White,
                             BarBackgroundColor = UI.Highlight,
                             BackgroundColor = UI.White
-                        }, talraRel.Standard.App.IsAndroid ? false : true);
+                        }, App.IsAndroid ? false : true);
                         talraRel.Helpers.Settings.LastVersionMessageShown = App.MOST_RECENT_UPDATE_NOTES;
                     }
                 }
@@ -199,7 +199,7 @@ namespace talraRel
                             // overwritten by later logins.
                             if (string.IsNullOrEmpty(talraRel.Helpers.Settings.FirstLoggedInVersion))
                             {
-                                talraRel.Helpers.Settings.FirstLoggedInVersion = talraRel.Standard.App.Version;
+                                talraRel.Helpers.Settings.FirstLoggedInVersion = App.Version;
                             }
                             // The modal is popped only while the page is still attached, avoiding
                             // a pop when it has already been removed.

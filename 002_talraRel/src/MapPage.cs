@@ -6,7 +6,7 @@ using Survey.Helper;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using talraRel.Helpers;
-using Model = talraRel.Helpers.Model;
+using Model = talraRel.Model;
 
 namespace talraRel
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using Plugin.Connectivity;
 using Xamarin.Forms;
 using Newtonsoft.Json.Linq;
-using iSurvey.Abstract;
 
 namespace talraRel
 {

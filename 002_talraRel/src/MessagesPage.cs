@@ -906,7 +906,7 @@ namespace talraRel
             }
             if (isPushEnabled != LAST_PUSH_CHECK)
             {
-               await App.Api.LogStateChange(isPushEnabled ? UserStateEnum.State_ActivePush : UserStateEnum.State_InactivePush);
+               await App.Api.LogStateChange(isPushEnabled ? UserStateEnum.push_enabled : UserStateEnum.push_disabled);
                LAST_PUSH_CHECK = isPushEnabled;
             }
             // The opt-out banner shows only when push is enabled. With push off, the push banner

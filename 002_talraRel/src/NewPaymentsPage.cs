@@ -574,7 +574,7 @@ namespace talraRel {
 
             // The server's payment method replaces the local one only when IsValid accepts it.
             // Otherwise the value from the user profile or the fallback is kept.
-            if (Survey.Helper.Utilities.IsValid(earnings.payment_method)) {
+            if (Utilities.IsValid(earnings.payment_method)) {
                 paymentMethod = earnings.payment_method;
             }
 

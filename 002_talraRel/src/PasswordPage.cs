@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using iSurvey.UI;
 using System.Collections.Generic;
 
 namespace talraRel
@@ -39,7 +38,7 @@ namespace talraRel
             // null, the field stays empty.
             if (Helpers.Settings.RememberPassword)
             {
-                var pass = App.DeviceInfo?.GetStoredValue(Helpers.TrackingHelper.StoredValueType.PASSWORD, email);
+                var pass = App.DeviceInfo?.GetStoredValue(TrackingHelper.StoredValueType.PASSWORD, email);
                 if (!string.IsNullOrEmpty(pass))
                 {
                     txtPassword.Text = pass;
@@ -93,7 +92,7 @@ namespace talraRel
             {
                 Text = "Remember Password?",
                 FontSize = 14,
-                TextColor = UI.UI.DarkGrey,
+                TextColor = UI.DarkGrey,
                 VerticalTextAlignment = TextAlignment.Center
             };
 
@@ -191,13 +190,13 @@ namespace talraRel
                 return;
             }
 
-            UI.UI.Busy(this);
+            UI.Busy(this);
 
             // The busy state is cleared on this early exit too, so the page is not left spinning
             // when offline.
-            if (!await UI.UI.ConnectedMsg(this))
+            if (!await UI.ConnectedMsg(this))
             {
-                UI.UI.NotBusy(this);
+                UI.NotBusy(this);
                 return;
             }
 
@@ -238,7 +237,7 @@ namespace talraRel
             cancellationTokenSource = new CancellationTokenSource();
             await API.RequestLogin(user, isSingleSignon, cancellationTokenSource.Token);
 
-            UI.UI.NotBusy(this);
+            UI.NotBusy(this);
         }
 
         /// <summary>
@@ -264,7 +263,7 @@ namespace talraRel
                     App.DeviceInfo.StoreCredentials(storedCredentials);
                 }
 
-                UI.UI.NotBusy(this);
+                UI.NotBusy(this);
 
                 //Track first logged in version
                 if (string.IsNullOrEmpty(Helpers.Settings.FirstLoggedInVersion))
@@ -281,7 +280,7 @@ namespace talraRel
             }
             catch (Exception ex)
             {
-                Helpers.TrackingHelper.TrackHandledException(ex, Helpers.TrackingHelper.ExceptionSeverity.WARNING);
+                TrackingHelper.TrackHandledException(ex, TrackingHelper.ExceptionSeverity.WARNING);
             }
         }
 
@@ -329,7 +328,7 @@ namespace talraRel
                         hasSent = await App.Api.ResetPassword(model, true);
                     }
 
-                    UI.UI.NotBusy(this);
+                    UI.NotBusy(this);
 
                     // A successful text reset gets its own alert. Everything else, including a
                     // failed text reset, falls to the email-success or failure branch.

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Newtonsoft.Json;
-using Survey.Offline;
 
 namespace talraRel
 {

@@ -1,14 +1,10 @@
 using System;
 
 using Xamarin.Forms;
-using talraRel.Models;
-using talraRel.UI;
 using PCLStorage;
 using Plugin.Connectivity;
-using Survey.BusinessLogic;
 using Survey.Helper;
 using talraRel.Controls;
-using Survey.Controller;
 using System.Linq;
 using CarouselView.FormsPlugin.Abstractions;
 

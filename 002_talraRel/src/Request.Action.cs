@@ -3,11 +3,8 @@ using System.Threading.Tasks;
 using System.Linq;
 
 using Xamarin.Forms;
-using DraviDex.DataModel.Models.Shared;
 using Survey.Helper;
 using Plugin.Toasts;
-using DraviDex.DataModel.Models.Client;
-using DraviDex.DataModel.Models.Client.Place;
 
 namespace talraRel
 {

@@ -336,7 +336,7 @@ namespace talraRel
                     emptyLabel.Text = $"This request offer expired on {offerBatch.ExpirationDateString}";
                 }
 
-                else if (offerBatch?.message_type == AssignmentOfferBatchModel.MessageType.Error)
+                else if (offerBatch?.message_type == AssignmentOfferBatchModel.MessageType.error)
                 {
                     emptyLabel.Text = offerBatch.message;
                 }

@@ -95,11 +95,11 @@ namespace talraRel
                         // showing Distance becomes Alphabetical.
                         if (App.Surveys.requests_sorts.ContainsKey(shift.title))
                         {
-                            App.Surveys.requests_sorts[shift.title] = (App.Surveys.requests_sorts[shift.title] == SurveyPlaceSort.Distance ? SurveyPlaceSort.Alphabetical : SurveyPlaceSort.Distance);
+                            App.Surveys.requests_sorts[shift.title] = (App.Surveys.requests_sorts[shift.title] == SurveyPlaceSort.distance ? SurveyPlaceSort.due_date : SurveyPlaceSort.distance);
                         }
                         else
                         {
-                            shift.sort = shift.sort == SurveyPlaceSort.Distance ? SurveyPlaceSort.Alphabetical : SurveyPlaceSort.Distance;
+                            shift.sort = shift.sort == SurveyPlaceSort.distance ? SurveyPlaceSort.due_date : SurveyPlaceSort.distance;
                             App.Surveys.requests_sorts.Add(shift.title, shift.sort);
                         }
                         UpdateSurveyDisplay();

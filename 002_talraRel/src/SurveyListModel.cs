@@ -300,7 +300,7 @@ namespace talraRel
 															 								      	title = surveyGroup.Key.ToUpper(),
 															 								      	description = App.Surveys.GetCategoryDescriptionModel(surveyGroup.Key),
 															 								      	count = surveyGroup.Count(),
-															 								      	sort = sorts.ContainsKey(surveyGroup.Key.ToUpper()) ? sorts[surveyGroup.Key.ToUpper()] : ProjectsListSort.none,
+															 								      	sort = sorts.ContainsKey(surveyGroup.Key.ToUpper()) ? sorts[surveyGroup.Key.ToUpper()] : ProjectsListSort.name,
 															 								      }, GetSortedGrouping(surveyGroup, sorts), GetCategoryDescription(surveyGroup.Key)))
 															 								      .ToList()
                                                                 .OrderBy(x => x.Key.description.sort_key));
@@ -316,7 +316,7 @@ namespace talraRel
 		private IEnumerable<SurveyModel> GetSortedGrouping(IGrouping<string, SurveyModel> group, Dictionary<string, ProjectsListSort> sorts) {
 			// With no sort entry, or with none, the group keeps its title order from the earlier
 			// OrderBy.
-			if (!sorts.HasItems() || !sorts.ContainsKey(group.Key.ToUpper()) || sorts[group.Key.ToUpper()] == ProjectsListSort.none) {
+			if (!sorts.HasItems() || !sorts.ContainsKey(group.Key.ToUpper()) || sorts[group.Key.ToUpper()] == ProjectsListSort.name) {
 				return group;
 			}
 			if (sorts[group.Key.ToUpper()] == ProjectsListSort.places_available) {

@@ -2160,7 +2160,7 @@ namespace talraRel
 			List<FileSummary> result = new List<FileSummary>();
 			switch(rule)
 			{
-				case S3Utilities.MediaUploadRule.MEDIA:
+				case S3Utilities.MediaUploadRule.ALL:
 					// MEDIA returns files that are not yet uploaded. THUMBNAILS returns thumbnail
 					// files only for media that is not uploaded and whose thumbnail is not
 					// uploaded either.

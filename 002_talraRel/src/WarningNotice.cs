@@ -1,4 +1,3 @@
-using CallistoDataModel;
 using Newtonsoft.Json;
 
 namespace talraRel

@@ -182,7 +182,7 @@ namespace talraRel
                 {
                     FontSize = 10,
                     Text = "Availability Set",
-                    IsVisible = agenda.daily_availability != null && (agenda.daily_availability.morning_availability != Bool.NULL || agenda.daily_availability.noon_availability != Bool.NULL || agenda.daily_availability.night_availability != Bool.NULL)
+                    IsVisible = agenda.daily_availability != null && (agenda.daily_availability.morning_availability != DailyAvailabilityModel.AvailabilityStatus.unknown || agenda.daily_availability.noon_availability != DailyAvailabilityModel.AvailabilityStatus.unknown || agenda.daily_availability.night_availability != DailyAvailabilityModel.AvailabilityStatus.unknown)
                 };
 
                 stackLayout.Children.Add(new StackLayout

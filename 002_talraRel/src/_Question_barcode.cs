@@ -1,16 +1,12 @@
 using System;
 
 using Xamarin.Forms;
-using talraRel.Models;
-using talraRel.UI;
 using System.Threading.Tasks;
 using PCLStorage;
 using System.Collections.Generic;
 using Plugin.Connectivity;
-using Survey.BusinessLogic;
 using Survey.Helper;
 using talraRel.Controls;
-using Survey.Controller;
 using System.Linq;
 using CarouselView.FormsPlugin.Abstractions;
 
@@ -183,7 +179,7 @@ namespace talraRel
                 }
             };
 
-            captureLabel = new Controls.CustomLabel(UI.Styles.LabelPlaceTime)
+            captureLabel = new CustomLabel(UI.Styles.LabelPlaceTime)
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalTextAlignment = TextAlignment.Center,

@@ -1,11 +1,8 @@
 using System;
 
 using Xamarin.Forms;
-using talraRel.Models;
-using talraRel.UI;
 using PCLStorage;
 using Plugin.Connectivity;
-using Survey.BusinessLogic;
 using Survey.Helper;
 using talraRel.Controls;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Survey.Helper;
-using Split.Model;
 
 namespace talraRel
 {

@@ -1,4 +1,4 @@
-using UI = talraRel.Helpers.UI;
+using UI = talraRel.UI;
 
 namespace talraRel.Helpers.SurveyPlaceActions
 {

@@ -1,7 +1,7 @@
 using Survey.Helper;
 using System.Collections.Generic;
 using Xamarin.Forms;
-using Utilities = Survey.Helper.Utilities;
+using Utilities = talraRel.Utilities;
 
 namespace talraRel.Helpers.SurveyPlaceActions
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Survey.Helper;
 using Xamarin.Forms;
-using Utilities = Survey.Helper.Utilities;
+using Utilities = talraRel.Utilities;
 
 namespace talraRel.Helpers.SurveyPlaceActions
 {

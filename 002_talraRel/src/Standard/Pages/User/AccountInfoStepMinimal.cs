@@ -1,13 +1,11 @@
 using talraRel;
-using talraRel.Standard.Pages.AboutSurveys;
 using Survey.Helper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using UI;
-using UI.BackEnd;
+using static talraRel.UI;
 using Xamarin.Forms;
 
 namespace talraRel.Standard.Pages.User

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using talraRel.Forms;
 using Plugin.Toasts;
 using Survey.Helper;
 using Xamarin.Forms;
-using Survey.TransitionLogic.Primary;
 using talraRel.Helpers;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;

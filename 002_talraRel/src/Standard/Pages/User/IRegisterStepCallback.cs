@@ -2,9 +2,6 @@ using Survey.Helper;
 using Survey.TransitionLogic;
 using Xamarin.Forms;
 using talraRel.Controls;
-using Text = talraRel.Controls.Text;
-using DatePicker = talraRel.Controls.DatePicker;
-using talraRel.Standard.Components;
 
 namespace talraRel.Standard.Pages.User{
     /// <summary>

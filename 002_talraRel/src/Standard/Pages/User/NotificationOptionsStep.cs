@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using talraRel.Standard.Pages.Popup;
 using Plugin.Settings.Abstractions;
 using Plugin.Toasts;
 using Survey.Helper;
@@ -423,7 +422,7 @@ namespace talraRel.Standard.Pages.User
                 // Comparing bool to bool? means the first check after app start (null) always
                 // logs, then only real changes do.
                 if (isPushEnabled != LAST_PUSH_CHECK) {
-                    await App.Api.LogStateChange (isPushEnabled ? UserStateEnum.PushEnabled : UserStateEnum.PushDisabled);
+                    await App.Api.LogStateChange (isPushEnabled ? UserStateEnum.push_enabled : UserStateEnum.push_disabled);
                     LAST_PUSH_CHECK = isPushEnabled;
                 }
             }
