@@ -813,13 +813,13 @@ namespace talraRel
         }
 
         /// <summary>
-        /// winPhone is ignored; every non-Android platform gets the iOS value.
+        /// uwp is ignored; every non-Android platform gets the iOS value.
         /// </summary>
-        public static T OnPlatform<T>(T iOS, T android, T winPhone)
+        public static T OnPlatform<T>(T ios, T android, T uwp)
         {
             if (!IsAndroid)
             {
-                return iOS;
+                return ios;
             }
             return android;
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using NGraphics;
+using Color = Xamarin.Forms.Color;
 
 using Xamarin.Forms;
 

@@ -9,6 +9,7 @@ using Survey;
 using talraRel.Helpers;
 
 using Color = Xamarin.Forms.Color;
+using Rect = NGraphics.Rect;
 using TextAlignment = Xamarin.Forms.TextAlignment;
 using Image = Xamarin.Forms.Image;
 

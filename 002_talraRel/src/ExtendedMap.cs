@@ -35,7 +35,7 @@ namespace talraRel
 		/// <summary>
 		/// Fixed 1000-mile start view, shown until MoveToRegion is called.
 		/// </summary>
-		public ExtendedMap() : base(MapSpan.FromCenterAndRadius(new Position(39.8282, -98.5795), Distance.FromMiles(1000)))
+		public ExtendedMap() : base(MapSpan.FromCenterAndRadius(new Xamarin.Forms.Maps.Position(39.8282, -98.5795), Distance.FromMiles(1000)))
 		{
 
 		}
@@ -99,8 +99,8 @@ namespace talraRel
 
 		public class MapBounds
 		{
-			public Position NorthEast { get; set; }
-			public Position SouthWest { get; set; }
+			public Xamarin.Forms.Maps.Position NorthEast { get; set; }
+			public Xamarin.Forms.Maps.Position SouthWest { get; set; }
 
 			public override string ToString() 
 			{
@@ -114,8 +114,8 @@ namespace talraRel
 			{
 				// Half of each span goes either side of the centre. Example: centre latitude 10
 				// with LatitudeDegrees 4 gives NE 12 and SW 8.
-				NorthEast = new Position(span.Center.Latitude + (span.LatitudeDegrees * 0.5), span.Center.Longitude + (span.LongitudeDegrees * 0.5));
-				SouthWest = new Position(span.Center.Latitude - (span.LatitudeDegrees * 0.5), span.Center.Longitude - (span.LongitudeDegrees * 0.5));
+				NorthEast = new Xamarin.Forms.Maps.Position(span.Center.Latitude + (span.LatitudeDegrees * 0.5), span.Center.Longitude + (span.LongitudeDegrees * 0.5));
+				SouthWest = new Xamarin.Forms.Maps.Position(span.Center.Latitude - (span.LatitudeDegrees * 0.5), span.Center.Longitude - (span.LongitudeDegrees * 0.5));
 			}
 		}
 	}

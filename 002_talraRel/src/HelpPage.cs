@@ -6,6 +6,7 @@ using Xamarin.Forms;
 using Newtonsoft.Json;
 using Xamarin.Forms.Internals;
 using NGraphics;
+using Color = Xamarin.Forms.Color;
 using PCLStorage;
 using Amazon.Runtime;
 using Amazon.S3;

@@ -628,7 +628,7 @@ namespace talraRel
 				if (App.Position != null && App.Position.Latitude != 0.0 && App.Position.Longitude != 0.0) {
 					map.MoveToRegion (MapSpan.FromCenterAndRadius (App.Position.ToMapsPosition (), Xamarin.Forms.Maps.Distance.FromMeters (DEFAULT_DISTANCE_METERS)));
 				} else {
-					map.MoveToRegion (MapSpan.FromCenterAndRadius (new Position (39.8282, -98.5795), Xamarin.Forms.Maps.Distance.FromMiles(1000)));
+					map.MoveToRegion (MapSpan.FromCenterAndRadius (new Xamarin.Forms.Maps.Position (39.8282, -98.5795), Xamarin.Forms.Maps.Distance.FromMiles(1000)));
 				}
 				firstRedraw = false;
 				return;
@@ -1052,7 +1052,7 @@ namespace talraRel
 			UpdateSearch ();
 		}
 
-		double GetRecommendedDistanceMeters(Position center, List<PlaceModel> visiblePlaces)
+		double GetRecommendedDistanceMeters(Xamarin.Forms.Maps.Position center, List<PlaceModel> visiblePlaces)
 		{
 			if (!visiblePlaces.HasItems ())
 				return DEFAULT_DISTANCE_METERS;

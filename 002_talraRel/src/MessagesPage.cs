@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 
 using NGraphics;
+using Color = Xamarin.Forms.Color;
+using Rect = NGraphics.Rect;
 using NControl.Abstractions;
 
 using Survey.Helper;

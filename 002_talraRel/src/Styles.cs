@@ -4,7 +4,7 @@ namespace talraRel
     /// <summary>
     /// Styles.
     /// </summary>
-    public class Styles
+    public class Styles : UI.Styles
     {
          public static readonly Style LabelEmptyPageTitle = new Style(typeof(Label))
         {

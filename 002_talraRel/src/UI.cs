@@ -473,7 +473,7 @@ namespace talraRel
 		/// Every style here is a static singleton shared by all controls that use it. Adding or
 		/// changing setters at runtime would affect every screen using that style.
 		/// </summary>
-		public static class Styles
+		public class Styles
 		{
 			public static readonly Style ButtonDefault = new Style(typeof(Button))
 				{

@@ -235,7 +235,7 @@ namespace talraRel.Helpers
 				if (latitude == 0 && longitude == 0 && radius == 0)
 					return null;
 
-				var center = new Position(latitude, longitude);
+				var center = new Xamarin.Forms.Maps.Position(latitude, longitude);
 				var distance = Distance.FromMiles(radius);
 				return MapSpan.FromCenterAndRadius(center, distance);
 			}
