@@ -12,7 +12,7 @@ namespace talraRel
 			var productLabel = new CustomLabel (NamedSize.Small)
 			{
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				FontSize = UI.Styles.LabelCondensedLarge.FontSize,
+				FontSize = UI.FontSize.Large,
 			};
 			productLabel.SetBinding (Label.TextProperty, "product");
 			productLabel.SetBinding (Label.TextColorProperty, "color");
@@ -20,7 +20,7 @@ namespace talraRel
 			var barcodeLabel = new CustomLabel (NamedSize.Small)
 			{
 				HorizontalOptions = LayoutOptions.FillAndExpand,
-				FontSize = UI.Styles.LabelCondensedSmall.FontSize,
+				FontSize = UI.FontSize.Small,
 			};
 			barcodeLabel.SetBinding (Label.TextProperty, "barcode_label_text");
 			// Hidden when barcode_label_text is empty, so products without a barcode show just the

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using talraRel.Helpers;
+using SurveyPlaceActions = talraRel.Helpers.SurveyPlaceActions;
 
 namespace talraRel
 {

@@ -1,1 +1,2 @@
 global using Survey.Helper;
+global using static Xamarin.Forms.VisualElement;

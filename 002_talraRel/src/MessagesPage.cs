@@ -340,12 +340,12 @@ namespace talraRel
                new TapGestureRecognizer
                {
                   Command = new CustomCommand(async delegate {
-                     await this.Navigation.PushModalAsync(new NavigationPage(new AttachFilesPage(true, this, this.pendingPhotoAttachments, this.pendingVideoAttachment)
+                     await this.Navigation.PushModalAsync(new NavigationPage(new AttachFilesPage(true, this, this.pendingPhotoAttachments, this.pendingVideoAttachment))
                      {
                         BarTextColor = UI.White,
                         BarBackgroundColor = UI.Highlight,
                         BackgroundColor = UI.White
-                     }), App.ShouldAnimate);
+                     }, App.ShouldAnimate);
                   })
                }
             },

@@ -521,10 +521,10 @@ namespace talraRel
                             {
                                 if (isAction)
                                 {
-                                    OnActionTapped?.Invoke(surveyPlaceContext);
+                                    OnActionTapped?.Invoke((PlaceContext)surveyPlaceContext);
                                 } else
                                 {
-                                    OnInfoTapped?.Invoke(surveyPlaceContext);
+                                    OnInfoTapped?.Invoke((PlaceContext)surveyPlaceContext);
                                 }
                             }
                         }

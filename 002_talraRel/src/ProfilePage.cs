@@ -751,7 +751,7 @@ namespace talraRel
 
 				dt.GestureRecognizers.Add(new TapGestureRecognizer
 				{
-					Command = new Xamarin.Forms.Command(async delegate
+					Command = new Xamarin.Forms.Command(async delegate ()
 					{
 						if (!isEnabledUi)
 						{
@@ -1150,7 +1150,7 @@ namespace talraRel
 					FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Button))
 				};
 
-				invite.Command = new Xamarin.Forms.Command(delegate
+				invite.Command = new Xamarin.Forms.Command(delegate ()
 				{
 					TrackingHelper.TrackEvent("ProfilePage", "Share", "Referral");
 					ReferralPage.ShareReferral(App.User);

@@ -86,12 +86,12 @@ namespace talraRel
 			var toolbarItem = new ToolbarItem("Map", "globe_toolbar.png", () => { }, 0, 0);
 			toolbarItem.Command = new CustomCommand(async () =>
 			{
-				await Navigation.PushModalAsync(new NavigationPage(new MapPage()
+				await Navigation.PushModalAsync(new NavigationPage(new MapPage())
 				{
 					BarTextColor = UI.White,
 					BarBackgroundColor = UI.Highlight,
 					BackgroundColor = UI.White
-				}), App.ShouldAnimate);
+				}, App.ShouldAnimate);
 			});
 			ToolbarItems.Add(toolbarItem);
 

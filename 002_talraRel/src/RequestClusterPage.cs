@@ -172,7 +172,7 @@ namespace talraRel
                     IsBanner = true,
                     IsVisible = true,
                     Style = App.IsAndroid ? UI.Styles.ButtonDefaultSmall : UI.Styles.ButtonDefault,
-                    Command = new Xamarin.Forms.Command(async delegate
+                    Command = new Xamarin.Forms.Command(async delegate ()
                     {
                         // The removal is confirmed first because it discards the whole offer, not
                         // a single visit.

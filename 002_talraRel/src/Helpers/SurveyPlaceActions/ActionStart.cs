@@ -273,7 +273,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
                     // Reached only when the user went past the blocking expired notice; recorded
                     // as a warning-level handled exception with the ids.
                     TrackingHelper.TrackHandledException(new Exception(message: "User started a project after the assignment was expired"), tempData,
-                        severity: TrackingHelper.ExceptionSeverity.WARNING);
+                        s: TrackingHelper.ExceptionSeverity.WARNING);
                 }
             }
 
