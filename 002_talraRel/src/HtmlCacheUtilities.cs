@@ -216,7 +216,7 @@ namespace talraRel
 
                 // IsValid here is true when an error message was set, i.e. one of the parts was
                 // empty.
-                if (IsValid(idErrorMsg))
+                if (Utilities.IsValid(idErrorMsg))
                 {
                     TrackingHelper.TrackHandledException(new FormatException(idErrorMsg),
                         new Dictionary<string, string>

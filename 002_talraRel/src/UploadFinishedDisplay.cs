@@ -80,7 +80,7 @@ namespace talraRel
             // The height starts at zero so the first frame does not flash at full size.
             completeDisplay.HeightRequest = 0;
             // Frames are 16 ms apart over 250 ms, about 16 steps.
-            Animate("in", heightAnim, 16, 250);
+            this.Animate("in", heightAnim, 16, 250);
         }
     }
 }

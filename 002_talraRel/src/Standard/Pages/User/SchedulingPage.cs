@@ -192,7 +192,7 @@ namespace talraRel.Standard.Pages.User
 					{
 						// This return skips the shared re-enable at the end of the method, so the
 						// controls are turned back on here.
-						if (await ConnectedMsg(this) == false)
+						if (await UI.ConnectedMsg(this) == false)
 						{
 							progressLabel.IsVisible = false;
 							Toggle(true);

@@ -283,7 +283,7 @@ namespace talraRel.Standard.Pages.User
 						bool hasChanged = originalModel.IsProfileChange(changeModel);
 						if (hasChanged)
 						{
-							var connected = await ConnectedMsg(page);
+							var connected = await UI.ConnectedMsg(page);
 							if (connected == false)
 							{
 								progressLabel.IsVisible = false;
