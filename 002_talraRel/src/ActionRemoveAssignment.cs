@@ -29,7 +29,7 @@ namespace talraRel
 			if (await UI.ConnectedMsg(page)) {
 				// The wording branches on "Remove Request", so subclasses that set that action
 				// text get a prompt without the rating warning.
-				if (await Compare.DisplayAlert(page, action, (action == "Remove Request" ? "" : "Removing assignments may effect your user rating. ") + "Are you sure you want to remove this " + (action == "Remove Request" ? "requested job?" : "job?"), "Yes", "No", source_page: $"Assignment delete requested, assignment id: {context._id}")) {
+				if (await Compare.DisplayAlert(page, action, (action == "Remove Request" ? "" : "Removing assignments may effect your user rating. ") + "Are you sure you want to remove this " + (action == "Remove Request" ? "requested job?" : "job?"), "Yes", "No", true, override_text: $"Assignment delete requested, assignment id: {context._id}")) {
 					page.Busy();
                     var unreserve_code = await App.Api.UnReserve(context, "action_remove_assignment");
                     // Whether the list refreshes is decided by how the unreserve result is

@@ -8,7 +8,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.Xaml;
 using PCLStorage;
-using PCLStorage.Exceptions;
 
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;

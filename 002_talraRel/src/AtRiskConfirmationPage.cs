@@ -59,7 +59,7 @@ namespace talraRel
                 var title = "Remove Reservations";
                 var message = "Would you like to be removed from ALL of these assignments? (Please note that removing assignments may negatively affect your user rating)";
 
-                var confirmed = await Compare.DisplayAlert(this, title, message, "Remove Me");
+                var confirmed = await Compare.DisplayAlert(this, title, message, "Remove Me", "Cancel");
 
                 if(confirmed)
                     await RemoveAssignments(assignmentContexts);
@@ -80,7 +80,7 @@ namespace talraRel
                 var title = "Confirm Assignments?";
                 var message = "By confirming all of these assignments you are informing a project manager that you will complete ALL assignments by their due date.\n\nFailure to do so may result in a penalty to your user score, lowering your chances at future opportunities.";
 
-                var confirmed = await Compare.DisplayAlert(this, title, message, "Confirm All");
+                var confirmed = await Compare.DisplayAlert(this, title, message, "Confirm All", "Cancel");
 
                 if (confirmed)
                 {

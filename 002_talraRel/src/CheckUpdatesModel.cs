@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 using Survey.Helper;
-using Toasts.Forms.Plugin.Abstractions;
 using Xamarin.Forms;
 
 namespace talraRel

@@ -115,7 +115,7 @@ namespace talraRel
             string message,
             string accept,
             string cancel,
-            bool logOnAccept,
+            bool logOnAccept = false,
             bool logOnCancel = false,
             string override_text = null)
         {
@@ -162,7 +162,7 @@ namespace talraRel
             string title,
             string message,
             string cancel,
-            bool logToUserNotes)
+            bool logToUserNotes = false)
         {
             // The note is logged before the alert is shown, so it is recorded even if the alert is
             // never dismissed.

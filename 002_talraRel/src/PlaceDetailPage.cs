@@ -78,7 +78,7 @@ namespace talraRel
                     if(survey.update_available && await App.Api.IsConnected())
                     {
                         UI.NotBusy(this);
-                        var response = await this.DisplayAlert("Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue Anyways", showErrorMessage: true, insertCrumb: true, crumbMessage: "Please update this project before starting a new store. survey id: " + survey?._id);
+                        var response = await this.DisplayAlert("Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue Anyways", true, true, "Please update this project before starting a new store. survey id: " + survey?._id);
                         
                         if (response)
                         {

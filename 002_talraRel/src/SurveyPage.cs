@@ -572,7 +572,7 @@ namespace talraRel
         /// </summary>
         private async Task<bool> ShowUpdateNotice()
         {
-            if (await Compare.DisplayAlert(this, "Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue", sendSentryMessage: true, sentryMessage: "Please update this project before starting a new store. survey id: " + survey?._id))
+            if (await Compare.DisplayAlert(this, "Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue", true, true, "Please update this project before starting a new store. survey id: " + survey?._id))
             {
                 API.RefreshSurveys(showUpdateNotices: true, forcePull: true);
                 if (this.Parent != null)

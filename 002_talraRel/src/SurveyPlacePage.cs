@@ -116,7 +116,7 @@ namespace talraRel
 
 						// Update project first
 						if (await this.DisplayAlert ("Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue Anyways"
-							, trackAlert: true, errorForUnexpectedAction: true, errorText: $"Please update this project before starting a new store. survey id: {surveyPlace?.survey?._id}"))
+							, true, true, $"Please update this project before starting a new store. survey id: {surveyPlace?.survey?._id}"))
 						{
 							API.RefreshSurveys (allowUploads: true);
 

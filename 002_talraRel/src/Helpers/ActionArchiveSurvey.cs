@@ -35,7 +35,7 @@ namespace talraRel.Helpers
 		{
 			// Archiving happens only on an explicit Yes; any other answer leaves the survey
 			// untouched.
-			var result = await Compare.DisplayAlert(page, "Warning", $"Are you sure you want to archive \"{survey.title}\"?", "Yes", "No", matchElseFail: true);
+			var result = await Compare.DisplayAlert(page, "Warning", $"Are you sure you want to archive \"{survey.title}\"?", "Yes", "No");
 
 			if (result)
 			{

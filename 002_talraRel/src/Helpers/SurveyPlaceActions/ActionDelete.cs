@@ -30,7 +30,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
 
             // The affirmative_message carries the ids of survey, place and assignment, so the
             // request can be traced when the user confirms.
-            bool should_delete = await page.DisplayAlert("Delete?", "Are you sure you want to delete this response?", "Yes", "No", affirmative_message: $"Response delete requested. survey id: {surveyPlace.survey._id}, place id: {surveyPlace.place._id}, assignment id: {surveyPlace.assignment._id}");
+            bool should_delete = await page.DisplayAlert("Delete?", "Are you sure you want to delete this response?", "Yes", "No", true, override_text: $"Response delete requested. survey id: {surveyPlace.survey._id}, place id: {surveyPlace.place._id}, assignment id: {surveyPlace.assignment._id}");
 
             if (should_delete)
             {
@@ -82,7 +82,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
             {
                 // The wording depends on the action label: "Remove Request" drops the rating
                 // warning and says "requested job", so renaming that label changes the prompt.
-                if (await page.DisplayAlert(action, (action == "Remove Request" ? "" : "Removing assignments may effect your user rating. ") + "Are you sure you want to remove this " + (action == "Remove Request" ? "requested job?" : "job?"), "Yes", "No", affirmative_message: $"Assignment delete requested, survey id: {surveyPlace.survey._id}, place id: {surveyPlace.place._id}, assignment id: {surveyPlace.assignment._id}"))
+                if (await page.DisplayAlert(action, (action == "Remove Request" ? "" : "Removing assignments may effect your user rating. ") + "Are you sure you want to remove this " + (action == "Remove Request" ? "requested job?" : "job?"), "Yes", "No", true, override_text: $"Assignment delete requested, survey id: {surveyPlace.survey._id}, place id: {surveyPlace.place._id}, assignment id: {surveyPlace.assignment._id}"))
                 {
                     UI.Busy(page);
                     var response = await App.Api.UnReserve(surveyPlace.survey, surveyPlace.place, surveyPlace.assignment, "action_delete_reservation");

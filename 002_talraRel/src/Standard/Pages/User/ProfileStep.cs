@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using talraRel.Helpers;
-using Toasts.Forms.Plugin.Abstractions;
 using CarouselView.FormsPlugin.Abstractions;
 using System.Xml.Serialization;
 using Xamarin.Forms;
