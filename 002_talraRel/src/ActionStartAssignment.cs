@@ -250,7 +250,7 @@ namespace talraRel
                     if (isNew)
                     {
                         // Save the visit as new even though it was canceled
-					    await App.Surveys.Save(force: true, reason: "placeclick_visit_warning");
+					    await App.Surveys.Save(runAsync: true, task_identifier: "placeclick_visit_warning");
                     }
 					return false;
 				}
@@ -336,7 +336,7 @@ namespace talraRel
             if (isNew)
             {
                 // Save the place as new
-				await App.Surveys.Save(force: true, reason: "action_start_assignment");
+				await App.Surveys.Save(runAsync: true, task_identifier: "action_start_assignment");
             }
 
 			return true;

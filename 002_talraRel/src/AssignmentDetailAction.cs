@@ -135,7 +135,7 @@ namespace talraRel
 
             // The save runs whether or not the request succeeded, after ProcessAssignmentStatus
             // has applied the result to the assignment.
-            await App.Surveys.Save(reason: "action_claim");
+            await App.Surveys.Save(task_identifier: "action_claim");
             if (result.is_success && Helpers.Settings.ShowSameStoreNoticeAtClaimTime && SurveyListModel.NearbyJobsAvailable(assignment.ToPlaceModel()) == true)
             {
                 bool showProjects = await page.DisplayAlert(this.action, "There are a few other visits you can do in the area.", "Show", "No Thanks");

@@ -18,7 +18,7 @@ namespace talraRel
             properties.Add("version", App.Version);
             // The user's email falls back to the login setting when no user is loaded, so the
             // event still carries an identity before sign-in.
-            TrackingHelper.TrackEvent("AppDefunct", App.Version, App.User?.email ?? Settings.EmailLogin, properties: properties);
+            TrackingHelper.TrackEvent("AppDefunct", App.Version, App.User?.email ?? Settings.EmailLogin, extras: properties);
 
             CustomLabel appVersionLabel = new CustomLabel(UI.Styles.LabelInvertTitle)
             {

@@ -18,7 +18,7 @@ namespace talraRel
             properties.Add("version", App.Version);
             // Logged on every construction of the page, with the same properties as the
             // outdated-version event.
-            TrackingHelper.TrackEvent("AppDisabled", App.Version, App.User?.email ?? Settings.EmailLogin, properties: properties);
+            TrackingHelper.TrackEvent("AppDisabled", App.Version, App.User?.email ?? Settings.EmailLogin, extras: properties);
 
             CustomLabel appVersionLabel = new CustomLabel(UI.Styles.LabelInvertTitle)
             {

@@ -4,11 +4,11 @@ namespace talraRel {
         /// <summary>
         /// Dimensions are passed as params, but the metrics overload needs an explicit array.
         /// </summary>
-        void TrackEvent (string category, string action, string label, long number);
-        void TrackEvent (string category, string action, string label, long number, params CustomDimension[] extras);
+        void TrackEvent (string category, string action, string label = null, long number = 0);
+        void TrackEvent (string category, string action, string label, long number = 0, params CustomDimension[] dimensions);
         void TrackEvent (string category, string action, string label, long number, CustomMetric[] metrics);
         void TrackError(string description, bool fatal);
-        void TrackTiming (string category, long millis, string name, string label);
+        void TrackTiming (string category, long millis, string name, string label = null);
         void TrackTiming (string category, long millis, string name, string label, params CustomDimension[] extras);
         void IdentifyUser ();
         void SetLaunchMethod(AppLaunchMethod method = AppLaunchMethod.basic);

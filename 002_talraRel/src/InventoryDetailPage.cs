@@ -721,7 +721,7 @@ namespace talraRel
                     // response is saved.
                     this.InventoryPage.InventoryItemAnswerChanged(item);
                 }
-			    await App.Responses.Save(save_position: true, trigger: "detail_disappeaer");
+			    await App.Responses.Save(runAsync: true, task_identifier: "detail_disappeaer");
             };
 
 		    bool first_appearance = true;
@@ -964,7 +964,7 @@ namespace talraRel
             }
 
             // Unlike the disappear save, this does not pass save_position.
-            await App.Responses.Save(trigger: "detail_bg");
+            await App.Responses.Save(task_identifier: "detail_bg");
         }
 	}
 }

@@ -808,7 +808,7 @@ namespace talraRel {
 			var response = this.response.CreateResponse();
 			response._id = this.response.response_id;
 			await response.Archive(true, true, response.local_archive_file_name);
-			await App.Responses.Save(false, true, source: "inventory_bg");
+			await App.Responses.Save(false, true, task_identifier: "inventory_bg");
 		}
 
 		public void OnBarcodePhoto(string file_name, string barcode) {

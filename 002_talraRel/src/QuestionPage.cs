@@ -215,7 +215,7 @@ namespace talraRel
 			response.last_answered_at = DateTime.UtcNow;
 			// Saves explicitly on leaving the page; the background path saves with explicitSave
 			// false.
-			await App.Responses.Save(explicitSave: true, suppressFinally: true, source: "question_disappear");
+			await App.Responses.Save(runAsync: true, archive: true, task_identifier: "question_disappear");
 		}
 
 		/// <summary>
@@ -245,7 +245,7 @@ namespace talraRel
 				}
 			}
 
-			await App.Responses.Save(explicitSave: false, suppressFinally: true, source: "enter_bg");
+			await App.Responses.Save(runAsync: false, archive: true, task_identifier: "enter_bg");
 		}
 
 		public static bool IsLibraryPickerDisabled()

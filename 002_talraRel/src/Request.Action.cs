@@ -86,7 +86,7 @@ namespace talraRel
 			page?.NotBusy();
 
 			//Bust cache
-			await App.Surveys.Save(online: true, sender: "action_request");
+			await App.Surveys.Save(runAsync: true, task_identifier: "action_request");
 
 			return true;
 		}

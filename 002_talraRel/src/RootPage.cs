@@ -211,7 +211,7 @@ namespace talraRel
             if (prompt == true)
             {
                 Log.Write(String.Format("RootPage.DoLogout()-> Logging Out"));
-                TrackingHelper.TrackEvent("Logout", "Logging Out");
+                TrackingHelper.TrackEvent("Logout", "Logging Out", null);
                 // In-memory state is reset before files are deleted, so a failure during deletion
                 // cannot leave the previous user's session active.
                 App.Api.Token = "";

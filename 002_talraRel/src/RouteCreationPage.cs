@@ -384,7 +384,7 @@ namespace talraRel
                         }
                     }
 
-                    TrackingHelper.TrackEvent("RouteCreation", "Routes", "Created", properties: null, value: models.Count);
+                    TrackingHelper.TrackEvent("RouteCreation", "Routes", "Created", extras: null, number: models.Count);
 
                     if (models.Count == 0)
                     {

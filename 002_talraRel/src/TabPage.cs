@@ -694,7 +694,7 @@ namespace talraRel
 
 				await DisplayAlert ("Expired Assignments", sb.ToString (), "Okay");
 
-				await App.Surveys.Save (broadcast: true);
+				await App.Surveys.Save (runAsync: true);
 			}
 		}
 

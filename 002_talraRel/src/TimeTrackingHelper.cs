@@ -27,8 +27,8 @@ namespace talraRel
         /// Initializes a new instance of the<see cref="iSurvey.TimeTrackingHelper"/> class.
         /// </summary>
         /// <param name="timingAction">Timing action.</param>
-        /// <param name="insightsLabel">Insights label.</param>
-        public TimeTrackingHelper(Action<long> timingAction, string insightsLabel = null)
+        /// <param name="trackedName">Tracked name.</param>
+        public TimeTrackingHelper(Action<long> timingAction, string trackedName = null)
         {
             // With no timing action, no stopwatch starts and Dispose reports nothing until Start
             // is called.
@@ -44,7 +44,7 @@ namespace talraRel
         /// <summary>
         /// Start/restart the timer.
         /// </summary>
-        public void Start(Page page, System.Collections.Generic.Dictionary<string, string> dictionary)
+        public void Start(Page page, System.Collections.Generic.Dictionary<string, string> dictionary = null)
         {
             // Restarting first stops and reports the running interval, so each Start call closes
             // the previous page's timing.

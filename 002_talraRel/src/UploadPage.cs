@@ -502,7 +502,7 @@ namespace talraRel
 
                 using (new TimeTrackingHelper((ms) => {
                     App.GAHelper?.TrackTiming("UploadPage", ms, "Upload");
-                }, name: "UploadPage.Upload"))
+                }, trackedName: "UploadPage.Upload"))
                 {
                     // Only responses whose toggle is on and that are still waiting for upload are
                     // sent. Progress and the final result come back through the listeners

@@ -167,7 +167,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
 
 			// The save is awaited inside a null-conditional, so a null surveys list here faults as
 			// awaiting null.
-			await App.Surveys?.Save(fromWhere: "action_claim");
+			await App.Surveys?.Save(task_identifier: "action_claim");
 
 			// Nearby-jobs prompt only after success, not on the place or landing page, and only
 			// when enabled.

@@ -125,7 +125,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
 					// Saves the cleared new marker even when the user backs out.
 					if (saveRequired)
 					{
-						await App.Surveys.Save(fromWhere: "placeclick_visit_warning");
+						await App.Surveys.Save(task_identifier: "placeclick_visit_warning");
 					}
 
 					return false;
@@ -188,7 +188,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
 
 			if (saveRequired && App.Surveys != null)
 			{
-				await App.Surveys.Save(fromWhere: "action_continue");
+				await App.Surveys.Save(task_identifier: "action_continue");
 			}
 
 			return true;

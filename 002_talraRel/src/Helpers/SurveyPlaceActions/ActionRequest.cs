@@ -277,7 +277,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
 
             // Persists the survey state, including the shipping-alert list, after every completed
             // request.
-            await App.Surveys?.Save(origin: "action_request");
+            await App.Surveys?.Save(task_identifier: "action_request");
 
             return true;
         }
