@@ -254,7 +254,7 @@ namespace talraRel
                 }
             };
 
-            list = new CustomListView(IncludeSwipeOptions: true, IncludeCheckbox: false) 
+            list = new CustomListView() 
             {
                 ItemsSource = agenda.assignment_groupings,
                 ItemTemplate = new DataTemplate(() => 
@@ -267,7 +267,7 @@ namespace talraRel
                 BackgroundColor = UI.White,
                 GroupHeaderTemplate = new DataTemplate(() => 
                 {
-                    GroupHeaderCell groupHeader = new GroupHeaderCell(enableSwipeOptions: true, includeCheckbox: false);
+                    GroupHeaderCell groupHeader = new GroupHeaderCell(true);
                     // Flips the key in filters. UpdateDisplay then sets collapsed from filters
                     // again, so filters decides the final state.
                     groupHeader.OnCollapseTapGesture += (context) => 

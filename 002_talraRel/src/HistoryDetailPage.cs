@@ -80,7 +80,7 @@ namespace talraRel
 
             historyList.GroupHeaderTemplate = new DataTemplate(() =>
             {
-                var cell = new GroupHeaderCell(hasExpandCollapseHeaders: true, hasCheckbox: false);
+                var cell = new GroupHeaderCell(true);
 
                 cell.OnCollapseTapGesture += (context) =>
                 {
@@ -113,7 +113,7 @@ namespace talraRel
             // Clearing the selection leaves rows unhighlighted so a tap does not stay selected.
             historyList.ItemTapped += (sender, e) => { historyList.SelectedItem = null; };
 
-            var detailDivider = new CustomDivider("DETAILS", invert: false, hasBorders: true) { BackgroundColor = UI.LightBlueGrey };
+            var detailDivider = new CustomDivider("DETAILS") { BackgroundColor = UI.LightBlueGrey };
             detailDivider.label.Style = UI.Styles.HistoryInvertTitle;
             detailDivider.label.Margin = new Thickness(0, 4, 0, 4);
 

@@ -139,7 +139,7 @@ namespace talraRel {
 			// Both the initial list and every later refresh come from filtered_items with the
 			// current search text and this section's items, so they all agree.
 			defaultList = response.inventory_template?.filtered_items(section, "", section_filtered_items);
-			listView = new CustomListView(typeof(CustomTextCell), true, verbose: false) {
+			listView = new CustomListView(typeof(CustomTextCell), true) {
 				HasUnevenRows = true,
 				ItemTemplate = new DataTemplate(() => {
 					CustomTextCell cell = new CustomTextCell();

@@ -503,7 +503,7 @@ namespace talraRel
             header.Children.Add(photo);
             header.Children.Add(shadow);
 
-            CustomDivider divider = new CustomDivider("SELECT A PROJECT BELOW", upper: true);
+            CustomDivider divider = new CustomDivider("SELECT A PROJECT BELOW");
 
             StackLayout detailLayout = new StackLayout { Padding = new Thickness(0, 0, 0, 0), Spacing = 0 };
 

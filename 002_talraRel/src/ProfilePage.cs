@@ -112,7 +112,7 @@ namespace talraRel
 				Padding = 10d
 			};
 
-			merchInfoDivider = new CustomDivider("MERCHANDISER INFO", open: true, openable: true)
+			merchInfoDivider = new CustomDivider("MERCHANDISER INFO", collapsable: true)
 			{
 				IsVisible = false,
 			};
@@ -171,7 +171,7 @@ namespace talraRel
 				merchInfoContainer.IsVisible = toggle == true;
 			};
 
-			probationInfoDivider = new CustomDivider("YOU'RE ON PROBATION", open: true, openable: true)
+			probationInfoDivider = new CustomDivider("YOU'RE ON PROBATION", collapsable: true)
 			{
 				IsVisible = false,
 			};
@@ -190,7 +190,7 @@ namespace talraRel
 				probationInfoContainer.IsVisible = toggle == true;
 			};
 
-			ratingInfoDivider = new CustomDivider("RATINGS", open: true, openable: true)
+			ratingInfoDivider = new CustomDivider("RATINGS", collapsable: true)
 			{
 				IsVisible = false,
 			};
@@ -245,7 +245,7 @@ namespace talraRel
 				ratingInfoContainer.IsVisible = toggle == true;
 			};
 
-			emailDivider = new CustomDivider("EMAIL", open: true, openable: true);
+			emailDivider = new CustomDivider("EMAIL", collapsable: true);
 
 			btnUpdateEmail = new CustomButton
 			{
@@ -316,7 +316,7 @@ namespace talraRel
 				emailContainer.IsVisible = toggle == true;
 			};
 
-			licenseDivider = new CustomDivider("LICENSE/ID", open: true, openable: true)
+			licenseDivider = new CustomDivider("LICENSE/ID", collapsable: true)
 			{
 				IsVisible = false,
 			};
@@ -405,7 +405,7 @@ namespace talraRel
 				licenseContainer.IsVisible = toggle == true;
 			};
 
-			CustomDivider basicHeader = new CustomDivider("PROFILE INFO", open: true, openable: true);
+			CustomDivider basicHeader = new CustomDivider("PROFILE INFO", collapsable: true);
 
 			CustomLabel bprofilelabel = new CustomLabel(UI.Styles.LabelProfileSubtitle)
 			{
@@ -766,7 +766,7 @@ namespace talraRel
 				basicContainer.Children.Add(dt);
 			}
 
-			var additionalHeader = new CustomDivider("ADDITIONAL PROFILE INFO", open: true, openable: true);
+			var additionalHeader = new CustomDivider("ADDITIONAL PROFILE INFO", collapsable: true);
 
 			var proHint = new CustomLabel(UI.Styles.LabelProfileSubtitle)
 			{

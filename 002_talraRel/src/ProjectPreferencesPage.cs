@@ -249,7 +249,7 @@ namespace talraRel
 		/// Rows are fixed height (hasUnevenRows false), so every ReferralCell must fit the default
 		/// row height.
 		/// </summary>
-		CustomListView referralList = new CustomListView(typeof(ReferralCell), hasUnevenRows: false);
+		CustomListView referralList = new CustomListView(typeof(ReferralCell)) { HasUnevenRows = false };
 		bool hasfirstLoadOccurred;
 
 		public ReferralPage()

@@ -15,7 +15,7 @@ namespace talraRel
     /// </summary>
     public class RequestsPage : TabPage
     {
-        public CustomListView listView = new CustomListView(typeof(SurveyPlaceCell), isGrouped: true, hasUnevenRows: false) { VerticalOptions = LayoutOptions.FillAndExpand };
+        public CustomListView listView = new CustomListView(typeof(SurveyPlaceCell), true) { HasUnevenRows = false, VerticalOptions = LayoutOptions.FillAndExpand };
         private EmptyHeaderView empty = new EmptyHeaderView() { Title = "NO CURRENT REQUESTS", Description = "If you are looking for projects to request, tap the \"Available Projects\" tab to view all available projects.", IsVisible = false };
         private IList<SurveyPlaceCell> requestCells = new List<SurveyPlaceCell>();
         private IList<ShiftHeaderCell> headerCells = new List<ShiftHeaderCell>();

@@ -12,7 +12,7 @@ namespace talraRel
     /// </summary>
     public class StoresPage : TabPage
     {
-        public CustomListView listView = new CustomListView(typeof(StoreCell), isGrouped: false, hasUnevenRows: false) { VerticalOptions = LayoutOptions.FillAndExpand, DisableLongClick = true };
+        public CustomListView listView = new CustomListView(typeof(StoreCell), false) { HasUnevenRows = false, VerticalOptions = LayoutOptions.FillAndExpand, DisableLongClick = true };
         private EmptyHeaderView empty = new EmptyHeaderView() { Title = "NO STORES AVAILABLE", Description = "If you should have stores available, please make sure you have a good signal and tap the refresh icon.", IsVisible = false };
         private IList<StoreCell> storeCells = new List<StoreCell>();
         private TimeTrackingHelper trackingHelper = new TimeTrackingHelper();

@@ -70,7 +70,7 @@ namespace talraRel
 			listView = new CustomListView(null);
 			progress = new ProgressBar();
 			uploadButton = new CustomButton() { IsBanner = true };
-            divider = new CustomDivider("AVAILABLE UPLOADS", shortText: true);
+            divider = new CustomDivider("AVAILABLE UPLOADS");
 
             recentUploadViews = new Dictionary<SurveyModel, View>();
 
