@@ -149,7 +149,7 @@ namespace talraRel
 
                 if (showProjects)
                 {
-                    await page.Navigation.PushAsync(new PlaceDetailPage(assignment.ToPlaceModel(), navigateToRelatedProject: true));
+                    await page.Navigation.PushAsync(new PlaceDetailPage(assignment.ToPlaceModel(), include_nearby_stores: true));
                 }
             }
             // Returns true once a request was sent, even if it failed. The outcome is reported

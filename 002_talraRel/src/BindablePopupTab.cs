@@ -24,7 +24,7 @@ namespace talraRel
 
         public Func<TAction, TModel, Task> OnActionSelected { get; set; }
 
-        public BindablePopupTab(CustomPage page, string title, bool include_close_action = true) : base(page, title, include_close_action)
+        public BindablePopupTab(CustomPage page, string title = null, bool include_close_action = true) : base(page, title, include_close_action)
         {
             buttons = new Dictionary<TAction, CardButton>();
 

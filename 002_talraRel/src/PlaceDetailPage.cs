@@ -107,7 +107,7 @@ namespace talraRel
                     else UI.NotBusy(this);
                 }
 
-                if (await PlaceClickUtilities.ShowActionSheet(this, survey, tappedPlace, "Place Detail Page", showCancel: false, is_parent: surveyPlace.survey_place.is_parent))
+                if (await PlaceClickUtilities.ShowActionSheet(this, survey, tappedPlace, "Place Detail Page", false, surveyPlace.survey_place.is_parent))
                     await SetListView();
 
                 listView.IsEnabled = true;
@@ -236,7 +236,7 @@ namespace talraRel
             listView.IsEnabled = false;
 
             bool is_parent = placeContext?.survey_place != null && placeContext.survey_place.is_parent;
-            if (await PlaceClickUtilities.ShowActionSheet(this, survey, place, "Survey Page", showCancel: false, is_parent: is_parent))
+            if (await PlaceClickUtilities.ShowActionSheet(this, survey, place, "Survey Page", false, is_parent))
                 await SetListView();
 
             listView.IsEnabled = true;
@@ -610,7 +610,7 @@ namespace talraRel
                     // The tap is ignored while the link is hidden, so no empty description page is
                     // pushed.
                     if (readMoreLayout.IsVisible)
-                        await Navigation.PushModalAsync(new NavigationPage(new DescriptionPage(place, isPlaceOnly: true))
+                        await Navigation.PushModalAsync(new NavigationPage(new DescriptionPage(place))
                         {
                             BarTextColor = UI.White,
                             BarBackgroundColor = UI.Highlight,

@@ -46,7 +46,7 @@ namespace talraRel
             ToolbarItem map = new ToolbarItem("Map", "globe_toolbar.png", () => { }, ToolbarItemOrder.Default);
             map.Command = new CustomCommand(async () =>
             {
-                await Navigation.PushModalAsync(new NavigationPage(new MapPage(surveyFilter: null, isHome: true, homeTab: HomePage.HomeTab.REQUESTS))
+                await Navigation.PushModalAsync(new NavigationPage(new MapPage(null, true, HomePage.HomeTab.REQUESTS))
                 {
                     BarTextColor = UI.White,
                     BarBackgroundColor = UI.Highlight,

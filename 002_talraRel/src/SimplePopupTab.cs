@@ -14,7 +14,7 @@ namespace talraRel
         protected StackLayout destructionStack;
         protected bool include_close_action { get; set; }
 
-        public SimplePopupTab(CustomPage page, string title, bool include_close_action=true)
+        public SimplePopupTab(CustomPage page, string title = null, bool include_close_action=true)
         {
             Title = title;
             this.page = page;

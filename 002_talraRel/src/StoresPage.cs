@@ -32,7 +32,7 @@ namespace talraRel
             ToolbarItem map = new ToolbarItem("Map", "globe_toolbar.png", () => { }, ToolbarItemOrder.Default);
             map.Command = new CustomCommand(async () =>
             {
-                await Navigation.PushModalAsync(new NavigationPage(new MapPage(surveyFilter: null, isHome: true, homeTab: HomePage.HomeTab.PROJECTS))
+                await Navigation.PushModalAsync(new NavigationPage(new MapPage(null, true, HomePage.HomeTab.PROJECTS))
                 {
                     BarTextColor = UI.White,
                     BarBackgroundColor = UI.Highlight,

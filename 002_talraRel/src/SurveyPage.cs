@@ -459,7 +459,7 @@ namespace talraRel
                 {
                     TrackingHelper.TrackEvent("ExampleResponse", "View", "SurveyPage", new Dictionary<string, string> { { "survey_id", firstResult.survey_id }, { "response_id", firstResult.result_id } });
 
-                    await App.RootPage.Detail.Navigation.PushAsync(new WebPage(firstResult.url, firstResult.title, embedded: false, description: firstResult.description) { BackgroundColor = UI.White }, App.ShouldAnimate);
+                    await App.RootPage.Detail.Navigation.PushAsync(new WebPage(firstResult.url, firstResult.title, false, firstResult.description) { BackgroundColor = UI.White }, App.ShouldAnimate);
                 }
             }
         }
@@ -521,7 +521,7 @@ namespace talraRel
 
             var isPlaceParent = placeContext?.survey_place != null && placeContext.survey_place.is_parent;
 
-            if (await PlaceClickUtilities.ShowActionSheet(this, survey, place, "Survey Page", false, isPlaceParent: isPlaceParent))
+            if (await PlaceClickUtilities.ShowActionSheet(this, survey, place, "Survey Page", false, isPlaceParent))
                 SetPlaces();
 
             listView.IsEnabled = true;

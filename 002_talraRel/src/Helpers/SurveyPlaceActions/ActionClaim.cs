@@ -183,7 +183,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
 
 				if (viewSameStoreAssignments)
 				{
-					await page.Navigation.PushAsync(new PlaceDetailPage(surveyPlace.place, forceBounce: true));
+					await page.Navigation.PushAsync(new PlaceDetailPage(surveyPlace.place, include_nearby_stores: true));
 				}
 			}
 

@@ -356,7 +356,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
                         if (userWish)
                         {
                             // loading place details page
-                            await page.Navigation.PushAsync(new PlaceDetailPage(response.place, nearby: true));
+                            await page.Navigation.PushAsync(new PlaceDetailPage(response.place, include_nearby_stores: true));
                             // Opening nearby visits skips the response page and the pending save.
                             return true;
                         }
