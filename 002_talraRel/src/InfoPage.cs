@@ -262,7 +262,7 @@ namespace talraRel
 			var subtitle_divider = new BoxView { Style = UI.Styles.BorderLightV };
 			subtitle_divider.SetBinding (IsVisibleProperty, new Binding ("has_info"));
 
-			var action_title_label = new CustomLabel (NamedSize.Small, Style: UI.Styles.LabelCondensedLarge) {
+			var action_title_label = new CustomLabel (NamedSize.Small) { Style = UI.Styles.LabelCondensedLarge,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalTextAlignment = TextAlignment.Center,
 				HorizontalTextAlignment = TextAlignment.Center,
@@ -281,7 +281,7 @@ namespace talraRel
 
 			disclosure.SetBinding (IsVisibleProperty, new Binding ("has_selectable_action"));
 
-			var action_subtitle_label = new CustomLabel (NamedSize.Small, Style: UI.Styles.LabelCondensedSmall) {
+			var action_subtitle_label = new CustomLabel (NamedSize.Small) { Style = UI.Styles.LabelCondensedSmall,
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalTextAlignment = TextAlignment.Center,
 				HorizontalTextAlignment = TextAlignment.Center,

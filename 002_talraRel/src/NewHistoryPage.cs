@@ -237,7 +237,7 @@ namespace talraRel
 
                 recentUploadContainer.Children.Add(historyCell.View);
 
-                historyCell.BindingContext = new HistoryDetailContext(upload, hasPrefix: true);
+                historyCell.BindingContext = new HistoryDetailContext(upload, true);
             }
 
             recentUploadContainer.IsVisible = true;

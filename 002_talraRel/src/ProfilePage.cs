@@ -97,11 +97,11 @@ namespace talraRel
 			imageHelper.SetChooseImageCallback(this);
 			profileSteps = new List<talraRel.Standard.Pages.User.ProfileStep>
 			{
-				new talraRel.Standard.Pages.User.AccountInfoStep(readOnly: true),
-				new talraRel.Standard.Pages.User.SchedulingStep(readOnly: true),
-				new talraRel.Standard.Pages.User.PreferencesStep(readOnly: true),
-				new talraRel.Standard.Pages.User.NotificationOptionsStep(readOnly: true),
-				new talraRel.Standard.Pages.User.ShippingInfoStep(readOnly: true),
+				new talraRel.Standard.Pages.User.AccountInfoStep(isProfile: true),
+				new talraRel.Standard.Pages.User.SchedulingStep(isProfile: true),
+				new talraRel.Standard.Pages.User.PreferencesStep(isProfile: true),
+				new talraRel.Standard.Pages.User.NotificationOptionsStep(isProfile: true),
+				new talraRel.Standard.Pages.User.ShippingInfoStep(isProfile: true),
 			};
 			this.openProfileStepType = openProfileStepType;
 
@@ -330,7 +330,7 @@ namespace talraRel
 					btnUpdateLicense.IsEnabled = false;
 					try
 					{
-						await Navigation.PushAsync(new BarcodeCapturePage(this), App.ShouldAnimate);
+						await Navigation.PushAsync(new BarcodeCapturePage(this, null), App.ShouldAnimate);
 					}
 					catch (Exception)
 					{
@@ -1489,7 +1489,7 @@ namespace talraRel
 
 		private class RatingView : StackLayout
 		{
-			public RatingDisplay rating = new RatingDisplay(0, miniStar: true);
+			public RatingDisplay rating = new RatingDisplay(0);
 			public CustomLabel label = new CustomLabel(UI.Styles.LabelCondensedLarge)
 			{
 				HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -1626,7 +1626,7 @@ namespace talraRel
 				{
 					missingFields.Add("State");
 				}
-				await DisplayAlert("Sorry", $"Please enter your all your information and try again. Missing fields:\n{missingFields.Stringify(delimit: "\n")}", "OK");
+				await DisplayAlert("Sorry", $"Please enter your all your information and try again. Missing fields:\n{missingFields.Stringify(seperator: "\n")}", "OK");
 				return;
 			}
 			else if (!string.IsNullOrEmpty(password) && (password.Length < 7))
@@ -1657,7 +1657,7 @@ namespace talraRel
 			}
 			else if (country == "CA" && Utilities.IsValidCanadianZip(zip).Count > 0)
 			{
-				await DisplayAlert("Invalid Zip Code", "\"" + zip + "\" was not in the correct format for a valid Canadian zip code and it looks like it contains one or more common mistakes:\n\n-" + Utilities.IsValidCanadianZip(zip).Stringify(delimit: "\n-") + "\n\nPlease correct the zip code and try again", "Ok");
+				await DisplayAlert("Invalid Zip Code", "\"" + zip + "\" was not in the correct format for a valid Canadian zip code and it looks like it contains one or more common mistakes:\n\n-" + Utilities.IsValidCanadianZip(zip).Stringify(seperator: "\n-") + "\n\nPlease correct the zip code and try again", "Ok");
 				return;
 			}
 			else if (!string.IsNullOrEmpty(paypal_email))
@@ -1665,7 +1665,7 @@ namespace talraRel
 				var cliches = Utilities.StupidCheck(paypal_email);
 				if (cliches.HasItems())
 				{
-					var response = await DisplayAlert("Are you sure?", "The PayPal Email you have entered: \"" + paypal_email + "\" contains one or more common mistakes:\n\n-" + cliches.Stringify(delimit: "\n-") + "\n\nAre you sure you entered it correctly?", "Yes, Continue", "No, Cancel");
+					var response = await DisplayAlert("Are you sure?", "The PayPal Email you have entered: \"" + paypal_email + "\" contains one or more common mistakes:\n\n-" + cliches.Stringify(seperator: "\n-") + "\n\nAre you sure you entered it correctly?", "Yes, Continue", "No, Cancel");
 					if (!response)
 					{
 						return;

@@ -162,7 +162,7 @@ namespace talraRel
                         {
                             // Updating refreshes and skips the action sheet; the worker has to tap
                             // the store again afterwards.
-                            await DoRefresh(fromclick: true);
+                            await DoRefresh(true);
                             listView.IsEnabled = true;
                             return;
                         }

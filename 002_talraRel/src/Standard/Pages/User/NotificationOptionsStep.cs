@@ -213,7 +213,7 @@ namespace talraRel.Standard.Pages.User
 
             // Read-only mirrors of server state: the checkboxes are disabled and only visible in
             // profile mode.
-            RegistrationCheckbox phoneConfirmationInfoCheckbox = new RegistrationCheckbox ("Phone number confirmed", otherTitleView: phoneInfoTitle) {
+            RegistrationCheckbox phoneConfirmationInfoCheckbox = new RegistrationCheckbox ("Phone number confirmed", contentView: phoneInfoTitle) {
                 IsVisible = isProfile
             };
             phoneConfirmationInfoCheckbox.checkbox.IsEnabled = false;
@@ -257,7 +257,7 @@ namespace talraRel.Standard.Pages.User
                     await page?.DisplayAlert ("No Shortcode", "If this is checked, we have determined that your phone or service plan does not support SMS shortcodes and we will attempt to message you from a regular phone number instead. While this should not cause any issues, please contact support if you are not receiving text messages from us that are shown on the \"Messages\" page in the app.", "Ok");
                 })
             });
-            RegistrationCheckbox shortcodeDisabledInfoCheckbox = new RegistrationCheckbox ("Shortcode messages disabled", otherTitleView: noShortcodeTitle) {
+            RegistrationCheckbox shortcodeDisabledInfoCheckbox = new RegistrationCheckbox ("Shortcode messages disabled", contentView: noShortcodeTitle) {
                 IsVisible = isProfile
             };
             shortcodeDisabledInfoCheckbox.checkbox.IsEnabled = false;
@@ -357,7 +357,7 @@ namespace talraRel.Standard.Pages.User
                         if (newUser != null && newUser.last_profile_update != default (DateTime) && changeModel.last_profile_update != default (DateTime) && newUser.last_profile_update != changeModel.last_profile_update) {
                             await page.DisplayAlert ("Information Updated", null, "Okay");
                             callback?.SetModel (newUser);
-                            StepFinished ();
+                            StepFinished (true);
                         } else {
                             await page.DisplayAlert ("Error during update", "Please try again later", "Okay");
                         }
@@ -365,7 +365,7 @@ namespace talraRel.Standard.Pages.User
                         // No changes still counts as finishing the step, after telling the user.
                         progressLabel.IsVisible = true;
                         await page.DisplayAlert ("Profile Update", "No changes have been made", "Okay");
-                        StepFinished ();
+                        StepFinished (true);
                     }
                 }
             }

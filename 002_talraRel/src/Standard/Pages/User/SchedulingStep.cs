@@ -50,7 +50,7 @@ namespace talraRel.Standard.Pages.User
 
             // Index 0 counts as no answer; the user must pick a later entry. The picker is hidden
             // in profile mode, but it is still bound and still validated in Next.
-            appReferralPicker = new RegistrationPicker("How did you hear about us?", UserModel.app_referral_type_choices.Select(x => x.label).ToList(), isRequired: value => value > 0);
+            appReferralPicker = new RegistrationPicker("How did you hear about us?", UserModel.app_referral_type_choices.Select(x => x.label).ToList(), validationRule: value => value > 0);
             appReferralPicker.IsVisible = !isProfile; // Hidden because users shouldn't ever be able to modify it, only admins
             appReferralPicker.picker.SetBinding(Picker.SelectedIndexProperty, nameof(UserModel.app_referral_type_index));
 
@@ -183,7 +183,7 @@ namespace talraRel.Standard.Pages.User
             };
             // The layout passed as content replaces the plain text with tappable links, and each
             // link opens a modal web page.
-            checkboxTos = new RegistrationCheckbox("I agree to the Terms of Agreement, Privacy Policy, and Code of Conduct.", content: tosTitleLayout)
+            checkboxTos = new RegistrationCheckbox("I agree to the Terms of Agreement, Privacy Policy, and Code of Conduct.", contentView: tosTitleLayout)
             {
                 IsVisible = !isProfile
             };
