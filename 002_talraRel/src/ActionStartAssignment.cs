@@ -311,7 +311,7 @@ namespace talraRel
                 }
             }
             if (surveyModel.is_hourly && surveyModel.hourly_timer_enabled && addHourlyTimer) {
-                await surveyResponse.AddTimerEvent(TimerValidationEventReason.response_started);
+                await surveyResponse.AddTimerEvent(TimerValidationEventReason.response_started, true);
             }
             if (App.Surveys != null)
             {

@@ -405,7 +405,7 @@ namespace talraRel
                                     // others get just the exit event.
                                     if (active_survey.is_hourly && active_survey.hourly_timer_enabled)
                                     {
-                                        await active_survey.AddTimerEvent(TimerValidationEventReason.geofence_exited);
+                                        await active_survey.AddTimerEvent(TimerValidationEventReason.geofence_exited, false);
                                         // send a push if we stop the timer
                                         var userInfo = new Dictionary<string, string> { { "type", "OpenResponse" }, { "ResponseId", active_survey._id } };
                                         App.DeviceInfo?.ShowNotification($"Timer for your assignment {active_survey.title} is stopped due to location changes.", userInfo);

@@ -126,7 +126,7 @@ namespace talraRel
 
             if (assignment_ids.HasItems())
             {
-                var confirmAssignments = await App.Api.ConfirmAssignments(assignment_ids, is_at_risk: true);
+                var confirmAssignments = await App.Api.ConfirmAssignments(assignment_ids, true);
 
                 var notificator = DependencyService.Get<IToastNotificator>();
 

@@ -102,7 +102,7 @@ namespace talraRel {
 		public HistoryDetailContext(VisitHistoryModel vh, bool checkResponse = false) {
 			SurveyModel resp = null;
 			if (checkResponse)
-				resp = App.Responses?.GetResponse(result_id: vh?.result_id);
+				resp = App.Responses?.GetResponse(null, null, null, vh?.result_id);
 			this.detail = new HistoryDetailModel {
 				visit = vh,
 				response = resp,

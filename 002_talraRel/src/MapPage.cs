@@ -1013,7 +1013,7 @@ namespace talraRel
 				if (refresh) {
 					isRefreshing = true;
 					UpdateSearch ();
-					await API.RefreshSurveys (userInitiatedRefresh: true);
+					await API.RefreshSurveys (force: true);
 					isRefreshing = false;
 				}
 				surveys = App.Surveys;

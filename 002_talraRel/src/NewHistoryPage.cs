@@ -296,7 +296,7 @@ namespace talraRel
                 Content.Opacity = 0.5;
             }
 
-            var success = await App.Api.RestoreResponse(visit.result_id, offerToDeleteOriginal: false, page: this, context: "History Page", silent: true);
+            var success = await App.Api.RestoreResponse(visit.result_id, false, page: this, place_click_reference: "History Page");
 
             TrackingHelper.TrackEvent("HistoryPage", "Restore", "Response", new Dictionary<string, string>
             {

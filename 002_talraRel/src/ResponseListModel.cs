@@ -88,7 +88,7 @@ namespace talraRel
 			responses = new List<SurveyModel> ();
 		}
 
-		public SurveyModel GetResponse(SurveyModel survey, PlaceModel place, AssignmentModel assignment, AssignmentSlotModel assignmentSlot = null)
+		public SurveyModel GetResponse(SurveyModel survey = null, PlaceModel place = null, AssignmentModel assignment = null, AssignmentSlotModel assignmentSlot = null)
 		{
             return GetResponse(survey?._id, place?._id, assignment?._id, null, assignmentSlot?._id);
 		}

@@ -39,7 +39,7 @@ namespace talraRel
 
 			// Builds a fresh response marked as a revision, then overwrites identity fields from
 			// the submitted result below.
-			var response = survey.CreateResponseSurvey (place, place.assignment_non_null, is_revision: true);
+			var response = survey.CreateResponseSurvey (place, place.assignment_non_null);
 			if (response.place != null) {
 				response.place.assignment_non_null.is_previously_uploaded = true;
 				response.place.assignment_non_null.is_revision = true;
@@ -62,7 +62,7 @@ namespace talraRel
 				// The revision window closes when the submitted result expires.
 				if (response.place != null)
 					response.place.assignment_non_null.revision_end_time = result_answers.expires_at;
-				await response.RestoreAnswers (result_answers.answers,restore_kiosk:true);
+				await response.RestoreAnswers (result_answers.answers,restoreMedia:true);
 			}
 			// UTC stamp of when the restore happened, set even when result_answers is null.
 			response.restore_date = DateTime.UtcNow;

@@ -170,7 +170,7 @@ namespace talraRel
                     //response.HttpStatusCode == HttpStatusCode.NotModified - when file is unchanged
                     if (response.HttpStatusCode == HttpStatusCode.OK)
                     {
-                        await response.WriteResponseStreamToFileAsync(destPath + "/" + destName, true);
+                        await response.WriteResponseStreamToFileAsync(destPath + "/" + destName, true, System.Threading.CancellationToken.None);
                     }
                 }
                 return result;
@@ -562,7 +562,7 @@ namespace talraRel
                 //Check for survey updates
                 if (App.Surveys != null && App.Surveys.is_updates_needed)
                 {
-                    await App.Api.GetSurveyUpdates(App.Position, App.Surveys.surveys_needing_updates, isInBackground: true); // No need to show feedback
+                    await App.Api.GetSurveyUpdates(App.Position, App.Surveys.surveys_needing_updates); // No need to show feedback
                 }
 
                 OnUploadsEnded?.Invoke();

@@ -138,7 +138,7 @@ namespace talraRel
         {
             // Includes places that are not available but leaves out fit places; the sequence is
             // lazy and is evaluated again whenever the list enumerates it.
-            var Places = App.Surveys.GetCombinedPlaces(availableOnly: false, includeFitPlaces: false);
+            var Places = App.Surveys.GetCombinedPlaces();
             return Places.Select(x => new StoreContext() { place = x });
         }
 

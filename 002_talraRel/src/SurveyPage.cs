@@ -182,11 +182,11 @@ namespace talraRel
                         },
                     }
                 },
-                IsVisible = survey.FilteredAttachments() != null && survey.FilteredAttachments().HasItems(),
+                IsVisible = survey.FilteredAttachments(null) != null && survey.FilteredAttachments(null).HasItems(),
             };
             attachmentstack.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(async () =>
             {
-                await Navigation.PushAsync(new AttachmentsPage(survey.FilteredAttachments(), survey._id){ BackgroundColor = UI.White }, App.ShouldAnimate);
+                await Navigation.PushAsync(new AttachmentsPage(survey.FilteredAttachments(null), survey._id){ BackgroundColor = UI.White }, App.ShouldAnimate);
             })});
 
             var exampleResponsesTitle = new CustomLabel(UI.Styles.LabelSurveyTitle)
@@ -574,7 +574,7 @@ namespace talraRel
         {
             if (await Compare.DisplayAlert(this, "Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue", true, true, "Please update this project before starting a new store. survey id: " + survey?._id))
             {
-                API.RefreshSurveys(showUpdateNotices: true, forcePull: true);
+                API.RefreshSurveys(true, true);
                 if (this.Parent != null)
                 {
                     // The pop happens only when this page is the top of the stack. This avoids

@@ -118,7 +118,7 @@ namespace talraRel
 						if (await this.DisplayAlert ("Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue Anyways"
 							, true, true, $"Please update this project before starting a new store. survey id: {surveyPlace?.survey?._id}"))
 						{
-							API.RefreshSurveys (allowUploads: true);
+							API.RefreshSurveys (true, true);
 
 							// Navigate to Assignments page if page is still open
 							if (Parent != null && Navigation.NavigationStack?.LastOrDefault () == this)

@@ -507,7 +507,7 @@ namespace talraRel
                     // Only responses whose toggle is on and that are still waiting for upload are
                     // sent. Progress and the final result come back through the listeners
                     // registered in enableUploadListeners.
-                    await S3Utilities.UploadResponses(responsesToUpload, S3Utilities.MediaUploadRule.ALL, false, full_upload: false, continue_upload: false, upload_method: S3Utilities.UploadMethod.upload_page);
+                    await S3Utilities.UploadResponses(responsesToUpload, S3Utilities.MediaUploadRule.ALL, false, uploadMethod: S3Utilities.UploadMethod.upload_page);
                 }
             }
             else

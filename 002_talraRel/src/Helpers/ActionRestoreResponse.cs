@@ -26,7 +26,7 @@ namespace talraRel.Helpers
                 return false;
             }
 
-            return await App.Api.RestoreResponse(visit.result_id, false, page: page, source: "History Page");
+            return await App.Api.RestoreResponse(visit.result_id, false, page: page, place_click_reference: "History Page");
         }
     }
 }

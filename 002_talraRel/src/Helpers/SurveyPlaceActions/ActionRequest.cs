@@ -200,7 +200,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
             // Skipped when the shipping prompt already returned a status.
             if (status == null)
             {
-                status = await App.Api.Request(surveyPlace.survey, surveyPlace.place, deadline_span, origin, slot: slot);
+                status = await App.Api.Request(surveyPlace.survey, surveyPlace.place, deadline_span, origin, assignment_slot: slot);
             }
             if (status != null)
             {

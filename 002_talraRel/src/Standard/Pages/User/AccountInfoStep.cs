@@ -448,7 +448,7 @@ namespace talraRel.Standard.Pages.User
 
 						progressLabel.IsVisible = true;
 
-						var newUser = await API.RequestUserUpdate(changeModel, skipHud: false, tryPersistingWhenNotConnectedToInternet: false);
+						var newUser = await API.RequestUserUpdate(changeModel, false, false);
 
 						// The save counts as successful only when the server returns a different,
 						// non-default last_profile_update timestamp; a null user or an unchanged

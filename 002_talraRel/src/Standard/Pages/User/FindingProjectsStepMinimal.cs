@@ -301,7 +301,7 @@ namespace talraRel.Standard.Pages.User
 			}
 
 			// Asks for recommended jobs near the position; the third argument is passed as 3.
-			recommendedSurveyList = await App.Api.GetRecommended(lat, lon, 3);
+			recommendedSurveyList = await App.Api.GetRecommended(lat, lon, 3, "");
 
 			// Counted before the branch, so the first empty result gives a retry and the second
 			// gives Continue.
