@@ -191,7 +191,7 @@ namespace talraRel
             userClone.contact_info.shipping_city = view.input_city;
             userClone.contact_info.shipping_state = view.input_state;
             userClone.contact_info.shipping_street2 = view.input_address2;
-            AuthenticationAPIResponse response = await API.RequestUserUpdate(userClone, false, false);
+            UserModel response = await API.RequestUserUpdate(userClone, false, false);
             return Utilities.IsValid(response.token);
         }
     }
