@@ -346,7 +346,7 @@ namespace talraRel
     /// <summary>
     /// Disabled variant that shows expiry styling but never starts a visit.
     /// </summary>
-    public class ActionStartAssignmentDisabled : DisabledAssignmentAction
+    public abstract class ActionStartAssignmentDisabled : DisabledAssignmentAction
     {
         public override Color InfoTextColor (AssignmentModel assignment)
         {

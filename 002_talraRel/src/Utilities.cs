@@ -41,7 +41,7 @@ namespace talraRel
 			return Convert.ToDouble(val).FormatCents();
 		}
 
-		public static string OnNull(this string val, string replacement)
+		public static string OnNull(this string val, string replacement = "")
 		{
 			return (string.IsNullOrEmpty(val)) ? replacement : val;
 		}
