@@ -6,10 +6,10 @@ using Plugin.Connectivity;
 
 using Survey;
 
-using SimpleGPS.Helpers;
 using talraRel.Helpers;
 
 using Color = Xamarin.Forms.Color;
+using Rect = NGraphics.Rect;
 using TextAlignment = Xamarin.Forms.TextAlignment;
 using Image = Xamarin.Forms.Image;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Model;
+using static talraRel.Model;
 using NControl.Abstractions;
 using Plugin.Connectivity;
 using Plugin.Toasts;
@@ -139,7 +139,7 @@ namespace talraRel {
 			// Both the initial list and every later refresh come from filtered_items with the
 			// current search text and this section's items, so they all agree.
 			defaultList = response.inventory_template?.filtered_items(section, "", section_filtered_items);
-			listView = new CustomListView(typeof(CustomTextCell), true, verbose: false) {
+			listView = new CustomListView(typeof(CustomTextCell), true) {
 				HasUnevenRows = true,
 				ItemTemplate = new DataTemplate(() => {
 					CustomTextCell cell = new CustomTextCell();
@@ -808,7 +808,7 @@ namespace talraRel {
 			var response = this.response.CreateResponse();
 			response._id = this.response.response_id;
 			await response.Archive(true, true, response.local_archive_file_name);
-			await App.Responses.Save(false, true, source: "inventory_bg");
+			await App.Responses.Save(false, true, task_identifier: "inventory_bg");
 		}
 
 		public void OnBarcodePhoto(string file_name, string barcode) {

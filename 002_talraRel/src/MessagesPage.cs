@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 
 using NGraphics;
+using Color = Xamarin.Forms.Color;
+using Rect = NGraphics.Rect;
 using NControl.Abstractions;
 
 using Survey.Helper;
@@ -338,12 +340,12 @@ namespace talraRel
                new TapGestureRecognizer
                {
                   Command = new CustomCommand(async delegate {
-                     await this.Navigation.PushModalAsync(new NavigationPage(new AttachFilesPage(true, this, this.pendingPhotoAttachments, this.pendingVideoAttachment)
+                     await this.Navigation.PushModalAsync(new NavigationPage(new AttachFilesPage(true, this, this.pendingPhotoAttachments, this.pendingVideoAttachment))
                      {
                         BarTextColor = UI.White,
                         BarBackgroundColor = UI.Highlight,
                         BackgroundColor = UI.White
-                     }), App.ShouldAnimate);
+                     }, App.ShouldAnimate);
                   })
                }
             },
@@ -906,7 +908,7 @@ namespace talraRel
             }
             if (isPushEnabled != LAST_PUSH_CHECK)
             {
-               await App.Api.LogStateChange(isPushEnabled ? UserStateEnum.State_ActivePush : UserStateEnum.State_InactivePush);
+               await App.Api.LogStateChange(isPushEnabled ? UserStateEnum.push_enabled : UserStateEnum.push_disabled);
                LAST_PUSH_CHECK = isPushEnabled;
             }
             // The opt-out banner shows only when push is enabled. With push off, the push banner

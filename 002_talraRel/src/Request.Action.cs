@@ -3,11 +3,8 @@ using System.Threading.Tasks;
 using System.Linq;
 
 using Xamarin.Forms;
-using DraviDex.DataModel.Models.Shared;
 using Survey.Helper;
 using Plugin.Toasts;
-using DraviDex.DataModel.Models.Client;
-using DraviDex.DataModel.Models.Client.Place;
 
 namespace talraRel
 {
@@ -89,7 +86,7 @@ namespace talraRel
 			page?.NotBusy();
 
 			//Bust cache
-			await App.Surveys.Save(online: true, sender: "action_request");
+			await App.Surveys.Save(runAsync: true, task_identifier: "action_request");
 
 			return true;
 		}

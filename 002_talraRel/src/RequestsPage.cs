@@ -15,7 +15,7 @@ namespace talraRel
     /// </summary>
     public class RequestsPage : TabPage
     {
-        public CustomListView listView = new CustomListView(typeof(SurveyPlaceCell), isGrouped: true, hasUnevenRows: false) { VerticalOptions = LayoutOptions.FillAndExpand };
+        public CustomListView listView = new CustomListView(typeof(SurveyPlaceCell), true) { HasUnevenRows = false, VerticalOptions = LayoutOptions.FillAndExpand };
         private EmptyHeaderView empty = new EmptyHeaderView() { Title = "NO CURRENT REQUESTS", Description = "If you are looking for projects to request, tap the \"Available Projects\" tab to view all available projects.", IsVisible = false };
         private IList<SurveyPlaceCell> requestCells = new List<SurveyPlaceCell>();
         private IList<ShiftHeaderCell> headerCells = new List<ShiftHeaderCell>();
@@ -46,7 +46,7 @@ namespace talraRel
             ToolbarItem map = new ToolbarItem("Map", "globe_toolbar.png", () => { }, ToolbarItemOrder.Default);
             map.Command = new CustomCommand(async () =>
             {
-                await Navigation.PushModalAsync(new NavigationPage(new MapPage(surveyFilter: null, isHome: true, homeTab: HomePage.HomeTab.REQUESTS))
+                await Navigation.PushModalAsync(new NavigationPage(new MapPage(null, true, HomePage.HomeTab.REQUESTS))
                 {
                     BarTextColor = UI.White,
                     BarBackgroundColor = UI.Highlight,
@@ -95,11 +95,11 @@ namespace talraRel
                         // showing Distance becomes Alphabetical.
                         if (App.Surveys.requests_sorts.ContainsKey(shift.title))
                         {
-                            App.Surveys.requests_sorts[shift.title] = (App.Surveys.requests_sorts[shift.title] == SurveyPlaceSort.Distance ? SurveyPlaceSort.Alphabetical : SurveyPlaceSort.Distance);
+                            App.Surveys.requests_sorts[shift.title] = (App.Surveys.requests_sorts[shift.title] == SurveyPlaceSort.distance ? SurveyPlaceSort.due_date : SurveyPlaceSort.distance);
                         }
                         else
                         {
-                            shift.sort = shift.sort == SurveyPlaceSort.Distance ? SurveyPlaceSort.Alphabetical : SurveyPlaceSort.Distance;
+                            shift.sort = shift.sort == SurveyPlaceSort.distance ? SurveyPlaceSort.due_date : SurveyPlaceSort.distance;
                             App.Surveys.requests_sorts.Add(shift.title, shift.sort);
                         }
                         UpdateSurveyDisplay();
@@ -162,7 +162,7 @@ namespace talraRel
                         {
                             // Updating refreshes and skips the action sheet; the worker has to tap
                             // the store again afterwards.
-                            await DoRefresh(fromclick: true);
+                            await DoRefresh(true);
                             listView.IsEnabled = true;
                             return;
                         }

@@ -182,11 +182,11 @@ namespace talraRel
                         },
                     }
                 },
-                IsVisible = survey.FilteredAttachments() != null && survey.FilteredAttachments().HasItems(),
+                IsVisible = survey.FilteredAttachments(null) != null && survey.FilteredAttachments(null).HasItems(),
             };
             attachmentstack.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(async () =>
             {
-                await Navigation.PushAsync(new AttachmentsPage(survey.FilteredAttachments(), survey._id){ BackgroundColor = UI.White }, App.ShouldAnimate);
+                await Navigation.PushAsync(new AttachmentsPage(survey.FilteredAttachments(null), survey._id){ BackgroundColor = UI.White }, App.ShouldAnimate);
             })});
 
             var exampleResponsesTitle = new CustomLabel(UI.Styles.LabelSurveyTitle)
@@ -459,7 +459,7 @@ namespace talraRel
                 {
                     TrackingHelper.TrackEvent("ExampleResponse", "View", "SurveyPage", new Dictionary<string, string> { { "survey_id", firstResult.survey_id }, { "response_id", firstResult.result_id } });
 
-                    await App.RootPage.Detail.Navigation.PushAsync(new WebPage(firstResult.url, firstResult.title, embedded: false, description: firstResult.description) { BackgroundColor = UI.White }, App.ShouldAnimate);
+                    await App.RootPage.Detail.Navigation.PushAsync(new WebPage(firstResult.url, firstResult.title, false, firstResult.description) { BackgroundColor = UI.White }, App.ShouldAnimate);
                 }
             }
         }
@@ -521,7 +521,7 @@ namespace talraRel
 
             var isPlaceParent = placeContext?.survey_place != null && placeContext.survey_place.is_parent;
 
-            if (await PlaceClickUtilities.ShowActionSheet(this, survey, place, "Survey Page", false, isPlaceParent: isPlaceParent))
+            if (await PlaceClickUtilities.ShowActionSheet(this, survey, place, "Survey Page", false, isPlaceParent))
                 SetPlaces();
 
             listView.IsEnabled = true;
@@ -572,9 +572,9 @@ namespace talraRel
         /// </summary>
         private async Task<bool> ShowUpdateNotice()
         {
-            if (await Compare.DisplayAlert(this, "Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue", sendSentryMessage: true, sentryMessage: "Please update this project before starting a new store. survey id: " + survey?._id))
+            if (await Compare.DisplayAlert(this, "Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue", true, true, "Please update this project before starting a new store. survey id: " + survey?._id))
             {
-                API.RefreshSurveys(showUpdateNotices: true, forcePull: true);
+                API.RefreshSurveys(true, true);
                 if (this.Parent != null)
                 {
                     // The pop happens only when this page is the top of the stack. This avoids

@@ -70,7 +70,7 @@ namespace talraRel
 			listView = new CustomListView(null);
 			progress = new ProgressBar();
 			uploadButton = new CustomButton() { IsBanner = true };
-            divider = new CustomDivider("AVAILABLE UPLOADS", shortText: true);
+            divider = new CustomDivider("AVAILABLE UPLOADS");
 
             recentUploadViews = new Dictionary<SurveyModel, View>();
 
@@ -502,12 +502,12 @@ namespace talraRel
 
                 using (new TimeTrackingHelper((ms) => {
                     App.GAHelper?.TrackTiming("UploadPage", ms, "Upload");
-                }, name: "UploadPage.Upload"))
+                }, trackedName: "UploadPage.Upload"))
                 {
                     // Only responses whose toggle is on and that are still waiting for upload are
                     // sent. Progress and the final result come back through the listeners
                     // registered in enableUploadListeners.
-                    await S3Utilities.UploadResponses(responsesToUpload, S3Utilities.MediaUploadRule.ALL, false, full_upload: false, continue_upload: false, upload_method: S3Utilities.UploadMethod.upload_page);
+                    await S3Utilities.UploadResponses(responsesToUpload, S3Utilities.MediaUploadRule.ALL, false, uploadMethod: S3Utilities.UploadMethod.upload_page);
                 }
             }
             else

@@ -273,7 +273,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
                     // Reached only when the user went past the blocking expired notice; recorded
                     // as a warning-level handled exception with the ids.
                     TrackingHelper.TrackHandledException(new Exception(message: "User started a project after the assignment was expired"), tempData,
-                        severity: TrackingHelper.ExceptionSeverity.WARNING);
+                        s: TrackingHelper.ExceptionSeverity.WARNING);
                 }
             }
 
@@ -356,7 +356,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
                         if (userWish)
                         {
                             // loading place details page
-                            await page.Navigation.PushAsync(new PlaceDetailPage(response.place, nearby: true));
+                            await page.Navigation.PushAsync(new PlaceDetailPage(response.place, include_nearby_stores: true));
                             // Opening nearby visits skips the response page and the pending save.
                             return true;
                         }
