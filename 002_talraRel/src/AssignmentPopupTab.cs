@@ -80,7 +80,7 @@ namespace talraRel
 			};
 			info_accent_label.SetBinding(Label.TextProperty, new Binding("info_accent_text"));
 			info_accent_label.SetBinding(IsVisibleProperty, new Binding(
-				"info_accent_text", BindingMode.Default, new VisibilityConverter()
+				"info_accent_text", BindingMode.Default, new talraRel.VisibilityConverter()
 			));
 
 			CustomLabel info_label = new CustomLabel(NamedSize.Medium, default(Color))
@@ -96,7 +96,7 @@ namespace talraRel
 			// The accent text colour is applied to the main info text, not to the accent label.
 			info_label.SetBinding(Label.TextColorProperty, new Binding("info_accent_text_color"));
 			info_label.SetBinding(IsVisibleProperty, new Binding(
-				"info_text", BindingMode.Default, new VisibilityConverter()
+				"info_text", BindingMode.Default, new talraRel.VisibilityConverter()
 			));
 
 			StackLayout info = new StackLayout {
@@ -182,7 +182,7 @@ namespace talraRel
 			action_title_label.SetBinding(Label.TextColorProperty, new Binding("action_color"));
 			action_title_label.SetBinding(Label.TextProperty, new Binding("action_title"));
 			action_title_label.SetBinding(IsVisibleProperty, new Binding(
-				"action_title", BindingMode.Default, new VisibilityConverter()
+				"action_title", BindingMode.Default, new talraRel.VisibilityConverter()
 			));
 
 			Image disclosure = new Image
@@ -205,7 +205,7 @@ namespace talraRel
 			action_subtitle_label.SetBinding(Label.TextColorProperty, new Binding("action_color"));
 			action_subtitle_label.SetBinding(Label.TextProperty, new Binding("action_subtitle"));
 			action_subtitle_label.SetBinding(IsVisibleProperty, new Binding(
-				"action_subtitle", BindingMode.Default, new VisibilityConverter()
+				"action_subtitle", BindingMode.Default, new talraRel.VisibilityConverter()
 			));
 
 			CardView<StackLayout> action_card = new CardView<StackLayout>(new StackLayout

@@ -105,7 +105,7 @@ namespace talraRel
 			// The placeholder Text set above is replaced as soon as a context is bound.
 			assignmentInfoAccessoryLabel.SetBinding (Label.TextProperty, new Binding ("info_accent_text"));
 			assignmentInfoAccessoryLabel.SetBinding (Label.TextColorProperty, new Binding ("info_accent_text_color"));
-			assignmentInfoAccessoryLabel.SetBinding (Label.IsVisibleProperty, new Binding ("info_accent_text", BindingMode.Default, new VisibilityConverter ()));
+			assignmentInfoAccessoryLabel.SetBinding (Label.IsVisibleProperty, new Binding ("info_accent_text", BindingMode.Default, new talraRel.VisibilityConverter ()));
 
 			var assignmentInfoLabel = new CustomLabel (NamedSize.Medium)
 			{
@@ -115,7 +115,7 @@ namespace talraRel
 			};
 			assignmentInfoLabel.SetBinding (Label.TextProperty, new Binding ("info_text"));
 			assignmentInfoLabel.SetBinding (Label.TextColorProperty, new Binding ("info_text_color"));
-			assignmentInfoLabel.SetBinding (Label.IsVisibleProperty, new Binding ("info_text", BindingMode.Default, new VisibilityConverter ()));
+			assignmentInfoLabel.SetBinding (Label.IsVisibleProperty, new Binding ("info_text", BindingMode.Default, new talraRel.VisibilityConverter ()));
 
 			//--Info Rows--//
 			var assignmentInfoRow = new StackLayout
@@ -148,7 +148,7 @@ namespace talraRel
 			};
 			assignmentActionLabel.SetBinding (Label.TextColorProperty, new Binding ("action_color"));
 			assignmentActionLabel.SetBinding (Label.TextProperty, new Binding ("action_title"));
-			assignmentActionLabel.SetBinding (Label.IsVisibleProperty, new Binding ("action_title", BindingMode.Default, new VisibilityConverter ()));
+			assignmentActionLabel.SetBinding (Label.IsVisibleProperty, new Binding ("action_title", BindingMode.Default, new talraRel.VisibilityConverter ()));
 
 			var assignmentActionAccessoryImage = new Image
 			{
@@ -170,7 +170,7 @@ namespace talraRel
 			};
 			assignmentActionSubLabel.SetBinding (Label.TextColorProperty, new Binding ("action_color"));
 			assignmentActionSubLabel.SetBinding (Label.TextProperty, new Binding ("action_subtitle"));
-			assignmentActionSubLabel.SetBinding (Label.IsVisibleProperty, new Binding ("action_subtitle", BindingMode.Default, new VisibilityConverter ()));
+			assignmentActionSubLabel.SetBinding (Label.IsVisibleProperty, new Binding ("action_subtitle", BindingMode.Default, new talraRel.VisibilityConverter ()));
 
 			//--Action Rows--//
 			var assignmentActionRow = new StackLayout

@@ -117,7 +117,7 @@ namespace talraRel
 			// The description is hidden through its binding to the model's description. The
 			// condensed cell does the same check once at build time, so later changes to
 			// description don't reach it.
-			description.SetBinding (IsVisibleProperty, new Binding ("description", BindingMode.Default, new VisibilityConverter ()));
+			description.SetBinding (IsVisibleProperty, new Binding ("description", BindingMode.Default, new talraRel.VisibilityConverter ()));
 
 			var detail_content = new StackLayout {
 				Spacing = 0,

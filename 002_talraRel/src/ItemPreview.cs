@@ -37,7 +37,7 @@ namespace talraRel
 			productLabel.SetBinding(Label.TextColorProperty, new Binding("label_color"));
 			productLabel.SetBinding(Label.TextProperty, new Binding("item_name"));
 			// Hides the name label when item_name is empty.
-			productLabel.SetBinding(IsVisibleProperty, new Binding("item_name", converter: new VisibilityConverter()));
+			productLabel.SetBinding(IsVisibleProperty, new Binding("item_name", converter: new talraRel.VisibilityConverter()));
 
 			infoLabel = new CustomLabel
 			{
@@ -110,7 +110,7 @@ namespace talraRel
 				IsVisible = false
 			};
 			// The image hides when the item has no example image URL.
-			image.SetBinding(IsVisibleProperty, new Binding("item_icon", converter: new VisibilityConverter()));
+			image.SetBinding(IsVisibleProperty, new Binding("item_icon", converter: new talraRel.VisibilityConverter()));
 			image.SetBinding(Image.SourceProperty, new Binding("item_icon"));
 			#endregion
 

@@ -339,7 +339,7 @@ namespace talraRel
             {
                new TapGestureRecognizer
                {
-                  Command = new CustomCommand(async delegate {
+                  Command = new CustomCommand(async delegate () {
                      await this.Navigation.PushModalAsync(new NavigationPage(new AttachFilesPage(true, this, this.pendingPhotoAttachments, this.pendingVideoAttachment))
                      {
                         BarTextColor = UI.White,

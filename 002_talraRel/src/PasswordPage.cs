@@ -38,7 +38,7 @@ namespace talraRel
             // null, the field stays empty.
             if (Helpers.Settings.RememberPassword)
             {
-                var pass = App.DeviceInfo?.GetStoredValue(TrackingHelper.StoredValueType.PASSWORD, email);
+                var pass = App.DeviceInfo?.GetStoredValue(StoredValueType.PASSWORD, email);
                 if (!string.IsNullOrEmpty(pass))
                 {
                     txtPassword.Text = pass;

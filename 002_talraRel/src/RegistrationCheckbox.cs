@@ -89,7 +89,7 @@ namespace talraRel
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 			};
 			accentLabel.SetBinding(CustomLabel.TextProperty, "accent");
-			accentLabel.SetBinding(CustomLabel.IsVisibleProperty, "accent", converter: new VisibilityConverter());
+			accentLabel.SetBinding(CustomLabel.IsVisibleProperty, "accent", converter: new talraRel.VisibilityConverter());
 			labelStack.Children.Add(accentLabel);
 
 
@@ -99,7 +99,7 @@ namespace talraRel
 				FontSize = UI.FontSize.Small
 			};
 			descriptionLabel.SetBinding (CustomLabel.TextProperty, "description");
-			descriptionLabel.SetBinding (CustomLabel.IsVisibleProperty, "description", converter: new VisibilityConverter());
+			descriptionLabel.SetBinding (CustomLabel.IsVisibleProperty, "description", converter: new talraRel.VisibilityConverter());
 			labelStack.Children.Add (descriptionLabel);
 
 			Children.Add (checkbox);

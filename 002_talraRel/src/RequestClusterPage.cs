@@ -217,7 +217,7 @@ namespace talraRel
                     IsEnabled = false,
                     IsBanner = true,
                     Style = App.IsAndroid ? UI.Styles.ButtonDefaultSmall : UI.Styles.ButtonDefault,
-                    Command = new Xamarin.Forms.Command(async delegate
+                    Command = new Xamarin.Forms.Command(async delegate ()
                     {
                         string header = is_claim_cluster ? "Claim Route?" : "Request Route?";
                         string action = is_claim_cluster ? "claim" : "request";

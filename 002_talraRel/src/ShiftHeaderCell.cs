@@ -189,7 +189,7 @@ namespace talraRel
 				}
 				if (descriptionStack.IsVisible) {
 					// If DeviceInfo is null the nullable has no value and reading Value throws.
-					height += (int)(App.DeviceInfo?.MeasureTextSize (text: description.Text, width: description.Width, fontSize: description.FontSize, fontName: description.FontFamily).Value) + 16;
+					height += (int)(App.DeviceInfo?.MeasureTextSize (text: description.Text, width: description.Width, fontSize: description.FontSize, fontName: description.FontFamily)).Value + 16;
 				}
 				Height = height;
 			}
@@ -203,7 +203,7 @@ namespace talraRel
 						height += 16;
 					}
 					if (descriptionStack.IsVisible) {
-						height += (int)(App.DeviceInfo?.MeasureTextSize (text: description.Text, width: description.Width, fontSize: description.FontSize, fontName: description.FontFamily).Value) + 16;
+						height += (int)(App.DeviceInfo?.MeasureTextSize (text: description.Text, width: description.Width, fontSize: description.FontSize, fontName: description.FontFamily)).Value + 16;
 					}
 					Height = height;
 				}
@@ -222,7 +222,7 @@ namespace talraRel
 					height += 16;
 				}
 				if (descriptionStack.IsVisible) {
-					height += (int)(App.DeviceInfo?.MeasureTextSize (text: description.Text, width: description.Width, fontSize: description.FontSize, fontName: description.FontFamily).Value) + 16;
+					height += (int)(App.DeviceInfo?.MeasureTextSize (text: description.Text, width: description.Width, fontSize: description.FontSize, fontName: description.FontFamily)).Value + 16;
 				}
 				Height = height;
 			}

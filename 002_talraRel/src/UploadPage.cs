@@ -235,7 +235,7 @@ namespace talraRel
                 uploadCell.projectDisplay.uploadSizeLabel.SetBinding(Label.TextProperty, "upload_size_text");
                 uploadCell.projectDisplay.uploadSizeLabel.SetBinding(Label.TextColorProperty, "upload_size_color");
                 uploadCell.projectDisplay.revisionMessageLabel.SetBinding(Label.TextProperty, "revision_message");
-                uploadCell.projectDisplay.revisionMessageLabel.SetBinding(IsVisibleProperty, "revision_message", converter: new VisibilityConverter());
+                uploadCell.projectDisplay.revisionMessageLabel.SetBinding(IsVisibleProperty, "revision_message", converter: new talraRel.VisibilityConverter());
 
 				#region Toggled Handler
 				// Turning a toggle on checks for required questions that are still unanswered. The

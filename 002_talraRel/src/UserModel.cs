@@ -757,7 +757,7 @@ namespace talraRel
         /// Replaces contact_info and notification_settings with copies of their own, so editing the
         /// copy cannot alter this instance; other reference fields are left as base.Copy sets them.
         /// </summary>
-        public override Model Copy()
+        public override UserModel Copy()
         {
             UserModel ret = (UserModel) base.Copy();
             if (this.contact_info != null)

@@ -62,7 +62,7 @@ namespace talraRel.Standard
 			picker.SetBinding(Picker.SelectedIndexProperty, "SelectedChoiceIndex");
 			picker.BindingContext = selector;
 			descriptionLabel.SetBinding(Label.TextProperty, "description");
-			descriptionLabel.SetBinding(IsVisibleProperty, new Binding("description", converter: new VisibilityConverter()));
+			descriptionLabel.SetBinding(IsVisibleProperty, new Binding("description", converter: new talraRel.VisibilityConverter()));
 			BindingContext = selector;
 		}
 
