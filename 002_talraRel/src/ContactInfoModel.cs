@@ -25,8 +25,6 @@ namespace talraRel
     /// </summary>
     public class ContactInfoModel : Model
     {
-        public static string PropertyName<T>(System.Linq.Expressions.Expression<Func<ContactInfoModel, T>> property) => ((System.Linq.Expressions.MemberExpression)property.Body).Member.Name;
-
         /// <summary>
         /// Supported country codes; UserModel.CountryInt stores positions in this array, so keep
         /// its order.

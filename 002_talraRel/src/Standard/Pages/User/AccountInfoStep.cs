@@ -81,7 +81,7 @@ namespace talraRel.Standard.Pages.User
 
             pickerCountry = new RegistrationPicker("Country", ContactInfoModel.Countries);
 			pickerCountry.picker.WidthRequest = 40;
-			pickerCountry.picker.SetBinding(Picker.SelectedIndexProperty, ContactInfoModel.PropertyName(x => x.CountryInt));
+			pickerCountry.picker.SetBinding(Picker.SelectedIndexProperty, UserModel.PropertyName(x => x.CountryInt));
 
 			//Zip Code
 			{
@@ -115,7 +115,7 @@ namespace talraRel.Standard.Pages.User
 				// This numeric keyboard applies until the country handler runs; after that the
 				// handler decides the keyboard.
 				txtZip.entry.Keyboard = Keyboard.Numeric;
-				txtZip.entry.SetBinding(Entry.TextProperty,ContactInfoModel.PropertyName( u => u.Zipcode));
+				txtZip.entry.SetBinding(Entry.TextProperty,UserModel.PropertyName( u => u.Zipcode));
 			}
 
 			//Address
@@ -125,7 +125,7 @@ namespace talraRel.Standard.Pages.User
 					CustomEntry.AutoFillType.Address);
 				txtAddress.entry.StyleId = "LandingPage.Address";
 				txtAddress.entry.Keyboard = Keyboard.Default;
-				txtAddress.entry.SetBinding(Entry.TextProperty, ContactInfoModel.PropertyName(x => x.Address));
+				txtAddress.entry.SetBinding(Entry.TextProperty, UserModel.PropertyName(x => x.Address));
 			}
 
 			//Email
