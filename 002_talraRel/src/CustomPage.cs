@@ -139,6 +139,8 @@ namespace talraRel
 			popUpLayout?.DismissPopup();
 		}
 
+		public Task Close() => Navigation.PopModalAsync(App.ShouldAnimate);
+
 		public async Task PopAsync()
 		{
 			try

@@ -67,7 +67,7 @@ namespace talraRel
             });
         }
 
-        public static string GetFileName(Type modelType)
+        private static string GetFileName(Type modelType)
         {
             return MODEL_FILE_PREFIX + modelType.Name;
         }
@@ -75,8 +75,9 @@ namespace talraRel
         /// <summary>
         /// Writes the model as JSON to sourceFile, or to the model's own file when sourceFile is
         /// empty. archive also writes a backup copy, which Load falls back to when the main file
-        /// cannot be read. runAsync moves the work to a background thread; otherwise it runs on the
-        /// caller's thread, as startup needs. Failures are tracked, never thrown.
+        /// cannot be read. runAsync moves the work to a background thread; otherwise it starts on the
+        /// caller's thread and uses the IOHelper's synchronous save, as startup needs. Failures are
+        /// tracked, never thrown.
         /// </summary>
         public Task Save(bool runAsync = true, bool archive = false, string sourceFile = null, string task_identifier = null)
         {
@@ -92,14 +93,14 @@ namespace talraRel
 
         private async Task Store(string fileName, bool archive, bool runAsync, string task_identifier)
         {
-            await storeLock.WaitAsync();
+            await storeLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 var data = JsonConvert.SerializeObject(this, storeSettings);
-                var success = await Write(fileName, data, runAsync);
+                var success = await Write(fileName, data, runAsync).ConfigureAwait(false);
                 if (archive)
                 {
-                    success &= await Write(fileName + BACKUP_SUFFIX, data, runAsync);
+                    success &= await Write(fileName + BACKUP_SUFFIX, data, runAsync).ConfigureAwait(false);
                 }
 
                 Log.DebugWrite("Model.Save()-> {0}, task: {1}, length: {2}, success: {3}", fileName, task_identifier, data.Length, success);
@@ -126,16 +127,16 @@ namespace talraRel
             if (App.IOHelper != null)
             {
                 return runAsync
-                    ? await App.IOHelper.Save(folder.Path, null, fileName, data)
+                    ? await App.IOHelper.Save(folder.Path, null, fileName, data).ConfigureAwait(false)
                     : App.IOHelper.SaveSync(folder.Path, null, fileName, data);
             }
 
-            var file = await folder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting);
-            using (var stream = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
+            var file = await folder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting).ConfigureAwait(false);
+            using (var stream = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite).ConfigureAwait(false))
             {
                 var bytes = Encoding.UTF8.GetBytes(data);
                 stream.SetLength(0);
-                await stream.WriteAsync(bytes, 0, bytes.Length);
+                await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
             }
 
             return true;
@@ -152,7 +153,7 @@ namespace talraRel
             var fileName = GetFileName(typeof(T));
             T model = null;
 
-            await storeLock.WaitAsync();
+            await storeLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 if (App.IOHelper != null && !loadAsFile)
@@ -165,10 +166,10 @@ namespace talraRel
                 }
                 else
                 {
-                    model = await LoadFile<T>(fileName);
+                    model = await LoadFile<T>(fileName).ConfigureAwait(false);
                     if (model == null && checkBackup)
                     {
-                        model = await LoadFile<T>(fileName + BACKUP_SUFFIX);
+                        model = await LoadFile<T>(fileName + BACKUP_SUFFIX).ConfigureAwait(false);
                     }
                 }
             }
@@ -200,12 +201,12 @@ namespace talraRel
         private static async Task<T> LoadFile<T>(string fileName) where T : Model
         {
             var folder = FileSystem.Current.LocalStorage;
-            if (await folder.CheckExistsAsync(fileName) != ExistenceCheckResult.FileExists)
+            if (await folder.CheckExistsAsync(fileName).ConfigureAwait(false) != ExistenceCheckResult.FileExists)
             {
                 return null;
             }
 
-            return await (await folder.GetFileAsync(fileName)).LoadAsModel<T>();
+            return await (await folder.GetFileAsync(fileName).ConfigureAwait(false)).LoadAsModel<T>().ConfigureAwait(false);
         }
 
         /// <summary>
