@@ -66,7 +66,6 @@ namespace talraRel
         [JsonIgnore]
         public Color color => is_answered ? UI.Highlight : Color.Black;
 
-        [JsonIgnore]
         private bool is_answered => answers.AsNotNull().Any(a => a != null
             && (!string.IsNullOrEmpty(a.value?.ToString()) || a.barcode_list.HasItems())
             && (section == null || section.visible_questions.AsNotNull().Any(q => q._id == a.question_id)));
