@@ -90,9 +90,9 @@ namespace talraRel
                 {
                     if (shift != null)
                     {
-                        // Toggles the sort between Distance and Alphabetical only. A title seen
+                        // Toggles the sort between distance and due date only. A title seen
                         // for the first time flips from the shift's current sort, so a shift
-                        // showing Distance becomes Alphabetical.
+                        // showing distance becomes due date.
                         if (App.Surveys.requests_sorts.ContainsKey(shift.title))
                         {
                             App.Surveys.requests_sorts[shift.title] = (App.Surveys.requests_sorts[shift.title] == SurveyPlaceSort.distance ? SurveyPlaceSort.due_date : SurveyPlaceSort.distance);
