@@ -2164,7 +2164,7 @@ namespace talraRel
 			switch(rule)
 			{
 				case S3Utilities.MediaUploadRule.ALL:
-					// MEDIA returns files that are not yet uploaded. THUMBNAILS returns thumbnail
+					// ALL returns files that are not yet uploaded. THUMBNAILS returns thumbnail
 					// files only for media that is not uploaded and whose thumbnail is not
 					// uploaded either.
 					result = current_media_files.AsNotNull().Where((FileSummary x) => !x.is_uploaded).ToList();
