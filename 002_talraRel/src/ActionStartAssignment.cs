@@ -8,7 +8,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.Xaml;
 using PCLStorage;
-using PCLStorage.Exceptions;
 
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
@@ -251,7 +250,7 @@ namespace talraRel
                     if (isNew)
                     {
                         // Save the visit as new even though it was canceled
-					    await App.Surveys.Save(force: true, reason: "placeclick_visit_warning");
+					    await App.Surveys.Save(runAsync: true, task_identifier: "placeclick_visit_warning");
                     }
 					return false;
 				}
@@ -312,7 +311,7 @@ namespace talraRel
                 }
             }
             if (surveyModel.is_hourly && surveyModel.hourly_timer_enabled && addHourlyTimer) {
-                await surveyResponse.AddTimerEvent(TimerValidationEventReason.response_started);
+                await surveyResponse.AddTimerEvent(TimerValidationEventReason.response_started, true);
             }
             if (App.Surveys != null)
             {
@@ -337,7 +336,7 @@ namespace talraRel
             if (isNew)
             {
                 // Save the place as new
-				await App.Surveys.Save(force: true, reason: "action_start_assignment");
+				await App.Surveys.Save(runAsync: true, task_identifier: "action_start_assignment");
             }
 
 			return true;
@@ -347,7 +346,7 @@ namespace talraRel
     /// <summary>
     /// Disabled variant that shows expiry styling but never starts a visit.
     /// </summary>
-    public class ActionStartAssignmentDisabled : DisabledAssignmentAction
+    public abstract class ActionStartAssignmentDisabled : DisabledAssignmentAction
     {
         public override Color InfoTextColor (AssignmentModel assignment)
         {

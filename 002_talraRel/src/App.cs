@@ -14,7 +14,6 @@ using PCLStorage;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
-using talraRel.lib;
 
 namespace talraRel
 {
@@ -406,7 +405,7 @@ namespace talraRel
                                     // others get just the exit event.
                                     if (active_survey.is_hourly && active_survey.hourly_timer_enabled)
                                     {
-                                        await active_survey.AddTimerEvent(TimerValidationEventReason.geofence_exited);
+                                        await active_survey.AddTimerEvent(TimerValidationEventReason.geofence_exited, false);
                                         // send a push if we stop the timer
                                         var userInfo = new Dictionary<string, string> { { "type", "OpenResponse" }, { "ResponseId", active_survey._id } };
                                         App.DeviceInfo?.ShowNotification($"Timer for your assignment {active_survey.title} is stopped due to location changes.", userInfo);
@@ -814,13 +813,13 @@ namespace talraRel
         }
 
         /// <summary>
-        /// winPhone is ignored; every non-Android platform gets the iOS value.
+        /// uwp is ignored; every non-Android platform gets the iOS value.
         /// </summary>
-        public static T OnPlatform<T>(T iOS, T android, T winPhone)
+        public static T OnPlatform<T>(T ios, T android, T uwp)
         {
             if (!IsAndroid)
             {
-                return iOS;
+                return ios;
             }
             return android;
         }

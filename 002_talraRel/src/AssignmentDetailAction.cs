@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using NGraphics;
+using Color = Xamarin.Forms.Color;
 
 using Xamarin.Forms;
 
@@ -134,7 +135,7 @@ namespace talraRel
 
             // The save runs whether or not the request succeeded, after ProcessAssignmentStatus
             // has applied the result to the assignment.
-            await App.Surveys.Save(reason: "action_claim");
+            await App.Surveys.Save(task_identifier: "action_claim");
             if (result.is_success && Helpers.Settings.ShowSameStoreNoticeAtClaimTime && SurveyListModel.NearbyJobsAvailable(assignment.ToPlaceModel()) == true)
             {
                 bool showProjects = await page.DisplayAlert(this.action, "There are a few other visits you can do in the area.", "Show", "No Thanks");
@@ -148,7 +149,7 @@ namespace talraRel
 
                 if (showProjects)
                 {
-                    await page.Navigation.PushAsync(new PlaceDetailPage(assignment.ToPlaceModel(), navigateToRelatedProject: true));
+                    await page.Navigation.PushAsync(new PlaceDetailPage(assignment.ToPlaceModel(), include_nearby_stores: true));
                 }
             }
             // Returns true once a request was sent, even if it failed. The outcome is reported

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using talraRel.Helpers;
-using iSurvey.Model;
-using iSurvey.UI;
+using static talraRel.Model;
 using Plugin.Toasts;
 using Survey.Helper;
 using Xamarin.Forms;
@@ -158,7 +157,7 @@ namespace talraRel
                     }
                     catch (Exception e)
                     {
-                        TrackingHelper.TrackHandledException(e);
+                        TrackingHelper.TrackHandledException(e, TrackingHelper.ExceptionSeverity.WARNING);
                     }
                     return;
                 })

@@ -138,7 +138,7 @@ namespace talraRel
 		/// Inverse of ExtractMediaUrls: collects src values that already point to local copies.
 		/// Uses the document passed in rather than the shared one.
 		/// </summary>
-		public static List<string> ExtractSavedMediaPaths(string htmlText, HtmlDocument doc)
+		public static List<string> ExtractSavedMediaPaths(this string htmlText, HtmlDocument doc)
 		{
 			htmlText = UI.FormatAsHtml(htmlText, false);
 			doc.LoadHtml(htmlText);
@@ -216,7 +216,7 @@ namespace talraRel
 
                 // IsValid here is true when an error message was set, i.e. one of the parts was
                 // empty.
-                if (IsValid(idErrorMsg))
+                if (Utilities.IsValid(idErrorMsg))
                 {
                     TrackingHelper.TrackHandledException(new FormatException(idErrorMsg),
                         new Dictionary<string, string>

@@ -6,7 +6,7 @@ using Survey.Helper;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using talraRel.Helpers;
-using Model = talraRel.Helpers.Model;
+using Model = talraRel.Model;
 
 namespace talraRel
 {
@@ -628,7 +628,7 @@ namespace talraRel
 				if (App.Position != null && App.Position.Latitude != 0.0 && App.Position.Longitude != 0.0) {
 					map.MoveToRegion (MapSpan.FromCenterAndRadius (App.Position.ToMapsPosition (), Xamarin.Forms.Maps.Distance.FromMeters (DEFAULT_DISTANCE_METERS)));
 				} else {
-					map.MoveToRegion (MapSpan.FromCenterAndRadius (new Position (39.8282, -98.5795), Xamarin.Forms.Maps.Distance.FromMiles(1000)));
+					map.MoveToRegion (MapSpan.FromCenterAndRadius (new Xamarin.Forms.Maps.Position (39.8282, -98.5795), Xamarin.Forms.Maps.Distance.FromMiles(1000)));
 				}
 				firstRedraw = false;
 				return;
@@ -957,7 +957,7 @@ namespace talraRel
 			// Each group keeps the PlaceModel of its highest-ranked entry and merges every entry's
 			// statuses, so Item2[0] drives the pin type and colour. Changing this ranking changes
 			// which pin a place shows.
-			var pins = places.ForEach (place => new Tuple<PlaceModel, List<MapPlaceStatus>>(place, place.MapStatuses)).OrderByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.OFFERED).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.EXPIRING).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.STARTED).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.ASSIGNED).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.CLAIMING).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.AVAILABLE).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.REQUESTED).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.FINISHED).GroupBy (x => x.Item1._id).Select (x => new Tuple<PlaceModel, List<MapPlaceStatus>>(x.FirstOrDefault ()?.Item1, x.SelectMany (y => y.Item2).ToList ())).ToList ();
+			var pins = Utilities.ForEach (places, place => new Tuple<PlaceModel, List<MapPlaceStatus>>(place, place.MapStatuses)).OrderByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.OFFERED).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.EXPIRING).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.STARTED).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.ASSIGNED).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.CLAIMING).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.AVAILABLE).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.REQUESTED).ThenByDescending (x => x.Item2.FirstOrDefault () == MapPlaceStatus.FINISHED).GroupBy (x => x.Item1._id).Select (x => new Tuple<PlaceModel, List<MapPlaceStatus>>(x.FirstOrDefault ()?.Item1, x.SelectMany (y => y.Item2).ToList ())).ToList ();
 			return pins;
 		}
 
@@ -1013,7 +1013,7 @@ namespace talraRel
 				if (refresh) {
 					isRefreshing = true;
 					UpdateSearch ();
-					await API.RefreshSurveys (userInitiatedRefresh: true);
+					await API.RefreshSurveys (force: true);
 					isRefreshing = false;
 				}
 				surveys = App.Surveys;
@@ -1052,7 +1052,7 @@ namespace talraRel
 			UpdateSearch ();
 		}
 
-		double GetRecommendedDistanceMeters(Position center, List<PlaceModel> visiblePlaces)
+		double GetRecommendedDistanceMeters(Xamarin.Forms.Maps.Position center, List<PlaceModel> visiblePlaces)
 		{
 			if (!visiblePlaces.HasItems ())
 				return DEFAULT_DISTANCE_METERS;

@@ -237,7 +237,7 @@ namespace talraRel
 
                 recentUploadContainer.Children.Add(historyCell.View);
 
-                historyCell.BindingContext = new HistoryDetailContext(upload, hasPrefix: true);
+                historyCell.BindingContext = new HistoryDetailContext(upload, true);
             }
 
             recentUploadContainer.IsVisible = true;
@@ -296,7 +296,7 @@ namespace talraRel
                 Content.Opacity = 0.5;
             }
 
-            var success = await App.Api.RestoreResponse(visit.result_id, offerToDeleteOriginal: false, page: this, context: "History Page", silent: true);
+            var success = await App.Api.RestoreResponse(visit.result_id, false, page: this, place_click_reference: "History Page");
 
             TrackingHelper.TrackEvent("HistoryPage", "Restore", "Response", new Dictionary<string, string>
             {

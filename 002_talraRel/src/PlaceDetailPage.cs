@@ -7,9 +7,8 @@ using Xamarin.Forms;
 using Plugin.Toasts;
 using Survey.Helper;
 using Survey.TransitionLogic;
-using GoogleModels;
+using static talraRel.GoogleModels;
 using Plugin.Connectivity;
-using SurveyAPIExtensions;
 using Newtonsoft.Json;
 using PCLStorage;
 using HtmlAgilityPack;
@@ -79,7 +78,7 @@ namespace talraRel
                     if(survey.update_available && await App.Api.IsConnected())
                     {
                         UI.NotBusy(this);
-                        var response = await this.DisplayAlert("Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue Anyways", showErrorMessage: true, insertCrumb: true, crumbMessage: "Please update this project before starting a new store. survey id: " + survey?._id);
+                        var response = await this.DisplayAlert("Project Update Available", "Please update this project before starting a new store.", "Update Now", "Continue Anyways", true, true, "Please update this project before starting a new store. survey id: " + survey?._id);
                         
                         if (response)
                         {
@@ -108,7 +107,7 @@ namespace talraRel
                     else UI.NotBusy(this);
                 }
 
-                if (await PlaceClickUtilities.ShowActionSheet(this, survey, tappedPlace, "Place Detail Page", showCancel: false, is_parent: surveyPlace.survey_place.is_parent))
+                if (await PlaceClickUtilities.ShowActionSheet(this, survey, tappedPlace, "Place Detail Page", false, surveyPlace.survey_place.is_parent))
                     await SetListView();
 
                 listView.IsEnabled = true;
@@ -237,7 +236,7 @@ namespace talraRel
             listView.IsEnabled = false;
 
             bool is_parent = placeContext?.survey_place != null && placeContext.survey_place.is_parent;
-            if (await PlaceClickUtilities.ShowActionSheet(this, survey, place, "Survey Page", showCancel: false, is_parent: is_parent))
+            if (await PlaceClickUtilities.ShowActionSheet(this, survey, place, "Survey Page", false, is_parent))
                 await SetListView();
 
             listView.IsEnabled = true;
@@ -504,7 +503,7 @@ namespace talraRel
             header.Children.Add(photo);
             header.Children.Add(shadow);
 
-            CustomDivider divider = new CustomDivider("SELECT A PROJECT BELOW", upper: true);
+            CustomDivider divider = new CustomDivider("SELECT A PROJECT BELOW");
 
             StackLayout detailLayout = new StackLayout { Padding = new Thickness(0, 0, 0, 0), Spacing = 0 };
 
@@ -611,7 +610,7 @@ namespace talraRel
                     // The tap is ignored while the link is hidden, so no empty description page is
                     // pushed.
                     if (readMoreLayout.IsVisible)
-                        await Navigation.PushModalAsync(new NavigationPage(new DescriptionPage(place, isPlaceOnly: true))
+                        await Navigation.PushModalAsync(new NavigationPage(new DescriptionPage(place))
                         {
                             BarTextColor = UI.White,
                             BarBackgroundColor = UI.Highlight,

@@ -97,11 +97,11 @@ namespace talraRel
 			imageHelper.SetChooseImageCallback(this);
 			profileSteps = new List<talraRel.Standard.Pages.User.ProfileStep>
 			{
-				new talraRel.Standard.Pages.User.AccountInfoStep(readOnly: true),
-				new talraRel.Standard.Pages.User.SchedulingStep(readOnly: true),
-				new talraRel.Standard.Pages.User.PreferencesStep(readOnly: true),
-				new talraRel.Standard.Pages.User.NotificationOptionsStep(readOnly: true),
-				new talraRel.Standard.Pages.User.ShippingInfoStep(readOnly: true),
+				new talraRel.Standard.Pages.User.AccountInfoStep(isProfile: true),
+				new talraRel.Standard.Pages.User.SchedulingStep(isProfile: true),
+				new talraRel.Standard.Pages.User.PreferencesStep(isProfile: true),
+				new talraRel.Standard.Pages.User.NotificationOptionsStep(isProfile: true),
+				new talraRel.Standard.Pages.User.ShippingInfoStep(isProfile: true),
 			};
 			this.openProfileStepType = openProfileStepType;
 
@@ -112,7 +112,7 @@ namespace talraRel
 				Padding = 10d
 			};
 
-			merchInfoDivider = new CustomDivider("MERCHANDISER INFO", open: true, openable: true)
+			merchInfoDivider = new CustomDivider("MERCHANDISER INFO", collapsable: true)
 			{
 				IsVisible = false,
 			};
@@ -171,7 +171,7 @@ namespace talraRel
 				merchInfoContainer.IsVisible = toggle == true;
 			};
 
-			probationInfoDivider = new CustomDivider("YOU'RE ON PROBATION", open: true, openable: true)
+			probationInfoDivider = new CustomDivider("YOU'RE ON PROBATION", collapsable: true)
 			{
 				IsVisible = false,
 			};
@@ -190,7 +190,7 @@ namespace talraRel
 				probationInfoContainer.IsVisible = toggle == true;
 			};
 
-			ratingInfoDivider = new CustomDivider("RATINGS", open: true, openable: true)
+			ratingInfoDivider = new CustomDivider("RATINGS", collapsable: true)
 			{
 				IsVisible = false,
 			};
@@ -245,7 +245,7 @@ namespace talraRel
 				ratingInfoContainer.IsVisible = toggle == true;
 			};
 
-			emailDivider = new CustomDivider("EMAIL", open: true, openable: true);
+			emailDivider = new CustomDivider("EMAIL", collapsable: true);
 
 			btnUpdateEmail = new CustomButton
 			{
@@ -316,7 +316,7 @@ namespace talraRel
 				emailContainer.IsVisible = toggle == true;
 			};
 
-			licenseDivider = new CustomDivider("LICENSE/ID", open: true, openable: true)
+			licenseDivider = new CustomDivider("LICENSE/ID", collapsable: true)
 			{
 				IsVisible = false,
 			};
@@ -330,7 +330,7 @@ namespace talraRel
 					btnUpdateLicense.IsEnabled = false;
 					try
 					{
-						await Navigation.PushAsync(new BarcodeCapturePage(this), App.ShouldAnimate);
+						await Navigation.PushAsync(new BarcodeCapturePage(this, null), App.ShouldAnimate);
 					}
 					catch (Exception)
 					{
@@ -405,7 +405,7 @@ namespace talraRel
 				licenseContainer.IsVisible = toggle == true;
 			};
 
-			CustomDivider basicHeader = new CustomDivider("PROFILE INFO", open: true, openable: true);
+			CustomDivider basicHeader = new CustomDivider("PROFILE INFO", collapsable: true);
 
 			CustomLabel bprofilelabel = new CustomLabel(UI.Styles.LabelProfileSubtitle)
 			{
@@ -751,7 +751,7 @@ namespace talraRel
 
 				dt.GestureRecognizers.Add(new TapGestureRecognizer
 				{
-					Command = new Xamarin.Forms.Command(async delegate
+					Command = new Xamarin.Forms.Command(async delegate ()
 					{
 						if (!isEnabledUi)
 						{
@@ -766,7 +766,7 @@ namespace talraRel
 				basicContainer.Children.Add(dt);
 			}
 
-			var additionalHeader = new CustomDivider("ADDITIONAL PROFILE INFO", open: true, openable: true);
+			var additionalHeader = new CustomDivider("ADDITIONAL PROFILE INFO", collapsable: true);
 
 			var proHint = new CustomLabel(UI.Styles.LabelProfileSubtitle)
 			{
@@ -1150,7 +1150,7 @@ namespace talraRel
 					FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Button))
 				};
 
-				invite.Command = new Xamarin.Forms.Command(delegate
+				invite.Command = new Xamarin.Forms.Command(delegate ()
 				{
 					TrackingHelper.TrackEvent("ProfilePage", "Share", "Referral");
 					ReferralPage.ShareReferral(App.User);
@@ -1489,7 +1489,7 @@ namespace talraRel
 
 		private class RatingView : StackLayout
 		{
-			public RatingDisplay rating = new RatingDisplay(0, miniStar: true);
+			public RatingDisplay rating = new RatingDisplay(0);
 			public CustomLabel label = new CustomLabel(UI.Styles.LabelCondensedLarge)
 			{
 				HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -1626,7 +1626,7 @@ namespace talraRel
 				{
 					missingFields.Add("State");
 				}
-				await DisplayAlert("Sorry", $"Please enter your all your information and try again. Missing fields:\n{missingFields.Stringify(delimit: "\n")}", "OK");
+				await DisplayAlert("Sorry", $"Please enter your all your information and try again. Missing fields:\n{missingFields.Stringify(seperator: "\n")}", "OK");
 				return;
 			}
 			else if (!string.IsNullOrEmpty(password) && (password.Length < 7))
@@ -1657,7 +1657,7 @@ namespace talraRel
 			}
 			else if (country == "CA" && Utilities.IsValidCanadianZip(zip).Count > 0)
 			{
-				await DisplayAlert("Invalid Zip Code", "\"" + zip + "\" was not in the correct format for a valid Canadian zip code and it looks like it contains one or more common mistakes:\n\n-" + Utilities.IsValidCanadianZip(zip).Stringify(delimit: "\n-") + "\n\nPlease correct the zip code and try again", "Ok");
+				await DisplayAlert("Invalid Zip Code", "\"" + zip + "\" was not in the correct format for a valid Canadian zip code and it looks like it contains one or more common mistakes:\n\n-" + Utilities.IsValidCanadianZip(zip).Stringify(seperator: "\n-") + "\n\nPlease correct the zip code and try again", "Ok");
 				return;
 			}
 			else if (!string.IsNullOrEmpty(paypal_email))
@@ -1665,7 +1665,7 @@ namespace talraRel
 				var cliches = Utilities.StupidCheck(paypal_email);
 				if (cliches.HasItems())
 				{
-					var response = await DisplayAlert("Are you sure?", "The PayPal Email you have entered: \"" + paypal_email + "\" contains one or more common mistakes:\n\n-" + cliches.Stringify(delimit: "\n-") + "\n\nAre you sure you entered it correctly?", "Yes, Continue", "No, Cancel");
+					var response = await DisplayAlert("Are you sure?", "The PayPal Email you have entered: \"" + paypal_email + "\" contains one or more common mistakes:\n\n-" + cliches.Stringify(seperator: "\n-") + "\n\nAre you sure you entered it correctly?", "Yes, Continue", "No, Cancel");
 					if (!response)
 					{
 						return;

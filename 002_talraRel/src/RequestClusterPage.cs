@@ -172,7 +172,7 @@ namespace talraRel
                     IsBanner = true,
                     IsVisible = true,
                     Style = App.IsAndroid ? UI.Styles.ButtonDefaultSmall : UI.Styles.ButtonDefault,
-                    Command = new Xamarin.Forms.Command(async delegate
+                    Command = new Xamarin.Forms.Command(async delegate ()
                     {
                         // The removal is confirmed first because it discards the whole offer, not
                         // a single visit.
@@ -217,7 +217,7 @@ namespace talraRel
                     IsEnabled = false,
                     IsBanner = true,
                     Style = App.IsAndroid ? UI.Styles.ButtonDefaultSmall : UI.Styles.ButtonDefault,
-                    Command = new Xamarin.Forms.Command(async delegate
+                    Command = new Xamarin.Forms.Command(async delegate ()
                     {
                         string header = is_claim_cluster ? "Claim Route?" : "Request Route?";
                         string action = is_claim_cluster ? "claim" : "request";
@@ -336,7 +336,7 @@ namespace talraRel
                     emptyLabel.Text = $"This request offer expired on {offerBatch.ExpirationDateString}";
                 }
 
-                else if (offerBatch?.message_type == AssignmentOfferBatchModel.MessageType.Error)
+                else if (offerBatch?.message_type == AssignmentOfferBatchModel.MessageType.error)
                 {
                     emptyLabel.Text = offerBatch.message;
                 }

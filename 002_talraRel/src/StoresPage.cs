@@ -12,7 +12,7 @@ namespace talraRel
     /// </summary>
     public class StoresPage : TabPage
     {
-        public CustomListView listView = new CustomListView(typeof(StoreCell), isGrouped: false, hasUnevenRows: false) { VerticalOptions = LayoutOptions.FillAndExpand, DisableLongClick = true };
+        public CustomListView listView = new CustomListView(typeof(StoreCell), false) { HasUnevenRows = false, VerticalOptions = LayoutOptions.FillAndExpand, DisableLongClick = true };
         private EmptyHeaderView empty = new EmptyHeaderView() { Title = "NO STORES AVAILABLE", Description = "If you should have stores available, please make sure you have a good signal and tap the refresh icon.", IsVisible = false };
         private IList<StoreCell> storeCells = new List<StoreCell>();
         private TimeTrackingHelper trackingHelper = new TimeTrackingHelper();
@@ -32,7 +32,7 @@ namespace talraRel
             ToolbarItem map = new ToolbarItem("Map", "globe_toolbar.png", () => { }, ToolbarItemOrder.Default);
             map.Command = new CustomCommand(async () =>
             {
-                await Navigation.PushModalAsync(new NavigationPage(new MapPage(surveyFilter: null, isHome: true, homeTab: HomePage.HomeTab.PROJECTS))
+                await Navigation.PushModalAsync(new NavigationPage(new MapPage(null, true, HomePage.HomeTab.PROJECTS))
                 {
                     BarTextColor = UI.White,
                     BarBackgroundColor = UI.Highlight,
@@ -138,7 +138,7 @@ namespace talraRel
         {
             // Includes places that are not available but leaves out fit places; the sequence is
             // lazy and is evaluated again whenever the list enumerates it.
-            var Places = App.Surveys.GetCombinedPlaces(availableOnly: false, includeFitPlaces: false);
+            var Places = App.Surveys.GetCombinedPlaces();
             return Places.Select(x => new StoreContext() { place = x });
         }
 

@@ -171,6 +171,9 @@ namespace talraRel
 		public bool is_onetime_places { get; set; }
 		public bool is_recurring { get; set; }
 		public bool is_geo_notify { get; set; }
+		public DateTime geo_last_notify_time { get; set; }
+		public List<string> geo_notify_times { get; set; } = new List<string>();
+		public int geo_notify_count { get; set; }
 		public bool is_nearby_required { get; set; }
 		public bool is_learning_center { get; set; }
 		public bool is_read { get; set; }
@@ -2160,8 +2163,8 @@ namespace talraRel
 			List<FileSummary> result = new List<FileSummary>();
 			switch(rule)
 			{
-				case S3Utilities.MediaUploadRule.MEDIA:
-					// MEDIA returns files that are not yet uploaded. THUMBNAILS returns thumbnail
+				case S3Utilities.MediaUploadRule.ALL:
+					// ALL returns files that are not yet uploaded. THUMBNAILS returns thumbnail
 					// files only for media that is not uploaded and whose thumbnail is not
 					// uploaded either.
 					result = current_media_files.AsNotNull().Where((FileSummary x) => !x.is_uploaded).ToList();

@@ -70,7 +70,7 @@ namespace talraRel
 			listView = new CustomListView(null);
 			progress = new ProgressBar();
 			uploadButton = new CustomButton() { IsBanner = true };
-            divider = new CustomDivider("AVAILABLE UPLOADS", shortText: true);
+            divider = new CustomDivider("AVAILABLE UPLOADS");
 
             recentUploadViews = new Dictionary<SurveyModel, View>();
 
@@ -235,7 +235,7 @@ namespace talraRel
                 uploadCell.projectDisplay.uploadSizeLabel.SetBinding(Label.TextProperty, "upload_size_text");
                 uploadCell.projectDisplay.uploadSizeLabel.SetBinding(Label.TextColorProperty, "upload_size_color");
                 uploadCell.projectDisplay.revisionMessageLabel.SetBinding(Label.TextProperty, "revision_message");
-                uploadCell.projectDisplay.revisionMessageLabel.SetBinding(IsVisibleProperty, "revision_message", converter: new VisibilityConverter());
+                uploadCell.projectDisplay.revisionMessageLabel.SetBinding(IsVisibleProperty, "revision_message", converter: new talraRel.VisibilityConverter());
 
 				#region Toggled Handler
 				// Turning a toggle on checks for required questions that are still unanswered. The
@@ -502,12 +502,12 @@ namespace talraRel
 
                 using (new TimeTrackingHelper((ms) => {
                     App.GAHelper?.TrackTiming("UploadPage", ms, "Upload");
-                }, name: "UploadPage.Upload"))
+                }, trackedName: "UploadPage.Upload"))
                 {
                     // Only responses whose toggle is on and that are still waiting for upload are
                     // sent. Progress and the final result come back through the listeners
                     // registered in enableUploadListeners.
-                    await S3Utilities.UploadResponses(responsesToUpload, S3Utilities.MediaUploadRule.ALL, false, full_upload: false, continue_upload: false, upload_method: S3Utilities.UploadMethod.upload_page);
+                    await S3Utilities.UploadResponses(responsesToUpload, S3Utilities.MediaUploadRule.ALL, false, uploadMethod: S3Utilities.UploadMethod.upload_page);
                 }
             }
             else

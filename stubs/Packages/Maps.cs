@@ -17,6 +17,11 @@ namespace Xamarin.Forms.Maps
 
 		public double Latitude { get; }
 		public double Longitude { get; }
+
+		public override bool Equals(object obj) => obj is Position other && other.Latitude == Latitude && other.Longitude == Longitude;
+		public override int GetHashCode() => HashCode.Combine(Latitude, Longitude);
+		public static bool operator ==(Position left, Position right) => left.Equals(right);
+		public static bool operator !=(Position left, Position right) => !left.Equals(right);
 	}
 
 	public struct Distance

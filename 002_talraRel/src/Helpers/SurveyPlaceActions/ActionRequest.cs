@@ -200,7 +200,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
             // Skipped when the shipping prompt already returned a status.
             if (status == null)
             {
-                status = await App.Api.Request(surveyPlace.survey, surveyPlace.place, deadline_span, origin, slot: slot);
+                status = await App.Api.Request(surveyPlace.survey, surveyPlace.place, deadline_span, origin, assignment_slot: slot);
             }
             if (status != null)
             {
@@ -277,7 +277,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
 
             // Persists the survey state, including the shipping-alert list, after every completed
             // request.
-            await App.Surveys?.Save(origin: "action_request");
+            await App.Surveys?.Save(task_identifier: "action_request");
 
             return true;
         }
