@@ -2566,7 +2566,7 @@ namespace talraRel
         //Google API
         public class GoogleApi
         {
-            private String apiBaseUrl = "https://maps.googleapis.com/maps/api/";
+            private String apiBaseUrl = Helpers.Settings.GoogleApiBaseUrl;
 
             /// <summary>
             /// destinations is modified in place. The first item is removed when it serves as the

@@ -433,6 +433,8 @@ namespace talraRel
             CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-US") { };
             CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("en-US") { };
 
+            // The API target chosen on the debug page persists and applies from the next start.
+            DebugPage.ApplyTarget(Helpers.Settings.APITarget, Helpers.Settings.APICustomTarget);
             if (Api == null) { Api = new API(); }
 
             if (User == null)

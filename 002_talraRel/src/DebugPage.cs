@@ -463,29 +463,13 @@ namespace talraRel
         {
             // First() throws if nothing is selected, so one target choice must always be selected.
             var target = apiTargetQuestion.choices.First(x => x.selected);
-            var targetValue = target.value;
-
-            switch (targetValue)
-            {
-                case "Staging":
-                    API.ROOT_URL = "https://api-staging.example/api/";
-                    break;
-
-                case "Production":
-                    API.ROOT_URL = "https://api.example/api/";
-                    break;
-
-                case "Custom":
-                    // The custom URL is used verbatim. Nothing checks it or appends a trailing
-                    // "/api/".
-                    API.ROOT_URL = target.optional_value;
-                    break;
-            }
+            ApplyTarget(target.value, target.optional_value);
 
             var httpTarget = httpQuestion.choices.First(x => x.selected).value;
             switch (httpTarget)
             {
                 case "simple":
+                    Helpers.Settings.UseSimpleHttp = true;
                     break;
 
                 case "modern":
@@ -501,6 +485,30 @@ namespace talraRel
             // The returned task is not awaited, so SET continues without waiting for the toast to
             // close.
             ShowApiTargetToast();
+        }
+
+        /// <summary>
+        /// Sets API.ROOT_URL for a target as the debug page names it; App applies the persisted
+        /// target at start the same way.
+        /// </summary>
+        public static void ApplyTarget(string targetValue, string customTarget)
+        {
+            switch (targetValue)
+            {
+                case "Staging":
+                    API.ROOT_URL = "https://api-staging.example/api/";
+                    break;
+
+                case "Production":
+                    API.ROOT_URL = "https://api.example/api/";
+                    break;
+
+                case "Custom":
+                    // The custom URL is used verbatim. Nothing checks it or appends a trailing
+                    // "/api/".
+                    API.ROOT_URL = customTarget;
+                    break;
+            }
         }
 
         /// <summary>

@@ -115,6 +115,7 @@ namespace talraRel.Helpers
 
 		const string APITargetKey = "api_target_key";
 		const string APICustomTargetKey = "api_custom_target_key";
+		const string GoogleApiBaseUrlKey = "google_api_base_url_key";
 
 		const string LastVersionMessageShownKey = "last_version_message_shown_key";
 		const string FirstLoggedInVersionKey = "first_logged_in_version_key";
@@ -567,6 +568,18 @@ namespace talraRel.Helpers
 			set
 			{
 				AppSettings.AddOrUpdateValue(APICustomTargetKey, value);
+			}
+		}
+
+		public static string GoogleApiBaseUrl
+		{
+			get
+			{
+				return AppSettings.GetValueOrDefault(GoogleApiBaseUrlKey, "https://maps.googleapis.com/maps/api/");
+			}
+			set
+			{
+				AppSettings.AddOrUpdateValue(GoogleApiBaseUrlKey, value);
 			}
 		}
 
