@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Survey.Helper;
 using Xunit;
 
 namespace talraRel.Tests
 {
+    // Inside the namespace, so Survey.Helper's extensions come before talraRel.Utilities' of the same name.
+    using Survey.Helper;
+
     public class SurveyHelperTests
     {
         class Place : ITimeZoneZip { public string zip { get; set; } }
