@@ -14,8 +14,7 @@ using Android.Database;
 using Android.Runtime;
 using Android.Gms.Maps;
 
-using static talraRel.Android.ExtendedMap;
-using Toasts.Forms.Plugin.Abstractions;
+using static talraRel.ExtendedMap;
 using Android.Graphics;
 using Android.App;
 

@@ -212,7 +212,7 @@ namespace talraRel.Android
 
             AlarmManager manager = (AlarmManager)context.GetSystemService(Context.AlarmService);
 
-            Calendar timeToStart = Calendar.Instance;
+            Java.Util.Calendar timeToStart = Java.Util.Calendar.Instance;
             timeToStart.TimeInMillis += BACKGROUND_FETCH_INTERVAL;
 
             manager.Cancel(pendingIntent);

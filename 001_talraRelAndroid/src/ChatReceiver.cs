@@ -8,7 +8,6 @@ using Java.Lang;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using System.Collections.Generic;
-using Android.Gms.Tasks;
 using Android.Text;
 
 namespace talraRel.Android

@@ -7,7 +7,7 @@ using talraRel.Android;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-[assembly: ExportRenderer(typeof(CustomEditor), typeof(ExtendedEditorRenderer_Android))]
+[assembly: ExportRenderer(typeof(talraRel.CustomEditor), typeof(ExtendedEditorRenderer_Android))]
 namespace talraRel.Android
 {
     /// <summary>

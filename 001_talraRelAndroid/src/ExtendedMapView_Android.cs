@@ -17,7 +17,6 @@ using Android.Gms.Location;
 using PCLStorage;
 using Android.OS;
 using System.ComponentModel;
-using iSurveyWCF;
 using System.IO;
 using MapSpan = Xamarin.Forms.Maps.MapSpan;
 using Survey.Helper;

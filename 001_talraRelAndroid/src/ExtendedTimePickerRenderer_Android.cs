@@ -1,5 +1,4 @@
 using Android.App;
-using iSurveyWCF;
 using System;
 using System.Text.RegularExpressions;
 using Xamarin.Forms;

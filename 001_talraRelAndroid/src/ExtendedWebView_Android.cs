@@ -169,7 +169,7 @@ namespace talraRel.Android
         /// <summary>
         /// This override only forwards the call to the base renderer.
         /// </summary>
-        public override bool RequestFocus(FocusSearchDirection direction, Rect previouslyFocusedRect)
+        public override bool RequestFocus(FocusSearchDirection direction, global::Android.Graphics.Rect previouslyFocusedRect)
         {
             return base.RequestFocus(direction, previouslyFocusedRect);                 
         }

@@ -1,5 +1,4 @@
 using System;
-using iSurveyWCF;
 using Android.Content;
 using Android.Graphics;
 using Xamarin.Forms;

@@ -11,7 +11,6 @@ using Android.Runtime;
 using Android.Support.V4.Content;
 using talraRel.Android.MultiImage;
 using Java.IO;
-using Tracking;
 using Environment = Android.OS.Environment;
 
 namespace talraRel.Android

@@ -15,7 +15,7 @@ using Android.Runtime;
 namespace talraRel.Android
 {
     [Activity(Label = "LogTestActivity", Name = "com.survey.android.LogTestActivity")]
-    public class LogTestActivity : Activity
+    public class LogTestActivity : global::Android.App.Activity
     {
 
         protected override void OnCreate(Bundle savedInstanceState)
@@ -28,7 +28,7 @@ namespace talraRel.Android
 
             var baseBitmap = Bitmap.CreateBitmap(Convert.ToInt16(500.0), Convert.ToInt16(1000.0), Bitmap.Config.Argb8888);
 
-            var baseLayout = new LinearLayout(this) { Orientation = Orientation.Vertical, LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.MatchParent) };
+            var baseLayout = new LinearLayout(this) { Orientation = global::Android.Widget.Orientation.Vertical, LayoutParameters = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.MatchParent) };
             var imageView = new ImageView(this);
 
             imageView.SetImageBitmap(baseBitmap);

@@ -25,7 +25,6 @@ using Com.Viewpagerindicator;
 using Java.Text;
 using Java.Util;
 using talraRel.Droid;
-using talraRel.shared;
 using talraRel.Android.MultiImage;
 using Xamarin;
 using Xamarin.Forms;
@@ -33,7 +32,6 @@ using Xamarin.Forms.Maps;
 using Xamarin.Forms.Platform.Android;
 using AD = global::Android;
 using talraRel.Controls;
-using talraRel.Droid.CustomElements;
 using Newtonsoft.Json;
 using Survey.Helper;
 using Android.Gms.Common;
@@ -776,7 +774,7 @@ namespace talraRel.Android
 				App.Geo.StartListening(App.GEOLOCATION_INTERVAL_MS, App.GEOLOCATION_INTERVAL_METERS);
 			}
 
-			LocationService.Schedule(this, googleApiClient);
+			talraRel.Android.LocationService.Schedule(this, googleApiClient);
 		}
 
 		public void OnConnectionSuspended(int cause)
@@ -830,7 +828,7 @@ namespace talraRel.Android
 			// still keeps the capture state.
 			SaveRestoreState();
 			DailyService.Schedule(this);
-			LocationService.Schedule(this, googleApiClient);
+			talraRel.Android.LocationService.Schedule(this, googleApiClient);
 		}
 
 		// The background upload alarm is cancelled while the activity is visible. OnStop schedules

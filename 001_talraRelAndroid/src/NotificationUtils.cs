@@ -20,10 +20,7 @@ using System.ComponentModel;
 using Android.Content.Res;
 using Android.Views.InputMethods;
 using Xamarin.Forms;
-using Android.Support.V7.Widget;
 using Android.Locations;
-using Toasts.Forms.Plugin.Abstractions;
-using Android.Support.V4.Widget;
 using Android.Support.Design.Widget;
 
 using Android.Views.Animations;

@@ -22,7 +22,6 @@ using Android.Content.Res;
 using Android.Views.InputMethods;
 using Android.Graphics.Drawables;
 using Xamarin.Forms.Maps;
-using Android.Support.V4.App;
 
 namespace talraRel.Android
 {

@@ -6,7 +6,6 @@ using Android.OS;
 using Java.Util;
 using talraRel.Helpers;
 using Newtonsoft.Json;
-using Survey.TransitionLogic.Models;
 
 namespace talraRel.Android
 {

@@ -6,7 +6,6 @@ using Java.Util;
 using Android.Gms.Vision.Texts;
 using Android.Gms.Vision;
 using Android.Graphics;
-using talraRel.Abstraction;
 using Android.OS;
 using Android.Media;
 using Android.Provider;

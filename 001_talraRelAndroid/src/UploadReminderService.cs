@@ -7,7 +7,6 @@ using System.Collections.Generic;
 
 using Survey;
 
-using Toasts.Forms.Plugin.Abstractions;
 using Java.Util;
 
 namespace talraRel.Android

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using talraRel.Helpers;
 using Survey.Helper;
-using Survey.TransitionLogic.Models;
 
 namespace talraRel.Android
 {

@@ -14,7 +14,6 @@ using System.Linq;
 using Survey.Helper;
 using Android.Gms.Vision.Texts;
 using Android.Net;
-using Toasts.Forms.Plugin.Abstractions;
 using Toasts.Forms.Plugin.Droid;
 using Java.IO;
 using Java.Nio;

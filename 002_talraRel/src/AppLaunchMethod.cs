@@ -1,10 +1,10 @@
 namespace talraRel {
     /// <summary>
-    /// basic is the default in IGAHelper.SetLaunchMethod.
+    /// Normal is the default in IGAHelper.SetLaunchMethod.
     /// </summary>
     public enum AppLaunchMethod {
-        basic,
-        push_notification,
+        Normal,
+        Push,
         url_scheme,
     }
 }

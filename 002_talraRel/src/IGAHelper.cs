@@ -11,7 +11,7 @@ namespace talraRel {
         void TrackTiming (string category, long millis, string name, string label = null);
         void TrackTiming (string category, long millis, string name, string label, params CustomDimension[] extras);
         void IdentifyUser ();
-        void SetLaunchMethod(AppLaunchMethod method = AppLaunchMethod.basic);
+        void SetLaunchMethod(AppLaunchMethod method = AppLaunchMethod.Normal);
         /// <summary>
         /// Reads back the tracker value for one dimension type.
         /// </summary>

@@ -102,6 +102,24 @@ namespace Android.Widget
 		public Button(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 	}
 
+	// A box the user ticks: a tap toggles Checked before the click handlers run.
+	public class CheckBox : Button
+	{
+		public CheckBox(Context context) : base(context) { }
+
+		public bool Checked { get; set; }
+
+		public override bool PerformClick()
+		{
+			if (!Enabled) return false;
+			Checked = !Checked;
+			base.PerformClick();
+			return true;
+		}
+
+		public override string Describe() => (Checked ? "[x] " : "[ ] ") + base.Describe();
+	}
+
 	public class ImageView : View
 	{
 		public ImageView(Context context) : base(context) { }

@@ -13,7 +13,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using Survey.Helper;
-using talraRel.Android.Core;
 using talraRel.Controls;
 using Camera = Android.Hardware.Camera;
 using Exception = System.Exception;

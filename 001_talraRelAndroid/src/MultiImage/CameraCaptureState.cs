@@ -1,0 +1,10 @@
+namespace talraRel.Android.MultiImage
+{
+    /// <summary>
+    /// What CameraCaptureCallback reports of a capture.
+    /// </summary>
+    public enum CameraCaptureState
+    {
+        FAILED
+    }
+}
