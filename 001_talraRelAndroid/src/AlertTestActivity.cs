@@ -8,6 +8,7 @@ using Android.Content;
 using Android.Widget;
 using Android.Views;
 using System.IO;
+using Survey.Helper;
 
 namespace talraRel.Android
 {

@@ -47,7 +47,7 @@ namespace talraRel.Android
 
                 ShareHelper_Android share_helper = new ShareHelper_Android();
                 // Shares whatever the WebView is currently showing, so Bind must have run first.
-                await ExtendedWebView_Android.ShareWebView(webView, "survey_badge", title: "Merchandiser Credentials");
+                await ExtendedWebView_Android.ShareWebView(webView, "survey_badge", subject: "Merchandiser Credentials");
             });
         }
 

@@ -334,7 +334,7 @@ namespace talraRel.Android
                                         {
                                             imageHelper = imageHelper ?? new ImageHelper_Android();
                                             var exif = imageHelper.ResolveExif (pictureFile.AbsolutePath, true, false, false, true);
-                                            var fr = finalOri.FromFrameRotation();
+                                            var fr = ExifUtils.FromFrameRotation(finalOri);
 
                                             // The frame rotation is written as EXIF orientation,
                                             // because the saved JPEG pixels are not rotated.

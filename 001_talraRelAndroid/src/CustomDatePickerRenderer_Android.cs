@@ -1,6 +1,7 @@
 using Android.App;
 using Android.Views;
 using Android.Widget;
+using Android.Content.Res;
 using Java.Lang.Reflect;
 using Xamarin.Forms.Platform.Android;
 

@@ -54,7 +54,7 @@ namespace talraRel.Android
 							case CustomEntry.AutoFillType.Email:
 								Control?.SetAutofillHints(new string[] { global::Android.Views.View.AutofillHintEmailAddress });
 								break;
-							case CustomEntry.AutoFillType.Name:
+							case CustomEntry.AutoFillType.LastName:
 								Control?.SetAutofillHints(new string[] { global::Android.Views.View.AutofillHintName });
 								break;
 							// FirstName gets the same full-name hint as Name. AutoFill values not
@@ -62,10 +62,10 @@ namespace talraRel.Android
 							case CustomEntry.AutoFillType.FirstName:
 								Control?.SetAutofillHints(new string[] { global::Android.Views.View.AutofillHintName });
 								break;
-							case CustomEntry.AutoFillType.PhoneNumber:
+							case CustomEntry.AutoFillType.Phone:
 								Control?.SetAutofillHints(new string[] { global::Android.Views.View.AutofillHintPhone });
 								break;
-							case CustomEntry.AutoFillType.PostalCode:
+							case CustomEntry.AutoFillType.Zip:
 								Control?.SetAutofillHints(new string[] { global::Android.Views.View.AutofillHintPostalCode });
 								break;
 						}

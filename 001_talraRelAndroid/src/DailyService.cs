@@ -7,6 +7,7 @@ using Android.OS;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Java.Util;
+using Survey.Helper;
 
 namespace talraRel.Android
 {

@@ -36,9 +36,9 @@ namespace talraRel.Android
 
             // Waits for the sync to finish and stays local, so the Load below reads the row just
             // written.
-            await model.Save(waitForSync: true, saveToServer: false);
+            await model.Save(runAsync: false);
 
-            var firstResult = await Model.Load<SurveyListModel>(retryRecoverMode: false);
+            var firstResult = await Model.Load<SurveyListModel>(checkBackup: false);
         }
 
         protected override void OnDestroy()

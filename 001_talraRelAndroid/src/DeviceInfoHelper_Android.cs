@@ -206,16 +206,16 @@ namespace talraRel.Android
 
             switch (pageType)
             {
-                case SettingsPageType.Location:
+                case SettingsPageType.LOCATION:
                     context.StartActivity(new Intent(global::Android.Provider.Settings.ActionLocationSourceSettings));
                     break;
-                case SettingsPageType.Camera:
+                case SettingsPageType.PERMISSIONS:
                     var intent = new Intent(global::Android.Provider.Settings.ActionApplicationDetailsSettings);
                     var uri = global::Android.Net.Uri.FromParts("package", context.PackageName, null);
                     intent.SetData(uri);
                     context.StartActivity(intent);
                     break;
-                case SettingsPageType.Notifications:
+                case SettingsPageType.NOTIFICATIONS:
                     try
                     {
                         var i = new Intent();
@@ -255,15 +255,15 @@ namespace talraRel.Android
         {
             switch (type)
             {
-                case OSNotificationType.UpcomingAssignment:
+                case OSNotificationType.PAGE_APPEAR:
                     RestoreUtils.AddRestore((PageInfo)data);
                     break;
-                case OSNotificationType.StopUpcomingRestore:
+                case OSNotificationType.PAGE_DISAPPEAR:
                     RestoreUtils.UpdateRestore();
                     break;
                 // Copies the pending media state held in MainActivity's static fields into the
                 // caller's object, so a capture can be resumed after the activity is recreated.
-                case OSNotificationType.CameraOpenned:
+                case OSNotificationType.GET_PENDING_MEDIA:
                     var pending = (PendingMedia)data;
                     if (pending != null)
                     {
@@ -275,7 +275,7 @@ namespace talraRel.Android
                     break;
                 // Clears the pending paths so a later return from the camera does not reattach old
                 // media. The camera flag is left as it is.
-                case OSNotificationType.CameraReturned:
+                case OSNotificationType.CONSUME_PENDING_MEDIA:
                     MainActivity.PENDING_IMAGE_PATH = string.Empty;
                     MainActivity.PENDING_VIDEO_PATH = string.Empty;
                     MainActivity.PENDING_MEDIA_QUESTION = string.Empty;

@@ -60,7 +60,7 @@ namespace talraRel.Android
                         Control.SetMaxLines(100);
                         Control.SetHorizontallyScrolling(false);
                         break;
-                    case CustomEntry.ReturnKeyType.Default:
+                    case CustomEntry.ReturnKeyType.Return:
                         break;
                 }
                 if (view.Expands)

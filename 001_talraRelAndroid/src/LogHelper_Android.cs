@@ -167,7 +167,7 @@ namespace talraRel.Android
 
                     // The insert failure is reported together with the storage and database
                     // details gathered above.
-                    TrackingHelper.TrackHandledException(new System.Exception(), customProperties: info);
+                    TrackingHelper.TrackHandledException(new System.Exception(), extras: info);
                 }
             }
         }

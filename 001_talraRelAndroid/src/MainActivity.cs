@@ -653,7 +653,7 @@ namespace talraRel.Android
 				else if (type == DATA_OPEN_ASSIGNMENTS)
 				{
 					if (HomePage.INSTANCE != null) {
-						HomePage.INSTANCE.RequestTab(HomePage.HomeTab.Assignments);
+						HomePage.INSTANCE.RequestTab(HomePage.HomeTab.ASSIGNMENTS);
 					}
 				}
 				else if (type == DATA_OPEN_REFERRAL)
@@ -1542,7 +1542,7 @@ namespace talraRel.Android
 				return true;
 			} else if (action == "assignments") {
 				if (HomePage.INSTANCE != null) {
-					HomePage.INSTANCE.RequestTab(HomePage.HomeTab.Assignments);
+					HomePage.INSTANCE.RequestTab(HomePage.HomeTab.ASSIGNMENTS);
 				}
 				return true;
 			}

@@ -46,18 +46,32 @@ namespace talraRel.Android
 		public const string notificationChatGroup = "notificationChatGroup";
 		public const string notificationChatChannel = "isurvey_android_chat_channel";
 
+		public const int notificationSummaryCode = 54;
 		public const int notificationNoticeCode = 55;
 		public const int notificationResponseCode = 56;
 		public const int notificationAssignmentCode = 57;
 
 		public const string confirmationTitle = "Upcoming Assignment";
 
-		public static void Notify(Context context, string title, string desc = null, Intent intent = null, int notificationCode = notificationStandardCode, string groupIdentifier = null, string channelIdentifier = NotificationUtils.notificationDefaultChannel, bool allowReply = false, string shareText="")
+		public static void Notify(Context context, string title, string desc = null, Intent intent = null, int notificationId = notificationStandardCode, string groupName = null, string channelID = NotificationUtils.notificationDefaultChannel, bool allowReply = false, string share_text="", bool addSummaryNotification = false)
 		{
-			Notification notification = CreateNotification(context, title, desc, intent, notificationCode, groupIdentifier, channelIdentifier, allowReply, null, shareText);
+			Notification notification = CreateNotification(context, title, desc, intent, notificationId, groupName, channelID, allowReply, null, share_text);
 
 			NotificationManager notificationManager = context.GetSystemService(Context.NotificationService) as NotificationManager;
-			notificationManager.Notify(notificationCode, notification);
+			notificationManager.Notify(notificationId, notification);
+
+			// The summary heads the group, so the group's notifications stack under it.
+			if (addSummaryNotification && groupName != null && (int)global::Android.OS.Build.VERSION.SdkInt >= 24)
+			{
+				Notification summary = GetBuilder(context, channelID)
+					.SetContentTitle(title)
+					.SetSmallIcon(Resource.Drawable.ic_notify)
+					.SetGroup(groupName)
+					.SetGroupSummary(true)
+					.SetAutoCancel(true)
+					.Build();
+				notificationManager.Notify(notificationSummaryCode, summary);
+			}
 		}
 
 		public static Notification CreateNotification(Context context, string title, string desc = null, Intent intent = null, int notificationCode = notificationStandardCode, string groupIdentifier = null, string channelIdentifier = notificationDefaultChannel, bool allowReply=false, List<Notification.MessagingStyle.Message> previousMessages=null, string shareText = "", bool enableSound=true)

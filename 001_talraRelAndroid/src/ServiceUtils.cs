@@ -32,7 +32,7 @@ namespace talraRel.Android
                     new Intent(serviceContext, typeof(MainActivity)),
                     51,
                     null,
-                    NotificationUtils.DefaultChannelId); serviceContext.StartForeground(foregroundId, notification);
+                    NotificationUtils.notificationDefaultChannel); serviceContext.StartForeground(foregroundId, notification);
             }
 
             // The helpers are set up after going to the foreground so the foreground call is not

@@ -34,7 +34,7 @@ namespace talraRel.Android
 					return null;
 
 				var helper = new ImageHelper_Android();
-				var exif = helper.ResolveExif($"{fileDir}/{fileName}");
+				var exif = helper.ResolveExif($"{fileDir}/{fileName}", false);
 				var mBitmap = BitmapFactory.DecodeFile($"{fileDir}/{fileName}");
 				var orientation = exif.GetAttributeInt(ExifInterface.TagOrientation, (int)Orientation.Normal);
 				// Rotating by the EXIF orientation before detection keeps the boxes aligned with

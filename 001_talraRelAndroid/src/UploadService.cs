@@ -187,7 +187,7 @@ namespace talraRel.Android
                 {
                     Log.Write($"UploadService.OnHandleIntent()-> Background upload START");
 
-                    await S3Utilities.UploadResponses(filterResponses, S3Utilities.MediaUploadRule.Always, useThumbnails: false, takeSignature: false, uploadInbackground: true);
+                    await S3Utilities.UploadResponses(filterResponses, S3Utilities.MediaUploadRule.ALL, isInBackground: true);
 
                     Log.Write($"UploadService.OnHandleIntent()-> Background upload FINISH");
                 }
@@ -209,7 +209,7 @@ namespace talraRel.Android
                     {
                         Log.Write($"UploadService.OnHandleIntent()-> Background upload START stealth");
 
-                        await S3Utilities.UploadResponses(stealthResponses, S3Utilities.MediaUploadRule.Never, useThumbnails: true, takeSignature: false, uploadInbackground: true);
+                        await S3Utilities.UploadResponses(stealthResponses, S3Utilities.MediaUploadRule.THUMBNAILS, stealth: true, isInBackground: true);
 
                         Log.Write($"UploadService.OnHandleIntent()-> Background upload FINISH stealth");
                     }

@@ -30,7 +30,8 @@ namespace talraRel
     public enum StoredValueType
     {
         EMAIL,
-        PASSWORD
+        PASSWORD,
+        Googl_UserID
     }
 
     public interface IDeviceInfoHelper

@@ -20,7 +20,7 @@ namespace talraRel
 		private readonly double DEFAULT_DISTANCE_METERS = 24140.1;
 		private readonly double MAP_LOCAL_METERS = 16093.4;
 		private readonly double MAP_REFRESH_METERS = 48280.2;
-		public enum MapPlaceStatus { ASSIGNED, STARTED, FINISHED, AVAILABLE, EXPIRING, REQUESTED, OFFERED, CLAIMING, ROUTE1, ROUTE2, ROUTE3, AVAILABLE_HOURLY, ASSIGNED_HOURLY };
+		public enum MapPlaceStatus { ASSIGNED, STARTED, FINISHED, AVAILABLE, EXPIRING, REQUESTED, OFFERED, CLAIMING, ROUTE1, ROUTE2, ROUTE3, AVAILABLE_HOURLY, ASSIGNED_HOURLY, MapsDirectory, Accepted, Message, Coverage, Leader, Waypoint, LoadedCoverage, LoadedContact, LoadedObjective, PlaceOfBusiness, Destination };
 		public static class MapFilter
 		{
 			public const string AvailablePlaces = "Available";

@@ -10,5 +10,9 @@ namespace talraRel
         public ShareException(string message) : base(message)
         {
         }
+
+        public ShareException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
     }
 }

@@ -11,14 +11,14 @@ namespace talraRel
     public static class TrackingHelper
     {
 
-        public enum ExceptionSeverity { WARNING, ERROR, CRITICAL };
+        public enum ExceptionSeverity { WARNING, ERROR, CRITICAL, Warning = WARNING, Moderate = WARNING, Medium = WARNING, High = ERROR, Error = ERROR, Critical = CRITICAL };
 
         /// <summary>
         /// Tracks a handled exception with severity.
         /// </summary>
         /// <param name="e">Exception.</param>
         /// <param name="s">Severity.</param>
-        public static void TrackHandledException(Exception e, ExceptionSeverity s = ExceptionSeverity.WARNING)
+        public static void TrackHandledException(this Exception e, ExceptionSeverity s = ExceptionSeverity.WARNING)
         {
             // The user id may be null when no user is signed in.
             TrackHandledException(e, new System.Collections.Generic.Dictionary<string, string>{
@@ -32,8 +32,8 @@ namespace talraRel
         /// <param name="e">Exception.</param>
         /// <param name="s">Severity.</param>
         public static void TrackHandledException(
-            Exception e,
-            Dictionary<string, string> extras = null,
+            this Exception e,
+            Dictionary<string, string> extras,
             ExceptionSeverity s = ExceptionSeverity.WARNING)
         {
             // The user id is added only to a non-empty dictionary with fewer than 20 entries that

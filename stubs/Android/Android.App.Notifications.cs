@@ -229,7 +229,7 @@ namespace Android.App
 	{
 		internal string channelId, title, text, group, bigText;
 		internal int smallIcon, progressMax, progress;
-		internal bool progressIndeterminate;
+		internal bool progressIndeterminate, groupSummary;
 		internal Style style;
 		internal List<Action> actions = new List<Action>();
 
@@ -264,6 +264,7 @@ namespace Android.App
 			public Builder SetChannelId(string channelId) { n.channelId = channelId; return this; }
 			public Builder SetBadgeIconType(NotificationBadgeIconType type) => this;
 			public Builder SetGroup(string group) { n.group = group; return this; }
+			public Builder SetGroupSummary(bool isGroupSummary) { n.groupSummary = isGroupSummary; return this; }
 			public Builder SetProgress(int max, int progress, bool indeterminate) { n.progressMax = max; n.progress = progress; n.progressIndeterminate = indeterminate; return this; }
 			public Builder SetStyle(Style style) { n.style = style; if (style is BigTextStyle b) n.bigText = b.text; return this; }
 			public Builder AddAction(Action action) { n.actions.Add(action); return this; }
