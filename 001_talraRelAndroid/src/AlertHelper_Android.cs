@@ -12,6 +12,7 @@ using Android.Widget;
 using Xamarin.Forms.Platform.Android;
 using Survey.Helper;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.AlertHelper_Android))]
 namespace talraRel.Android
 {
 	/// <summary>

@@ -17,6 +17,7 @@ using Manifest = Android.Manifest;
 using Android.Database;
 using TimeZone = Java.Util.TimeZone;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.CalendarHelper_Android))]
 namespace talraRel.Android
 {
 	/// <summary>

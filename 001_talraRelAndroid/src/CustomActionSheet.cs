@@ -11,6 +11,7 @@ using talraRel.Controls;
 using View = Android.Views.View;
 using ListView = Android.Widget.ListView;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.CustomActionSheet))]
 namespace talraRel.Android
 {
 	/// <summary>

@@ -5,6 +5,7 @@ using Android.Content.Res;
 using Java.Lang.Reflect;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.CustomDatePicker_Android), typeof(talraRel.Android.CustomDatePickerRenderer_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -10,6 +10,7 @@ using Android.Widget;
 using Android.OS;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.CustomEntry), typeof(talraRel.Android.CustomEntryRenderer_Android))]
 namespace talraRel.Android
 {
 	public class CustomEntryRenderer_Android : EntryRenderer

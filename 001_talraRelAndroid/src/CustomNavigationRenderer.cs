@@ -7,6 +7,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Platform.Android.AppCompat;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.NavigationPage), typeof(talraRel.Android.CustomNavigationRenderer))]
 namespace talraRel.Android
 {
 	public class CustomNavigationRenderer : NavigationPageRenderer

@@ -5,6 +5,7 @@ using Android.Content;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.MessagesChatBubbleCell), typeof(talraRel.Android.CustomViewCellRenderer_Android))]
 namespace talraRel.Android
 {
 	using global::Android.Graphics.Drawables;

@@ -31,6 +31,7 @@ using talraRel.Controls;
 using Debug = System.Diagnostics.Debug;
 using Rect = Android.Graphics.Rect;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.DeviceInfoHelper_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -1,5 +1,6 @@
 using talraRel.Controls;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.DeviceOSVersion))]
 namespace talraRel.Android
 {
 	public class DeviceOSVersion : IDeviceOSVersion

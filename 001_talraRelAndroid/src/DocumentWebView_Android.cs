@@ -2,6 +2,7 @@ using Android.Content;
 using Android.Graphics;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.DocumentWebView), typeof(talraRel.Android.DocumentWebView_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -23,6 +23,7 @@ using Survey.Helper;
 using System.Linq;
 using static talraRel.Android.MainActivity;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.ExtendedMap), typeof(talraRel.Android.ExtendedMapView_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -6,6 +6,7 @@ using Xamarin.Forms.Platform.Android;
 using AU = Android.Util;
 using AW = Android.Webkit;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.ExtendedTimePicker), typeof(talraRel.Android.ExtendedTimePickerRenderer_Android))]
 namespace talraRel.Android
 {
     /// <summary>

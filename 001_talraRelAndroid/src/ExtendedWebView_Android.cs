@@ -18,6 +18,7 @@ using AW = Android.Webkit;
 using PCLStorage;
 using System.IO;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.ExtendedWebView), typeof(talraRel.Android.ExtendedWebView_Android))]
 namespace talraRel.Android
 {
     /// <summary>

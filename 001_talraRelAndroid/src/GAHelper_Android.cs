@@ -8,6 +8,7 @@ using Android.Provider;
 using Android.Runtime;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.GAHelper_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -10,6 +10,7 @@ using Android.Content.PM;
 using Android.Gms.Common.Apis;
 using Android.Runtime;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.GeoHelper_Android))]
 namespace talraRel.Android
 {
     public class GeoHelper_Android : IGeoHelper

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using File = Java.IO.File;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.IOHelper_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -8,6 +8,7 @@ using Android.Views;
 using Android.Util;
 using Image = Xamarin.Forms.Image;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.ImageCircle), typeof(talraRel.Android.ImageCircleRenderer_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -13,6 +13,7 @@ using talraRel.Android.MultiImage;
 using Java.IO;
 using Environment = Android.OS.Environment;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.ImageHelper_Android))]
 namespace talraRel.Android
 {
 	/// <summary>

@@ -4,6 +4,7 @@ using Android.Runtime;
 using Android.Views;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.CustomListView), typeof(talraRel.Android.ListViewRenderer_Android))]
 namespace talraRel.Android
 {
 	public class ListViewRenderer_Android : Xamarin.Forms.Platform.Android.ListViewRenderer

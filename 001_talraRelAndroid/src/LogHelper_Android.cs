@@ -9,6 +9,7 @@ using Android.Provider;
 using Android.Runtime;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.LogHelper_Android))]
 namespace talraRel.Android
 {
     /// <summary>

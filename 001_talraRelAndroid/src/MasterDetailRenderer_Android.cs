@@ -4,6 +4,7 @@ using Android.Runtime;
 using Android.Views;
 using Xamarin.Forms.Platform.Android.AppCompat;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.MasterDetailPage), typeof(talraRel.Android.MasterDetailRenderer_Android))]
 namespace talraRel.Android
 {
 	public class MasterDetailRenderer_Android : MasterDetailPageRenderer

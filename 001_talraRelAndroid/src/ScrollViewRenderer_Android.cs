@@ -3,6 +3,7 @@ using Android.Content;
 using Android.Runtime;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.ScrollView), typeof(talraRel.Android.ScrollViewRenderer_Android))]
 namespace talraRel.Android
 {
 	/// <summary>

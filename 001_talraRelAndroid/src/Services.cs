@@ -12,6 +12,11 @@ using Firebase.Messaging;
 using talraRel.Controls;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.Controls.BarcodeControl), typeof(talraRel.Android.BarcodeControlRenderer))]
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.CustomPage), typeof(talraRel.Android.CustomPageRenderer))]
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.CustomButton), typeof(talraRel.Android.CustomButtonRenderer_Android))]
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.BoxView), typeof(talraRel.Android.CustomBoxRenderer_Android))]
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.CustomLabel), typeof(talraRel.Android.CustomLabelRenderer_Android))]
 namespace talraRel.Android
 {
     [global::Android.App.Service(Name = "com.survey.android.GcmService")]

@@ -22,6 +22,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using File = Java.IO.File;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.ShareHelper_Android))]
 namespace talraRel.Android
 {
     /// <summary>

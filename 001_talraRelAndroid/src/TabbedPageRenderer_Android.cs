@@ -4,6 +4,7 @@ using Android.Content;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.TabbedPage), typeof(talraRel.Android.TabbedPageRenderer_Android))]
 namespace talraRel.Android
 {
 	using global::Android.Graphics;

@@ -18,6 +18,7 @@ using File = Java.IO.File;
 using Math = System.Math;
 using Path = Java.IO.File;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.VideoHelper_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -1,3 +1,4 @@
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.WwwHelper_Android))]
 namespace talraRel.Android
 {
     using Survey.TransitionLogic;
