@@ -5,10 +5,9 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.Provider;
-using talraRel.Abstraction;
 using Java.Util;
 using Survey.Helper;
-using Calendar = talraRel.Abstraction.Calendar;
+using Calendar = talraRel.Calendar;
 using Context = Android.Content.Context;
 using CalendarContract = Android.Provider.CalendarContract;
 using Uri = Android.Net.Uri;
@@ -18,6 +17,7 @@ using Manifest = Android.Manifest;
 using Android.Database;
 using TimeZone = Java.Util.TimeZone;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.CalendarHelper_Android))]
 namespace talraRel.Android
 {
 	/// <summary>

@@ -1,9 +1,11 @@
 using Android.App;
 using Android.Views;
 using Android.Widget;
+using Android.Content.Res;
 using Java.Lang.Reflect;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.CustomDatePicker_Android), typeof(talraRel.Android.CustomDatePickerRenderer_Android))]
 namespace talraRel.Android
 {
     /// <summary>

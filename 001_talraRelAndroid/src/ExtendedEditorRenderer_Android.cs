@@ -7,7 +7,7 @@ using talraRel.Android;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-[assembly: ExportRenderer(typeof(CustomEditor), typeof(ExtendedEditorRenderer_Android))]
+[assembly: ExportRenderer(typeof(talraRel.CustomEditor), typeof(ExtendedEditorRenderer_Android))]
 namespace talraRel.Android
 {
     /// <summary>
@@ -60,7 +60,7 @@ namespace talraRel.Android
                         Control.SetMaxLines(100);
                         Control.SetHorizontallyScrolling(false);
                         break;
-                    case CustomEntry.ReturnKeyType.Default:
+                    case CustomEntry.ReturnKeyType.Return:
                         break;
                 }
                 if (view.Expands)

@@ -17,13 +17,13 @@ using Android.Gms.Location;
 using PCLStorage;
 using Android.OS;
 using System.ComponentModel;
-using iSurveyWCF;
 using System.IO;
 using MapSpan = Xamarin.Forms.Maps.MapSpan;
 using Survey.Helper;
 using System.Linq;
 using static talraRel.Android.MainActivity;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.ExtendedMap), typeof(talraRel.Android.ExtendedMapView_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using Android.App;
-using iSurveyWCF;
 using System;
 using System.Text.RegularExpressions;
 using Xamarin.Forms;
@@ -7,6 +6,7 @@ using Xamarin.Forms.Platform.Android;
 using AU = Android.Util;
 using AW = Android.Webkit;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.ExtendedTimePicker), typeof(talraRel.Android.ExtendedTimePickerRenderer_Android))]
 namespace talraRel.Android
 {
     /// <summary>

@@ -18,6 +18,7 @@ using AW = Android.Webkit;
 using PCLStorage;
 using System.IO;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(talraRel.ExtendedWebView), typeof(talraRel.Android.ExtendedWebView_Android))]
 namespace talraRel.Android
 {
     /// <summary>
@@ -169,7 +170,7 @@ namespace talraRel.Android
         /// <summary>
         /// This override only forwards the call to the base renderer.
         /// </summary>
-        public override bool RequestFocus(FocusSearchDirection direction, Rect previouslyFocusedRect)
+        public override bool RequestFocus(FocusSearchDirection direction, global::Android.Graphics.Rect previouslyFocusedRect)
         {
             return base.RequestFocus(direction, previouslyFocusedRect);                 
         }

@@ -11,9 +11,9 @@ using Android.Runtime;
 using Android.Support.V4.Content;
 using talraRel.Android.MultiImage;
 using Java.IO;
-using Tracking;
 using Environment = Android.OS.Environment;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.ImageHelper_Android))]
 namespace talraRel.Android
 {
 	/// <summary>

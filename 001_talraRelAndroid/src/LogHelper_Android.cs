@@ -9,6 +9,7 @@ using Android.Provider;
 using Android.Runtime;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(talraRel.Android.LogHelper_Android))]
 namespace talraRel.Android
 {
     /// <summary>
@@ -167,7 +168,7 @@ namespace talraRel.Android
 
                     // The insert failure is reported together with the storage and database
                     // details gathered above.
-                    TrackingHelper.TrackHandledException(new System.Exception(), customProperties: info);
+                    TrackingHelper.TrackHandledException(new System.Exception(), extras: info);
                 }
             }
         }
