@@ -4,6 +4,9 @@ using Xamarin.Forms.Platform.Android;
 using Android.Support.V4.Content;
 using Android.Support.V4.View;
 
+[assembly: Xamarin.Forms.ResolutionGroupName("iSurvey")]
+[assembly: Xamarin.Forms.ExportEffect(typeof(talraRel.Android.ShadowEffect), "ShadowEffect")]
+
 namespace talraRel.Android
 {
 	/// <summary>
