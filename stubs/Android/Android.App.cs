@@ -296,7 +296,7 @@ namespace Android.App
 			if (caller != null && !caller.destroyed)
 				caller.PerformActivityResult(activity.requestCode, activity.resultCode, activity.resultData?.Delivered());
 			var below = Host.CurrentActivity;
-			if (wasTop && below != null && !below.Resumed)
+			if (wasTop && below != null && !below.Resumed && !below.finishing)
 			{
 				if (!below.started) { below.PerformRestart(); below.PerformStart(); }
 				below.PerformResume();

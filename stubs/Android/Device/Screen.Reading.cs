@@ -1,0 +1,340 @@
+// Stands in for the user's eyes on the device: what the current page, its dialogs, toasts and notifications show, with what a finger can reach.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Android;
+using Android.App;
+using Plugin.Toasts;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+using AView = Android.Views.View;
+using AViewGroup = Android.Views.ViewGroup;
+
+namespace Device
+{
+	public sealed partial class Screen
+	{
+		/// <summary>One thing on screen: its line, its text, and what a tap or typing does to it.</summary>
+		sealed class Item
+		{
+			public string Kind;
+			public string Text;
+			public int Depth;
+			public string Line;
+			public Action Tap;
+			public Action<string> Type;
+			public bool Dialog;
+		}
+
+		List<Item> items = new List<Item>();
+
+		/// <summary>Reads the screen (on the main loop): one line per thing shown.</summary>
+		string Render()
+		{
+			items = new List<Item>();
+			Activity activity = Host.CurrentActivity;
+			Page page = FormsScreen.CurrentPage;
+			if (activity == null)
+				Add("screen", "(the app is not on screen)", 0, null);
+			else if (activity is FormsAppCompatActivity && page != null)
+				ReadPage(page);
+			else
+			{
+				Add("activity", activity.GetType().Name, 0, null, "== " + activity.GetType().Name + " ==");
+				if (activity.ContentView != null)
+					ReadNative(activity.ContentView, 1);
+			}
+			foreach (object dialog in FormsScreen.OpenDialogs)
+				ReadDialog(dialog);
+			foreach (Dialog dialog in Dialog.Showing)
+				ReadNativeDialog(dialog);
+			foreach (ShownToast toast in ToastNotificatorImplementation.Open)
+			{
+				ShownToast t = toast;
+				Add("toast", t.Title + " " + t.Description, 0, t.Clickable ? () => ToastNotificatorImplementation.Tap(t) : null, "toast " + t);
+			}
+			foreach (var pair in Android.App.NotificationManager.Active)
+			{
+				int id = pair.Key;
+				Add("notification", pair.Value.Title + " " + pair.Value.Text, 0, () => Android.App.NotificationManager.Tap(id), "notification " + pair.Value);
+			}
+			var text = new StringBuilder();
+			foreach (Item item in items.Where(i => i.Line != null))
+				text.Append(new string(' ', item.Depth * 2)).AppendLine(item.Line);
+			return text.ToString();
+		}
+
+		Item Add(string kind, string text, int depth, Action tap, string line = null)
+		{
+			var item = new Item { Kind = kind, Text = text ?? "", Depth = depth, Tap = tap, Line = line ?? kind + " " + text };
+			if (tap != null && line == null && kind == "label")
+				item.Line += "  (tap)";
+			items.Add(item);
+			return item;
+		}
+
+		void ReadPage(Page page)
+		{
+			string header = "== " + (string.IsNullOrEmpty(page.Title) ? "(no title)" : page.Title) + " == (" + page.GetType().Name + ")";
+			if (page.IsBusy)
+				header += " busy";
+			Add("page", page.Title, 0, null, header);
+
+			// The bar: the menu button of a MasterDetailPage, the tabs, and the toolbar items of the page and its containers.
+			var toolbar = new List<ToolbarItem>();
+			for (Element e = page; e != null; e = e.Parent)
+			{
+				if (e is Page p)
+					toolbar.AddRange(p.ToolbarItems.Where(t => !toolbar.Contains(t)));
+				if (e is FlyoutPage flyout && !flyout.IsPresented && flyout.Detail != null && IsAncestor(flyout.Detail, page))
+					Add("toolbar", "Menu", 1, () => flyout.IsPresented = true, "toolbar [Menu]");
+				if (e is MultiPage<Page> tabs && tabs != page)
+				{
+					var titles = tabs.Children.Select(c => c == tabs.CurrentPage ? "[" + c.Title + "]" : c.Title);
+					Add("tabs", "", 1, null, "tabs: " + string.Join(" | ", titles));
+					foreach (Page child in tabs.Children)
+					{
+						Page tab = child;
+						items.Add(new Item { Kind = "tab", Text = tab.Title ?? "", Depth = 1, Tap = () => tabs.CurrentPage = tab, Line = null });
+					}
+				}
+			}
+			foreach (ToolbarItem t in toolbar)
+			{
+				ToolbarItem tool = t;
+				Add("toolbar", tool.Text, 1, tool.IsEnabled ? () => ((IMenuItemController)tool).Activate() : null, "toolbar [" + tool.Text + "]" + (tool.IsEnabled ? "" : " (disabled)"));
+			}
+			Walk(page, 1, null);
+		}
+
+		static bool IsAncestor(Element ancestor, Element e)
+		{
+			for (; e != null; e = e.Parent)
+				if (e == ancestor)
+					return true;
+			return false;
+		}
+
+		static string LabelText(Label label) =>
+			label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
+
+		static string Quote(string s) => "\"" + s + "\"";
+
+		/// <summary>A view and what it holds, in the order a user reads them.</summary>
+		void Walk(Element e, int depth, Action inheritedTap)
+		{
+			if (e is VisualElement visual && !visual.IsVisible)
+				return;
+			Action tap = inheritedTap;
+			if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer recognizer)
+				tap = () => { for (int i = 0; i < recognizer.NumberOfTapsRequired; i++) recognizer.SendTapped(view); };
+			if (e is VisualElement v && !v.IsEnabled)
+				tap = null;
+			string disabled = e is VisualElement ve && !ve.IsEnabled ? " (disabled)" : "";
+			switch (e)
+			{
+				case Button button:
+					Add("button", button.Text, depth, button.IsEnabled ? (Action)button.SendClicked : null, "button [" + button.Text + "]" + disabled);
+					return;
+				case Entry entry:
+					AddInput("entry", entry.Placeholder, entry.IsPassword && !string.IsNullOrEmpty(entry.Text) ? new string('•', entry.Text.Length) : entry.Text, depth, entry, disabled);
+					return;
+				case Editor editor:
+					AddInput("editor", editor.Placeholder, editor.Text, depth, editor, disabled);
+					return;
+				case SearchBar search:
+					AddInput("search", search.Placeholder, search.Text, depth, search, disabled);
+					return;
+				case Label label:
+					string text = LabelText(label);
+					if (!string.IsNullOrWhiteSpace(text))
+						Add("label", text, depth, tap);
+					return;
+				case Switch toggle:
+					Add("switch", toggle.IsToggled ? "on" : "off", depth, toggle.IsEnabled ? () => toggle.IsToggled = !toggle.IsToggled : null, "switch " + (toggle.IsToggled ? "[on]" : "[off]") + disabled);
+					return;
+				case Picker picker:
+					Add("picker", picker.Title, depth, null, "picker " + Quote(picker.Title) + ": " + picker.SelectedItem + disabled);
+					return;
+				case DatePicker date:
+					Add("date", date.Date.ToString(date.Format), depth, null, "date " + date.Date.ToString(date.Format) + disabled);
+					return;
+				case TimePicker time:
+					Add("time", time.Time.ToString(), depth, null, "time " + time.Time + disabled);
+					return;
+				case ActivityIndicator indicator:
+					if (indicator.IsRunning)
+						Add("busy", "", depth, null, "(busy)");
+					return;
+				case Image image:
+					if (tap != null)
+						Add("image", (image.Source as FileImageSource)?.File ?? "image", depth, tap, "image " + ((image.Source as FileImageSource)?.File ?? "") + "  (tap)");
+					return;
+				case ListView list:
+					ReadList(list, depth);
+					return;
+				case TableView table:
+					ReadTable(table, depth);
+					return;
+			}
+			foreach (Element child in ((IElementController)e).LogicalChildren.ToList())
+				Walk(child, depth, tap);
+		}
+
+		void AddInput(string kind, string placeholder, string text, int depth, InputView input, string disabled)
+		{
+			var item = Add(kind, placeholder, depth, null, kind + " " + Quote(placeholder ?? "") + ": " + text + disabled);
+			if (input.IsEnabled)
+				item.Type = value => TypeInto(input, value);
+		}
+
+		/// <summary>A finger in the field, the keys, and a tap elsewhere: the field gets focus, its text and loses focus.</summary>
+		static void TypeInto(InputView input, string value)
+		{
+			input.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+			BindableProperty property = input is Entry ? Entry.TextProperty : input is Editor ? Editor.TextProperty : SearchBar.TextProperty;
+			input.SetValueFromRenderer(property, value);
+			input.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+		}
+
+		void ReadList(ListView list, int depth)
+		{
+			Add("list", "", depth, null, "list" + (list.IsRefreshing ? " (refreshing)" : ""));
+			if (list.HeaderElement != null)
+				Walk(list.HeaderElement, depth + 1, null);
+			ITemplatedItemsList<Cell> templated = list.TemplatedItems;
+			if (list.IsGroupingEnabled)
+			{
+				for (int g = 0; g < templated.Count; g++)
+				{
+					var group = templated.GetGroup(g);
+					if (group.HeaderContent != null)
+						ReadCell(group.HeaderContent, depth + 1, null, "group");
+					for (int i = 0; i < group.Count; i++)
+					{
+						int gi = g, ii = i;
+						Cell cell = group[i];
+						ReadCell(cell, depth + 2, () => list.NotifyRowTapped(gi, ii, cell), "row");
+					}
+				}
+			}
+			else
+			{
+				for (int i = 0; i < templated.Count; i++)
+				{
+					int ii = i;
+					Cell cell = templated[i];
+					ReadCell(cell, depth + 1, () => list.NotifyRowTapped(ii, cell), "row");
+				}
+			}
+			if (list.FooterElement != null)
+				Walk(list.FooterElement, depth + 1, null);
+		}
+
+		void ReadTable(TableView table, int depth)
+		{
+			Add("table", "", depth, null, "table");
+			var model = ((ITableViewController)table).Model;
+			int s = 0;
+			foreach (TableSection section in table.Root)
+			{
+				if (!string.IsNullOrEmpty(section.Title))
+					Add("section", section.Title, depth + 1, null, "section " + section.Title);
+				int r = 0;
+				foreach (Cell c in section)
+				{
+					int si = s, ri = r;
+					ReadCell(c, depth + 2, () => model.RowSelected(si, ri), "row");
+					r++;
+				}
+				s++;
+			}
+		}
+
+		/// <summary>A cell: one row line with its texts; the buttons, fields and tappable labels in it follow.</summary>
+		void ReadCell(Cell cell, int depth, Action tapRow, string kind)
+		{
+			if (!cell.IsEnabled)
+				tapRow = null;
+			switch (cell)
+			{
+				case SwitchCell sw:
+					Add("switch", sw.Text, depth, sw.IsEnabled ? () => sw.On = !sw.On : null, "switch " + Quote(sw.Text) + " " + (sw.On ? "[on]" : "[off]"));
+					return;
+				case EntryCell entryCell:
+					var item = Add("entry", entryCell.Label, depth, null, "entry " + Quote(entryCell.Label ?? entryCell.Placeholder) + ": " + entryCell.Text);
+					item.Type = value => entryCell.Text = value;
+					return;
+				case TextCell textCell:
+					Add(kind, textCell.Text + " " + textCell.Detail, depth, tapRow, kind + ": " + string.Join(" | ", new[] { textCell.Text, textCell.Detail }.Where(t => !string.IsNullOrEmpty(t))));
+					return;
+				case ViewCell viewCell:
+					if (viewCell.View == null || !viewCell.View.IsVisible)
+						return;
+					// The cell's own things, read apart, then joined into the row's line.
+					var outer = items;
+					items = new List<Item>();
+					Walk(viewCell.View, depth + 1, null);
+					var inner = items;
+					items = outer;
+					var texts = inner.Where(i => i.Kind == "label").Select(i => i.Text).ToList();
+					var row = Add(kind, string.Join(" ", texts), depth, tapRow, kind + ": " + string.Join(" | ", texts));
+					foreach (Item i in inner)
+					{
+						if (i.Kind == "label" && i.Tap == null)
+							continue;
+						items.Add(i);
+					}
+					return;
+			}
+		}
+
+		void ReadDialog(object dialog)
+		{
+			switch (dialog)
+			{
+				case AlertArguments alert:
+					Add("alert", alert.Title + " " + alert.Message, 0, null, "alert " + Quote(alert.Title) + ": " + alert.Message
+						+ (alert.Accept != null ? " [" + alert.Accept + "]" : "") + (alert.Cancel != null ? " [" + alert.Cancel + "]" : "")).Dialog = true;
+					break;
+				case ActionSheetArguments sheet:
+					var buttons = (sheet.Buttons ?? Enumerable.Empty<string>()).Concat(new[] { sheet.Destruction, sheet.Cancel }).Where(b => b != null);
+					Add("sheet", sheet.Title, 0, null, "sheet " + Quote(sheet.Title) + ": " + string.Concat(buttons.Select(b => "[" + b + "] "))).Dialog = true;
+					break;
+			}
+		}
+
+		void ReadNativeDialog(Dialog dialog)
+		{
+			Add("dialog", dialog.Title, 0, null, "dialog " + dialog).Dialog = true;
+			if (dialog.ContentView != null)
+				ReadNative(dialog.ContentView, 1);
+		}
+
+		/// <summary>An activity or dialog drawn with Android views: their texts, buttons and fields.</summary>
+		void ReadNative(AView view, int depth)
+		{
+			if (view.Visibility != Android.Views.ViewStates.Visible)
+				return;
+			switch (view)
+			{
+				case Android.Widget.EditText edit:
+					Add("entry", edit.Hint, depth, null, "entry " + Quote(edit.Hint ?? "") + ": " + edit.Text).Type = value => edit.Text = value;
+					return;
+				case Android.Widget.Button button:
+					Add("button", button.Text, depth, button.Enabled ? () => button.PerformClick() : null, "button [" + button.Text + "]");
+					return;
+				case Android.Widget.TextView textView:
+					if (!string.IsNullOrWhiteSpace(textView.Text))
+						Add("label", textView.Text, depth, null);
+					return;
+				case AViewGroup group:
+					for (int i = 0; i < group.ChildCount; i++)
+						ReadNative(group.GetChildAt(i), depth);
+					return;
+			}
+		}
+	}
+}
