@@ -26,6 +26,8 @@ namespace Device
 			public Action Tap;
 			public Action<string> Type;
 			public bool Dialog;
+			// The tap belongs to a view around this one (the row, the card), not to it.
+			public bool Inherited;
 		}
 
 		List<Item> items = new List<Item>();
@@ -62,7 +64,10 @@ namespace Device
 			}
 			var text = new StringBuilder();
 			foreach (Item item in items.Where(i => i.Line != null))
-				text.Append(new string(' ', item.Depth * 2)).AppendLine(item.Line);
+			{
+				string indent = new string(' ', item.Depth * 2);
+				text.Append(indent).AppendLine(item.Line.Replace("\n", "\n" + indent + "    "));
+			}
 			return text.ToString();
 		}
 
@@ -127,16 +132,16 @@ namespace Device
 		{
 			if (e is VisualElement visual && !visual.IsVisible)
 				return;
-			Action tap = inheritedTap;
-			if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer recognizer)
-				tap = () => { for (int i = 0; i < recognizer.NumberOfTapsRequired; i++) recognizer.SendTapped(view); };
+			Action tap = OwnTap(e) ?? inheritedTap;
+			bool inherited = tap != null && tap == inheritedTap;
 			if (e is VisualElement v && !v.IsEnabled)
 				tap = null;
 			string disabled = e is VisualElement ve && !ve.IsEnabled ? " (disabled)" : "";
 			switch (e)
 			{
 				case Button button:
-					Add("button", button.Text, depth, button.IsEnabled ? (Action)button.SendClicked : null, "button [" + button.Text + "]" + disabled);
+					string name = string.IsNullOrEmpty(button.Text) ? (button.ImageSource as FileImageSource)?.File : button.Text;
+					Add("button", name, depth, button.IsEnabled ? (Action)button.SendClicked : null, "button [" + name + "]" + disabled);
 					return;
 				case Entry entry:
 					AddInput("entry", entry.Placeholder, entry.IsPassword && !string.IsNullOrEmpty(entry.Text) ? new string('•', entry.Text.Length) : entry.Text, depth, entry, disabled);
@@ -150,7 +155,7 @@ namespace Device
 				case Label label:
 					string text = LabelText(label);
 					if (!string.IsNullOrWhiteSpace(text))
-						Add("label", text, depth, tap);
+						Add("label", text, depth, tap).Inherited = inherited;
 					return;
 				case Switch toggle:
 					Add("switch", toggle.IsToggled ? "on" : "off", depth, toggle.IsEnabled ? () => toggle.IsToggled = !toggle.IsToggled : null, "switch " + (toggle.IsToggled ? "[on]" : "[off]") + disabled);
@@ -170,7 +175,7 @@ namespace Device
 					return;
 				case Image image:
 					if (tap != null)
-						Add("image", (image.Source as FileImageSource)?.File ?? "image", depth, tap, "image " + ((image.Source as FileImageSource)?.File ?? "") + "  (tap)");
+						Add("image", (image.Source as FileImageSource)?.File ?? "", depth, tap, "image " + ((image.Source as FileImageSource)?.File ?? "") + "  (tap)").Inherited = inherited;
 					return;
 				case ListView list:
 					ReadList(list, depth);
@@ -181,6 +186,18 @@ namespace Device
 			}
 			foreach (Element child in ((IElementController)e).LogicalChildren.ToList())
 				Walk(child, depth, tap);
+		}
+
+		// What a tap on the view itself does: its tap gesture, as many taps as it asks for.
+		static Action OwnTap(Element e)
+		{
+			if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer recognizer)
+				return () =>
+				{
+					for (int i = 0; i < recognizer.NumberOfTapsRequired; i++)
+						recognizer.SendTapped(view);
+				};
+			return null;
 		}
 
 		void AddInput(string kind, string placeholder, string text, int depth, InputView input, string disabled)
@@ -280,10 +297,13 @@ namespace Device
 					var inner = items;
 					items = outer;
 					var texts = inner.Where(i => i.Kind == "label").Select(i => i.Text).ToList();
-					var row = Add(kind, string.Join(" ", texts), depth, tapRow, kind + ": " + string.Join(" | ", texts));
+					// A tap gesture on the cell's view takes the row's taps.
+					Action tapView = viewCell.View.IsEnabled ? OwnTap(viewCell.View) : null;
+					Add(kind, string.Join(" ", texts), depth, tapView ?? tapRow, kind + ": " + string.Join(" | ", texts));
+					// Then what in the row answers a tap of its own, and its fields.
 					foreach (Item i in inner)
 					{
-						if (i.Kind == "label" && i.Tap == null)
+						if ((i.Kind == "label" || i.Kind == "image") && (i.Tap == null || i.Inherited))
 							continue;
 						items.Add(i);
 					}
