@@ -160,6 +160,9 @@ namespace Device
 				case Switch toggle:
 					Add("switch", toggle.IsToggled ? "on" : "off", depth, toggle.IsEnabled ? () => toggle.IsToggled = !toggle.IsToggled : null, "switch " + (toggle.IsToggled ? "[on]" : "[off]") + disabled);
 					return;
+				case CheckBox box:
+					Add("switch", box.IsChecked ? "on" : "off", depth, box.IsEnabled ? () => box.IsChecked = !box.IsChecked : null, "checkbox " + (box.IsChecked ? "[x]" : "[ ]") + disabled);
+					return;
 				case Picker picker:
 					Add("picker", picker.Title, depth, null, "picker " + Quote(picker.Title) + ": " + picker.SelectedItem + disabled);
 					return;

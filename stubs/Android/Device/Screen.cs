@@ -24,7 +24,8 @@ namespace Device
 	{
 		public const string Help =
 @"commands (one a line):
-  tap <text>                      a button, list row, toolbar item, tab, tappable label, toast or notification, by its text
+  tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
+                                  or checkbox), toast or notification, by its text
   type <placeholder or label> = <text>   into an entry or editor
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
@@ -246,10 +247,10 @@ namespace Device
 			Render();
 			if (items.Any(i => i.Dialog))
 				return "a dialog is open: choose one of its buttons, or back";
-			// A label beside a switch toggles it.
-			for (int i = 0; i + 1 < items.Count; i++)
-				if (items[i].Kind == "label" && items[i].Tap == null && items[i + 1].Kind == "switch")
-					items[i].Tap = items[i + 1].Tap;
+			// A label beside a switch or checkbox toggles it.
+			for (int i = 0; i < items.Count; i++)
+				if (items[i].Kind == "label" && items[i].Tap == null)
+					items[i].Tap = new[] { i + 1, i - 1 }.Where(j => j >= 0 && j < items.Count && items[j].Kind == "switch").Select(j => items[j].Tap).FirstOrDefault();
 			Item target = Find(items.Where(i => i.Tap != null).ToList(), text);
 			if (target == null)
 				return Find(items, text) != null ? "\"" + text + "\" is shown but does not answer a tap" : "nothing shown as \"" + text + "\"";
