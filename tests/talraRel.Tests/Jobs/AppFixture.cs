@@ -33,7 +33,7 @@ namespace talraRel.Tests
             string folder = Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N"));
             var context = new PhoneContext();
             Type type = context.LoadFromAssemblyName(new AssemblyName("Device")).GetType("Device.Screen", true);
-            object screen = type.GetMethod("Launch").Invoke(null, new object[] { folder, "http://127.0.0.2" });
+            object screen = type.GetMethod("Launch").Invoke(null, new object[] { folder, BackendFixture.Url });
             return new AppFixture(screen, folder);
         }
 
