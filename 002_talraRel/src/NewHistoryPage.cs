@@ -128,6 +128,7 @@ namespace talraRel
                     {
                         Text = $"PROJECT"
                     },
+                    recentUploadStatusTitle,
                 }
             };
 

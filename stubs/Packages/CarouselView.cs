@@ -4,14 +4,20 @@ using Xamarin.Forms;
 
 namespace CarouselView.FormsPlugin.Abstractions
 {
-	/// <summary>Shows one item of ItemsSource at a time: the one at Position.</summary>
-	public class CarouselViewControl : View
+	/// <summary>Shows one item of ItemsSource at a time: the one at Position (an item that is a view is shown as it is).</summary>
+	public class CarouselViewControl : ContentView
 	{
 		public static readonly BindableProperty ItemsSourceProperty =
-			BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(CarouselViewControl), null);
+			BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(CarouselViewControl), null, propertyChanged: Show);
 
 		public static readonly BindableProperty PositionProperty =
-			BindableProperty.Create(nameof(Position), typeof(int), typeof(CarouselViewControl), 0, BindingMode.TwoWay);
+			BindableProperty.Create(nameof(Position), typeof(int), typeof(CarouselViewControl), 0, BindingMode.TwoWay, propertyChanged: Show);
+
+		static void Show(BindableObject carousel, object oldValue, object newValue)
+		{
+			var control = (CarouselViewControl)carousel;
+			control.Content = control.ItemsSource.GetItem(control.Position) as View;
+		}
 
 		public static readonly BindableProperty IsSwipeEnabledProperty =
 			BindableProperty.Create(nameof(IsSwipeEnabled), typeof(bool), typeof(CarouselViewControl), true);

@@ -85,14 +85,15 @@ namespace Server
             };
         }
 
-        static JsonObject Entry(Call c, List<JsonObject> visits, JsonObject payout)
+        /// <summary>A payout with its visits; a mock entry sums visits that are no single payout (a balance).</summary>
+        static JsonObject Entry(Call c, List<JsonObject> visits, JsonObject payout, bool mock = false)
         {
             var date = payout == null ? DateTime.UtcNow : Store.Time(payout["date"]);
             var payDay = Enum.TryParse<DayOfWeek>(c.Db.Setting("payout").S("pay_day"), out var d) ? d : DayOfWeek.Friday;
             var window = Enumerable.Range(1, 7).Select(i => date.Date.AddDays(i)).First(x => x.DayOfWeek == payDay);
-            return new JsonObject {
-                ["Id"] = payout?.S("_id"), ["date"] = Store.Stamp(date), ["payment_status"] = payout?.S("payment_status"),
-                ["payment_date"] = payout?.S("paid_at"), ["amount_cents"] = visits.Sum(a => a.I("result_reward_cents")),
+            var entry = new JsonObject {
+                ["Id"] = payout?.S("_id"), ["is_mock"] = mock, ["date"] = Store.Stamp(date), ["payment_status"] = payout?.S("payment_status"),
+                ["payment_date"] = payout?.S("paid_at") ?? payout?.S("date"), ["amount_cents"] = visits.Sum(a => a.I("result_reward_cents")),
                 ["paypal_email"] = payout?.S("email") ?? c.User.S("paypal_email"),
                 ["processing_window_start"] = payout == null ? null : Store.Stamp(window), ["processing_window_end"] = payout == null ? null : Store.Stamp(window.AddDays(3)),
                 ["visits"] = J.Array(visits.Select(a => {
@@ -104,6 +105,8 @@ namespace Server
                     };
                 })),
             };
+            if (payout != null) entry["payout_model_status"] = payout.S("payment_status");
+            return entry;
         }
 
         /// <summary>GET payouthistory: the totals by payout state and the payouts asked for.</summary>
@@ -113,7 +116,7 @@ namespace Server
             var unpaid = Unpaid(c);
             var settings = c.Db.Setting("payout");
             int Total(params string[] states) => payouts.Where(p => states.Contains(p.S("payment_status"))).Sum(p => p.I("amount_cents"));
-            var pending = payouts.FirstOrDefault(p => p.S("payment_status") == "pending");
+            var pending = payouts.Where(p => p.S("payment_status") is "pending" or "queued").ToList();
             return new JsonObject {
                 ["eligible"] = PayoutAvailable(c), ["store_visits"] = Visits(c).Count,
                 ["approved_total_cents"] = unpaid.Sum(a => a.I("result_reward_cents")),
@@ -124,8 +127,8 @@ namespace Server
                 ["promo_message"] = settings.S("promo_message"),
                 ["paypal_email"] = c.User.S("paypal_email"), ["payment_method"] = c.User.S("payment_method"),
                 ["payout_entries"] = J.Array(payouts.Select(p => Entry(c, Of(c, p), p))),
-                ["awaiting_request_payout_entry"] = unpaid.Any() ? Entry(c, unpaid, null) : null,
-                ["pending_payout_entry"] = pending == null ? null : Entry(c, Of(c, pending), pending),
+                ["awaiting_request_payout_entry"] = unpaid.Any() ? Entry(c, unpaid, null, true) : null,
+                ["pending_payout_entry"] = pending.Any() ? Entry(c, pending.SelectMany(p => Of(c, p)).ToList(), pending[0], true) : null,
             };
         }
 
@@ -139,8 +142,13 @@ namespace Server
                 answer["message"] = "Please enter a valid e-mail address.";
                 return answer;
             }
-            c.User["paypal_email"] = email;
+            // With a payout id the e-mail is that payout's alone; without one it is the user's default,
+            // which the payouts not yet sent follow.
             var payout = Payouts(c).ById(c.Q("payout_id"));
+            if (string.IsNullOrEmpty(c.Q("payout_id"))) {
+                c.User["paypal_email"] = email;
+                foreach (var p in Payouts(c).Where(p => p.S("payment_status") is "pending" or "queued")) p["email"] = email;
+            }
             if (payout != null && payout.S("payment_status") is "pending" or "failed" or "unclaimed") {
                 payout["email"] = email;
                 if (payout.S("payment_status") != "pending") payout["payment_status"] = "pending";

@@ -27,6 +27,7 @@ namespace Device
   tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
                                   or checkbox), toast or notification, by its text
   type <placeholder or label> = <text>   into an entry or editor
+  check <n>                       the n-th switch or checkbox on the screen (1 is the first), e.g. in a grid
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
@@ -189,6 +190,8 @@ namespace Device
 					return Tap(rest);
 				case "type":
 					return TypeText(rest);
+				case "check":
+					return Check(rest);
 				case "choose":
 					return Choose(rest);
 				case "back":
@@ -255,6 +258,22 @@ namespace Device
 			if (target == null)
 				return Find(items, text) != null ? "\"" + text + "\" is shown but does not answer a tap" : "nothing shown as \"" + text + "\"";
 			target.Tap();
+			return "";
+		}
+
+		string Check(string rest)
+		{
+			if (!int.TryParse(rest, out int n) || n < 1)
+				return "check <n>";
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			var boxes = items.Where(i => i.Kind == "switch").ToList();
+			if (n > boxes.Count)
+				return "the screen shows " + boxes.Count + " switches and checkboxes";
+			if (boxes[n - 1].Tap == null)
+				return "switch or checkbox " + n + " is disabled";
+			boxes[n - 1].Tap();
 			return "";
 		}
 

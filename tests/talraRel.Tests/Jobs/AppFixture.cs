@@ -54,11 +54,14 @@ namespace talraRel.Tests
         }
 
         /// <summary>Signs the seed user in from the login page, at the seed's city.</summary>
-        public string LogIn()
+        public string LogIn() => LogIn(BackendFixture.SeedEmail);
+
+        /// <summary>Signs a seed user in (the seed password) from the login page, at the seed's city.</summary>
+        public string LogIn(string email)
         {
             WaitFor("ENTER YOUR EMAIL TO BEGIN");
             Do("location " + Chicago);
-            Do("type ENTER YOUR EMAIL TO BEGIN = " + BackendFixture.SeedEmail);
+            Do("type ENTER YOUR EMAIL TO BEGIN = " + email);
             Do("tap BEGIN");
             WaitFor("== Password Login ==");
             Do("type ENTER YOUR PASSWORD = " + BackendFixture.SeedPassword);
