@@ -37,6 +37,7 @@ namespace Android.Widget
 		public InputTypes InputType { get; set; } = InputTypes.ClassText;
 		public ImeAction ImeOptions { get; set; }
 		public string ImeActionLabel { get; private set; }
+		public ImeAction ImeActionId { get; private set; }
 		public IKeyListener KeyListener { get; set; } = new TextKeyListener();
 		public int MaxLines { get; private set; } = int.MaxValue;
 		public Typeface Typeface { get; private set; }
@@ -48,7 +49,7 @@ namespace Android.Widget
 		public void SetSingleLine(bool singleLine) => MaxLines = singleLine ? 1 : int.MaxValue;
 		public void SetMaxLines(int maxLines) => MaxLines = maxLines;
 		public void SetHorizontallyScrolling(bool whether) { }
-		public void SetImeActionLabel(string label, ImeAction actionId) => ImeActionLabel = label;
+		public void SetImeActionLabel(string label, ImeAction actionId) { ImeActionLabel = label; ImeActionId = actionId; }
 		public void SetIncludeFontPadding(bool includepad) { }
 		public void SetMinHeight(int minHeight) => SetMinimumHeight(minHeight);
 		public void SetMinWidth(int minWidth) => SetMinimumWidth(minWidth);

@@ -25,6 +25,7 @@ namespace Device
 			public string Line;
 			public Action Tap;
 			public Action<string> Type;
+			public Action Enter;
 			public bool Dialog;
 			// The tap belongs to a view around this one (the row, the card), not to it.
 			public bool Inherited;
@@ -207,7 +208,10 @@ namespace Device
 		{
 			var item = Add(kind, placeholder, depth, null, kind + " " + Quote(placeholder ?? "") + ": " + text + disabled);
 			if (input.IsEnabled)
+			{
 				item.Type = value => TypeInto(input, value);
+				item.Enter = () => PressAction(input);
+			}
 		}
 
 		/// <summary>A finger in the field, the keys, and a tap elsewhere: the field gets focus, its text and loses focus.</summary>

@@ -27,6 +27,7 @@ namespace Device
   tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
                                   or checkbox), toast or notification, by its text
   type <placeholder or label> = <text>   into an entry or editor
+  enter <placeholder or label>    the keyboard's action key (Done, Send...) in that entry or editor
   check <n>                       the n-th switch or checkbox on the screen (1 is the first), e.g. in a grid
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
@@ -192,6 +193,8 @@ namespace Device
 					return TypeText(rest);
 				case "check":
 					return Check(rest);
+				case "enter":
+					return Enter(rest);
 				case "choose":
 					return Choose(rest);
 				case "back":
@@ -275,6 +278,42 @@ namespace Device
 				return "switch or checkbox " + n + " is disabled";
 			boxes[n - 1].Tap();
 			return "";
+		}
+
+		string Enter(string field)
+		{
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			Item input = Find(items.Where(i => i.Enter != null).ToList(), field);
+			if (input == null)
+				return "no field \"" + field + "\"";
+			input.Enter();
+			return "";
+		}
+
+		/// <summary>
+		/// The keyboard's action key in the field. An entry completes; any other field gets the
+		/// key through the renderer the app registers for it (ExportRenderer(element type, renderer type)), on its native text
+		/// field, with the action the renderer set on it.
+		/// </summary>
+		static void PressAction(Xamarin.Forms.InputView input)
+		{
+			Type renderer = null;
+			for (Type t = input.GetType(); renderer == null && t != null; t = t.BaseType)
+				renderer = Host.AppAssembly.GetCustomAttributesData()
+					.Where(a => a.AttributeType == typeof(Xamarin.Forms.ExportRendererAttribute) && (Type)a.ConstructorArguments[0].Value == t)
+					.Select(a => (Type)a.ConstructorArguments[1].Value).FirstOrDefault();
+			if (renderer == null)
+			{
+				if (input is Xamarin.Forms.Entry entry)
+					entry.SendCompleted();
+				return;
+			}
+			dynamic view = Activator.CreateInstance(renderer, Xamarin.Forms.Forms.Context);
+			view.SetElement((dynamic)input);
+			global::Android.Widget.TextView field = view.Control;
+			field?.OnEditorAction(field.ImeActionId != 0 ? field.ImeActionId : field.ImeOptions != 0 ? field.ImeOptions : global::Android.Views.InputMethods.ImeAction.Done);
 		}
 
 		string TypeText(string rest)

@@ -36,6 +36,18 @@ namespace Xamarin.Forms.Platform.Android
 
 		public TElement Element { get; private set; }
 
+		/// <summary>Puts the element in this renderer: its changes reach OnElementPropertyChanged from then on.</summary>
+		public void SetElement(TElement element)
+		{
+			TElement old = Element;
+			if (old != null)
+				old.PropertyChanged -= OnElementPropertyChanged;
+			Element = element;
+			if (element != null)
+				element.PropertyChanged += OnElementPropertyChanged;
+			OnElementChanged(new ElementChangedEventArgs<TElement>(old, element));
+		}
+
 		protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
 		{
 		}
@@ -94,6 +106,16 @@ namespace Xamarin.Forms.Platform.Android
 	{
 		public EditorRenderer(Context context) : base(context)
 		{
+		}
+
+		/// <summary>The editor's native text field, made with its first element and holding its text.</summary>
+		protected override void OnElementChanged(ElementChangedEventArgs<Editor> e)
+		{
+			if (Control == null && e.NewElement != null)
+				SetNativeControl(new EditText(Context));
+			if (Control != null && e.NewElement != null)
+				Control.Text = e.NewElement.Text;
+			base.OnElementChanged(e);
 		}
 
 		[Obsolete("This constructor is obsolete as of version 2.5. Please use EditorRenderer(Context) instead.")]
