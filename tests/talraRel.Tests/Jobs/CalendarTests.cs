@@ -1,0 +1,46 @@
+using Xunit;
+
+namespace talraRel.Tests
+{
+    /// <summary>
+    /// The weekly agenda from the side menu: the device calendar sync it offers, a day's
+    /// availability saved on leaving the day, and the week showing it when opened again.
+    /// </summary>
+    [Collection("Backend")]
+    public class CalendarTests
+    {
+        readonly BackendFixture backend;
+
+        public CalendarTests(BackendFixture backend)
+        {
+            this.backend = backend;
+        }
+
+        [Fact]
+        public void AvailabilitySetOnADayIsSavedAndTheCalendarIsSynced()
+        {
+            using var app = PaymentsTests.Open(backend, "WEEKLY AGENDA");
+            app.WaitFor("alert \"Assignment Calendar\"");
+            app.Do("choose Yes");
+            app.WaitFor("Calendar Created");
+            string today = System.DateTime.Today.ToString("ddd d").ToUpperInvariant();
+            string week = app.WaitFor("label Weekly Summary");
+            Assert.DoesNotContain("Availability Set", week);
+
+            app.Do("tap " + today);
+            string day = app.WaitFor("label My Availability");
+            Assert.Contains(System.DateTime.Today.ToString("dddd, MMMM d, yyyy"), day);
+            // The grid's first box: available in the morning.
+            app.Do("check 1");
+            app.Do("back");
+            app.WaitFor("Availability is saved successfully.");
+            app.WaitFor("== Weekly Agenda ==");
+
+            app.Do("tap Menu");
+            app.Do("tap WEEKLY AGENDA");
+            app.WaitFor("Calendar Synched");
+            Assert.Contains("label Availability Set", app.WaitFor("label Weekly Summary"));
+            Assert.Empty(app.Crashes);
+        }
+    }
+}
