@@ -40,5 +40,23 @@ namespace talraRel.Tests
             Assert.Contains("row: " + text, sent);
             Assert.Empty(app.Crashes);
         }
+
+        [Fact]
+        public void ReplyActionOfASupportMessageSendsTheReplyToIt()
+        {
+            using var app = PaymentsTests.Open(backend, "MESSAGES");
+            app.WaitFor("row: Welcome aboard, Alex!");
+            app.Do("tap Welcome aboard, Alex!");
+            app.WaitFor("Reply");
+            app.Do("tap Reply");
+            app.WaitFor("sheet \"This message is regarding...\"");
+            app.Do("choose Question about a visit");
+            string reply = app.WaitFor("In Reponse to Jordan");
+            app.Do("type  = Thanks, starting today.");
+            app.Do("enter ");
+            string sent = app.WaitFor("Message Sent! - Tell us which store and project.");
+            Assert.Contains("In Response to Jordan", sent);
+            Assert.Empty(app.Crashes);
+        }
     }
 }
