@@ -206,7 +206,9 @@ namespace Server
                             ["payout_date"] = payout?.S("date"), ["result_date"] = a.S("result_time"), ["completed_date"] = a.S("complete_time") ?? a.S("result_time"),
                             ["status_date"] = a.S("modified_at"), ["amount_cents"] = a.I("result_reward_cents"), ["is_amount_pending"] = a.S("status") != "approved",
                             ["result_id"] = a.S("result_id"), ["assignment_id"] = a.S("_id"),
-                            ["result_upload_date"] = a.S("result_time"), ["result_modify_date"] = a.S("result_time"),
+                            ["result_upload_date"] = a.S("result_time"),
+                            // A result may be changed until its revision window closes; one without a window, not after its upload.
+                            ["result_modify_date"] = c.Db.All("results").ById(a.S("result_id"))?.S("revision_expires_at") ?? a.S("result_time"),
                         };
                     })),
                 };

@@ -31,5 +31,22 @@ namespace talraRel.Tests
             Assert.Contains("Approved and ready to be paid.", glossary);
             Assert.Empty(app.Crashes);
         }
+
+        [Fact]
+        public void ARecentUploadIsDownloadedAgainAndContinued()
+        {
+            using var app = PaymentsTests.Open(backend, "ASSIGNMENT HISTORY", "payee@example.com");
+            string history = app.WaitFor("label RECENT UPLOADS");
+            Assert.Contains("row: Under Review - $12.00*", history);
+            app.Do("tap Download Assignment");
+            app.WaitFor("alert \"Download Previous Assignment?\"");
+            app.Do("choose Yes");
+            app.WaitFor("label Thursday, December 31, 2099");
+            app.Do("tap Continue");
+            string response = app.WaitFor("You are modifying a previous assignment.");
+            Assert.Contains("== Project Steps == (ResponsePage)", response);
+            Assert.Contains("label Endcap Display Audit - Bolt Hardware #31", response);
+            Assert.Empty(app.Crashes);
+        }
     }
 }
