@@ -26,6 +26,11 @@ namespace talraRel.Tests
             Assert.Contains("label v4.32.0", about);
             app.Do("back");
 
+            app.Do("tap LATEST UPDATE NOTES");
+            app.WaitFor("label Your app has been updated to the latest version!");
+            app.Do("tap CONTINUE");
+            app.WaitFor("button [CONTACT SUPPORT]");
+
             app.Do("tap CONTACT SUPPORT");
             app.WaitFor("sheet \"This message is regarding...\": [Question about a visit] [Payment question] [Something else]");
             app.Do("choose Something else");
