@@ -293,9 +293,9 @@ namespace Device
 		}
 
 		/// <summary>
-		/// The keyboard's action key in the field. An entry completes; any other field gets the
-		/// key through the renderer the app registers for it (ExportRenderer(element type, renderer type)), on its native text
-		/// field, with the action the renderer set on it.
+		/// The keyboard's action key in the field. A field whose type the app registers a renderer
+		/// for (ExportRenderer(element type, renderer type)) gets the key through that renderer, on
+		/// its native text field, with the action the renderer set on it; else an entry completes.
 		/// </summary>
 		static void PressAction(Xamarin.Forms.InputView input)
 		{
