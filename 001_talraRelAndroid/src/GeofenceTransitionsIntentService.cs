@@ -136,8 +136,7 @@ namespace talraRel.Android
             var notifyIntent = new Intent(this, typeof(MainActivity));
 
             // Put some extras in our intent.
-            notifyIntent.PutExtra("dataPageRequest", typeof(PlaceDetailPage).AssemblyQualifiedName);
-            notifyIntent.PutExtra("dataPlaceId", place._id);
+            notifyIntent.PutExtra(MainActivity.DATA_PLACE_NOTIFICATION_ID, place._id);
 
             // Create our pending intent.
             PendingIntent pendingIntent = PendingIntent.GetActivity(this, 100, notifyIntent, PendingIntentFlags.UpdateCurrent);

@@ -506,6 +506,7 @@ namespace talraRel.Android
 			editor.PutString(DATA_PAGE_REQUEST, pageType);
 			editor.PutString(DATA_SURVEY_ID, pd.survey_id);
 			editor.PutString(DATA_PLACE_ID, pd.place_id);
+			editor.PutString(DATA_ASSIGNMENT_ID, pd.assignment_id);
 			editor.PutString(DATA_SECTION_KEY, pd.section_key);
 			editor.PutString(DATA_ITEM_PRODUCT, pd.item_product);
 			editor.PutString(DATA_ITEM_PRODUCT_ID, pd.item_product_id);

@@ -298,6 +298,7 @@ namespace talraRel.Android
 		{
 			Intent intent = new Intent(context, typeof(MainActivity));
 			intent.PutExtra(confirmation_type, true);
+			intent.PutExtra("confirmation_batch_id", batch_id);
 			intent.PutExtra("dataLaunchMethod", (int)dataLaunchMode.FromNotification);
 
 			PendingIntent pendingIntent = PendingIntent.GetActivity(context, 0, intent, PendingIntentFlags.UpdateCurrent);
@@ -329,8 +330,6 @@ namespace talraRel.Android
 			//batch level
 			if (Utilities.IsValid(batch_id))
 			{
-				intent.PutExtra("confirmation_batch_id", batch_id);
-
 				NotificationUtils.Notify(context, "Upcoming Assignments", message, intent, notificationAssignmentCode);
 			}
 		}

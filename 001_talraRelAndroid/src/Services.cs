@@ -202,6 +202,7 @@ namespace talraRel.Android
 					}
 
 					var intent = new Intent(this, typeof(MainActivity));
+					intent.PutExtra("type", "ExtensionDenied");
 					NotificationUtils.Notify(this, Utilities.OnNull(notificationTitle, "Extension Request Denied"), msg.ToString(), intent, notificationId: 55, share_text: shareText);
 					return;
 				}
@@ -348,7 +349,7 @@ namespace talraRel.Android
 						// Chat notifications use id 53, their own channel and a group with a
 						// summary, so they stack together rather than replacing the 55
 						// notifications.
-						NotificationUtils.Notify(this, title, message, intent, notificationId: 53, groupName: "notificationChatGroup", channelID: "talrarel_android_chat_channel", addSummaryNotification: true, share_text: shareText);
+						NotificationUtils.Notify(this, title, message, intent, notificationId: 53, groupName: "notificationChatGroup", channelID: NotificationUtils.notificationChatChannel, addSummaryNotification: true, share_text: shareText);
 					}
 				}
 			}

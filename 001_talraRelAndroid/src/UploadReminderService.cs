@@ -43,7 +43,7 @@ namespace talraRel.Android
 			Intent notifyIntent = new Intent(this, typeof(MainActivity));
 			// Tells MainActivity which page to open when the notification is tapped, by the
 			// assembly-qualified name of UploadPage.
-			notifyIntent.PutExtra("dataPageRequest", typeof(UploadPage).AssemblyQualifiedName);
+			notifyIntent.PutExtra("type", MainActivity.DATA_OPEN_UPLOADS);
 			NotificationUtils.Notify(
 			   this,
 			   "Survey Retail",
@@ -51,7 +51,7 @@ namespace talraRel.Android
 			   notifyIntent,
 			   NOTIFICATION_CODE,
 			   null,
-			   "talrarel_android_default_channel",
+			   NotificationUtils.notificationDefaultChannel,
 			   false,
 			   ""
 		   );

@@ -32,6 +32,10 @@ namespace Device
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
   location <lat> <lng>            the GPS position
   photo <file>                    the picture the camera takes next
+  open <uri>                      a link tapped in another app: the app's activity whose intent filter takes it
+  start <activity class>          the app's activity of that class (as adb am start does)
+  action <notification> = <button> [= <reply>]   a button of a notification, with the reply typed into it
+  alarms <minutes>                the clock moves on: the alarms due within that many minutes go off
   wait <text>                     wait until the screen shows the text (30 s at most)
   show                            print the screen again
   quit                            close the app (pause, stop, destroy) and end";
@@ -218,9 +222,61 @@ namespace Device
 						return "no file " + rest;
 					Host.CameraPicture = Path.GetFullPath(rest);
 					return "";
+				case "open":
+					return Open(rest);
+				case "start":
+					Type activity = Host.AppAssembly.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t) && (t.Name == rest || t.FullName == rest));
+					if (activity == null)
+						return "no activity " + rest;
+					Application.Context.StartActivity(new Android.Content.Intent(Application.Context, activity).AddFlags(Android.Content.ActivityFlags.NewTask));
+					return "";
+				case "action":
+					return NotificationAction(rest);
+				case "alarms":
+					if (!double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out double minutes))
+						return "alarms <minutes>";
+					AlarmManager.FireDue(DateTimeOffset.UtcNow.AddMinutes(minutes).ToUnixTimeMilliseconds());
+					return "";
 				default:
 					return "unknown command " + verb + " (help lists them)";
 			}
+		}
+
+		// A view intent for the uri, sent to the app's activity whose [IntentFilter] takes its scheme, host and path.
+		static string Open(string uri)
+		{
+			if (!Uri.TryCreate(uri, UriKind.Absolute, out Uri parsed))
+				return "open <uri>";
+			Type target = Host.AppAssembly.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t) && t.GetCustomAttributes<IntentFilterAttribute>().Any(f =>
+				f.Actions.Contains(Android.Content.Intent.ActionView)
+				&& (f.DataSchemes ?? new[] { f.DataScheme }).Contains(parsed.Scheme, StringComparer.OrdinalIgnoreCase)
+				&& (f.DataHosts == null && string.IsNullOrEmpty(f.DataHost) || (f.DataHosts ?? new[] { f.DataHost }).Contains(parsed.Host, StringComparer.OrdinalIgnoreCase))
+				&& (f.DataPath == null || parsed.AbsolutePath == f.DataPath)));
+			var intent = new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(uri)).AddFlags(Android.Content.ActivityFlags.NewTask);
+			if (target != null)
+				intent.SetClass(Application.Context, target);
+			Application.Context.StartActivity(intent);
+			return "";
+		}
+
+		// notification text = action title [= reply text]
+		static string NotificationAction(string rest)
+		{
+			string[] parts = rest.Split('=', 3);
+			if (parts.Length < 2)
+				return "action <notification> = <button> [= <reply>]";
+			string text = parts[0].Trim(), button = parts[1].Trim();
+			foreach (var pair in NotificationManager.Active)
+			{
+				if (!(pair.Value.Title + " " + pair.Value.Text).Contains(text, StringComparison.OrdinalIgnoreCase))
+					continue;
+				int at = pair.Value.Actions.ToList().FindIndex(a => string.Equals(a.Title, button, StringComparison.OrdinalIgnoreCase));
+				if (at < 0)
+					return "the notification has no button \"" + button + "\"";
+				NotificationManager.TapAction(pair.Key, at, parts.Length > 2 ? parts[2].Trim() : null);
+				return "";
+			}
+			return "no notification \"" + text + "\"";
 		}
 
 		static bool Matches(Item item, string text, int how) =>

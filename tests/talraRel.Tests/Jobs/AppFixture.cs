@@ -28,9 +28,12 @@ namespace talraRel.Tests
         }
 
         /// <summary>A fresh phone: an empty data folder, the app launched on it.</summary>
-        public static AppFixture Launch(BackendFixture backend)
+        public static AppFixture Launch(BackendFixture backend) =>
+            Launch(backend, Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N")));
+
+        /// <summary>The app launched in a new process on the phone whose data folder is given (as after the process died).</summary>
+        public static AppFixture Launch(BackendFixture backend, string folder)
         {
-            string folder = Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N"));
             var context = new PhoneContext();
             Type type = context.LoadFromAssemblyName(new AssemblyName("Device")).GetType("Device.Screen", true);
             object screen = type.GetMethod("Launch").Invoke(null, new object[] { folder, BackendFixture.Url });

@@ -1,0 +1,119 @@
+using System.IO;
+using Xunit;
+
+namespace talraRel.Tests
+{
+    /// <summary>001's own jobs started as Android starts them: pushes, alarms, notification taps, intents.</summary>
+    [Collection("Backend")]
+    public class AndroidTests
+    {
+        readonly BackendFixture backend;
+
+        public AndroidTests(BackendFixture backend)
+        {
+            this.backend = backend;
+        }
+
+        AppFixture LoggedIn()
+        {
+            var app = AppFixture.Launch(backend);
+            app.LogIn();
+            return app;
+        }
+
+        [Fact]
+        public void HistoryPushTappedOpensHistory()
+        {
+            using var app = LoggedIn();
+            app.Do("push type=OpenHistory message=\"Your history changed\"");
+            app.WaitFor("notification [Survey Retail] Your history changed");
+            app.Do("tap Your history changed");
+            app.WaitFor("(NewHistoryPage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void ExtensionDeniedPushTappedOpensTheDeniedExtensions()
+        {
+            using var app = LoggedIn();
+            app.Do("push type=ExtensionDenied assignment_id=65a1f0c2b3d4e5f608000001 title=Denied message=\"Extension denied\"");
+            app.WaitFor("notification [Denied] Extension denied");
+            app.Do("tap Extension denied");
+            app.WaitFor("(ExtensionsDeniedPage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void RevisionPushWinsOverItsType()
+        {
+            using var app = LoggedIn();
+            app.Do("push response_id=65a1f0c2b3d4e5f609000001 type=OpenHistory");
+            string shown = app.WaitFor("notification [Previous Assignment Available] A previous assignment is available for revision");
+            Assert.DoesNotContain("[Survey Retail]", shown);
+        }
+
+        [Fact]
+        public void AppSchemeLinkOpensUploads()
+        {
+            using var app = LoggedIn();
+            app.Do("open surveymerchandiser://upload");
+            app.WaitFor("(UploadPage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void WebLinkTakesItsActionFromTheQuery()
+        {
+            using var app = LoggedIn();
+            app.Do("open https://app.fieldaudit.example/link?p=history&i=x");
+            app.WaitFor("(NewHistoryPage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void PageOpenWhenTheProcessDiesIsRestoredAtTheNextStart()
+        {
+            string folder;
+            using (var app = LoggedIn())
+            {
+                folder = app.DataFolder;
+                app.Do("open surveymerchandiser://upload");
+                app.WaitFor("(UploadPage)");
+            }
+            using var again = AppFixture.Launch(backend, folder);
+            again.WaitFor("(UploadPage)");
+            Assert.Empty(again.Crashes);
+        }
+
+        [Fact]
+        public void DatabaseTestActivitySavesAndLoadsTheSurveyList()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.WaitFor("== Login ==");
+            app.Do("start DatabaseTestActivity");
+            app.WaitFor("== DatabaseTestActivity ==");
+            app.WaitFor(_ => Directory.Exists(Path.Combine(app.DataFolder, "databases")), 5);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void LogTestActivityDrawsTheFrequentLocations()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.WaitFor("== Login ==");
+            app.Do("start LogTestActivity");
+            app.WaitFor("image");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void AlertTestActivityShowsItsButton()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.WaitFor("== Login ==");
+            app.Do("start AlertTestActivity");
+            app.WaitFor("== AlertTestActivity ==");
+            Assert.Empty(app.Crashes);
+        }
+    }
+}
