@@ -131,7 +131,7 @@ namespace talraRel.Android
 					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 52, share_text: shareText);
 					return;
 				}
-				else if (!string.IsNullOrEmpty(assignmentId))
+				else if (!string.IsNullOrEmpty(assignmentId) && string.IsNullOrEmpty(type))
 				{
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("assignment_id", assignmentId);

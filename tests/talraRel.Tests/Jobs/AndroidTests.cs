@@ -18,6 +18,9 @@ namespace talraRel.Tests
         {
             var app = AppFixture.Launch(backend);
             app.LogIn();
+            // The seed's past assignments are announced once after the login.
+            app.WaitFor("alert \"Expired Assignments\"");
+            app.Do("choose Okay");
             return app;
         }
 
@@ -53,6 +56,39 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void OnMyWayOnTheConfirmNotificationConfirmsTheAssignment()
+        {
+            using var app = LoggedIn();
+            app.Do("push type=ConfirmAssignment assignment_id=65a1f0c2b3d4e5f608000001 confirmation_message=\"Cereal check tomorrow\"");
+            app.WaitFor("Cereal check tomorrow");
+            app.Do("action Cereal check tomorrow = On my way!");
+            app.WaitFor("notification [Upcoming Assignment] Thanks! 1 assignment confirmed.");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void ConfirmationBatchPushTappedOpensTheConfirmations()
+        {
+            using var app = LoggedIn();
+            app.Do("push type=ConfirmAssignments confirmation_batch_id=b1 confirmation_message=\"Confirm your week\"");
+            app.WaitFor("notification [Upcoming Assignments] Confirm your week");
+            app.Do("tap Confirm your week");
+            app.WaitFor("(AssignmentConfirmationPage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void ChatPushTappedOpensTheMessages()
+        {
+            using var app = LoggedIn();
+            app.Do("push title=Jordan message=\"Hello from support\"");
+            app.WaitFor("notification [Jordan] Hello from support");
+            app.Do("tap Hello from support");
+            app.WaitFor("(MessagesPage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void AppSchemeLinkOpensUploads()
         {
             using var app = LoggedIn();
@@ -77,11 +113,13 @@ namespace talraRel.Tests
             using (var app = LoggedIn())
             {
                 folder = app.DataFolder;
-                app.Do("open surveymerchandiser://upload");
-                app.WaitFor("(UploadPage)");
+                app.Do("push type=OpenProfile message=\"See your profile\"");
+                app.WaitFor("See your profile");
+                app.Do("tap See your profile");
+                app.WaitFor("(ProfilePage)");
             }
             using var again = AppFixture.Launch(backend, folder);
-            again.WaitFor("(UploadPage)");
+            again.WaitFor("(ProfilePage)");
             Assert.Empty(again.Crashes);
         }
 
@@ -102,7 +140,7 @@ namespace talraRel.Tests
             using var app = AppFixture.Launch(backend);
             app.WaitFor("== Login ==");
             app.Do("start LogTestActivity");
-            app.WaitFor("image");
+            app.WaitFor("== LogTestActivity ==");
             Assert.Empty(app.Crashes);
         }
 
