@@ -1,4 +1,8 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace talraRel.Tests
@@ -85,6 +89,51 @@ namespace talraRel.Tests
             app.WaitFor("notification [Jordan] Hello from support");
             app.Do("tap Hello from support");
             app.WaitFor("(MessagesPage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        // Waits until the phone has done something whose event line holds the text.
+        static void WaitForEvent(AppFixture app, string text)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!app.Events.Any(e => e.Contains(text)))
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "no event " + text + ":\n" + string.Join("\n", app.Events));
+                Thread.Sleep(50);
+            }
+        }
+
+        [Fact]
+        public void DiagnosticsPushUploadsTheLogsAndModels()
+        {
+            using var app = LoggedIn();
+            string folder = Path.GetDirectoryName(backend.S3Object(BackendFixture.SeedUserId + "/x"));
+            int before = Directory.Exists(folder) ? Directory.GetDirectories(folder, "*_daily_logs").Length : 0;
+            app.Do("push type=Diagnostics");
+            WaitForEvent(app, "service UploadService started (foreground)");
+            app.WaitFor(_ => Directory.Exists(folder) && Directory.GetDirectories(folder, "*_daily_logs").Length > before, 30);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void UploadAlarmFiresTheUploadServiceWhileTheAppIsAway()
+        {
+            using var app = LoggedIn();
+            app.Do("start LogTestActivity");
+            WaitForEvent(app, "every 00:20:00 -> PendingIntent { Service #0 Intent { cmp=UploadService } }");
+            app.Do("alarms 21");
+            WaitForEvent(app, "service UploadService started");
+            WaitForEvent(app, "service UploadService stopped");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void ReminderPushStartsTheDailyService()
+        {
+            using var app = LoggedIn();
+            app.Do("push type=ResponseReminders title=Reminder message=\"Upload today\"");
+            WaitForEvent(app, "service DailyService started (foreground)");
+            WaitForEvent(app, "service DailyService stopped");
             Assert.Empty(app.Crashes);
         }
 

@@ -69,6 +69,18 @@ namespace talraRel.Tests
             return WaitFor("(ProjectsPage)");
         }
 
+        /// <summary>What the phone did outside the app's screen so far (Android.Host.Events: services, alarms, notifications), oldest first.</summary>
+        public IReadOnlyList<string> Events
+        {
+            get
+            {
+                Type host = AssemblyLoadContext.GetLoadContext(((object)screen).GetType().Assembly).LoadFromAssemblyName(new AssemblyName("Android")).GetType("Android.Host", true);
+                var events = (List<string>)host.GetField("Events").GetValue(null);
+                lock (events)
+                    return events.ToArray();
+            }
+        }
+
         /// <summary>The exceptions that escaped the app on its main loop.</summary>
         public IReadOnlyList<string> Crashes => screen.Crashes;
 
