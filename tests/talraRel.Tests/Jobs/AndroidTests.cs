@@ -156,6 +156,26 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void AppSchemeLinkWithAValueOpensThatSurvey()
+        {
+            using var app = LoggedIn();
+            app.Do("open surveymerchandiser://survey/65a1f0c2b3d4e5f602000001");
+            app.WaitFor("== Survey ==");
+            app.WaitFor("label Breakfast Cereal Shelf Check");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void TokenRefreshAtFirstStartKeepsTheToken()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.WaitFor("== Login ==");
+            WaitForEvent(app, "service FirebaseInstanceService stopped");
+            string prefs = File.ReadAllText(Path.Combine(app.DataFolder, "shared_prefs", "com.survey.android_preferences.xml"));
+            Assert.Matches("name=\"dataFirebaseToken\">[^<]+:APA91b", prefs);
+        }
+
+        [Fact]
         public void PageOpenWhenTheProcessDiesIsRestoredAtTheNextStart()
         {
             string folder;
