@@ -30,7 +30,7 @@ namespace Device
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
-  location <lat> <lng>            the GPS position
+  location <lat> <lng> [mock]     the GPS position (mock: from a mock location provider)
   photo <file>                    the picture the camera takes next
   open <uri>                      a link tapped in another app: the app's activity whose intent filter takes it
   start <activity class>          the app's activity of that class (as adb am start does)
@@ -206,6 +206,10 @@ namespace Device
 					return "";
 				case "location":
 					string[] parts = rest.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+					// "mock" after the position: the fix comes from a mock location provider.
+					bool mock = parts.Length == 3 && parts[2] == "mock";
+					if (mock)
+						parts = parts.Take(2).ToArray();
 					if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
 						|| !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double lng))
 						return "location <lat> <lng>";
@@ -215,6 +219,7 @@ namespace Device
 						Longitude = lng,
 						Accuracy = 5,
 						Time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+						IsFromMockProvider = mock,
 					};
 					return "";
 				case "photo":

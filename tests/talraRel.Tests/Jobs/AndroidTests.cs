@@ -176,6 +176,23 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void MockLocationFixIsReportedToTheServer()
+        {
+            // The check runs on the first fix, then at most every five minutes: here the first fix comes after the login.
+            using var app = AppFixture.Launch(backend);
+            app.WaitFor("ENTER YOUR EMAIL TO BEGIN");
+            app.Do("type ENTER YOUR EMAIL TO BEGIN = " + BackendFixture.SeedEmail);
+            app.Do("tap BEGIN");
+            app.WaitFor("== Password Login ==");
+            app.Do("type ENTER YOUR PASSWORD = " + BackendFixture.SeedPassword);
+            app.Do("tap LOGIN");
+            app.WaitFor("(ProjectsPage)");
+            app.Do("location 41.8781 -87.6298 mock");
+            app.WaitFor(_ => File.ReadAllText(backend.DataFile).Contains("mock_location_provider"), 10);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void PageOpenWhenTheProcessDiesIsRestoredAtTheNextStart()
         {
             string folder;
