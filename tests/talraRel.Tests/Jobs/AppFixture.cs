@@ -28,9 +28,12 @@ namespace talraRel.Tests
         }
 
         /// <summary>A fresh phone: an empty data folder, the app launched on it.</summary>
-        public static AppFixture Launch(BackendFixture backend)
+        public static AppFixture Launch(BackendFixture backend) =>
+            Launch(backend, Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N")));
+
+        /// <summary>The app launched in a new process on the phone whose data folder is given (as after the process died).</summary>
+        public static AppFixture Launch(BackendFixture backend, string folder)
         {
-            string folder = Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N"));
             var context = new PhoneContext();
             Type type = context.LoadFromAssemblyName(new AssemblyName("Device")).GetType("Device.Screen", true);
             object screen = type.GetMethod("Launch").Invoke(null, new object[] { folder, BackendFixture.Url });
@@ -67,6 +70,18 @@ namespace talraRel.Tests
             Do("type ENTER YOUR PASSWORD = " + BackendFixture.SeedPassword);
             Do("tap LOGIN");
             return WaitFor("(ProjectsPage)");
+        }
+
+        /// <summary>What the phone did outside the app's screen so far (Android.Host.Events: services, alarms, notifications), oldest first.</summary>
+        public IReadOnlyList<string> Events
+        {
+            get
+            {
+                Type host = AssemblyLoadContext.GetLoadContext(((object)screen).GetType().Assembly).LoadFromAssemblyName(new AssemblyName("Android")).GetType("Android.Host", true);
+                var events = (List<string>)host.GetField("Events").GetValue(null);
+                lock (events)
+                    return events.ToArray();
+            }
         }
 
         /// <summary>The exceptions that escaped the app on its main loop.</summary>
