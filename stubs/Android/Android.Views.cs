@@ -99,6 +99,7 @@ namespace Android.Views
 		internal virtual View FindViewTraversal(int id) => id == Id ? this : null;
 
 		public void SetOnClickListener(IOnClickListener listener) => clickListener = listener;
+		public bool HasOnClickListeners => clickListener != null || Click != null;
 		public void SetOnTouchListener(IOnTouchListener listener) => touchListener = listener;
 
 		// A tap: the click listener or Click handlers, as a finger lifting on the view does.

@@ -25,6 +25,8 @@ namespace Device
 			public string Line;
 			public Action Tap;
 			public Action<string> Type;
+			// What picking a value does (a date, a time, a picker's item, a slider's value); the answer is what went wrong.
+			public Func<string, string> Pick;
 			public bool Dialog;
 			// The tap belongs to a view around this one (the row, the card), not to it.
 			public bool Inherited;
@@ -164,13 +166,16 @@ namespace Device
 					Add("switch", box.IsChecked ? "on" : "off", depth, box.IsEnabled ? () => box.IsChecked = !box.IsChecked : null, "checkbox " + (box.IsChecked ? "[x]" : "[ ]") + disabled);
 					return;
 				case Picker picker:
-					Add("picker", picker.Title, depth, null, "picker " + Quote(picker.Title) + ": " + picker.SelectedItem + disabled);
+					Add("picker", picker.Title, depth, null, "picker " + Quote(picker.Title) + ": " + picker.SelectedItem + disabled).Pick = picker.IsEnabled ? value => PickItem(picker, value) : null;
 					return;
 				case DatePicker date:
-					Add("date", date.Date.ToString(date.Format), depth, null, "date " + date.Date.ToString(date.Format) + disabled);
+					Add("date", date.Date.ToString(date.Format), depth, null, "date " + date.Date.ToString(date.Format) + disabled).Pick = date.IsEnabled ? value => PickDate(date, value) : null;
 					return;
 				case TimePicker time:
-					Add("time", time.Time.ToString(), depth, null, "time " + time.Time + disabled);
+					Add("time", time.Time.ToString(), depth, null, "time " + time.Time + disabled).Pick = time.IsEnabled ? value => PickTime(time, value) : null;
+					return;
+				case Slider slider:
+					Add("slider", slider.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), depth, null, "slider " + slider.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) + " (" + slider.Minimum + ".." + slider.Maximum + ")" + disabled).Pick = slider.IsEnabled ? value => PickValue(slider, value) : null;
 					return;
 				case ActivityIndicator indicator:
 					if (indicator.IsRunning)
@@ -201,6 +206,46 @@ namespace Device
 						recognizer.SendTapped(view);
 				};
 			return null;
+		}
+
+		// The dialog's OK, as the platform's renderer passes it on: a date picker that offers SetDate gets it, else its Date.
+		static string PickDate(DatePicker picker, string value)
+		{
+			if (!DateTime.TryParseExact(value, picker.Format, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out DateTime date)
+				&& !DateTime.TryParse(value, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out date))
+				return "not a date: " + value;
+			var set = picker.GetType().GetMethod("SetDate", new[] { typeof(DateTime) });
+			if (set != null)
+				set.Invoke(picker, new object[] { date.Date });
+			else
+				picker.SetValueFromRenderer(DatePicker.DateProperty, date.Date);
+			return "";
+		}
+
+		static string PickTime(TimePicker picker, string value)
+		{
+			if (!TimeSpan.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out TimeSpan time))
+				return "not a time (h:mm): " + value;
+			picker.SetValue(TimePicker.TimeProperty, time);
+			return "";
+		}
+
+		static string PickItem(Picker picker, string value)
+		{
+			var names = (picker.ItemsSource?.Cast<object>() ?? picker.Items).Select(i => i?.ToString()).ToList();
+			int index = names.FindIndex(n => string.Equals(n, value, StringComparison.OrdinalIgnoreCase));
+			if (index < 0)
+				return "the picker has no item \"" + value + "\" (" + string.Join(", ", names) + ")";
+			picker.SetValueFromRenderer(Picker.SelectedIndexProperty, index);
+			return "";
+		}
+
+		static string PickValue(Slider slider, string value)
+		{
+			if (!double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double number))
+				return "not a number: " + value;
+			slider.SetValueFromRenderer(Slider.ValueProperty, number);
+			return "";
 		}
 
 		void AddInput(string kind, string placeholder, string text, int depth, InputView input, string disabled)
@@ -336,6 +381,14 @@ namespace Device
 				ReadNative(dialog.ContentView, 1);
 		}
 
+		// The android:id a layout gave the view, as the app's Resource.Id names it ("#multi_image_finish").
+		static string IdName(AView view)
+		{
+			Type ids = Host.CurrentActivity?.GetType().Assembly.GetTypes().FirstOrDefault(t => t.Name == "Id" && t.DeclaringType?.Name == "Resource");
+			var field = ids?.GetFields().FirstOrDefault(f => f.IsLiteral && f.GetRawConstantValue() is int id && id == view.Id);
+			return field == null ? "" : "#" + field.Name;
+		}
+
 		/// <summary>An activity or dialog drawn with Android views: their texts, buttons and fields.</summary>
 		void ReadNative(AView view, int depth)
 		{
@@ -347,7 +400,15 @@ namespace Device
 					Add("entry", edit.Hint, depth, null, "entry " + Quote(edit.Hint ?? "") + ": " + edit.Text).Type = value => edit.Text = value;
 					return;
 				case Android.Widget.Button button:
-					Add("button", button.Text, depth, button.Enabled ? () => button.PerformClick() : null, "button [" + button.Text + "]");
+					string name = string.IsNullOrEmpty(button.Text) ? IdName(button) : button.Text;
+					Add("button", name, depth, button.Enabled ? () => button.PerformClick() : null, "button [" + name + "]");
+					return;
+				case AView clickable when clickable.HasOnClickListeners && !(view is Android.Widget.TextView tv && !string.IsNullOrWhiteSpace(tv.Text)):
+					// A view that answers a tap but shows no text (an icon, a layout): named by its id.
+					Add("button", IdName(clickable), depth, clickable.Enabled ? () => clickable.PerformClick() : null, "button [" + IdName(clickable) + "]");
+					if (clickable is AViewGroup inner)
+						for (int i = 0; i < inner.ChildCount; i++)
+							ReadNative(inner.GetChildAt(i), depth + 1);
 					return;
 				case Android.Widget.TextView textView:
 					if (!string.IsNullOrWhiteSpace(textView.Text))

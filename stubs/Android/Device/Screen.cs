@@ -27,11 +27,14 @@ namespace Device
   tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
                                   or checkbox), toast or notification, by its text
   type <placeholder or label> = <text>   into an entry or editor
+  pick <shown value, kind or label> = <value>   a date (as shown), time (h:mm), picker item or slider value
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
   location <lat> <lng>            the GPS position
   photo <file>                    the picture the camera takes next
+  gallery <file>                  a picture or video the gallery offers to be picked
+  video <file>                    the video the camera records next
   wait <text>                     wait until the screen shows the text (30 s at most)
   show                            print the screen again
   quit                            close the app (pause, stop, destroy) and end";
@@ -189,6 +192,8 @@ namespace Device
 					return Tap(rest);
 				case "type":
 					return TypeText(rest);
+				case "pick":
+					return PickValue(rest);
 				case "choose":
 					return Choose(rest);
 				case "back":
@@ -217,6 +222,17 @@ namespace Device
 					if (!File.Exists(rest))
 						return "no file " + rest;
 					Host.CameraPicture = Path.GetFullPath(rest);
+					return "";
+				case "video":
+					if (!File.Exists(rest))
+						return "no file " + rest;
+					Host.CameraVideo = Path.GetFullPath(rest);
+					return "";
+				case "gallery":
+					if (!File.Exists(rest))
+						return "no file " + rest;
+					lock (Host.PickedFiles)
+						Host.PickedFiles.Add(Path.GetFullPath(rest));
 					return "";
 				default:
 					return "unknown command " + verb + " (help lists them)";
@@ -283,6 +299,30 @@ namespace Device
 					? "the field \"" + field + "\" is disabled" : "no field \"" + field + "\"";
 			input.Type(value);
 			return "";
+		}
+
+		// The field: a date, time, picker or slider by what it shows, else by its kind, else the first after the label.
+		string PickValue(string rest)
+		{
+			int eq = rest.IndexOf('=');
+			if (eq < 0)
+				return "pick <shown value, kind or label> = <value>";
+			string field = rest.Substring(0, eq).Trim();
+			string value = rest.Substring(eq + 1).Trim();
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			var pickable = items.Where(i => i.Pick != null).ToList();
+			Item input = Find(pickable, field) ?? pickable.FirstOrDefault(i => string.Equals(i.Kind, field, StringComparison.OrdinalIgnoreCase));
+			if (input == null)
+			{
+				Item label = Find(items.Where(i => i.Kind == "label").ToList(), field);
+				int at = label == null ? -1 : items.IndexOf(label);
+				input = at < 0 ? null : items.Skip(at + 1).Take(4).FirstOrDefault(i => i.Pick != null);
+			}
+			if (input == null)
+				return "no date, time, picker or slider \"" + field + "\"";
+			return input.Pick(value);
 		}
 
 		static string Choose(string button)
