@@ -81,6 +81,7 @@ namespace Server
             if (located) kept = kept.OrderBy(p => Geo.Meters(lat, lng, p.D("latitude"), p.D("longitude"))).ToList();
             view["places"] = J.Array(kept);
             view["is_read"] = Account.Has(c.User, "read", id);
+            view["attachments"] ??= new JsonArray();
             return view;
         }
 

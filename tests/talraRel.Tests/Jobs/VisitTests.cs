@@ -1,0 +1,101 @@
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using SkiaSharp;
+using Xunit;
+
+namespace talraRel.Tests
+{
+    /// <summary>
+    /// The store visit: started from the assigned list, answered on the app's own pages with the
+    /// camera stand-in, completed and uploaded to stubs/Server and its S3.
+    /// </summary>
+    [Collection("Backend")]
+    public class VisitTests
+    {
+        // The seed's assigned Store Front Photos visit at Corner Market #17.
+        const string CornerMarket = "41.8789 -87.6359";
+        const string FrontAssignment = "65a1f0c2b3d4e5f608000004";
+
+        readonly BackendFixture backend;
+
+        public VisitTests(BackendFixture backend)
+        {
+            this.backend = backend;
+        }
+
+        /// <summary>A picture file for the camera: a small JPEG.</summary>
+        string Picture(string name)
+        {
+            string path = Path.Combine(backend.Folder, name);
+            using var bitmap = new SKBitmap(64, 48);
+            bitmap.Erase(new SKColor(200, 120, 40));
+            using var data = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 90);
+            File.WriteAllBytes(path, data.ToArray());
+            return path;
+        }
+
+        static void LogInAt(AppFixture app, string position)
+        {
+            app.LogIn();
+            app.WaitFor("alert \"Expired Assignments\"");
+            app.Do("choose Okay");
+            app.Do("location " + position);
+        }
+
+        [Fact]
+        public void AVisitFromStartToUploadLeavesItsAnswersAndPhotoOnTheServer()
+        {
+            using var app = AppFixture.Launch(backend);
+            LogInAt(app, CornerMarket);
+            app.Do("tap Assigned");
+            app.WaitFor("row: Store Front Photos | $8.00 | Corner Market #17");
+            app.Do("tap Corner Market #17");
+            app.WaitFor("label Start");
+            app.Do("tap Start");
+            app.WaitFor("row: STORE FRONT | STATUS: NOT STARTED | 2 ITEMS REMAINING");
+
+            app.Do("tap STORE FRONT");
+            app.WaitFor("(SectionPage)");
+            app.Do("photo " + Picture("front.jpg"));
+            app.Do("tap Camera");
+            app.WaitFor("#multi_image_capture");
+            app.Do("tap #multi_image_capture");
+            app.WaitFor("label +1");
+            app.Do("tap #multi_image_finish");
+            app.WaitFor("Add more images...");
+            app.Do("type Anything we should know about the entrance? = Door on Adams St");
+            app.Do("tap DONE");
+            // The list of steps refreshes at most every 2 s; DONE counts the answers themselves.
+            app.WaitFor("(ResponsePage)");
+            app.Do("tap DONE");
+            app.WaitFor("Is this response ready for upload?");
+            app.Do("choose Yes");
+            app.WaitFor("Assignment Completed!");
+            // Back on the list, the app reopens the step that was open when the camera was called
+            // (MainActivity's restore state, taken on OnPause and OnResume).
+            app.WaitFor("== Store Front == (SectionPage)");
+            app.Do("tap Menu");
+            app.WaitFor("row: UPLOAD ASSIGNMENTS");
+            app.Do("tap UPLOAD ASSIGNMENTS");
+            app.WaitFor("AVAILABLE UPLOADS (1)");
+            app.WaitFor(s => s.Contains("button [UPLOAD]" + System.Environment.NewLine));
+            app.Do("tap UPLOAD");
+            app.WaitFor("alert \"Upload?\"");
+            app.Do("choose Yes");
+            app.WaitFor("AVAILABLE UPLOADS (0)");
+            Assert.Empty(app.Crashes);
+
+            var data = JsonNode.Parse(File.ReadAllText(backend.DataFile));
+            var result = data["results"].AsArray().Single(r => (string)r["assignment_id"] == FrontAssignment);
+            var answers = result["answers"].AsArray();
+            Assert.Equal("Door on Adams St", (string)answers.Single(a => (string)a["question_key"] == "front_notes")["value"]);
+            string photo = (string)answers.Single(a => (string)a["question_key"] == "front_photo")["value"][0];
+            Assert.Equal(photo, (string)result["media"][0]);
+            Assert.NotNull((string)result["media_uploaded_at"]);
+            Assert.True(new FileInfo(backend.S3Object(photo)).Length > 0);
+            var assignment = data["assignments"].AsArray().Single(a => (string)a["_id"] == FrontAssignment);
+            Assert.Equal((string)result["_id"], (string)assignment["result_id"]);
+        }
+    }
+}
