@@ -28,9 +28,12 @@ namespace talraRel.Tests
         }
 
         /// <summary>A fresh phone: an empty data folder, the app launched on it.</summary>
-        public static AppFixture Launch(BackendFixture backend)
+        public static AppFixture Launch(BackendFixture backend) =>
+            Launch(Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N")));
+
+        /// <summary>The app launched anew on a phone's data folder, as after the app was closed.</summary>
+        public static AppFixture Launch(string folder)
         {
-            string folder = Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N"));
             var context = new PhoneContext();
             Type type = context.LoadFromAssemblyName(new AssemblyName("Device")).GetType("Device.Screen", true);
             object screen = type.GetMethod("Launch").Invoke(null, new object[] { folder, BackendFixture.Url });

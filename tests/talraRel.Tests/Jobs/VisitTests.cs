@@ -15,6 +15,7 @@ namespace talraRel.Tests
     {
         // The seed's assigned Store Front Photos visit at Corner Market #17.
         const string CornerMarket = "41.8789 -87.6359";
+        const string MapleStreet = "41.8857 -87.6338";
         const string FrontAssignment = "65a1f0c2b3d4e5f608000004";
 
         readonly BackendFixture backend;
@@ -96,6 +97,76 @@ namespace talraRel.Tests
             Assert.True(new FileInfo(backend.S3Object(photo)).Length > 0);
             var assignment = data["assignments"].AsArray().Single(a => (string)a["_id"] == FrontAssignment);
             Assert.Equal((string)result["_id"], (string)assignment["result_id"]);
+        }
+
+        [Fact]
+        public void ALinearSurveyAsksEachTypeInTurnChecksItsAnswersAndResumesAfterARestart()
+        {
+            var app = AppFixture.Launch(backend);
+            LogInAt(app, MapleStreet);
+            app.Do("tap Assigned");
+            app.WaitFor("row: Breakfast Cereal Shelf Check");
+            app.Do("tap Breakfast Cereal Shelf Check");
+            app.WaitFor("label Start");
+            app.Do("tap Start");
+            app.WaitFor("label 1. Thanks for taking this visit.");
+            app.Do("tap NEXT");
+            app.WaitFor("label 2. What is the date of your visit?");
+            app.Do("tap NEXT");
+            app.WaitFor("alert \"Oops\": Please answer this question before continuing");
+            app.Do("choose Ok");
+            app.Do("pick date = 12/12/2026");
+            app.Do("tap NEXT");
+            app.WaitFor("label 3. What time did you arrive?");
+            app.Do("pick time = 9:30");
+            app.Do("tap NEXT");
+            app.WaitFor("label 4. How long did you wait for the manager?");
+            app.Do("pick time = 0:15");
+            app.Do("tap NEXT");
+            app.WaitFor("label 5. What is the store manager's name?");
+            app.Do("type First name = Dana");
+            app.Do("tap NEXT");
+            app.WaitFor("label 6. Describe the state of the cereal aisle.");
+            app.Do("type Describe the state = Two gaps on the top shelf.");
+            app.Do("tap NEXT");
+            app.WaitFor("label 7. How many cereal facings are there in all?");
+            app.Do("type How many cereal facings = 600");
+            app.Do("tap NEXT");
+            app.WaitFor("Value must be less than or equal to 500");
+            app.WaitFor("alert \"Oops\"");
+            app.Do("choose Ok");
+            app.Do("type How many cereal facings = 120");
+            app.Do("tap NEXT");
+            app.WaitFor("label 8. What is the price of Oat Crunch 12 oz?");
+            app.Do("type What is the price = 3.49");
+            app.Do("tap NEXT");
+            app.WaitFor("label 9. Is the promotional display stocked?");
+            app.Do("tap Partially");
+            app.Do("tap NEXT");
+            app.WaitFor("label 10. Which brands are on the top shelf?");
+            app.Do("tap Morning Mill");
+            app.Do("tap Sunfield");
+            app.Do("tap NEXT");
+            app.WaitFor("label 11. How tidy is the aisle?");
+            app.Do("pick slider = 4");
+            app.WaitFor("label Value: 4");
+            app.Do("tap NEXT");
+            app.WaitFor("label 12. Take a photo of the whole cereal aisle.");
+            Assert.Empty(app.Crashes);
+            app.Dispose();
+
+            // The app closed and opened again: the visit continues where it stopped.
+            using var again = AppFixture.Launch(app.DataFolder);
+            again.WaitFor("alert \"Expired Assignments\"");
+            again.Do("choose Okay");
+            again.Do("location " + MapleStreet);
+            again.Do("tap Assigned");
+            again.WaitFor("group: IN PROGRESS (1)");
+            again.Do("tap Breakfast Cereal Shelf Check");
+            again.WaitFor("label Continue");
+            again.Do("tap Continue");
+            again.WaitFor("label 12. Take a photo of the whole cereal aisle.");
+            Assert.Empty(again.Crashes);
         }
     }
 }
