@@ -36,6 +36,25 @@ namespace talraRel.Tests
             return path;
         }
 
+        /// <summary>A video file for the camcorder: an MP4 holding its header boxes (5 s, 640x480).</summary>
+        string Video(string name)
+        {
+            static byte[] Box(string type, params byte[][] body)
+            {
+                var content = body.SelectMany(b => b).ToArray();
+                return BitConverter(8 + content.Length).Concat(System.Text.Encoding.ASCII.GetBytes(type)).Concat(content).ToArray();
+            }
+            static byte[] BitConverter(int value) => new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+            static byte[] Words(params int[] words) => words.SelectMany(BitConverter).ToArray();
+            byte[] mvhd = Box("mvhd", Words(0, 0, 0, 1000, 5000), new byte[80]);
+            byte[] tkhd = Box("tkhd", Words(3, 0, 0, 1, 0, 5000, 0, 0, 0, 0, 0x10000, 0, 0, 0, 0x10000, 0, 0, 0, 0x40000000, 640 << 16, 480 << 16));
+            byte[] file = Box("ftyp", System.Text.Encoding.ASCII.GetBytes("isom"), Words(512), System.Text.Encoding.ASCII.GetBytes("isommp41"))
+                .Concat(Box("moov", mvhd, Box("trak", tkhd))).ToArray();
+            string path = Path.Combine(backend.Folder, name);
+            File.WriteAllBytes(path, file);
+            return path;
+        }
+
         static void LogInAt(AppFixture app, string position)
         {
             app.LogIn();
@@ -166,6 +185,20 @@ namespace talraRel.Tests
             again.WaitFor("label Continue");
             again.Do("tap Continue");
             again.WaitFor("label 12. Take a photo of the whole cereal aisle.");
+            again.Do("gallery " + Picture("aisle.jpg"));
+            again.Do("tap Library");
+            again.WaitFor("Add more images...");
+            again.Do("tap NEXT");
+            again.WaitFor("label 13. Record a short video walking along the aisle.");
+            again.Do("video " + Video("aisle.mp4"));
+            again.Do("tap Record");
+            again.WaitFor("#MagicButton");
+            again.Do("tap #MagicButton");
+            again.WaitFor("label 01:00");
+            again.Do("tap #MagicButton");
+            again.WaitFor(s => s.Contains("(ResponsePage_Linear)") && s.Contains(".jpg  (tap)"));
+            again.Do("tap NEXT");
+            again.WaitFor("label 14. Scan the barcode of the featured box.");
             Assert.Empty(again.Crashes);
         }
     }
