@@ -201,5 +201,22 @@ namespace talraRel.Tests
             again.WaitFor("label 14. Scan the barcode of the featured box.");
             Assert.Empty(again.Crashes);
         }
+
+        [Fact]
+        public void AnExpiredAssignmentCannotBeStarted()
+        {
+            using var app = AppFixture.Launch(backend);
+            LogInAt(app, AppFixture.Chicago);
+            app.Do("tap Assigned");
+            app.WaitFor("row: Endcap Display Audit");
+            app.Do("tap Endcap Display Audit");
+            app.WaitFor("label Start");
+            app.Do("tap Start");
+            string shown = app.WaitFor("You are unable to start this assignment since it has expired.");
+            Assert.Contains("(AssignmentsPage)", shown);
+            app.Do("choose Okay");
+            Assert.DoesNotContain("(ResponsePage", app.Read());
+            Assert.Empty(app.Crashes);
+        }
     }
 }
