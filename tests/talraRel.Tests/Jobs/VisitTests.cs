@@ -75,8 +75,11 @@ namespace talraRel.Tests
             app.Do("tap Start");
             app.WaitFor("row: STORE FRONT | STATUS: NOT STARTED | 2 ITEMS REMAINING");
 
-            app.Do("tap STORE FRONT");
-            app.WaitFor("(SectionPage)");
+            // DONE counts the required questions left (the photo) and offers to answer them.
+            app.Do("tap DONE");
+            app.WaitFor("You still have 1 unanswered question that is required.");
+            app.Do("choose Answer Now");
+            app.WaitFor("== Store Front == (SectionPage)");
             app.Do("photo " + Picture("front.jpg"));
             app.Do("tap Camera");
             app.WaitFor("#multi_image_capture");
