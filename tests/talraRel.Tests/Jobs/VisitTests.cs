@@ -42,10 +42,10 @@ namespace talraRel.Tests
             static byte[] Box(string type, params byte[][] body)
             {
                 var content = body.SelectMany(b => b).ToArray();
-                return BitConverter(8 + content.Length).Concat(System.Text.Encoding.ASCII.GetBytes(type)).Concat(content).ToArray();
+                return BigEndian(8 + content.Length).Concat(System.Text.Encoding.ASCII.GetBytes(type)).Concat(content).ToArray();
             }
-            static byte[] BitConverter(int value) => new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
-            static byte[] Words(params int[] words) => words.SelectMany(BitConverter).ToArray();
+            static byte[] BigEndian(int value) => new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+            static byte[] Words(params int[] words) => words.SelectMany(BigEndian).ToArray();
             byte[] mvhd = Box("mvhd", Words(0, 0, 0, 1000, 5000), new byte[80]);
             byte[] tkhd = Box("tkhd", Words(3, 0, 0, 1, 0, 5000, 0, 0, 0, 0, 0x10000, 0, 0, 0, 0x10000, 0, 0, 0, 0x40000000, 640 << 16, 480 << 16));
             byte[] file = Box("ftyp", System.Text.Encoding.ASCII.GetBytes("isom"), Words(512), System.Text.Encoding.ASCII.GetBytes("isommp41"))
@@ -124,61 +124,64 @@ namespace talraRel.Tests
         [Fact]
         public void ALinearSurveyAsksEachTypeInTurnChecksItsAnswersAndResumesAfterARestart()
         {
-            var app = AppFixture.Launch(backend);
-            LogInAt(app, MapleStreet);
-            app.Do("tap Assigned");
-            app.WaitFor("row: Breakfast Cereal Shelf Check");
-            app.Do("tap Breakfast Cereal Shelf Check");
-            app.WaitFor("label Start");
-            app.Do("tap Start");
-            app.WaitFor("label 1. Thanks for taking this visit.");
-            app.Do("tap NEXT");
-            app.WaitFor("label 2. What is the date of your visit?");
-            app.Do("tap NEXT");
-            app.WaitFor("alert \"Oops\": Please answer this question before continuing");
-            app.Do("choose Ok");
-            app.Do("pick date = 12/12/2026");
-            app.Do("tap NEXT");
-            app.WaitFor("label 3. What time did you arrive?");
-            app.Do("pick time = 9:30");
-            app.Do("tap NEXT");
-            app.WaitFor("label 4. How long did you wait for the manager?");
-            app.Do("pick time = 0:15");
-            app.Do("tap NEXT");
-            app.WaitFor("label 5. What is the store manager's name?");
-            app.Do("type First name = Dana");
-            app.Do("tap NEXT");
-            app.WaitFor("label 6. Describe the state of the cereal aisle.");
-            app.Do("type Describe the state = Two gaps on the top shelf.");
-            app.Do("tap NEXT");
-            app.WaitFor("label 7. How many cereal facings are there in all?");
-            app.Do("type How many cereal facings = 600");
-            app.Do("tap NEXT");
-            app.WaitFor("Value must be less than or equal to 500");
-            app.WaitFor("alert \"Oops\"");
-            app.Do("choose Ok");
-            app.Do("type How many cereal facings = 120");
-            app.Do("tap NEXT");
-            app.WaitFor("label 8. What is the price of Oat Crunch 12 oz?");
-            app.Do("type What is the price = 3.49");
-            app.Do("tap NEXT");
-            app.WaitFor("label 9. Is the promotional display stocked?");
-            app.Do("tap Partially");
-            app.Do("tap NEXT");
-            app.WaitFor("label 10. Which brands are on the top shelf?");
-            app.Do("tap Morning Mill");
-            app.Do("tap Sunfield");
-            app.Do("tap NEXT");
-            app.WaitFor("label 11. How tidy is the aisle?");
-            app.Do("pick slider = 4");
-            app.WaitFor("label Value: 4");
-            app.Do("tap NEXT");
-            app.WaitFor("label 12. Take a photo of the whole cereal aisle.");
-            Assert.Empty(app.Crashes);
-            app.Dispose();
+            string phone;
+            using (var app = AppFixture.Launch(backend))
+            {
+                LogInAt(app, MapleStreet);
+                app.Do("tap Assigned");
+                app.WaitFor("row: Breakfast Cereal Shelf Check");
+                app.Do("tap Breakfast Cereal Shelf Check");
+                app.WaitFor("label Start");
+                app.Do("tap Start");
+                app.WaitFor("label 1. Thanks for taking this visit.");
+                app.Do("tap NEXT");
+                app.WaitFor("label 2. What is the date of your visit?");
+                app.Do("tap NEXT");
+                app.WaitFor("alert \"Oops\": Please answer this question before continuing");
+                app.Do("choose Ok");
+                app.Do("pick date = 12/12/2026");
+                app.Do("tap NEXT");
+                app.WaitFor("label 3. What time did you arrive?");
+                app.Do("pick time = 9:30");
+                app.Do("tap NEXT");
+                app.WaitFor("label 4. How long did you wait for the manager?");
+                app.Do("pick time = 0:15");
+                app.Do("tap NEXT");
+                app.WaitFor("label 5. What is the store manager's name?");
+                app.Do("type First name = Dana");
+                app.Do("tap NEXT");
+                app.WaitFor("label 6. Describe the state of the cereal aisle.");
+                app.Do("type Describe the state = Two gaps on the top shelf.");
+                app.Do("tap NEXT");
+                app.WaitFor("label 7. How many cereal facings are there in all?");
+                app.Do("type How many cereal facings = 600");
+                app.Do("tap NEXT");
+                app.WaitFor("Value must be less than or equal to 500");
+                app.WaitFor("alert \"Oops\"");
+                app.Do("choose Ok");
+                app.Do("type How many cereal facings = 120");
+                app.Do("tap NEXT");
+                app.WaitFor("label 8. What is the price of Oat Crunch 12 oz?");
+                app.Do("type What is the price = 3.49");
+                app.Do("tap NEXT");
+                app.WaitFor("label 9. Is the promotional display stocked?");
+                app.Do("tap Partially");
+                app.Do("tap NEXT");
+                app.WaitFor("label 10. Which brands are on the top shelf?");
+                app.Do("tap Morning Mill");
+                app.Do("tap Sunfield");
+                app.Do("tap NEXT");
+                app.WaitFor("label 11. How tidy is the aisle?");
+                app.Do("pick slider = 4");
+                app.WaitFor("label Value: 4");
+                app.Do("tap NEXT");
+                app.WaitFor("label 12. Take a photo of the whole cereal aisle.");
+                Assert.Empty(app.Crashes);
+                phone = app.DataFolder;
+            }
 
             // The app closed and opened again: the visit continues where it stopped.
-            using var again = AppFixture.Launch(app.DataFolder);
+            using var again = AppFixture.Launch(phone);
             again.WaitFor("alert \"Expired Assignments\"");
             again.Do("choose Okay");
             again.Do("location " + MapleStreet);
