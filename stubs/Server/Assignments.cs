@@ -236,7 +236,8 @@ namespace Server
         public static void Map(WebApplication app, Store db)
         {
             Call.Map(app, db, "POST", "assignmentoffer", Accept);
-            Call.Map(app, db, "GET", "assignmentoffer", c => Summaries(c, false, 0, 0));
+            Call.Map(app, db, "GET", "assignmentoffer", c => c.Q("batch_id") == null ? Summaries(c, false, 0, 0)
+                : Batch(c, c.Q("batch_id"), false) is JsonObject b ? View(c.Db, b) : c.Fail(404));
             Call.Map(app, db, "POST", "requestcluster", RequestCluster);
             Call.Map(app, db, "GET", "requestcluster", c => c.Q("batch_id") == null ? Summaries(c, true, c.Num("latitude"), c.Num("longitude"))
                 : Batch(c, c.Q("batch_id"), true) is JsonObject b ? View(c.Db, b) : c.Fail(404));
