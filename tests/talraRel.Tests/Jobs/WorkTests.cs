@@ -48,7 +48,7 @@ namespace talraRel.Tests
         }
 
         [Fact]
-        public void SpecialOfferIsAcceptedFromItsPage()
+        public void SpecialOfferIsAcceptedAndItsVisitConfirmedFromThePush()
         {
             using var app = Home();
             app.Do("tap Menu");
@@ -61,6 +61,17 @@ namespace talraRel.Tests
             app.WaitFor("alert \"Accept Offer?\"");
             app.Do("choose Accept");
             app.WaitFor("toast Success: Offer Accepted");
+            app.WaitFor("alert \"Offer Accepted!\"");
+            app.Do("choose Okay");
+
+            app.Do("push type=ConfirmAtRiskAssignments confirmation_batch_id=65a1f0c2b3d4e5f60a000001 confirmation_message=\"Please confirm your visits\"");
+            app.WaitFor("notification [Upcoming Assignments] Please confirm your visits");
+            app.Do("tap Upcoming Assignments");
+            app.WaitFor("(AtRiskConfirmationPage)");
+            app.WaitFor("row: Endcap Display Audit | $15.00 | Northside Drug #4471");
+            app.Do("tap Northside Drug #4471");
+            app.Do("choose Confirm Assignment");
+            app.WaitFor("toast Info: Assignment Confirmation - Thanks! 1 assignment confirmed.");
             Assert.Empty(app.Crashes);
         }
 
@@ -103,6 +114,15 @@ namespace talraRel.Tests
             app.Do("choose Within 5 days");
             string requested = app.WaitFor("label (Pending approval)");
             Assert.Contains("toast Info: Assignment Requested", requested);
+            app.Do("back");
+            app.Do("back");
+            app.Do("tap Requested");
+            app.WaitFor("group: OPEN REQUESTS (1)");
+            // Coming back to the tabs repeats the seed's expired-assignments notice.
+            app.WaitFor("alert \"Expired Assignments\"");
+            app.Do("choose Okay");
+            app.Do("tap Harbor Foods #57");
+            app.WaitFor("label Remove Request  (tap)");
             app.Do("tap Remove Request");
             app.WaitFor("alert \"Remove Request\"");
             app.Do("choose Yes");
@@ -128,9 +148,12 @@ namespace talraRel.Tests
         public void StoreIsClaimedFromTheProjectsStoreList()
         {
             using var app = Home();
+            app.Do("location 43.0389 -87.9065");
+            app.Do("tap Refresh");
+            app.WaitFor("row: Seasonal Aisle Reset");
             app.Do("tap Store Front Photos");
-            app.WaitFor("row: Union Foods #208");
-            app.Do("tap Union Foods #208");
+            app.WaitFor("row: Lakefront Pharmacy #12");
+            app.Do("tap Lakefront Pharmacy #12");
             app.WaitFor("label Claim  (tap)");
             app.Do("tap Claim");
             app.WaitFor("sheet \"When will you be able to complete this assignment?\": [Within 1 day]");
