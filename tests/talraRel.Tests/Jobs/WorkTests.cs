@@ -163,6 +163,23 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void PreviewFromTheActionSheetShowsTheProjectAndItsBadge()
+        {
+            using var app = Home();
+            app.Do("tap Endcap Display Audit");
+            app.WaitFor("This project requires you to request stores.");
+            app.Do("tap Close");
+            app.WaitFor(s => !s.Contains("This project requires you") && s.Contains("row: Northside Drug #4471"));
+            app.Do("tap Northside Drug #4471");
+            app.WaitFor("label Preview  (tap)");
+            app.Do("tap Preview");
+            app.WaitFor("label Endcap Display Audit - Northside Drug #4471");
+            app.Do("tap Authorization");
+            app.WaitFor("dialog AlertDialog [Dismiss | Share]");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void FilterPageSwitchesToTheStoreView()
         {
             using var app = Home();
