@@ -250,5 +250,28 @@ namespace talraRel.Tests
             Assert.Equal("Requested", inLine.action_title);
             Assert.False(new ActionRequest().IsActionAvailable(waiting));
         }
+
+        [Fact]
+        public void StartIsRefusedFartherThanTwoKilometresFromTheStore()
+        {
+            var assigned = new SurveyPlace
+            {
+                survey = new SurveyModel { is_claim_required = true, is_nearby_required = true },
+                place = new PlaceModel { _id = "p", latitude = 41.8857, longitude = -87.6338, assignments = new List<AssignmentModel> { new AssignmentModel { status = "assigned" } } },
+            };
+            var notInRadius = new ActionStartDisabledNotInRadius();
+            Position before = App.Position;
+            try
+            {
+                App.Position = new Position { Latitude = 41.8781, Longitude = -87.6298 };
+                Assert.False(notInRadius.IsActionAvailable(assigned));
+                App.Position = new Position { Latitude = 41.9100, Longitude = -87.6338 };
+                Assert.True(notInRadius.IsActionAvailable(assigned));
+            }
+            finally
+            {
+                App.Position = before;
+            }
+        }
     }
 }
