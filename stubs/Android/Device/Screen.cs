@@ -26,6 +26,7 @@ namespace Device
 @"commands (one a line):
   tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
                                   or checkbox), toast or notification, by its text
+  tap row: <text>                 a list row only, where a group header shows the same text
   type <placeholder or label> = <text>   into an entry or editor
   pick <shown value, kind or label> = <value>   a date (as shown), time (h:mm), picker item or slider value
   choose <button>                 a button of the open alert, action sheet or dialog
@@ -267,7 +268,11 @@ namespace Device
 			for (int i = 0; i < items.Count; i++)
 				if (items[i].Kind == "label" && items[i].Tap == null)
 					items[i].Tap = new[] { i + 1, i - 1 }.Where(j => j >= 0 && j < items.Count && items[j].Kind == "switch").Select(j => items[j].Tap).FirstOrDefault();
-			Item target = Find(items.Where(i => i.Tap != null).ToList(), text);
+			// "row: <text>" taps a list row only, where a group header shows the same text.
+			bool rowOnly = text.StartsWith("row: ");
+			if (rowOnly)
+				text = text.Substring(5);
+			Item target = Find(items.Where(i => i.Tap != null && (!rowOnly || i.Kind == "row")).ToList(), text);
 			if (target == null)
 				return Find(items, text) != null ? "\"" + text + "\" is shown but does not answer a tap" : "nothing shown as \"" + text + "\"";
 			target.Tap();

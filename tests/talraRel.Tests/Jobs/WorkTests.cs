@@ -44,6 +44,9 @@ namespace talraRel.Tests
             app.Do("tap Menu");
             app.Do("tap ARCHIVED PROJECTS");
             app.WaitFor("SELECT A PROJECT BELOW TO UN-ARCHIVE");
+            app.Do("tap Menu");
+            app.Do("tap row: PROJECTS");
+            app.WaitFor("tabs: Assigned | Requested | [Available]");
             Assert.Empty(app.Crashes);
         }
 
