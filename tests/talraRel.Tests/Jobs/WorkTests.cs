@@ -138,8 +138,9 @@ namespace talraRel.Tests
         {
             using var app = Home();
             app.Do("tap Assigned");
-            app.WaitFor("group: READY TO START (1)");
+            app.WaitFor("row: Breakfast Cereal Shelf Check | $15.00 | Maple Street Grocer #112");
             app.Do("tap Maple Street Grocer #112");
+            app.WaitFor("label Extend Deadline  (tap)");
             app.Do("tap Extend Deadline");
             app.WaitFor("sheet \"Please select the extension time you would like to request.\": [1 day]");
             app.Do("choose 1 day");
@@ -179,6 +180,28 @@ namespace talraRel.Tests
             app.WaitFor("label Endcap Display Audit - Northside Drug #4471");
             app.Do("tap Authorization");
             app.WaitFor("dialog AlertDialog [Dismiss | Share]");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void StartFarFromTheStoreOpensTheLocationHelp()
+        {
+            using var app = Home();
+            app.Do("location 43.0389 -87.9065");
+            app.Do("tap Assigned");
+            app.WaitFor("row: Breakfast Cereal Shelf Check | $15.00 | Maple Street Grocer #112");
+            app.Do("tap Maple Street Grocer #112");
+            app.WaitFor("label Start  (tap)");
+            app.Do("tap Start");
+            app.WaitFor("It appears that you are not close to this store.");
+            app.Do("choose Continue");
+            app.WaitFor("(LocationBlockedHelpPage)");
+            app.WaitFor("label 81.0 mi");
+            app.Do("tap Start Anyway");
+            app.WaitFor("label Please explain reasons for inaccurate location.");
+            app.Do("type Please explain reasons for inaccurate location. = The phone shows the wrong city");
+            app.Do("tap Start");
+            app.WaitFor("(ResponsePage_Linear)");
             Assert.Empty(app.Crashes);
         }
 
