@@ -30,6 +30,8 @@ namespace Device
 			public bool Dialog;
 			// The tap belongs to a view around this one (the row, the card), not to it.
 			public bool Inherited;
+			// The list row's cell, whose context actions a hold offers.
+			public Cell Cell;
 		}
 
 		List<Item> items = new List<Item>();
@@ -281,7 +283,10 @@ namespace Device
 					{
 						int gi = g, ii = i;
 						Cell cell = group[i];
+						int at = items.Count;
 						ReadCell(cell, depth + 2, () => list.NotifyRowTapped(gi, ii, cell), "row");
+						if (items.Count > at)
+							items[at].Cell = cell;
 					}
 				}
 			}
@@ -291,7 +296,10 @@ namespace Device
 				{
 					int ii = i;
 					Cell cell = templated[i];
+					int at = items.Count;
 					ReadCell(cell, depth + 1, () => list.NotifyRowTapped(ii, cell), "row");
+					if (items.Count > at)
+						items[at].Cell = cell;
 				}
 			}
 			if (list.FooterElement != null)

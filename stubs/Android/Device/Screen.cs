@@ -27,6 +27,7 @@ namespace Device
   tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
                                   or checkbox), toast or notification, by its text
   tap row: <text>                 a list row only, where a group header shows the same text
+  hold <row> = <action>           a long press on a list row, then one of its context actions
   type <placeholder or label> = <text>   into an entry or editor
   pick <shown value, kind or label> = <value>   a date (as shown), time (h:mm), picker item or slider value
   choose <button>                 a button of the open alert, action sheet or dialog
@@ -191,6 +192,8 @@ namespace Device
 			{
 				case "tap":
 					return Tap(rest);
+				case "hold":
+					return Hold(rest);
 				case "type":
 					return TypeText(rest);
 				case "pick":
@@ -276,6 +279,26 @@ namespace Device
 			if (target == null)
 				return Find(items, text) != null ? "\"" + text + "\" is shown but does not answer a tap" : "nothing shown as \"" + text + "\"";
 			target.Tap();
+			return "";
+		}
+
+		// A long press on a list row, then one of the context actions its cell offers.
+		string Hold(string rest)
+		{
+			int eq = rest.IndexOf('=');
+			if (eq < 0)
+				return "hold <row> = <context action>";
+			string row = rest.Substring(0, eq).Trim(), action = rest.Substring(eq + 1).Trim();
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			Item target = Find(items.Where(i => i.Cell != null).ToList(), row);
+			if (target == null)
+				return "no row \"" + row + "\"";
+			Xamarin.Forms.MenuItem item = target.Cell.ContextActions.FirstOrDefault(m => string.Equals(m.Text, action, StringComparison.OrdinalIgnoreCase));
+			if (item == null)
+				return "the row \"" + row + "\" has no action \"" + action + "\"";
+			((Xamarin.Forms.IMenuItemController)item).Activate();
 			return "";
 		}
 
