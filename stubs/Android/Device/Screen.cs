@@ -26,6 +26,8 @@ namespace Device
 @"commands (one a line):
   tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
                                   or checkbox), toast or notification, by its text
+  tap row: <text>                 a list row only, where a group header shows the same text
+  hold <row> = <action>           a long press on a list row, then one of its context actions
   type <placeholder or label> = <text>   into an entry or editor
   enter <placeholder or label>    the keyboard's action key (Done, Send...) in that entry or editor
   check <n>                       the n-th switch or checkbox on the screen (1 is the first), e.g. in a grid
@@ -196,6 +198,8 @@ namespace Device
 			{
 				case "tap":
 					return Tap(rest);
+				case "hold":
+					return Hold(rest);
 				case "type":
 					return TypeText(rest);
 				case "check":
@@ -334,7 +338,11 @@ namespace Device
 			for (int i = 0; i < items.Count; i++)
 				if (items[i].Kind == "label" && items[i].Tap == null)
 					items[i].Tap = new[] { i + 1, i - 1 }.Where(j => j >= 0 && j < items.Count && items[j].Kind == "switch").Select(j => items[j].Tap).FirstOrDefault();
-			Item target = Find(items.Where(i => i.Tap != null).ToList(), text);
+			// "row: <text>" taps a list row only, where a group header shows the same text.
+			bool rowOnly = text.StartsWith("row: ");
+			if (rowOnly)
+				text = text.Substring(5);
+			Item target = Find(items.Where(i => i.Tap != null && (!rowOnly || i.Kind == "row")).ToList(), text);
 			if (target == null)
 				return Find(items, text) != null ? "\"" + text + "\" is shown but does not answer a tap" : "nothing shown as \"" + text + "\"";
 			target.Tap();
@@ -391,6 +399,26 @@ namespace Device
 			view.SetElement((dynamic)input);
 			global::Android.Widget.TextView field = view.Control;
 			field?.OnEditorAction(field.ImeActionId != 0 ? field.ImeActionId : field.ImeOptions != 0 ? field.ImeOptions : global::Android.Views.InputMethods.ImeAction.Done);
+		}
+
+		// A long press on a list row, then one of the context actions its cell offers.
+		string Hold(string rest)
+		{
+			int eq = rest.IndexOf('=');
+			if (eq < 0)
+				return "hold <row> = <context action>";
+			string row = rest.Substring(0, eq).Trim(), action = rest.Substring(eq + 1).Trim();
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			Item target = Find(items.Where(i => i.Cell != null).ToList(), row);
+			if (target == null)
+				return "no row \"" + row + "\"";
+			Xamarin.Forms.MenuItem item = target.Cell.ContextActions.FirstOrDefault(m => string.Equals(m.Text, action, StringComparison.OrdinalIgnoreCase));
+			if (item == null)
+				return "the row \"" + row + "\" has no action \"" + action + "\"";
+			((Xamarin.Forms.IMenuItemController)item).Activate();
+			return "";
 		}
 
 		string TypeText(string rest)
