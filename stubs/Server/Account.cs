@@ -23,6 +23,13 @@ namespace Server
             Call.Map(app, db, "GET", "check", Check, open: true);
             Call.Map(app, db, "GET", "version", c => c.Db.Setting("app_versions").Copy(), open: true);
             Call.Map(app, db, "PUT", "phoneconfirmation", PhoneConfirmation);
+            Call.Map(app, db, "GET", "useremail", c => PendingEmail(c.User) ?? new JsonObject());
+            Call.Map(app, db, "PUT", "useremail", UpdateEmail);
+            Call.Map(app, db, "DELETE", "useremail", c => {
+                bool had = Own(c.User).Remove("email_update");
+                c.User.Remove("pending_email_update");
+                return had;
+            });
 
             Call.Map(app, db, "PUT", "userstate", c => {
                 var state = c.Body.S("state");
@@ -86,6 +93,8 @@ namespace Server
             var device = c.Q("device_id");
             var other = user != null || string.IsNullOrEmpty(device) ? null : c.Db.Users.FirstOrDefault(u => u.S("device_id") == device);
             var registration = c.Db.Setting("registration");
+            if (c.Db.Users.ById(user?.S("parent_id")) is JsonObject parent)
+                return new JsonObject { ["email"] = email, ["email_status"] = "parentfound", ["parent_email"] = parent.S("email") };
             return new JsonObject {
                 ["email"] = email,
                 ["email_status"] = user == null ? "notfound" : string.IsNullOrEmpty(user.S("password")) ? "needspassword" : "loginallowed",
@@ -196,6 +205,35 @@ namespace Server
         {
             var match = Regex.Match(text ?? "", @"\d+(\.\d+){1,3}");
             return match.Success && Version.TryParse(match.Value, out var v) ? v : null;
+        }
+
+        static JsonObject PendingEmail(JsonObject user) => Own(user)["email_update"] is JsonObject update ? update.Copy() : null;
+
+        /// <summary>
+        /// PUT useremail?new_email=: a change of e-mail waits for the new address to be confirmed;
+        /// with &amp;confirm_via_text=true the confirmation goes by text to the profile's phone.
+        /// </summary>
+        static JsonNode UpdateEmail(Call c)
+        {
+            var email = c.Q("new_email")?.Trim();
+            JsonObject Answer(bool success, string message) {
+                var answer = PendingEmail(c.User) ?? new JsonObject { ["user_id"] = c.UserId, ["old_email"] = c.User.S("email") };
+                answer["success"] = success;
+                answer["message"] = message;
+                return answer;
+            }
+            if (string.IsNullOrEmpty(email) || !email.Contains('@')) return Answer(false, "Please enter a valid e-mail address.");
+            if (c.Flag("confirm_via_text") == true) {
+                if (PendingEmail(c.User)?.S("new_email") != email) return Answer(false, "There is no pending change to this e-mail address.");
+                var digits = new string((c.User["contact_info"].S("phone_number") ?? "").Where(char.IsDigit).ToArray());
+                if (digits.Length < 4) return Answer(false, "Please add your phone number to your profile first.");
+                Own(c.User)["email_update"]["text_sent"] = Store.Now;
+                return Answer(true, $"A confirmation text was sent to the number ending in {digits[^4..]}.");
+            }
+            if (c.Db.UserByEmail(email) is JsonObject holder && holder != c.User) return Answer(false, "This e-mail belongs to another account.");
+            Own(c.User)["email_update"] = new JsonObject { ["user_id"] = c.UserId, ["old_email"] = c.User.S("email"), ["new_email"] = email, ["time"] = Store.Now };
+            c.User["pending_email_update"] = email;
+            return Answer(true, $"A confirmation link was sent to {email}. Your e-mail changes once you follow it.");
         }
 
         static JsonNode PhoneConfirmation(Call c)

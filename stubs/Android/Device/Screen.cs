@@ -27,6 +27,7 @@ namespace Device
   tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
                                   or checkbox), toast or notification, by its text
   type <placeholder or label> = <text>   into an entry or editor
+  toggle <label>                  the switch or checkbox after the label
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
@@ -189,6 +190,8 @@ namespace Device
 					return Tap(rest);
 				case "type":
 					return TypeText(rest);
+				case "toggle":
+					return Toggle(rest);
 				case "choose":
 					return Choose(rest);
 				case "back":
@@ -255,6 +258,22 @@ namespace Device
 			if (target == null)
 				return Find(items, text) != null ? "\"" + text + "\" is shown but does not answer a tap" : "nothing shown as \"" + text + "\"";
 			target.Tap();
+			return "";
+		}
+
+		// The first switch or checkbox after the label (a help icon may stand between them).
+		string Toggle(string text)
+		{
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			Item label = Find(items.Where(i => i.Kind == "label").ToList(), text);
+			if (label == null)
+				return "no label \"" + text + "\"";
+			Item toggle = items.Skip(items.IndexOf(label) + 1).Take(3).FirstOrDefault(i => i.Kind == "switch");
+			if (toggle == null || toggle.Tap == null)
+				return "no switch after \"" + text + "\"";
+			toggle.Tap();
 			return "";
 		}
 

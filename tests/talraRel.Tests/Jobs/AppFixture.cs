@@ -37,6 +37,15 @@ namespace talraRel.Tests
             return new AppFixture(screen, folder);
         }
 
+        /// <summary>The phone whose data folder is given, started again: the app relaunched over what it kept.</summary>
+        public static AppFixture Relaunch(string dataFolder)
+        {
+            var context = new PhoneContext();
+            Type type = context.LoadFromAssemblyName(new AssemblyName("Device")).GetType("Device.Screen", true);
+            object screen = type.GetMethod("Launch").Invoke(null, new object[] { dataFolder, BackendFixture.Url });
+            return new AppFixture(screen, dataFolder);
+        }
+
         /// <summary>What the screen shows now.</summary>
         public string Read() => screen.Read();
 

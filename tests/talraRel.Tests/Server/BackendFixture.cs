@@ -27,6 +27,9 @@ namespace talraRel.Tests
 
         WebApplication server;
 
+        /// <summary>The server's documents (hold Db.Lock while reading or changing them).</summary>
+        public global::Server.Store Db => (global::Server.Store)server.Services.GetService(typeof(global::Server.Store));
+
         public async Task InitializeAsync()
         {
             Folder = Directory.CreateTempSubdirectory("talraRel-server-tests-").FullName;
