@@ -173,6 +173,38 @@ namespace talraRel.Tests
             Assert.Empty(app.Crashes);
         }
 
+        /// <summary>A phone whose last version check was three days ago (a new install waits two days).</summary>
+        AppFixture PhoneCheckedDaysAgo()
+        {
+            string folder = Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string then = DateTime.UtcNow.AddDays(-3).ToString("o");
+            File.WriteAllText(Path.Combine(folder, "settings.json"), new JsonObject { ["last_defunct_time_key"] = then, ["last_depreciate_time_key"] = then }.ToJsonString());
+            return AppFixture.Relaunch(folder);
+        }
+
+        [Fact]
+        public void ADefunctVersionIsBlocked()
+        {
+            WithSetting("app_versions", "defunct_version", "4.32.0", () =>
+            {
+                using var app = PhoneCheckedDaysAgo();
+                app.LogIn();
+                app.WaitFor("(DefunctPage)");
+            });
+        }
+
+        [Fact]
+        public void ADeprecatedVersionIsAskedToUpgrade()
+        {
+            WithSetting("app_versions", "deprecated_version", "4.32.0", () =>
+            {
+                using var app = PhoneCheckedDaysAgo();
+                app.LogIn();
+                app.WaitFor("alert \"Updates Available\": Please upgrade to the latest Merchandiser version [Upgrade] [Later]");
+            });
+        }
+
         [Fact]
         public void ProfileShowsTheUpdateBanner()
         {
