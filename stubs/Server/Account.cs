@@ -161,6 +161,9 @@ namespace Server
             user["last_profile_update"] = Store.Now;
             var initials = (body.S("first_name") + body.S("last_name")).Where(char.IsLetter).Take(5);
             user["referral_code"] = (string.Concat(initials) + user.S("_id")[^4..]).ToUpperInvariant();
+            // The preferences chosen in the registration steps come with the new account.
+            foreach (var p in body["project_preference_list"].List("preferences").Where(p => p.S("project_type") != null && p.S("preference") != null))
+                ((Own(user)["preferences"] ??= new JsonObject()).AsObject())[p.S("project_type")] = p.S("preference");
             c.Db["users"].Add(user);
             return View(user);
         }

@@ -30,7 +30,8 @@ namespace Server
             Call.Map(app, db, "GET", "updates", Updates);
             Call.Map(app, db, "GET", "surveyarchive", c => J.Array(c.Db.Surveys.Where(s => Account.Has(c.User, "archived", s.S("_id"))).Select(Summary)));
             Call.Map(app, db, "DELETE", "surveyarchive", c => Archive(c, c.Q("id"), false));
-            Call.Map(app, db, "GET", "projectpreference", Preferences);
+            // Open: the registration steps ask for the choices before the account exists.
+            Call.Map(app, db, "GET", "projectpreference", Preferences, open: true);
             Call.Map(app, db, "POST", "projectpreference", SetPreferences);
             Call.Map(app, db, "GET", "recommended", Recommended);
             Call.Map(app, db, "POST", "WorkRequestEmail", WorkRequest);
@@ -192,7 +193,7 @@ namespace Server
 
         static JsonObject PreferenceList(Call c)
         {
-            var prefs = Account.Own(c.User)["preferences"] as JsonObject ?? new JsonObject();
+            var prefs = (c.User == null ? null : Account.Own(c.User)["preferences"]) as JsonObject ?? new JsonObject();
             var types = c.Db.Settings.List("project_types").ToList();
             var descriptions = new JsonObject();
             foreach (var t in types) descriptions[t.S("project_type")] = t.S("description");

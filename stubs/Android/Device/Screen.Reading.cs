@@ -28,6 +28,8 @@ namespace Device
 			public bool Dialog;
 			// The tap belongs to a view around this one (the row, the card), not to it.
 			public bool Inherited;
+			// The view shown (labels, switches and checkboxes), for what stands beside it.
+			public Element View;
 		}
 
 		List<Item> items = new List<Item>();
@@ -155,16 +157,20 @@ namespace Device
 				case Label label:
 					string text = LabelText(label);
 					if (!string.IsNullOrWhiteSpace(text))
-						Add("label", text, depth, tap).Inherited = inherited;
+					{
+						Item shownLabel = Add("label", text, depth, tap);
+						shownLabel.Inherited = inherited;
+						shownLabel.View = label;
+					}
 					return;
 				case Switch toggle:
-					Add("switch", toggle.IsToggled ? "on" : "off", depth, toggle.IsEnabled ? () => toggle.IsToggled = !toggle.IsToggled : null, "switch " + (toggle.IsToggled ? "[on]" : "[off]") + disabled);
+					Add("switch", toggle.IsToggled ? "on" : "off", depth, toggle.IsEnabled ? () => toggle.IsToggled = !toggle.IsToggled : null, "switch " + (toggle.IsToggled ? "[on]" : "[off]") + disabled).View = toggle;
 					return;
 				case CheckBox box:
-					Add("switch", box.IsChecked ? "on" : "off", depth, box.IsEnabled ? () => box.IsChecked = !box.IsChecked : null, "checkbox " + (box.IsChecked ? "[x]" : "[ ]") + disabled);
+					Add("switch", box.IsChecked ? "on" : "off", depth, box.IsEnabled ? () => box.IsChecked = !box.IsChecked : null, "checkbox " + (box.IsChecked ? "[x]" : "[ ]") + disabled).View = box;
 					return;
 				case Picker picker:
-					Add("picker", picker.Title, depth, null, "picker " + Quote(picker.Title) + ": " + picker.SelectedItem + disabled);
+					Add("picker", picker.Title, depth, null, "picker " + Quote(picker.Title) + ": " + picker.SelectedItem + disabled).View = picker.IsEnabled ? picker : null;
 					return;
 				case DatePicker date:
 					Add("date", date.Date.ToString(date.Format), depth, null, "date " + date.Date.ToString(date.Format) + disabled);

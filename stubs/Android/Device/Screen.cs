@@ -27,7 +27,8 @@ namespace Device
   tap <text>                      a button, list row, toolbar item, tab, tappable label (or the label of a switch
                                   or checkbox), toast or notification, by its text
   type <placeholder or label> = <text>   into an entry or editor
-  toggle <label>                  the switch or checkbox after the label
+  toggle <label>                  the switch or checkbox of the label's row
+  pick <picker title> = <item>    choose an item of a picker
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
@@ -192,6 +193,8 @@ namespace Device
 					return TypeText(rest);
 				case "toggle":
 					return Toggle(rest);
+				case "pick":
+					return Pick(rest);
 				case "choose":
 					return Choose(rest);
 				case "back":
@@ -261,7 +264,8 @@ namespace Device
 			return "";
 		}
 
-		// The first switch or checkbox after the label (a help icon may stand between them).
+		// The switch or checkbox of the label's row: of those up to three lines before or after
+		// the label, the one that shares the nearest container with it (the one after on a tie).
 		string Toggle(string text)
 		{
 			Render();
@@ -270,11 +274,47 @@ namespace Device
 			Item label = Find(items.Where(i => i.Kind == "label").ToList(), text);
 			if (label == null)
 				return "no label \"" + text + "\"";
-			Item toggle = items.Skip(items.IndexOf(label) + 1).Take(3).FirstOrDefault(i => i.Kind == "switch");
+			int at = items.IndexOf(label);
+			Item toggle = items.Where((i, n) => i.Kind == "switch" && i.View != null && Math.Abs(n - at) <= 3)
+				.OrderBy(i => Apart(label.View, i.View)).ThenBy(i => items.IndexOf(i) < at ? 1 : 0).FirstOrDefault();
 			if (toggle == null || toggle.Tap == null)
-				return "no switch after \"" + text + "\"";
+				return "no switch beside \"" + text + "\"";
 			toggle.Tap();
 			return "";
+		}
+
+		// A picker (by its title) set to one of its items (by its text).
+		string Pick(string rest)
+		{
+			int eq = rest.IndexOf('=');
+			if (eq < 0)
+				return "pick <picker title> = <item>";
+			string title = rest.Substring(0, eq).Trim(), choice = rest.Substring(eq + 1).Trim();
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			Item shown = Find(items.Where(i => i.Kind == "picker").ToList(), title);
+			if (!(shown?.View is Xamarin.Forms.Picker picker))
+				return shown == null ? "no picker \"" + title + "\"" : "the picker \"" + title + "\" is disabled";
+			int index = picker.Items.IndexOf(picker.Items.FirstOrDefault(x => string.Equals(x, choice, StringComparison.OrdinalIgnoreCase))
+				?? picker.Items.FirstOrDefault(x => x.Contains(choice, StringComparison.OrdinalIgnoreCase)));
+			if (index < 0)
+				return "the picker \"" + title + "\" has no item \"" + choice + "\" (" + string.Join(" | ", picker.Items) + ")";
+			picker.SelectedIndex = index;
+			return "";
+		}
+
+		// How far up from b the nearest container that also holds a is.
+		static int Apart(Xamarin.Forms.Element a, Xamarin.Forms.Element b)
+		{
+			var around = new HashSet<Xamarin.Forms.Element>();
+			for (Xamarin.Forms.Element e = a; e != null; e = e.Parent)
+				around.Add(e);
+			int steps = 0;
+			for (Xamarin.Forms.Element e = b; e != null; e = e.Parent, steps++)
+				if (around.Contains(e))
+					return steps;
+			return int.MaxValue;
 		}
 
 		string TypeText(string rest)

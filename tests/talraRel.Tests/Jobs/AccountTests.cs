@@ -144,6 +144,49 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void ANewEmailRegistersThroughTheSteps()
+        {
+            string email = "new-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
+            using var app = AppFixture.Launch(backend);
+            app.Do("location " + AppFixture.Chicago);
+            CheckEmail(app, email);
+            app.WaitFor("(LandingPage)");
+            app.Do("type First Name = Sam");
+            app.Do("type Last Name = Lee");
+            app.Do("type Phone Number = 3125550199");
+            app.Do("type Address = 1 N State St");
+            app.Do("type Zip = 60602");
+            app.Do("type Password = secret-pass1");
+            app.Do("type Confirm password = secret-pass1");
+            app.Do("tap Next");
+            app.WaitFor("label Scheduling");
+
+            app.Do("pick How did you hear about us? = Searched Google Play");
+            app.Do("toggle I own a car");
+            app.Do("toggle I am at least 18 years old.");
+            app.Do("toggle I have read and agree");
+            app.Do("tap Next");
+            app.WaitFor("picker \"Merchandising routes\"");
+            Assert.Null(Server(db => db.UserByEmail(email)));
+            app.Do("pick Merchandising routes = Interested");
+            app.Do("tap Next");
+            app.WaitFor("label Onboarding");
+            // The account is made when the preferences are saved, with what the steps took.
+            JsonObject user = Server(db => db.UserByEmail(email).Copy());
+            Assert.Equal("secret-pass1", user.S("password"));
+            Assert.Equal("60602", user["contact_info"].S("zipcode"));
+            Assert.Equal("app_store_search", user.S("app_referral_type"));
+            Assert.True(user.B("has_car"));
+            Assert.Equal("interested", Account.Own(user)["preferences"].S("MerchandisingMultiple"));
+            Assert.Contains("<string name=\"user_id\">" + user.S("_id") + "</string>", File.ReadAllText(Path.Combine(app.DataFolder, "shared_prefs", "com.survey.android_preferences.xml")));
+            app.Do("tap Next");
+            Assert.Contains("label Paid Training Projects", app.WaitFor("row: Breakfast Cereal Shelf Check"));
+            app.Do("tap MAYBE LATER");
+            app.WaitFor(s => s.Contains("(ProjectsPage)") && !s.Contains("(LandingPage)"));
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void AnInvalidEmailIsNotSent()
         {
             using var app = AppFixture.Launch(backend);
