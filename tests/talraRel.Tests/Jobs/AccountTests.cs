@@ -301,6 +301,44 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void AccountInfoIsEditedAndSaved()
+        {
+            using var app = Home();
+            Profile(app);
+            app.Do("tap Account Info");
+            app.WaitFor("button [Update]");
+            app.Do("type Address = 200 N LaSalle St");
+            app.Do("tap Update");
+            string shown = app.WaitFor("alert \"");
+            Assert.True(shown.Contains("alert \"New Address\"") || shown.Contains("alert \"Information Updated\""), shown);
+            if (shown.Contains("alert \"New Address\""))
+            {
+                app.Do("choose No");
+                app.WaitFor("alert \"Information Updated\"");
+            }
+            app.Do("choose Okay");
+            Assert.Equal("200 N LaSalle St", Server(db => Seed["contact_info"].S("address")));
+            Server(db => Seed["contact_info"]["address"] = "100 W Randolph St");
+        }
+
+        [Fact]
+        public void GoldStatusIsShownWithItsDate()
+        {
+            Server(db => { Seed["is_status_gold"] = true; return Seed["status_gold_date_promote"] = "2026-03-02T12:00:00.000Z"; });
+            try
+            {
+                using var app = Home();
+                Profile(app);
+                app.Do("tap GOLD STATUS");
+                app.WaitFor("You achieved gold status on March 02, 2026");
+            }
+            finally
+            {
+                Server(db => { Seed.Remove("status_gold_date_promote"); return Seed.Remove("is_status_gold"); });
+            }
+        }
+
+        [Fact]
         public void TheAuthorizationBadgeIsShown()
         {
             using var app = Home();
