@@ -129,6 +129,42 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void LogOutIsRefusedWhileAVisitWaitsForUpload()
+        {
+            const string assignment = "65a1f0c2b3d4e5f608000001";
+            JsonObject kept = Server(db => db.Assignments.ById(assignment).Copy());
+            try
+            {
+                using var app = Home();
+                app.Do("tap Assigned");
+                app.WaitFor("row: Breakfast Cereal Shelf Check");
+                app.Do("tap Breakfast Cereal Shelf Check");
+                app.WaitFor("label Start");
+                app.Do("tap Start");
+                app.WaitFor("(ResponsePage_Linear)");
+                app.Do("tap Menu");
+                app.Do("tap settings.png");
+                app.WaitFor("button [LOG OUT]");
+                app.Do("tap LOG OUT");
+                app.WaitFor("alert \"Pending Uploads\": You have pending projects that must be uploaded before you can logout. [Upload Now] [Cancel]");
+                app.Do("choose Cancel");
+                Assert.Contains("(SettingsPage)", app.WaitFor(s => !s.Contains("alert ")));
+                Assert.True(File.Exists(Path.Combine(app.DataFolder, "files", "iSurvey.UserModel")));
+            }
+            finally
+            {
+                Server(db =>
+                {
+                    var list = db["assignments"];
+                    int at = list.IndexOf(db.Assignments.ById(assignment));
+                    list.RemoveAt(at);
+                    list.Insert(at, kept);
+                    return at;
+                });
+            }
+        }
+
+        [Fact]
         public void ForgottenPasswordIsResetByText()
         {
             using var app = AppFixture.Launch(backend);
