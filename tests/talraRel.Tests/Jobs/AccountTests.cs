@@ -223,6 +223,18 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void WithoutACaptchaAnswerTheEmailIsNotChecked()
+        {
+            WithSetting("login", "captcha_required", true, () =>
+            {
+                using var app = AppFixture.Launch(backend);
+                CheckEmail(app, BackendFixture.SeedEmail);
+                app.WaitFor("toast Error: Check Failed - Please answer the CAPTCHA correctly");
+                Assert.Contains("(LoginPage)", app.Read());
+            });
+        }
+
+        [Fact]
         public void AnInvalidEmailIsNotSent()
         {
             using var app = AppFixture.Launch(backend);
