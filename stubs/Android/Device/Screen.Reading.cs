@@ -33,6 +33,8 @@ namespace Device
 			public bool Inherited;
 			// The list row's cell, whose context actions a hold offers.
 			public Cell Cell;
+			// The view shown (labels, switches and checkboxes), for what stands beside it.
+			public Element View;
 		}
 
 		List<Item> items = new List<Item>();
@@ -160,13 +162,17 @@ namespace Device
 				case Label label:
 					string text = LabelText(label);
 					if (!string.IsNullOrWhiteSpace(text))
-						Add("label", text, depth, tap).Inherited = inherited;
+					{
+						Item shownLabel = Add("label", text, depth, tap);
+						shownLabel.Inherited = inherited;
+						shownLabel.View = label;
+					}
 					return;
 				case Switch toggle:
-					Add("switch", toggle.IsToggled ? "on" : "off", depth, toggle.IsEnabled ? () => toggle.IsToggled = !toggle.IsToggled : null, "switch " + (toggle.IsToggled ? "[on]" : "[off]") + disabled);
+					Add("switch", toggle.IsToggled ? "on" : "off", depth, toggle.IsEnabled ? () => toggle.IsToggled = !toggle.IsToggled : null, "switch " + (toggle.IsToggled ? "[on]" : "[off]") + disabled).View = toggle;
 					return;
 				case CheckBox box:
-					Add("switch", box.IsChecked ? "on" : "off", depth, box.IsEnabled ? () => box.IsChecked = !box.IsChecked : null, "checkbox " + (box.IsChecked ? "[x]" : "[ ]") + disabled);
+					Add("switch", box.IsChecked ? "on" : "off", depth, box.IsEnabled ? () => box.IsChecked = !box.IsChecked : null, "checkbox " + (box.IsChecked ? "[x]" : "[ ]") + disabled).View = box;
 					return;
 				case Picker picker:
 					Add("picker", picker.Title, depth, null, "picker " + Quote(picker.Title) + ": " + picker.SelectedItem + disabled).Pick = picker.IsEnabled ? value => PickItem(picker, value) : null;

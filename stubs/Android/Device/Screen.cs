@@ -32,6 +32,7 @@ namespace Device
   enter <placeholder or label>    the keyboard's action key (Done, Send...) in that entry or editor
   check <n>                       the n-th switch or checkbox on the screen (1 is the first), e.g. in a grid
   pick <shown value, kind or label> = <value>   a date (as shown), time (h:mm), picker item or slider value
+  toggle <label>                  the switch or checkbox of the label's row
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
@@ -208,6 +209,8 @@ namespace Device
 					return Enter(rest);
 				case "pick":
 					return PickValue(rest);
+				case "toggle":
+					return Toggle(rest);
 				case "choose":
 					return Choose(rest);
 				case "back":
@@ -419,6 +422,38 @@ namespace Device
 				return "the row \"" + row + "\" has no action \"" + action + "\"";
 			((Xamarin.Forms.IMenuItemController)item).Activate();
 			return "";
+		}
+
+		// The switch or checkbox of the label's row: of those up to three lines before or after
+		// the label, the one that shares the nearest container with it (the one after on a tie).
+		string Toggle(string text)
+		{
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			Item label = Find(items.Where(i => i.Kind == "label").ToList(), text);
+			if (label == null)
+				return "no label \"" + text + "\"";
+			int at = items.IndexOf(label);
+			Item toggle = items.Where((i, n) => i.Kind == "switch" && i.View != null && Math.Abs(n - at) <= 3)
+				.OrderBy(i => Apart(label.View, i.View)).ThenBy(i => items.IndexOf(i) < at ? 1 : 0).FirstOrDefault();
+			if (toggle == null || toggle.Tap == null)
+				return "no switch beside \"" + text + "\"";
+			toggle.Tap();
+			return "";
+		}
+
+		// How far up from b the nearest container that also holds a is.
+		static int Apart(Xamarin.Forms.Element a, Xamarin.Forms.Element b)
+		{
+			var around = new HashSet<Xamarin.Forms.Element>();
+			for (Xamarin.Forms.Element e = a; e != null; e = e.Parent)
+				around.Add(e);
+			int steps = 0;
+			for (Xamarin.Forms.Element e = b; e != null; e = e.Parent, steps++)
+				if (around.Contains(e))
+					return steps;
+			return int.MaxValue;
 		}
 
 		string TypeText(string rest)
