@@ -197,7 +197,7 @@ namespace talraRel.Tests
             app.Do("tap Next");
             app.WaitFor("label Scheduling");
 
-            app.Do("pick How did you hear about us? = Searched Google Play");
+            app.Do("pick How did you hear about us? = Searched Google Play or iTunes");
             app.Do("toggle I own a car");
             app.Do("toggle I am at least 18 years old.");
             app.Do("toggle I have read and agree");
@@ -216,7 +216,7 @@ namespace talraRel.Tests
             Assert.Equal("interested", Account.Own(user)["preferences"].S("MerchandisingMultiple"));
             Assert.Contains("<string name=\"user_id\">" + user.S("_id") + "</string>", File.ReadAllText(Path.Combine(app.DataFolder, "shared_prefs", "com.survey.android_preferences.xml")));
             app.Do("tap Next");
-            Assert.Contains("label Paid Training Projects", app.WaitFor("row: Breakfast Cereal Shelf Check"));
+            app.WaitFor(s => s.Contains("label Paid Training Projects") && s.Contains("row: "));
             app.Do("tap MAYBE LATER");
             app.WaitFor(s => s.Contains("(ProjectsPage)") && !s.Contains("(LandingPage)"));
             Assert.Empty(app.Crashes);

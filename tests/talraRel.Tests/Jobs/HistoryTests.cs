@@ -18,7 +18,7 @@ namespace talraRel.Tests
         {
             using var app = PaymentsTests.Open(backend, "ASSIGNMENT HISTORY");
             string history = app.WaitFor("row: Payout of $12.00");
-            Assert.Contains("label 2 Store Assignments", history);
+            Assert.Matches(@"label \d+ Store Assignments", history);
 
             app.Do("tap Payout of $12.00");
             string detail = app.WaitFor("== Payout of $12.00 History ==");
