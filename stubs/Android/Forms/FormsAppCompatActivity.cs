@@ -21,7 +21,10 @@ namespace Xamarin.Forms.Platform.Android
 		public void LoadApplication(Application application)
 		{
 			this.application = application;
-			FormsScreen.Load(application);
+			// The platform's view: the native views of the shown pages' renderers go in it.
+			var platform = new global::Android.Widget.FrameLayout(this);
+			SetContentView(platform);
+			FormsScreen.Load(application, platform);
 		}
 
 		protected override void OnStart()

@@ -1,9 +1,10 @@
-// Stand-in for the page host of Xamarin.Forms.Platform.Android (its Platform and popup manager): the shown pages, the modal stack, open alerts and action sheets.
+// Stand-in for the page host of Xamarin.Forms.Platform.Android (its Platform and popup manager): the shown pages, the modal stack, open alerts and action sheets, the renderers of the app's own registered views.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Xamarin.Forms.Internals;
 
@@ -26,6 +27,7 @@ namespace Xamarin.Forms.Platform.Android
 		static readonly List<object> dialogs = new List<object>();
 		static readonly FieldInfo hasAppearedField = typeof(Page).GetField("_hasAppeared", BindingFlags.Instance | BindingFlags.NonPublic);
 		static Application application;
+		static global::Android.Views.ViewGroup platformView;
 		static bool windowShown;
 		static bool listening;
 
@@ -166,8 +168,9 @@ namespace Xamarin.Forms.Platform.Android
 		static void OnChanged() => Changed?.Invoke(null, EventArgs.Empty);
 
 		/// <summary>The activity loads the application: its MainPage and modal pages go on screen.</summary>
-		internal static void Load(Application app)
+		internal static void Load(Application app, global::Android.Views.ViewGroup platform)
 		{
+			platformView = platform;
 			if (application != null && application != app)
 			{
 				Hide(navigation.Top);
@@ -227,13 +230,58 @@ namespace Xamarin.Forms.Platform.Android
 
 		static void Show(Page page)
 		{
-			if (windowShown)
-				page?.SendAppearing();
+			if (windowShown && page != null)
+			{
+				CreateRenderers(page, true);
+				page.SendAppearing();
+			}
+		}
+
+		static readonly ConditionalWeakTable<Element, object> renderers = new ConditionalWeakTable<Element, object>();
+
+		/// <summary>
+		/// A view in the page's tree whose type the app registers a renderer for (ExportRenderer)
+		/// that derives from ViewRenderer itself, not from a Forms control's renderer, exists only
+		/// through that renderer: it is made once, with Forms.Context, and given the element. Its
+		/// native view is in the activity's window while its page is shown (shown false: taken out).
+		/// </summary>
+		static void CreateRenderers(Element element, bool shown)
+		{
+			if (element is View view && RendererFor(view.GetType()) is Type type)
+			{
+				if (!renderers.TryGetValue(view, out object made) && shown)
+				{
+					dynamic renderer = Activator.CreateInstance(type, Forms.Context);
+					renderers.Add(view, made = renderer);
+					renderer.SetElement((dynamic)view);
+				}
+				if (made is global::Android.Views.View native && platformView != null)
+				{
+					if (shown && native.Parent == null)
+						platformView.AddView(native);
+					else if (!shown)
+						platformView.RemoveView(native);
+				}
+			}
+			foreach (Element child in element.LogicalChildren.ToList())
+				CreateRenderers(child, shown);
+		}
+
+		static Type RendererFor(Type element)
+		{
+			Type renderer = global::Android.Host.AppAssembly?.GetCustomAttributesData()
+				.Where(a => a.AttributeType == typeof(ExportRendererAttribute) && (Type)a.ConstructorArguments[0].Value == element)
+				.Select(a => (Type)a.ConstructorArguments[1].Value).FirstOrDefault();
+			Type direct = renderer?.BaseType;
+			return direct != null && direct.IsGenericType
+				&& (direct.GetGenericTypeDefinition() == typeof(ViewRenderer<,>) || direct.GetGenericTypeDefinition() == typeof(AppCompat.ViewRenderer<,>)) ? renderer : null;
 		}
 
 		static void Hide(Page page)
 		{
 			page?.SendDisappearing();
+			if (page != null)
+				CreateRenderers(page, false);
 		}
 
 		static IEnumerable<Page> ChildPages(Page page) => page.LogicalChildren.OfType<Page>();
