@@ -186,6 +186,8 @@ namespace Android.App
 
 		public void Notify(int id, Notification notification)
 		{
+			// With the app's notifications switched off in the device settings nothing is posted.
+			if (!Host.NotificationsEnabled) return;
 			lock (active) active[id] = notification;
 			Host.Record($"notification {id}: {notification}");
 		}
@@ -340,5 +342,15 @@ namespace Android.App
 			public Builder SetLabel(string label) { r.Label = label; return this; }
 			public RemoteInput Build() => r;
 		}
+	}
+
+	// The system's app-op checks; only the notification op, which follows the device settings' switch for the app.
+	public sealed class AppOpsManager : Java.Lang.Object
+	{
+		public const int MODE_ALLOWED = 0, MODE_IGNORED = 1;
+		public const int OP_POST_NOTIFICATION = 11;
+
+		public int checkOpNoThrow(int op, int uid, string packageName) =>
+			op == OP_POST_NOTIFICATION && packageName == Host.PackageName && !Host.NotificationsEnabled ? MODE_IGNORED : MODE_ALLOWED;
 	}
 }

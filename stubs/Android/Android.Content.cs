@@ -438,6 +438,7 @@ namespace Android.Content
 				{
 					Context.AccountService => new Android.Accounts.AccountManager(),
 					Context.AlarmService => new AlarmManager(),
+					"appops" => new AppOpsManager(),
 					Context.CameraService => new Android.Hardware.Camera2.CameraManager(),
 					Context.ClipboardService => new ClipboardManager(),
 					Context.ConnectivityService => new Android.Net.ConnectivityManager(),

@@ -147,6 +147,8 @@ namespace Android
 		public static string CameraPicture { get; set; }
 		// The video file the camera records.
 		public static string CameraVideo { get; set; }
+		// The switch for the app's notifications in the device settings (off: nothing is posted, the app-op says ignored).
+		public static bool NotificationsEnabled { get; set; } = true;
 		// The files a user picks in the gallery or file chooser.
 		public static List<string> PickedFiles { get; } = new List<string>();
 	}

@@ -149,8 +149,9 @@ namespace Java.Lang
 
 		public Reflect.Method GetMethod(string name, params Class[] parameterTypes)
 		{
+			// java.lang.String arrives as a .NET string (Invoke unboxes it), so a method takes it as one.
 			var m = NetType.GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic,
-				null, parameterTypes.Select(p => p.NetType).ToArray(), null);
+				null, parameterTypes.Select(p => p.NetType == typeof(String) ? typeof(string) : p.NetType).ToArray(), null);
 			if (m == null) throw new NoSuchMethodException(name);
 			return new Reflect.Method(m);
 		}

@@ -44,6 +44,7 @@ namespace Device
   alarms <minutes>                the clock moves on: the alarms due within that many minutes go off
   gallery <file>                  a picture or video the gallery offers to be picked
   video <file>                    the video the camera records next
+  notifications on|off            the app's notifications switch in the device settings
   wait <text>                     wait until the screen shows the text (30 s at most)
   show                            print the screen again
   quit                            close the app (pause, stop, destroy) and end";
@@ -270,6 +271,11 @@ namespace Device
 						return "no file " + rest;
 					lock (Host.PickedFiles)
 						Host.PickedFiles.Add(Path.GetFullPath(rest));
+					return "";
+				case "notifications":
+					if (rest != "on" && rest != "off")
+						return "notifications on|off";
+					Host.NotificationsEnabled = rest == "on";
 					return "";
 				default:
 					return "unknown command " + verb + " (help lists them)";
