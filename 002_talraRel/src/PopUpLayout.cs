@@ -69,6 +69,7 @@ namespace talraRel
             if (popup != null)
             {
                 layout.Children.Remove(popup);
+                ((popup as ContentView)?.Content as PopupTaskView)?.OnPopupCompleted();
                 popup = null;
             }
         }
