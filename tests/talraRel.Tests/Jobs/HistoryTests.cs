@@ -42,7 +42,10 @@ namespace talraRel.Tests
             app.WaitFor("alert \"Download Previous Assignment?\"");
             app.Do("choose Yes");
             app.WaitFor("label Thursday, December 31, 2099");
-            app.Do("tap Continue");
+            // Closed, the assignment's popup gives the page back; the upload now offers to continue it.
+            app.Do("tap Close");
+            app.WaitFor(s => s.Contains("label Continue Assignment  (tap)") && !s.Contains("busy"));
+            app.Do("tap Continue Assignment");
             string response = app.WaitFor("You are modifying a previous assignment.");
             Assert.Contains("== Project Steps == (ResponsePage)", response);
             Assert.Contains("label Endcap Display Audit - Bolt Hardware #31", response);

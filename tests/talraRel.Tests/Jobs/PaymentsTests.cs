@@ -1,3 +1,7 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace talraRel.Tests
@@ -18,10 +22,12 @@ namespace talraRel.Tests
         }
 
         /// <summary>Signs the user in, lets the projects load and opens a side menu item.</summary>
-        internal static AppFixture Open(BackendFixture backend, string item, string email = BackendFixture.SeedEmail)
+        internal static AppFixture Open(BackendFixture backend, string item, string email = BackendFixture.SeedEmail, string first = null)
         {
             var app = AppFixture.Launch(backend);
             app.LogIn(email);
+            if (first != null)
+                app.Do(first);
             // The user's past visits are announced as expired once the projects are in.
             app.WaitFor("alert \"Expired Assignments\"");
             app.Do("choose Okay");
@@ -33,6 +39,7 @@ namespace talraRel.Tests
         [Fact]
         public void PayoutRequestMovesTheApprovedBalanceToAPendingPayoutWhoseEmailCanChange()
         {
+            var installed = DateTime.UtcNow;
             using var app = Open(backend, "PAYMENT CENTER", "payee@example.com");
             string center = app.WaitFor("button [REQUEST PAYMENT]");
             Assert.Contains("label Available for Payment  (tap)\n  label $8.00", center.Replace("\r", ""));
@@ -46,6 +53,10 @@ namespace talraRel.Tests
             string after = app.WaitFor("You must have at least $5.00 available").Replace("\r", "");
             Assert.Contains("label Available for Payment  (tap)\n  label $0.00", after);
             Assert.Contains("label Pending Approval  (tap)\n  label $8.00", after);
+            // No rating prompt on a fresh install: its seven-day wait starts from the time this install first saw.
+            Assert.DoesNotContain("alert ", after);
+            var asked = DateTime.Parse(JsonNode.Parse(File.ReadAllText(Path.Combine(app.DataFolder, "settings.json")))["last_ratings_request_key"].GetValue<string>(), null, DateTimeStyles.RoundtripKind);
+            Assert.InRange(asked, installed, DateTime.UtcNow);
 
             // Lifetime earnings open the history; the payout is listed under the month it was asked for.
             app.Do("tap Lifetime Earnings");
