@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using talraRel.Helpers;
 using SkiaSharp;
 using Xunit;
 
@@ -116,6 +118,24 @@ namespace talraRel.Tests
             // No check ran yet, so no count is known and the menu shows no badge.
             Assert.Matches(@"row: MESSAGES\r?\n", app.WaitFor("== Menu =="));
             Assert.DoesNotContain("last_message_count_check_key", File.ReadAllText(Path.Combine(app.DataFolder, "settings.json")));
+        }
+
+        [Fact]
+        public async Task AtTenUnreadTheServerIsNotAskedAgainAndOnlyTheCheckTimeMoves()
+        {
+            await backend.SignIn();
+            var before = DateTime.UtcNow;
+            Settings.NewMessageCount = 12;
+            try
+            {
+                await App.Api.CheckUnreadMessages();
+                Assert.Equal(12, Settings.NewMessageCount);
+                Assert.InRange(Settings.LastMessageCountCheck, before, DateTime.UtcNow);
+            }
+            finally
+            {
+                Settings.NewMessageCount = 0;
+            }
         }
     }
 }
