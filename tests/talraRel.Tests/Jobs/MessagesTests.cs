@@ -73,6 +73,7 @@ namespace talraRel.Tests
                 bitmap.Erase(SKColors.SteelBlue);
                 File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
             }
+            var start = DateTime.UtcNow;
             using var app = PaymentsTests.Open(backend, "MESSAGES", "payee@example.com");
             app.WaitFor(s => s.Contains("label New Message") && !s.Contains("busy"));
             app.Do("tap New Message");
@@ -92,7 +93,7 @@ namespace talraRel.Tests
             Assert.Contains("row: The shelf as it is now. | 1 File(s) Attached", app.WaitFor("Message Sent!"));
             // The photo lies in the user's folder on S3, under one folder for this send.
             var sent = Directory.GetFiles(backend.S3Object("65a1f0c2b3d4e5f601000002"), "*.jpg", SearchOption.AllDirectories);
-            Assert.Contains(sent, f => Path.GetFileName(Path.GetDirectoryName(f)).EndsWith("_uploadedFiles"));
+            Assert.Contains(sent, f => Path.GetFileName(Path.GetDirectoryName(f)).EndsWith("_uploadedFiles") && File.GetLastWriteTimeUtc(f) >= start);
             Assert.Empty(app.Crashes);
         }
 
