@@ -239,6 +239,12 @@ namespace Xamarin.Forms.Platform.Android
 
 		static readonly ConditionalWeakTable<Element, object> renderers = new ConditionalWeakTable<Element, object>();
 
+		/// <summary>A web view's renderer the app registers (deriving from WebViewRenderer) is made as well: it holds the native page the app shares.</summary>
+		static Type WebRendererFor(Type element) =>
+			global::Android.Host.AppAssembly?.GetCustomAttributesData()
+				.Where(a => a.AttributeType == typeof(ExportRendererAttribute) && (Type)a.ConstructorArguments[0].Value == element)
+				.Select(a => (Type)a.ConstructorArguments[1].Value).FirstOrDefault(r => r.BaseType == typeof(WebViewRenderer));
+
 		/// <summary>
 		/// A view in the page's tree whose type the app registers a renderer for (ExportRenderer)
 		/// that derives from ViewRenderer itself, not from a Forms control's renderer, exists only
@@ -247,7 +253,7 @@ namespace Xamarin.Forms.Platform.Android
 		/// </summary>
 		static void CreateRenderers(Element element, bool shown)
 		{
-			if (element is View view && RendererFor(view.GetType()) is Type type)
+			if (element is View view && (RendererFor(view.GetType()) ?? WebRendererFor(view.GetType())) is Type type)
 			{
 				if (!renderers.TryGetValue(view, out object made) && shown)
 				{

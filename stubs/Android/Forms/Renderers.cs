@@ -238,6 +238,18 @@ namespace Xamarin.Forms.Platform.Android
 		{
 		}
 
+		/// <summary>The native web view, made with the first element and showing its page (HTML or URL).</summary>
+		protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
+		{
+			if (Control == null && e.NewElement != null)
+				SetNativeControl(new global::Android.Webkit.WebView(Context));
+			if (Control != null && e.NewElement?.Source is HtmlWebViewSource html)
+				Control.LoadDataWithBaseURL(html.BaseUrl, html.Html, "text/html", "UTF-8", null);
+			else if (Control != null && e.NewElement?.Source is UrlWebViewSource url)
+				Control.LoadUrl(url.Url);
+			base.OnElementChanged(e);
+		}
+
 		[Obsolete("This constructor is obsolete as of version 2.5. Please use WebViewRenderer(Context) instead.")]
 		public WebViewRenderer()
 		{

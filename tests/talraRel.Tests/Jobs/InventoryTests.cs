@@ -143,13 +143,15 @@ namespace talraRel.Tests
         }
 
         [Fact]
-        public void TheOrderSheetOpensFromTheInventory()
+        public void TheOrderSheetIsSharedAsAPdf()
         {
             using var app = Inventory(backend);
             app.Do("tap VIEW ORDER SHEET");
             app.WaitFor("== Zendanor Suggested Order Sheet == (OrderSheetPage)");
-            app.Do("tap Close");
-            app.WaitFor("(InventoryPage)");
+            app.Do("tap SHARE ORDER SHEET");
+            app.WaitFor("== ExternalActivity ==");
+            byte[] pdf = File.ReadAllBytes(Path.Combine(app.DataFolder, "files", "suggested_order_sheet.pdf"));
+            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
             Assert.Empty(app.Crashes);
         }
     }
