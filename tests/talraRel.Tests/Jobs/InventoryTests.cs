@@ -101,8 +101,10 @@ namespace talraRel.Tests
         {
             using var app = Inventory(backend);
             string list = app.WaitFor("row: Honey Rings 14 oz");
-            // The store's brand and number choose its template; the generic one is left out.
+            // The store's brand and number choose its template (the generic one is left out), and
+            // the step's filter shows its cereal only.
             Assert.DoesNotContain("Berry Flakes", list);
+            Assert.DoesNotContain("Paper Towels", list);
             app.Do("tap Oat Crunch 12 oz");
             app.WaitFor("(InventoryDetailPage)");
             app.Do("tap In stock");
@@ -119,6 +121,18 @@ namespace talraRel.Tests
             app.Do("tap filter.png");
             app.Do("tap Out of Stock");
             app.WaitFor("label No items.");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void ScanningAListedProductOpensIt()
+        {
+            using var app = Inventory(backend);
+            // The scanned code need only hold the product's barcode (here with a leading digit).
+            app.Do("photo " + Picture("0012345678905"));
+            app.Do("tap Scan");
+            app.WaitFor(s => s.Contains("(InventoryDetailPage)") && s.Contains("label Oat Crunch 12 oz"));
+            Assert.DoesNotContain("toolbar [Delete]", app.Read());
             Assert.Empty(app.Crashes);
         }
 
