@@ -125,6 +125,36 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void TheInventoryStepAndItsAnswersComeBackAfterARestart()
+        {
+            string phone;
+            using (var app = Inventory(backend))
+            {
+                app.Do("tap Oat Crunch 12 oz");
+                app.WaitFor("(InventoryDetailPage)");
+                app.Do("tap In stock");
+                app.Do("type Enter text here = 17");
+                app.Do("tap DONE");
+                app.WaitFor("(InventoryPage)");
+                // The app saves the visit as the item's page closes; it is on disk before the app is closed.
+                string saved = Path.Combine(app.DataFolder, "files", "iSurvey.ResponseListModel");
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (!(File.Exists(saved) && File.ReadAllText(saved).Contains("\"value\":\"17\"")))
+                {
+                    Assert.True(clock.Elapsed.TotalSeconds < 30, "the answer was not saved");
+                    System.Threading.Thread.Sleep(50);
+                }
+                phone = app.DataFolder;
+            }
+
+            using var again = AppFixture.Launch(backend, phone);
+            again.WaitFor("== Cereal Count == (InventoryPage)");
+            again.Do("tap Oat Crunch 12 oz");
+            again.WaitFor("entry \"Enter text here\": 17");
+            Assert.Empty(again.Crashes);
+        }
+
+        [Fact]
         public void ScanningAListedProductOpensIt()
         {
             using var app = Inventory(backend);
