@@ -121,6 +121,11 @@ namespace talraRel.Tests
             app.Do("tap filter.png");
             app.Do("tap Out of Stock");
             app.WaitFor("label No items.");
+            app.Do("tap filter.png");
+            app.Do("tap All");
+            app.Do("tap Search");
+            app.Do("type Search (Magic Keyword: Needed) = honey");
+            app.WaitFor(s => s.Contains("row: Honey Rings 14 oz") && !s.Contains("row: Oat Crunch"));
             Assert.Empty(app.Crashes);
         }
 
