@@ -97,6 +97,30 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void TheCapturePageCountsEachCodeOnceAndTheQuestionCanBeCleared()
+        {
+            using var app = Start(backend);
+            app.Do("tap SHELF TAG");
+            app.WaitFor("label Unique barcodes captured: 0");
+            app.Do("photo " + Picture("TAG-A"));
+            app.Do("tap Scan Barcodes");
+            app.WaitFor("label Unique barcodes captured: 1");
+            app.Do("photo " + Picture("TAG-B"));
+            app.WaitFor("label Unique barcodes captured: 2");
+            app.Do("photo " + Picture("TAG-A"));
+            app.WaitFor("Item previously scanned.");
+            Assert.Contains("label Unique barcodes captured: 2", app.Read());
+            app.Do("photo " + Picture(null));
+            app.Do("tap DONE");
+            app.WaitFor("(SectionPage)");
+            app.Do("tap Clear Barcodes");
+            app.WaitFor("alert \"Clear 2 barcodes?\"");
+            app.Do("choose Yes");
+            app.WaitFor("label Unique barcodes captured: 0");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void TheInventoryListsTheStoresTemplateAndFiltersByPresence()
         {
             using var app = Inventory(backend);
