@@ -134,6 +134,10 @@ namespace Device
 
 		static string Quote(string s) => "\"" + s + "\"";
 
+		// The text a web page shows: its markup, styles and scripts left out.
+		static string PageText(string html) => System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(
+			System.Text.RegularExpressions.Regex.Replace(html ?? "", "<(style|script)[^>]*>.*?</\\1>|<[^>]*>", " ", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase), "\\s+", " ")).Trim();
+
 		/// <summary>A view and what it holds, in the order a user reads them.</summary>
 		void Walk(Element e, int depth, Action inheritedTap)
 		{
@@ -193,6 +197,11 @@ namespace Device
 				case Image image:
 					if (tap != null)
 						Add("image", (image.Source as FileImageSource)?.File ?? "", depth, tap, "image " + ((image.Source as FileImageSource)?.File ?? "") + "  (tap)").Inherited = inherited;
+					return;
+				case WebView web when web.Source is HtmlWebViewSource page:
+					string pageText = PageText(page.Html);
+					if (pageText != "")
+						Add("web", pageText, depth, tap, "web " + pageText);
 					return;
 				case ListView list:
 					ReadList(list, depth);

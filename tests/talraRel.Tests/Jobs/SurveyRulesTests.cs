@@ -1,0 +1,150 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Survey.TransitionLogic;
+using Xunit;
+
+namespace talraRel.Tests
+{
+    /// <summary>
+    /// Which steps and questions a visit shows, decided by the survey's rules (native RuleSet or
+    /// scripts run by the app's JavaScript engine), and the warnings before a visit starts.
+    /// </summary>
+    [Collection("Backend")]
+    public class SurveyRulesTests
+    {
+        // The seed's Loop Mart stores near Chicago (41.8817 -87.6313).
+        const string LoopMart = "41.8817 -87.6313";
+        const string CoolerSurvey = "65a1f0c2b3d4e5a502000001";
+
+        readonly BackendFixture backend;
+
+        public SurveyRulesTests(BackendFixture backend)
+        {
+            this.backend = backend;
+        }
+
+        AppFixture Open(string store)
+        {
+            var app = AppFixture.Launch(backend);
+            app.LogIn();
+            app.WaitFor("alert \"Expired Assignments\"");
+            app.Do("choose Okay");
+            app.Do("location " + LoopMart);
+            app.Do("tap Assigned");
+            app.WaitFor(store);
+            app.Do("tap " + store);
+            app.WaitFor("label Start  (tap)");
+            app.Do("tap Start");
+            return app;
+        }
+
+        static bool Shown(AppFixture app, string text)
+        {
+            try { app.WaitFor(s => s.Contains(text) || s.Contains("== Coolers =="), 3); return true; }
+            catch (System.TimeoutException) { return false; }
+        }
+
+        [Fact]
+        public void AnswersAndTheStoreDecideTheStepsTheQuestionsTheirTextAndTheReward()
+        {
+            using var app = Open("Loop Mart #5");
+            // The store's format attribute shows Express Lanes; Coolers waits for an answer.
+            string steps = app.WaitFor("row: EXPRESS LANES | STATUS: NOT STARTED");
+            Assert.Contains("row: ENTRY | STATUS: NOT STARTED | 1 ITEM REMAINING", steps);
+            Assert.DoesNotContain("COOLERS", steps);
+            app.Do("tap ENTRY");
+            app.WaitFor("label 1. Does the store have coolers? (Required)");
+            app.Do("tap Yes");
+            app.WaitFor("label 2. How many cooler doors are there? (Required)");
+            app.Do("type How many cooler doors = 5");
+            app.Do("tap DONE");
+            // The list of steps refreshes at most every 2 s: a refresh asked for sooner is
+            // dropped, so the step is opened and left again until the list has refreshed (a
+            // refresh in time opens the next step, Coolers, by itself).
+            for (int tries = 0; tries < 5 && !Shown(app, "row: COOLERS"); tries++)
+            {
+                app.Do("tap ENTRY");
+                app.WaitFor("(SectionPage)");
+                app.Do("back");
+            }
+            if (app.Read().Contains("== Coolers =="))
+                app.Do("back");
+            steps = app.WaitFor("row: COOLERS | STATUS: NOT STARTED | 1 ITEM REMAINING");
+            Assert.Contains("row: ENTRY | STATUS: COMPLETE", steps);
+            // More than 3 doors adds the $2.00 dynamic reward to the $10.00 base.
+            app.WaitFor("label Estimated Payment: $12.00");
+            app.Do("tap COOLERS");
+            // The description's [answer.cooler_count] shim is replaced with the answer.
+            app.WaitFor("web Check all 5 doors.");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void AClosedStoreDisqualifiesALinearVisit()
+        {
+            using var app = Open("Loop Mart #6");
+            app.WaitFor("label 1. Is the store open?");
+            app.Do("tap Closed");
+            app.Do("tap NEXT");
+            string end = app.WaitFor("label That was your final question");
+            Assert.Contains("Unfortunately, you're not eligible for this payment.", end);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void AnOldAppVersionAndATimeOutsideTheWindowWarnBeforeTheStart()
+        {
+            using var app = Open("Loop Mart #7");
+            string warning = app.WaitFor("alert \"Warning\"");
+            Assert.Contains("requires a minimum app version of v99.0", warning);
+            Assert.Contains("outside it's specified time window. This may lead to a response invalidation.", warning);
+            Assert.Contains("Do you want to start this assignment anyway? [Okay] [Cancel]", warning);
+            app.Do("choose Okay");
+            app.WaitFor("(ResponsePage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void AnExpiredAssignmentTimerBlocksTheStart()
+        {
+            using var app = Open("Loop Mart #8");
+            string warning = app.WaitFor("alert \"Warning\"");
+            Assert.Contains("assignment timer that has expired", warning);
+            // A blocking warning leaves the time window out.
+            Assert.DoesNotContain("time window", warning);
+            Assert.Contains("You are unable to start this assignment at this time.", warning);
+            Assert.Empty(app.Crashes);
+        }
+
+        /// <summary>The seed's Cooler Door Check as the app holds it, at its store, with cooler_present answered.</summary>
+        static SurveyModel Coolers(string coolerPresent)
+        {
+            var seed = JObject.Parse(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "seed.json")));
+            var survey = seed["surveys"].Single(s => (string)s["_id"] == CoolerSurvey).ToObject<SurveyModel>();
+            survey.place = survey.places[0];
+            if (coolerPresent != null)
+                survey.sections[0].questions[0].Choose(new AnswerModel { value = coolerPresent });
+            return survey;
+        }
+
+        static string[] NativeSteps(SurveyModel survey) =>
+            SurveyTransitions.FindActiveTargets(survey.transition_sections, survey.transition_questions, survey.transition_answers, survey.transition_attributes).Select(t => t.key).ToArray();
+
+        [Fact]
+        public void NativeRulesReadTheChosenAnswerAndTheStoreAttributes()
+        {
+            Assert.Equal(new[] { "entry", "express" }, NativeSteps(Coolers(null)));
+            Assert.Equal(new[] { "entry", "express" }, NativeSteps(Coolers("no")));
+            Assert.Equal(new[] { "entry", "coolers", "express" }, NativeSteps(Coolers("yes")));
+        }
+
+        [Fact]
+        public void NativeRulesWithoutTheStoreAttributeHideItsStep()
+        {
+            var survey = Coolers("yes");
+            survey.place.project_place_attributes[0].Value = "superstore";
+            Assert.Equal(new[] { "entry", "coolers" }, NativeSteps(survey));
+        }
+    }
+}
