@@ -24,13 +24,13 @@ namespace talraRel.Tests
             this.backend = backend;
         }
 
-        AppFixture Open(string store)
+        AppFixture Open(string store, string position = LoopMart)
         {
             var app = AppFixture.Launch(backend);
             app.LogIn();
             app.WaitFor("alert \"Expired Assignments\"");
             app.Do("choose Okay");
-            app.Do("location " + LoopMart);
+            app.Do("location " + position);
             app.Do("tap Assigned");
             app.WaitFor(store);
             app.Do("tap " + store);
@@ -114,6 +114,65 @@ namespace talraRel.Tests
             // A blocking warning leaves the time window out.
             Assert.DoesNotContain("time window", warning);
             Assert.Contains("You are unable to start this assignment at this time.", warning);
+            Assert.Empty(app.Crashes);
+        }
+
+        /// <summary>What the app archived to S3 for a visit of the survey at the place (the newest copy).</summary>
+        JObject Archived(string survey, string place)
+        {
+            string user = Path.Combine(backend.DataFile + ".s3", "seltalorbucket", BackendFixture.SeedUserId);
+            var files = Directory.Exists(user) ? Directory.GetFiles(user, $"s-{survey}_p-{place}_talraRel.ResponseModel", SearchOption.AllDirectories) : new string[0];
+            return files.Length == 0 ? null : JObject.Parse(File.ReadAllText(files.Max()));
+        }
+
+        [Fact]
+        public void ADeletedVisitLeavesTheUploadListAndIsArchivedToS3()
+        {
+            using var app = Open("Loop Mart #9");
+            app.WaitFor("row: ENTRY | STATUS: NOT STARTED");
+            app.Do("back");
+            app.Do("tap Menu");
+            app.WaitFor("row: UPLOAD ASSIGNMENTS");
+            app.Do("tap UPLOAD ASSIGNMENTS");
+            app.WaitFor("AVAILABLE UPLOADS (1)");
+            app.Do("tap Info");
+            app.WaitFor("label Delete  (tap)");
+            app.Do("tap Delete");
+            app.WaitFor("alert \"Delete?\": Are you sure you want to delete this visit?");
+            app.Do("choose Yes");
+            app.WaitFor("AVAILABLE UPLOADS (0)");
+            var archived = Archived(CoolerSurvey, "65a1f0c2b3d4e5a503000005");
+            Assert.Equal("65a1f0c2b3d4e5a508000005", (string)archived["assignment_id"]);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void LeavingTheStoreStopsTheHourlyTimerAndTheVisitKeepsItsGeofenceAndTimerEvents()
+        {
+            using var app = Open("Loop Mart #10", "41.8846 -87.6305");
+            app.WaitFor("alert \"Timer\": You are about to start the timer for your visit.");
+            app.Do("choose Yes");
+            app.WaitFor("row: RESET | STATUS: NOT STARTED");
+            // 500 m away: out of the store's geofence (150 m), within the 1000 m the position
+            // check allows, so the geofence exit alone stops the timer.
+            app.Do("location 41.8891 -87.6305");
+            app.WaitFor("Timer for your assignment Hourly Shelf Reset is stopped due to location changes.");
+            app.Do("tap DONE");
+            app.WaitFor("Is this response ready for upload?");
+            app.Do("choose Yes");
+            app.WaitFor("alert \"Timer\": This will stop your visit Timer.");
+            app.Do("choose Okay");
+            app.WaitFor("(AssignmentsPage)");
+            JObject archived = null;
+            app.WaitFor(s => (archived = Archived("65a1f0c2b3d4e5a502000004", "65a1f0c2b3d4e5a503000006")) != null);
+            // Geofence events: 0 entered, 1 exited, 2 response started, 3 response done.
+            var geo = archived["geofence_events"].Select(e => (int)e["event_reason"]).ToList();
+            Assert.Equal(new[] { 0, 2 }, geo.Take(2));
+            Assert.Equal(3, geo.Last());
+            Assert.True(geo.IndexOf(1) > 1, string.Join(",", geo));
+            // Timer events: started at the start (1), stopped by the geofence exit (0).
+            var timer = archived["timer_events"].Select(e => ((int)e["event_reason"], (bool)e["timer_started"])).ToList();
+            Assert.Equal(new[] { (1, true), (0, false) }, timer);
             Assert.Empty(app.Crashes);
         }
 
