@@ -117,6 +117,25 @@ namespace talraRel.Tests
             Assert.Empty(app.Crashes);
         }
 
+        [Fact]
+        public void ARevisionPushRestoresThePastVisitAndOpensItForChanges()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.LogIn();
+            app.WaitFor("alert \"Expired Assignments\"");
+            app.Do("choose Okay");
+            // The seed user's approved Store Front Photos visit at Lakeview Pharmacy #9.
+            app.Do("push response_id=65a1f0c2b3d4e5f609000001");
+            app.WaitFor("notification [Previous Assignment Available]");
+            app.Do("tap A previous assignment is available for revision");
+            // Restored, the visit is announced on the page with a link to it.
+            app.WaitFor("label A recent assignment requires changes.  (tap)");
+            app.Do("tap Tap here to view it now.");
+            app.WaitFor("label Store Front Photos - Lakeview Pharmacy #9");
+            app.WaitFor("You are modifying a previous assignment.");
+            Assert.Empty(app.Crashes);
+        }
+
         /// <summary>What the app archived to S3 for a visit of the survey at the place (the newest copy).</summary>
         JObject Archived(string survey, string place)
         {
