@@ -81,6 +81,19 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void AnInventoryStepListsTheItemsItsScriptedFilterChooses()
+        {
+            using var app = Open("Loop Mart #11");
+            app.WaitFor("row: DRINKS");
+            app.Do("tap DRINKS");
+            // Nothing answered yet: the filter's script picks the still water alone.
+            string list = app.WaitFor("row: Still Water 1L");
+            Assert.DoesNotContain("Cola 2L", list);
+            Assert.DoesNotContain("Oat Crunch", list);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void AClosedStoreDisqualifiesALinearVisit()
         {
             using var app = Open("Loop Mart #6");
