@@ -221,12 +221,12 @@ namespace talraRel.Android
             }
             // BeginInvoke raises the event asynchronously, so handlers run off this thread and
             // after this method may have returned.
-            PositionChanged?.BeginInvoke(this, new PositionEventArgs(new Position
+            System.Threading.Tasks.Task.Run(() => PositionChanged?.Invoke(this, new PositionEventArgs(new Position
             {
                 Latitude = location.Latitude,
                 Longitude = location.Longitude,
                 IsMock = isMock
-            }), null, null);
+            })));
             
             // Every waiting one-shot request is completed with the same fix and the list is
             // emptied.

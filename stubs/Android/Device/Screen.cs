@@ -36,7 +36,7 @@ namespace Device
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
-  location <lat> <lng> [mock]     the GPS position (mock: from a mock location provider)
+  location <lat> <lng> [mock] [old <minutes>]   the GPS position (mock: from a mock location provider; old: a fix taken minutes ago)
   photo <file>                    the picture the camera takes next
   open <uri>                      a link tapped in another app: the app's activity whose intent filter takes it
   start <activity class>          the app's activity of that class (as adb am start does)
@@ -224,6 +224,10 @@ namespace Device
 					return "";
 				case "location":
 					string[] parts = rest.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+					// "old <minutes>" at the end: a fix taken that many minutes ago.
+					double age = 0;
+					if (parts.Length >= 4 && parts[parts.Length - 2] == "old" && double.TryParse(parts[parts.Length - 1], NumberStyles.Float, CultureInfo.InvariantCulture, out age))
+						parts = parts.Take(parts.Length - 2).ToArray();
 					// "mock" after the position: the fix comes from a mock location provider.
 					bool mock = parts.Length == 3 && parts[2] == "mock";
 					if (mock)
@@ -236,7 +240,7 @@ namespace Device
 						Latitude = lat,
 						Longitude = lng,
 						Accuracy = 5,
-						Time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+						Time = DateTimeOffset.UtcNow.AddMinutes(-age).ToUnixTimeMilliseconds(),
 						IsFromMockProvider = mock,
 					};
 					return "";

@@ -13,8 +13,9 @@ namespace talraRel.Tests
     [Collection("Backend")]
     public class SurveyRulesTests
     {
-        // The seed's Loop Mart stores near Chicago (41.8817 -87.6313).
-        const string LoopMart = "41.8817 -87.6313";
+        // The seed's Loop Mart stores in Springfield, IL, all assigned to rules@example.com.
+        const string LoopMart = "39.7853 -89.6516";
+        const string User = "rules@example.com";
         const string CoolerSurvey = "65a1f0c2b3d4e5a502000001";
 
         readonly BackendFixture backend;
@@ -27,9 +28,7 @@ namespace talraRel.Tests
         AppFixture Open(string store, string position = LoopMart)
         {
             var app = AppFixture.Launch(backend);
-            app.LogIn();
-            app.WaitFor("alert \"Expired Assignments\"");
-            app.Do("choose Okay");
+            app.LogIn(User);
             app.Do("location " + position);
             app.Do("tap Assigned");
             app.WaitFor(store);
@@ -119,6 +118,26 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void AStaleFixIsRefreshedBeforeTheDistanceCheck()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.LogIn(User);
+            app.Do("location " + LoopMart);
+            app.Do("tap Assigned");
+            app.WaitFor("Loop Mart #12");
+            // The last fix, 10 minutes old, is in Milwaukee; the start waits for a new one.
+            app.Do("location 43.0389 -87.9065 old 10");
+            app.Do("tap Loop Mart #12");
+            app.WaitFor("label Start  (tap)");
+            app.Do("tap Start");
+            app.WaitFor("(AssignmentsPage) busy");
+            app.Do("location 39.7875 -89.6520");
+            string shown = app.WaitFor("(ResponsePage)");
+            Assert.DoesNotContain("not close to this store", shown);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void AnExpiredAssignmentTimerBlocksTheStart()
         {
             using var app = Open("Loop Mart #8");
@@ -152,7 +171,7 @@ namespace talraRel.Tests
         /// <summary>What the app archived to S3 for a visit of the survey at the place (the newest copy).</summary>
         JObject Archived(string survey, string place)
         {
-            string user = Path.Combine(backend.DataFile + ".s3", "seltalorbucket", BackendFixture.SeedUserId);
+            string user = Path.Combine(backend.DataFile + ".s3", "seltalorbucket", "65a1f0c2b3d4e5a501000001");
             var files = Directory.Exists(user) ? Directory.GetFiles(user, $"s-{survey}_p-{place}_talraRel.ResponseModel", SearchOption.AllDirectories) : new string[0];
             return files.Length == 0 ? null : JObject.Parse(File.ReadAllText(files.Max()));
         }
@@ -181,13 +200,13 @@ namespace talraRel.Tests
         [Fact]
         public void LeavingTheStoreStopsTheHourlyTimerAndTheVisitKeepsItsGeofenceAndTimerEvents()
         {
-            using var app = Open("Loop Mart #10", "41.8846 -87.6305");
+            using var app = Open("Loop Mart #10", "39.7882 -89.6508");
             app.WaitFor("alert \"Timer\": You are about to start the timer for your visit.");
             app.Do("choose Yes");
             app.WaitFor("row: RESET | STATUS: NOT STARTED");
             // 500 m away: out of the store's geofence (150 m), within the 1000 m the position
             // check allows, so the geofence exit alone stops the timer.
-            app.Do("location 41.8891 -87.6305");
+            app.Do("location 39.7927 -89.6508");
             app.WaitFor("Timer for your assignment Hourly Shelf Reset is stopped due to location changes.");
             app.Do("tap DONE");
             app.WaitFor("Is this response ready for upload?");
