@@ -187,7 +187,7 @@ namespace talraRel.Android
                 {
                     Log.Write($"UploadService.OnHandleIntent()-> Background upload START");
 
-                    await S3Utilities.UploadResponses(filterResponses, S3Utilities.MediaUploadRule.ALL, isInBackground: true);
+                    await S3Utilities.UploadResponses(filterResponses, S3Utilities.MediaUploadRule.ALL, isInBackground: true, uploadMethod: S3Utilities.UploadMethod.background);
 
                     Log.Write($"UploadService.OnHandleIntent()-> Background upload FINISH");
                 }
@@ -209,7 +209,7 @@ namespace talraRel.Android
                     {
                         Log.Write($"UploadService.OnHandleIntent()-> Background upload START stealth");
 
-                        await S3Utilities.UploadResponses(stealthResponses, S3Utilities.MediaUploadRule.THUMBNAILS, stealth: true, isInBackground: true);
+                        await S3Utilities.UploadResponses(stealthResponses, S3Utilities.MediaUploadRule.THUMBNAILS, stealth: true, isInBackground: true, uploadMethod: S3Utilities.UploadMethod.background);
 
                         Log.Write($"UploadService.OnHandleIntent()-> Background upload FINISH stealth");
                     }

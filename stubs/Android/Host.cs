@@ -12,6 +12,15 @@ namespace Android
 {
 	public static class Host
 	{
+		// The connectivity plugin reports the device's network (Network) as its connection types.
+		static Host() =>
+			Plugin.Connectivity.CrossConnectivity.DeviceConnectionTypes = () => Network switch
+			{
+				Net.ConnectivityType.Wifi => new[] { Plugin.Connectivity.Abstractions.ConnectionType.WiFi },
+				Net.ConnectivityType.Mobile => new[] { Plugin.Connectivity.Abstractions.ConnectionType.Cellular },
+				_ => new Plugin.Connectivity.Abstractions.ConnectionType[0],
+			};
+
 		// The app's private data folder (/data/data/<package> on a device): files/ (= PCLStorage's
 		// LocalStorage and Context.FilesDir), databases/, shared_prefs/, cache/ and sdcard/ under it.
 		// One setting for the whole device: PCLStorage's FileSystem.AppDataFolder ($TALRAREL_DATA, else ~/.talraRel).

@@ -12,6 +12,7 @@ namespace Plugin.Connectivity.Abstractions
 	public enum ConnectionType
 	{
 		WiFi,
+		Cellular,
 		Other
 	}
 
@@ -38,6 +39,9 @@ namespace Plugin.Connectivity
 	public static class CrossConnectivity
 	{
 		public static IConnectivity Current { get; } = new NetworkConnectivity();
+
+		/// <summary>The connection types of the device's radios (Wi-Fi, cellular) as a host reports them; null = this machine's interfaces.</summary>
+		public static Func<IEnumerable<ConnectionType>> DeviceConnectionTypes { get; set; }
 	}
 
 	class NetworkConnectivity : IConnectivity
@@ -52,9 +56,9 @@ namespace Plugin.Connectivity
 				n.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
 				n.NetworkInterfaceType != NetworkInterfaceType.Tunnel);
 
-		public bool IsConnected => NetworkInterface.GetIsNetworkAvailable();
+		public bool IsConnected => CrossConnectivity.DeviceConnectionTypes != null ? ConnectionTypes.Any() : NetworkInterface.GetIsNetworkAvailable();
 
-		public IEnumerable<ConnectionType> ConnectionTypes =>
+		public IEnumerable<ConnectionType> ConnectionTypes => CrossConnectivity.DeviceConnectionTypes?.Invoke().ToList() ??
 			UpInterfaces().Select(n => n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? ConnectionType.WiFi : ConnectionType.Other).ToList();
 
 		public async Task<bool> IsRemoteReachable(string host, int port, int msTimeout)

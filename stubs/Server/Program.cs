@@ -117,7 +117,7 @@ namespace Server
                 lock (db.Lock) {
                     call.User = string.IsNullOrEmpty(token) ? null : db.Users.FirstOrDefault(u => u.S("token") == token);
                     Assignments.Tick(db);
-                    result = call.User == null && !open ? call.Fail(401) : handler(call);
+                    result = db.ApiDown ? call.Fail(503) : call.User == null && !open ? call.Fail(401) : handler(call);
                     if (method != "GET" || db.Changed) db.Save();
                 }
                 context.Response.StatusCode = call.Status;

@@ -48,6 +48,10 @@ namespace Server
                 return;
             }
             var file = Path.Combine(db.ObjectsFolder, bucket, key);
+            if (HttpMethods.IsPut(context.Request.Method) && db.S3Locked) {
+                await Error(context, 403, "AccessDenied", "Access Denied", key);
+                return;
+            }
             if (HttpMethods.IsPut(context.Request.Method)) {
                 await Put(context, file);
                 return;

@@ -26,6 +26,8 @@ namespace Server
         public JsonObject Root;
         /// <summary>Set by a read that changed something, so that it is saved as well.</summary>
         public bool Changed;
+        /// <summary>An operator's switches: the API down for maintenance (every call answers 503), the S3 bucket locked against writes (PutObject answers 403 AccessDenied).</summary>
+        public volatile bool ApiDown, S3Locked;
 
         public Store(string dataFile, string seedFile)
         {

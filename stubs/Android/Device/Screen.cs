@@ -42,6 +42,7 @@ namespace Device
   start <activity class>          the app's activity of that class (as adb am start does)
   action <notification> = <button> [= <reply>]   a button of a notification, with the reply typed into it
   alarms <minutes>                the clock moves on: the alarms due within that many minutes go off
+  network wifi|cellular|none      the network the device is on from now (Wi-Fi at start)
   gallery <file>                  a picture or video the gallery offers to be picked
   video <file>                    the video the camera records next
   wait <text>                     wait until the screen shows the text (30 s at most)
@@ -259,6 +260,12 @@ namespace Device
 					if (!double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out double minutes))
 						return "alarms <minutes>";
 					AlarmManager.FireDue(DateTimeOffset.UtcNow.AddMinutes(minutes).ToUnixTimeMilliseconds());
+					return "";
+				case "network":
+					var networks = new Dictionary<string, Android.Net.ConnectivityType?> { ["wifi"] = Android.Net.ConnectivityType.Wifi, ["cellular"] = Android.Net.ConnectivityType.Mobile, ["none"] = null };
+					if (!networks.TryGetValue(rest, out var network))
+						return "network wifi|cellular|none";
+					Host.Network = network;
 					return "";
 				case "video":
 					if (!File.Exists(rest))

@@ -263,8 +263,29 @@ namespace Xamarin.Forms.Platform.Android
 						platformView.RemoveView(native);
 				}
 			}
+			if (element is ListView list && shown)
+				ShowRows(list);
 			foreach (Element child in element.LogicalChildren.ToList())
 				CreateRenderers(child, shown);
+		}
+
+		static readonly ConditionalWeakTable<ListView, object> rowsShown = new ConditionalWeakTable<ListView, object>();
+
+		/// <summary>A shown list's rows are bound to row views as the platform's adapter binds them: each row's cell appears (ItemAppearing), again after its items change.</summary>
+		static void ShowRows(ListView list)
+		{
+			if (list.IsGroupingEnabled || rowsShown.TryGetValue(list, out _))
+				return;
+			rowsShown.Add(list, subscriber);
+			((System.Collections.Specialized.INotifyCollectionChanged)list.TemplatedItems).CollectionChanged += (sender, e) => AppearRows(list);
+			AppearRows(list);
+		}
+
+		static void AppearRows(ListView list)
+		{
+			ITemplatedItemsList<Cell> rows = list.TemplatedItems;
+			for (int i = 0; i < rows.Count; i++)
+				list.SendCellAppearing(rows[i]);
 		}
 
 		static Type RendererFor(Type element)
