@@ -40,6 +40,7 @@ namespace Device
   photo <file>                    the picture the camera takes next
   open <uri>                      a link tapped in another app: the app's activity whose intent filter takes it
   start <activity class>          the app's activity of that class (as adb am start does)
+  service <service class>         the app's service of that class started (as adb am startservice or its alarm does)
   action <notification> = <button> [= <reply>]   a button of a notification, with the reply typed into it
   alarms <minutes>                the clock moves on: the alarms due within that many minutes go off
   network wifi|cellular|none      the network the device is on from now (Wi-Fi at start)
@@ -253,6 +254,12 @@ namespace Device
 					if (activity == null)
 						return "no activity " + rest;
 					Application.Context.StartActivity(new Android.Content.Intent(Application.Context, activity).AddFlags(Android.Content.ActivityFlags.NewTask));
+					return "";
+				case "service":
+					Type service = Host.AppAssembly.GetTypes().FirstOrDefault(t => typeof(Service).IsAssignableFrom(t) && (t.Name == rest || t.FullName == rest));
+					if (service == null)
+						return "no service " + rest;
+					Application.Context.StartService(new Android.Content.Intent(Application.Context, service));
 					return "";
 				case "action":
 					return NotificationAction(rest);

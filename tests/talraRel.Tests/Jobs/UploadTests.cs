@@ -34,14 +34,19 @@ namespace talraRel.Tests
         {
             var app = AppFixture.Launch(backend);
             app.LogIn("uploader" + uploader + "@example.com");
+            Start(app);
+            return app;
+        }
+
+        static void Start(AppFixture app)
+        {
             app.Do("location " + CornerMarket);
             app.Do("tap Assigned");
             app.WaitFor("row: Store Front Photos | $8.00 | Corner Market #17");
-            app.Do("tap Corner Market #17");
+            app.Do("tap row: Corner Market #17");
             app.WaitFor("label Start");
             app.Do("tap Start");
             app.WaitFor("row: STORE FRONT | STATUS: NOT STARTED");
-            return app;
         }
 
         /// <summary>From the project steps: the photo taken (a JPEG followed by padding bytes), the visit done, and the answer to "ready for upload?".</summary>
@@ -251,6 +256,53 @@ namespace talraRel.Tests
             WaitForEvent(app, "service DailyService started");
             WaitUntil(() => Result(4)?["media_uploaded_at"] != null, "the requested upload");
             Assert.True(File.Exists(backend.S3Object(Photo(Result(4)))));
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void AForceUploadPushSendsThatAssignment()
+        {
+            using var app = Started(5);
+            Complete(app, "No");
+            app.WaitFor(s => !s.Contains("ready for upload"));
+            app.Do("push ForceAssignmentUpload=" + Assignment(5));
+            WaitForEvent(app, "service UploadService started");
+            WaitUntil(() => Result(5)?["media_uploaded_at"] != null, "the pushed upload");
+            Assert.True(File.Exists(backend.S3Object(Photo(Result(5)))));
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void BackgroundFetchUploadsTheLogsAskedForAndSyncsTheAppSettingsThatOfferFavourites()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.LogIn("uploader6@example.com");
+            // The fetch waits for no refresh of the projects list: the one after the login has ended.
+            app.Do("location " + CornerMarket);
+            app.Do("tap Assigned");
+            app.WaitFor("row: Store Front Photos | $8.00 | Corner Market #17");
+            string logs = Path.GetDirectoryName(backend.S3Object("65a1f0c2b3d4e5a601000006/x"));
+            string settings = Path.Combine(app.DataFolder, "settings.json");
+            lock (backend.Db.Lock)
+            {
+                Account.Own(backend.Db.Users.First(u => u.S("_id") == "65a1f0c2b3d4e5a601000006"))["force_logs_upload"] = true;
+                backend.Db.Survey("65a1f0c2b3d4e5f602000003")["modified_at"] = Store.Now;
+            }
+            app.Do("service BackgroundFetchService");
+            WaitUntil(() => Directory.Exists(logs) && Directory.GetDirectories(logs, "*_daily_logs").Any(), "logs in S3");
+            WaitUntil(() => (string)JsonNode.Parse(File.ReadAllText(settings))["enable_favorite_stores_key"] == "True", "app settings synced");
+            lock (backend.Db.Lock)
+                Assert.Contains(backend.Db.All("events"), e => e.S("user_id") == "65a1f0c2b3d4e5a601000006" && e.S("kind") == "logs_sent");
+
+            Start(app);
+            Complete(app, "Yes");
+            app.WaitFor("Assignment Completed!");
+            app.WaitFor("== Store Front == (SectionPage)");
+            OpenUploads(app);
+            Upload(app);
+            app.WaitFor("alert \"Favorites\": Do you want to add \"Corner Market #17\" to your favorite stores?");
+            app.Do("choose Yes");
+            app.WaitFor("Corner Market #17 has been added to your favorite places.");
             Assert.Empty(app.Crashes);
         }
     }
