@@ -156,6 +156,12 @@ namespace talraRel.Tests
             app.Do("check 1");
             app.Do("check 1");
             Upload(app);
+            // The row follows the photo's bytes as S3 takes them, to the end.
+            string shown = app.WaitFor("Project Uploaded!");
+            var sent = System.Text.RegularExpressions.Regex.Match(shown, @"row: Uploading \| ([\d,]+)KB/([\d,]+)KB \| Project Uploaded!");
+            Assert.True(sent.Success, shown);
+            Assert.Equal(sent.Groups[2].Value, sent.Groups[1].Value);
+            Assert.True(int.Parse(sent.Groups[2].Value, System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture) >= 21_000, shown);
             app.WaitFor("AVAILABLE UPLOADS (0)");
             Assert.DoesNotContain("Large Upload", app.Read());
 
@@ -277,7 +283,7 @@ namespace talraRel.Tests
         {
             using var app = AppFixture.Launch(backend);
             app.LogIn("uploader6@example.com");
-            // The fetch waits for no refresh of the projects list: the one after the login has ended.
+            // The fetch does nothing while the projects list refreshes: the refresh after the login is waited for.
             app.Do("location " + CornerMarket);
             app.Do("tap Assigned");
             app.WaitFor("row: Store Front Photos | $8.00 | Corner Market #17");
@@ -291,8 +297,7 @@ namespace talraRel.Tests
             app.Do("service BackgroundFetchService");
             WaitUntil(() => Directory.Exists(logs) && Directory.GetDirectories(logs, "*_daily_logs").Any(), "logs in S3");
             WaitUntil(() => (string)JsonNode.Parse(File.ReadAllText(settings))["enable_favorite_stores_key"] == "True", "app settings synced");
-            lock (backend.Db.Lock)
-                Assert.Contains(backend.Db.All("events"), e => e.S("user_id") == "65a1f0c2b3d4e5a601000006" && e.S("kind") == "logs_sent");
+            WaitUntil(() => { lock (backend.Db.Lock) return backend.Db.All("events").Any(e => e.S("user_id") == "65a1f0c2b3d4e5a601000006" && e.S("kind") == "logs_sent"); }, "logs reported sent");
 
             Start(app);
             Complete(app, "Yes");
