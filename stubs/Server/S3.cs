@@ -49,6 +49,7 @@ namespace Server
             }
             var file = Path.Combine(db.ObjectsFolder, bucket, key);
             if (HttpMethods.IsPut(context.Request.Method) && db.S3Locked) {
+                db.S3Refused.Enqueue(key);
                 await Error(context, 403, "AccessDenied", "Access Denied", key);
                 return;
             }

@@ -28,6 +28,8 @@ namespace Server
         public bool Changed;
         /// <summary>An operator's switches: the API down for maintenance (every call answers 503), the S3 bucket locked against writes (PutObject answers 403 AccessDenied).</summary>
         public volatile bool ApiDown, S3Locked;
+        /// <summary>The keys the locked bucket turned away, oldest first.</summary>
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> S3Refused = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
         public Store(string dataFile, string seedFile)
         {

@@ -50,7 +50,7 @@ namespace talraRel.Tests
         }
 
         /// <summary>From the project steps: the photo taken (a JPEG followed by padding bytes), the visit done, and the answer to "ready for upload?".</summary>
-        void Complete(AppFixture app, string ready, int padding = 0)
+        void Complete(AppFixture app, string ready, int padding = 0, int photos = 1)
         {
             string path = Path.Combine(backend.Folder, "upload-front-" + padding + ".jpg");
             using (var bitmap = new SKBitmap(64, 48))
@@ -64,8 +64,11 @@ namespace talraRel.Tests
             app.Do("photo " + path);
             app.Do("tap Camera");
             app.WaitFor("#multi_image_capture");
-            app.Do("tap #multi_image_capture");
-            app.WaitFor("label +1");
+            for (int i = 1; i <= photos; i++)
+            {
+                app.Do("tap #multi_image_capture");
+                app.WaitFor("label +" + i);
+            }
             app.Do("tap #multi_image_finish");
             app.WaitFor("Add more images...");
             app.Do("tap DONE");
@@ -308,6 +311,29 @@ namespace talraRel.Tests
             app.WaitFor("alert \"Favorites\": Do you want to add \"Corner Market #17\" to your favorite stores?");
             app.Do("choose Yes");
             app.WaitFor("Corner Market #17 has been added to your favorite places.");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void ThreeRefusedFilesInARowStopTheMediaUpload()
+        {
+            using var app = Started(7);
+            Complete(app, "Yes", photos: 4);
+            app.WaitFor("Assignment Completed!");
+            app.WaitFor("== Store Front == (SectionPage)");
+            OpenUploads(app);
+            try
+            {
+                backend.Db.S3Locked = true;
+                Upload(app);
+                app.WaitFor("alert \"Error\"");
+            }
+            finally
+            {
+                backend.Db.S3Locked = false;
+            }
+            Assert.Equal(4, Result(7)["answers"].AsArray().Single(a => (string)a["question_key"] == "front_photo")["value"].AsArray().Count);
+            Assert.Equal(3, backend.Db.S3Refused.Count(key => key.Contains("_u-65a1f0c2b3d4e5a601000007_")));
             Assert.Empty(app.Crashes);
         }
     }
