@@ -5,6 +5,9 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 
+// The map renderer (stubs/Android) sets the region its camera shows.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Android")]
+
 namespace Xamarin.Forms.Maps
 {
 	public struct Position
@@ -92,8 +95,8 @@ namespace Xamarin.Forms.Maps
 	}
 
 	/// <summary>
-	/// No map renderer runs here, so MoveToRegion makes the region the visible one at once (and
-	/// raises the property change a renderer would).
+	/// MoveToRegion makes the region the visible one at once (and raises the property change a
+	/// renderer would); a map renderer whose camera moves sets the region it shows.
 	/// </summary>
 	public class Map : View
 	{
@@ -123,6 +126,11 @@ namespace Xamarin.Forms.Maps
 		}
 
 		public void MoveToRegion(MapSpan mapSpan)
+		{
+			VisibleRegion = mapSpan;
+		}
+
+		internal void SetVisibleRegion(MapSpan mapSpan)
 		{
 			VisibleRegion = mapSpan;
 		}

@@ -35,6 +35,8 @@ namespace Device
 			public Cell Cell;
 			// The view shown (labels, switches and checkboxes), for what stands beside it.
 			public Element View;
+			// What dragging a map until its centre is at a position does.
+			public Action<double, double> Pan;
 		}
 
 		List<Item> items = new List<Item>();
@@ -200,6 +202,9 @@ namespace Device
 				case TableView table:
 					ReadTable(table, depth);
 					return;
+				case Xamarin.Forms.Maps.Map map:
+					ReadMap(map, depth);
+					return;
 			}
 			foreach (Element child in ((IElementController)e).LogicalChildren.ToList())
 				Walk(child, depth, tap);
@@ -274,6 +279,29 @@ namespace Device
 			BindableProperty property = input is Entry ? Entry.TextProperty : input is Editor ? Editor.TextProperty : SearchBar.TextProperty;
 			input.SetValueFromRenderer(property, value);
 			input.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+		}
+
+		/// <summary>
+		/// A map: its camera and the markers on it (a tap on a marker taps its info window), and
+		/// its my-location button; a map with no renderer shows the Forms pins.
+		/// </summary>
+		void ReadMap(Xamarin.Forms.Maps.Map map, int depth)
+		{
+			Android.Gms.Maps.GoogleMap google = ((FormsScreen.RendererOf(map) as Xamarin.Forms.Maps.Android.MapRenderer)?.Control)?.Map;
+			if (google == null)
+			{
+				Add("map", "", depth, null, "map: " + map.Pins.Count + " pins");
+				foreach (Xamarin.Forms.Maps.Pin pin in map.Pins)
+					Add("pin", pin.Label + " " + pin.Address, depth + 1, null, "pin: " + pin.Label + " | " + pin.Address);
+				return;
+			}
+			var markers = google.Markers.ToList();
+			Add("map", "", depth, null, string.Format(System.Globalization.CultureInfo.InvariantCulture, "map ({0:F4},{1:F4}) zoom {2:F1}: {3} pins",
+				google.Target.Latitude, google.Target.Longitude, google.Zoom, markers.Count)).Pan = google.Drag;
+			if (google.MyLocationEnabled)
+				Add("button", "my location", depth + 1, google.TapMyLocationButton, "button [my location]");
+			foreach (Android.Gms.Maps.Model.Marker marker in markers)
+				Add("pin", marker.Title + " " + marker.Snippet, depth + 1, () => google.TapInfoWindow(marker), "pin: " + marker.Title + " | " + marker.Snippet);
 		}
 
 		void ReadList(ListView list, int depth)

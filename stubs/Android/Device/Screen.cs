@@ -37,6 +37,7 @@ namespace Device
   back                            the back key
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
   location <lat> <lng> [mock]     the GPS position (mock: from a mock location provider)
+  pan <lat> <lng>                 drag the map on screen until its centre is there
   photo <file>                    the picture the camera takes next
   open <uri>                      a link tapped in another app: the app's activity whose intent filter takes it
   start <activity class>          the app's activity of that class (as adb am start does)
@@ -240,6 +241,8 @@ namespace Device
 						IsFromMockProvider = mock,
 					};
 					return "";
+				case "pan":
+					return Pan(rest);
 				case "photo":
 					if (!File.Exists(rest))
 						return "no file " + rest;
@@ -274,6 +277,20 @@ namespace Device
 				default:
 					return "unknown command " + verb + " (help lists them)";
 			}
+		}
+
+		string Pan(string rest)
+		{
+			string[] parts = rest.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+			if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
+				|| !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double lng))
+				return "pan <lat> <lng>";
+			Render();
+			Item map = items.LastOrDefault(i => i.Pan != null);
+			if (map == null)
+				return "no map on the screen";
+			map.Pan(lat, lng);
+			return "";
 		}
 
 		// A view intent for the uri, sent to the app's activity whose [IntentFilter] takes its scheme, host and path.

@@ -241,9 +241,10 @@ namespace Xamarin.Forms.Platform.Android
 
 		/// <summary>
 		/// A view in the page's tree whose type the app registers a renderer for (ExportRenderer)
-		/// that derives from ViewRenderer itself, not from a Forms control's renderer, exists only
-		/// through that renderer: it is made once, with Forms.Context, and given the element. Its
-		/// native view is in the activity's window while its page is shown (shown false: taken out).
+		/// that derives from ViewRenderer itself or from the map renderer, not from another Forms
+		/// control's renderer, exists only through that renderer: it is made once, with
+		/// Forms.Context, and given the element. Its native view is in the activity's window while
+		/// its page is shown (shown false: taken out). A view added to a shown page gets it then.
 		/// </summary>
 		static void CreateRenderers(Element element, bool shown)
 		{
@@ -273,8 +274,20 @@ namespace Xamarin.Forms.Platform.Android
 				.Where(a => a.AttributeType == typeof(ExportRendererAttribute) && (Type)a.ConstructorArguments[0].Value == element)
 				.Select(a => (Type)a.ConstructorArguments[1].Value).FirstOrDefault();
 			Type direct = renderer?.BaseType;
-			return direct != null && direct.IsGenericType
-				&& (direct.GetGenericTypeDefinition() == typeof(ViewRenderer<,>) || direct.GetGenericTypeDefinition() == typeof(AppCompat.ViewRenderer<,>)) ? renderer : null;
+			return direct != null && (direct == typeof(Maps.Android.MapRenderer) || direct.IsGenericType
+				&& (direct.GetGenericTypeDefinition() == typeof(ViewRenderer<,>) || direct.GetGenericTypeDefinition() == typeof(AppCompat.ViewRenderer<,>))) ? renderer : null;
+		}
+
+		/// <summary>The renderer made for the view, or null.</summary>
+		public static object RendererOf(Element view) => view != null && renderers.TryGetValue(view, out object made) ? made : null;
+
+		static void OnDescendantAdded(object sender, ElementEventArgs e)
+		{
+			Element parent = e.Element.Parent;
+			while (parent != null && !(parent is Page))
+				parent = parent.Parent;
+			if (parent == sender && HasAppeared((Page)sender))
+				CreateRenderers(e.Element, true);
 		}
 
 		static void Hide(Page page)
@@ -295,6 +308,7 @@ namespace Xamarin.Forms.Platform.Android
 			if (hooked.Add(page))
 			{
 				page.ChildAdded += OnChildAdded;
+				page.DescendantAdded += OnDescendantAdded;
 				page.ChildRemoved += OnChildRemoved;
 				page.PropertyChanging += OnPagePropertyChanging;
 				page.PropertyChanged += OnPagePropertyChanged;
@@ -318,6 +332,7 @@ namespace Xamarin.Forms.Platform.Android
 			if (hooked.Remove(page))
 			{
 				page.ChildAdded -= OnChildAdded;
+				page.DescendantAdded -= OnDescendantAdded;
 				page.ChildRemoved -= OnChildRemoved;
 				page.PropertyChanging -= OnPagePropertyChanging;
 				page.PropertyChanged -= OnPagePropertyChanged;

@@ -1,4 +1,4 @@
-// Stand-in for the Google Maps Android API (Android.Gms.Maps, .Maps.Model): a map that keeps its markers, lines and camera; nothing is drawn.
+// Stand-in for the Google Maps Android API (Android.Gms.Maps, .Maps.Model): a map that keeps its markers, lines and camera; nothing is drawn; the device's user drags it and taps its markers.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -16,7 +16,8 @@ namespace Android.Gms.Maps
 
 	/// <summary>
 	/// A map: markers, polylines and the camera (centre and zoom). The visible region is the part
-	/// of the world a 360×640 dp view shows at that camera.
+	/// of the world a 360×640 dp view shows at that camera. The camera listener hears of the
+	/// animations and the user's drags; a MoveCamera of the app's is not reported.
 	/// </summary>
 	public class GoogleMap : Java.Lang.Object
 	{
@@ -27,11 +28,11 @@ namespace Android.Gms.Maps
 		IOnCameraMoveListener cameraMoveListener;
 		IOnMyLocationButtonClickListener myLocationButtonClickListener;
 
-		internal LatLng Target { get; private set; } = new LatLng(0, 0);
+		public LatLng Target { get; private set; } = new LatLng(0, 0);
 
-		internal float Zoom { get; private set; } = 2;
+		public float Zoom { get; private set; } = 2;
 
-		internal IReadOnlyList<Marker> Markers => markers;
+		public IReadOnlyList<Marker> Markers => markers;
 
 		internal IReadOnlyList<Polyline> Polylines => polylines;
 
@@ -56,6 +57,15 @@ namespace Android.Gms.Maps
 		{
 			double radians = Math.Max(-85.05, Math.Min(85.05, latitude)) * Math.PI / 180;
 			return Math.Log(Math.Tan(Math.PI / 4 + radians / 2));
+		}
+
+		// The zoom at which the view shows the bounds whole.
+		internal static float ZoomToShow(LatLngBounds bounds)
+		{
+			double longitude = bounds.Northeast.Longitude - bounds.Southwest.Longitude;
+			double y = MercatorY(bounds.Northeast.Latitude) - MercatorY(bounds.Southwest.Latitude);
+			double scale = Math.Min(ViewWidthDp * 360 / TileDp / Math.Max(longitude <= 0 ? longitude + 360 : longitude, 1e-9), 2 * ViewHeightDp * Math.PI / TileDp / Math.Max(y, 1e-9));
+			return (float)Math.Max(2, Math.Min(21, Math.Log2(scale)));
 		}
 
 		static double MercatorLatitude(double y) => Math.Max(-85.05, Math.Min(85.05, (2 * Math.Atan(Math.Exp(y)) - Math.PI / 2) * 180 / Math.PI));
@@ -85,6 +95,32 @@ namespace Android.Gms.Maps
 			Target = update.Target;
 			Zoom = update.Zoom;
 			cameraMoveListener?.OnCameraMove();
+		}
+
+		public void MoveCamera(CameraUpdate update)
+		{
+			Target = update.Target;
+			Zoom = update.Zoom;
+		}
+
+		/// <summary>The user drags the map until its centre is at the position.</summary>
+		public void Drag(double latitude, double longitude)
+		{
+			Target = new LatLng(latitude, longitude);
+			cameraMoveListener?.OnCameraMove();
+		}
+
+		/// <summary>The user taps the marker, then its info window.</summary>
+		public void TapInfoWindow(Marker marker) => InfoWindowClick?.Invoke(this, new InfoWindowClickEventArgs(marker));
+
+		/// <summary>
+		/// The user taps the my-location button (shown while MyLocationEnabled): the app's listener
+		/// takes it, else the camera goes to the device's position.
+		/// </summary>
+		public void TapMyLocationButton()
+		{
+			if (MyLocationEnabled && myLocationButtonClickListener?.OnMyLocationButtonClick() != true && Host.Location is Locations.Location here)
+				AnimateCamera(new CameraUpdate(new LatLng(here.Latitude, here.Longitude), Zoom));
 		}
 
 		public void SetOnCameraMoveListener(IOnCameraMoveListener listener)
@@ -149,6 +185,9 @@ namespace Android.Gms.Maps
 	public static class CameraUpdateFactory
 	{
 		public static CameraUpdate NewLatLngZoom(LatLng latLng, float zoom) => new CameraUpdate(latLng, zoom);
+
+		public static CameraUpdate NewLatLngBounds(LatLngBounds bounds, int padding) =>
+			new CameraUpdate(new LatLng((bounds.Southwest.Latitude + bounds.Northeast.Latitude) / 2, (bounds.Southwest.Longitude + bounds.Northeast.Longitude) / 2), GoogleMap.ZoomToShow(bounds));
 	}
 
 	/// <summary>Gives its map on the main loop, once it is asked for it.</summary>
@@ -170,6 +209,9 @@ namespace Android.Gms.Maps
 		public MapView(Context context) : base(context)
 		{
 		}
+
+		/// <summary>The map shown, once it was asked for.</summary>
+		public GoogleMap Map => map;
 
 		public void GetMapAsync(IOnMapReadyCallback callback)
 		{
@@ -194,6 +236,19 @@ namespace Android.Gms.Maps.Model
 		public double Longitude { get; }
 
 		public override string ToString() => $"lat/lng: ({Latitude},{Longitude})";
+	}
+
+	public class LatLngBounds : Java.Lang.Object
+	{
+		public LatLngBounds(LatLng southwest, LatLng northeast)
+		{
+			Southwest = southwest;
+			Northeast = northeast;
+		}
+
+		public LatLng Southwest { get; }
+
+		public LatLng Northeast { get; }
 	}
 
 	public class VisibleRegion : Java.Lang.Object
@@ -273,9 +328,9 @@ namespace Android.Gms.Maps.Model
 			Icon = options.Icon;
 		}
 
-		internal LatLng Position { get; }
-		internal string Title { get; }
-		internal string Snippet { get; }
+		public LatLng Position { get; }
+		public string Title { get; }
+		public string Snippet { get; }
 		internal BitmapDescriptor Icon { get; }
 	}
 
