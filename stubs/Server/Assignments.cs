@@ -16,7 +16,7 @@ namespace Server
 
         public static void Map(WebApplication app, Store db)
         {
-            Call.Map(app, db, "POST", "reserve", c => Reserve(c, c.Q("survey_id"), c.Q("place_id"), c.Q("assignment_slot_id"), c.Long("requested_deadline_ticks")));
+            Call.Map(app, db, "POST", "reserve", c => Recommend(c, Reserve(c, c.Q("survey_id"), c.Q("place_id"), c.Q("assignment_slot_id"), c.Long("requested_deadline_ticks"))));
             Call.Map(app, db, "PUT", "reserve", Extend);
             Call.Map(app, db, "DELETE", "reserve", c => Unreserve(c, Mine(c, c.Q("assignment_id"), c.Q("survey_id"), c.Q("place_id"))) is int left ? left : c.Fail(404));
             Call.Map(app, db, "POST", "bulkreserve", c => J.Array(c.Body.Items().ToList().Select(r => Reserve(c, r.S("survey_id"), r.S("place_id"), null, 0))));
@@ -141,6 +141,31 @@ namespace Server
             status["place_in_line"] = line.IndexOf(mine) + 1;
             status["assignment_id"] = mine.S("_id");
             status["assignment"] = View(db, mine);
+            return status;
+        }
+
+        /// <summary>
+        /// A recommended store, once requested, brings the other open recommended stores, nearest
+        /// first, for the app to offer requesting them together (POST bulkreserve).
+        /// </summary>
+        static JsonObject Recommend(Call c, JsonObject status)
+        {
+            var place = Surveys.Place(c.Db.Survey(status.S("survey_id")), status.S("place_id"));
+            if (place == null || !place.B("is_recommended") || status["assignment_id"] == null) return status;
+            var near = c.Db.Surveys.Where(s => Surveys.Visible(c, s)).SelectMany(s => s.List("places").Select(p => (s, p)))
+                .Where(x => x.p.B("is_recommended") && x.p.S("_id") != place.S("_id"))
+                .Where(x => !c.Db.Assignments.Any(a => a.S("survey_id") == x.s.S("_id") && a.S("place_id") == x.p.S("_id") && (Holds(a) || a.S("user_id") == c.UserId)))
+                .Select(x => (x.s, x.p, miles: Geo.Meters(place.D("latitude"), place.D("longitude"), x.p.D("latitude"), x.p.D("longitude")) / 1609.344))
+                .OrderBy(x => x.miles).ToList();
+            if (near.Count == 0) return status;
+            status["recommendations"] = new JsonObject {
+                ["title"] = "Recommended Nearby",
+                ["subtitle"] = $"These stores are near {place.S("location_name")}. Request them too?",
+                ["requests_remaining_count"] = near.Count,
+                ["locations"] = J.Array(near.Select(x => new JsonObject {
+                    ["survey_id"] = x.s.S("_id"), ["place_id"] = x.p.S("_id"), ["message"] = $"{x.miles:0.0} mi away",
+                })),
+            };
             return status;
         }
 

@@ -44,5 +44,62 @@ namespace talraRel.Tests
             app.WaitFor("row: Seasonal Aisle Reset | $25.00 | Harbor Foods #57");
             Assert.Empty(app.Crashes);
         }
+
+        [Fact]
+        public void MapOffersNoSearchCloseToTheLoadedArea()
+        {
+            using var app = Home();
+            app.Do("tap Map");
+            app.WaitFor("pin: Bolt Hardware #31");
+            app.Do("pan 41.95 -87.65");
+            string map = app.WaitFor("label It doesn't appear that anything is currently available in this area.");
+            Assert.DoesNotContain("Search this area", map);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void DiscoveryFindingNothingKeepsThePinsShown()
+        {
+            using var app = Home();
+            app.Do("tap Map");
+            app.WaitFor("pin: Bolt Hardware #31");
+            app.Do("pan 44.9778 -93.265");
+            app.Do("tap Search this area");
+            string map = app.WaitFor(s => !s.Contains("Searching..."));
+            Assert.Contains("pin: Bolt Hardware #31", map);
+            Assert.Empty(app.Crashes);
+        }
+
+        /// <summary>
+        /// The Projects tab's "Recommended Jobs" opens the recommended stores; a request of one
+        /// offers the other recommended stores nearby, requested together; "Requested Jobs" then
+        /// lists both. A user of its own, so the requests stay out of the other tests.
+        /// </summary>
+        [Fact]
+        public void RecommendedStoreIsRequestedWithTheOnesNearbyAndListedAsRequested()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.LogIn("finder@example.com");
+            app.WaitFor("row: Recommended Jobs");
+            app.Do("tap Recommended Jobs");
+            app.WaitFor("row: Recommended Jobs | $10.00 | Westloop Market #5");
+            app.Do("tap Westloop Market #5");
+            app.WaitFor("label Request  (tap)");
+            app.Do("tap Request");
+            app.WaitFor("sheet \"When will you be able to complete this assignment?\": [Within 3 days]");
+            app.Do("choose Within 3 days");
+            app.WaitFor("label These stores are near Westloop Market #5. Request them too?");
+            app.Do("choose Request");
+            app.WaitFor("Assignment Requested]");
+            app.Do("choose Continue");
+            app.Do("tap Close");
+            app.Do("back");
+            app.WaitFor("row: Requested Jobs");
+            app.Do("tap Requested Jobs");
+            string requested = app.WaitFor(s => s.Contains("(RequestedSurveyPlacesPage)") && s.Contains("row: Recommended Jobs"));
+            Assert.Matches("Westloop Market #5 .*\\| Requested \\| \\(Pending approval\\)", requested);
+            Assert.Matches("Riverside Grocer #21 .*\\| Requested \\| \\(Pending approval\\)", requested);
+            Assert.Empty(app.Crashes);
+        }
     }
 }
