@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace talraRel.Tests
@@ -99,6 +101,53 @@ namespace talraRel.Tests
             string requested = app.WaitFor(s => s.Contains("(RequestedSurveyPlacesPage)") && s.Contains("row: Recommended Jobs"));
             Assert.Matches("Westloop Market #5 .*\\| Requested \\| \\(Pending approval\\)", requested);
             Assert.Matches("Riverside Grocer #21 .*\\| Requested \\| \\(Pending approval\\)", requested);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void ArchivedProjectIsUnarchivedFromTheMenu()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.LogIn("finder@example.com");
+            app.WaitFor("row: Endcap Display Audit");
+            app.Do("hold Endcap Display Audit = Archive");
+            app.WaitFor("alert \"Warning\": Are you sure you want to archive \"Endcap Display Audit\"?");
+            app.Do("choose Yes");
+            app.WaitFor(s => !s.Contains("row: Endcap Display Audit") && s.Contains("row: Store Front Photos"));
+            app.Do("tap Menu");
+            app.Do("tap ARCHIVED PROJECTS");
+            app.WaitFor("Endcap Display Audit");
+            app.Do("tap Endcap Display Audit");
+            app.WaitFor("alert \"Un-Archive Item?\"");
+            app.Do("choose Yes");
+            string page = app.WaitFor("toast Success: Item Un-Archived");
+            Assert.DoesNotContain("row: Endcap Display Audit", page);
+            Assert.Empty(app.Crashes);
+        }
+
+        /// <summary>
+        /// Favourites are offered once an earlier updates check brought the server's default app
+        /// settings (persisted on the phone); the favourite is taken back at the end.
+        /// </summary>
+        [Fact]
+        public void StoreIsMadeAFavouriteFromItsPlaceTabAndTakenBack()
+        {
+            string phone = Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(phone);
+            File.WriteAllText(Path.Combine(phone, "settings.json"), "{ \"enable_favorite_stores_key\": \"True\" }");
+            using var app = AppFixture.Launch(backend, phone);
+            app.LogIn("finder@example.com");
+            app.WaitFor("row: Store Front Photos");
+            app.Do("tap Store Front Photos");
+            app.WaitFor("row: Union Foods #208");
+            app.Do("tap Union Foods #208");
+            app.WaitFor("label Place  (tap)");
+            app.Do("tap Place");
+            app.WaitFor("label (Tap to add in favorites)");
+            app.Do("tap (Tap to add in favorites)");
+            Assert.Contains("toast Success: Favorites", app.WaitFor("label (Tap to remove from favorites)"));
+            app.Do("tap (Tap to remove from favorites)");
+            app.WaitFor("label (Tap to add in favorites)");
             Assert.Empty(app.Crashes);
         }
     }
