@@ -150,5 +150,25 @@ namespace talraRel.Tests
             app.WaitFor("label (Tap to add in favorites)");
             Assert.Empty(app.Crashes);
         }
+
+        [Fact]
+        public void LearningCenterGuideIsReadFromTheMenu()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.LogIn("finder@example.com");
+            app.WaitFor("row: Store Front Photos");
+            // The guide's store is in Milwaukee; Refresh asks for what is around the new position.
+            app.Do("location 43.0389 -87.9065");
+            app.Do("tap Refresh");
+            app.WaitFor("row: Seasonal Aisle Reset");
+            app.Do("tap Menu");
+            app.Do("tap LEARNING CENTER");
+            app.WaitFor("label There is 1 new guide available.");
+            app.Do("tap Store Visit Basics");
+            app.WaitFor("== Message == (MessagePage)");
+            app.Do("back");
+            app.WaitFor("label There are 0 new guides available.");
+            Assert.Empty(app.Crashes);
+        }
     }
 }
