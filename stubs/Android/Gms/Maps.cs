@@ -328,7 +328,7 @@ namespace Android.Gms.Maps.Model
 			Icon = options.Icon;
 		}
 
-		public LatLng Position { get; }
+		internal LatLng Position { get; }
 		public string Title { get; }
 		public string Snippet { get; }
 		internal BitmapDescriptor Icon { get; }

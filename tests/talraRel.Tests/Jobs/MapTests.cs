@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace talraRel.Tests
@@ -11,6 +12,9 @@ namespace talraRel.Tests
     [Collection("Backend")]
     public class MapTests
     {
+        // Where the seed's recommended, requested and guide stores are, away from the other tests' stores.
+        const string Madison = "43.0731 -89.4012";
+
         readonly BackendFixture backend;
 
         public MapTests(BackendFixture backend)
@@ -82,15 +86,18 @@ namespace talraRel.Tests
         {
             using var app = AppFixture.Launch(backend);
             app.LogIn("finder@example.com");
-            app.WaitFor("row: Recommended Jobs");
+            app.WaitFor("row: Store Front Photos");
+            app.Do("location " + Madison);
+            app.Do("tap Refresh");
+            app.WaitFor("row: Requested Jobs");
             app.Do("tap Recommended Jobs");
-            app.WaitFor("row: Recommended Jobs | $10.00 | Westloop Market #5");
-            app.Do("tap Westloop Market #5");
+            app.WaitFor("row: Recommended Jobs | $10.00 | Capitol Square Market #5");
+            app.Do("tap Capitol Square Market #5");
             app.WaitFor("label Request  (tap)");
             app.Do("tap Request");
             app.WaitFor("sheet \"When will you be able to complete this assignment?\": [Within 3 days]");
             app.Do("choose Within 3 days");
-            app.WaitFor("label These stores are near Westloop Market #5. Request them too?");
+            app.WaitFor("label These stores are near Capitol Square Market #5. Request them too?");
             app.Do("choose Request");
             app.WaitFor("Assignment Requested]");
             app.Do("choose Continue");
@@ -99,8 +106,8 @@ namespace talraRel.Tests
             app.WaitFor("row: Requested Jobs");
             app.Do("tap Requested Jobs");
             string requested = app.WaitFor(s => s.Contains("(RequestedSurveyPlacesPage)") && s.Contains("row: Recommended Jobs"));
-            Assert.Matches("Westloop Market #5 .*\\| Requested \\| \\(Pending approval\\)", requested);
-            Assert.Matches("Riverside Grocer #21 .*\\| Requested \\| \\(Pending approval\\)", requested);
+            Assert.Matches("Capitol Square Market #5 .*\\| Requested \\| \\(Pending approval\\)", requested);
+            Assert.Matches("Monona Grocer #21 .*\\| Requested \\| \\(Pending approval\\)", requested);
             Assert.Empty(app.Crashes);
         }
 
@@ -114,6 +121,12 @@ namespace talraRel.Tests
             app.WaitFor("alert \"Warning\": Are you sure you want to archive \"Endcap Display Audit\"?");
             app.Do("choose Yes");
             app.WaitFor(s => !s.Contains("row: Endcap Display Audit") && s.Contains("row: Store Front Photos"));
+            // The app does not wait for its archive request; the list is asked for once the server has it.
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                lock (backend.Db.Lock)
+                    return global::Server.Account.Has(backend.Db.UserByEmail("finder@example.com"), "archived", "65a1f0c2b3d4e5f602000002");
+            }, TimeSpan.FromSeconds(30)));
             app.Do("tap Menu");
             app.Do("tap ARCHIVED PROJECTS");
             app.WaitFor("Endcap Display Audit");
@@ -157,10 +170,10 @@ namespace talraRel.Tests
             using var app = AppFixture.Launch(backend);
             app.LogIn("finder@example.com");
             app.WaitFor("row: Store Front Photos");
-            // The guide's store is in Milwaukee; Refresh asks for what is around the new position.
-            app.Do("location 43.0389 -87.9065");
+            // The guide's store is in Madison; Refresh asks for what is around the new position.
+            app.Do("location " + Madison);
             app.Do("tap Refresh");
-            app.WaitFor("row: Seasonal Aisle Reset");
+            app.WaitFor("row: Requested Jobs");
             app.Do("tap Menu");
             app.Do("tap LEARNING CENTER");
             app.WaitFor("label There is 1 new guide available.");
