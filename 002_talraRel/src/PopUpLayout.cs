@@ -69,6 +69,8 @@ namespace talraRel
             if (popup != null)
             {
                 layout.Children.Remove(popup);
+                // A pop-up that is awaited (PopupTaskView) is done once it is dismissed.
+                ((popup as ContentView)?.Content as PopupTaskView)?.OnPopupCompleted();
                 popup = null;
             }
         }

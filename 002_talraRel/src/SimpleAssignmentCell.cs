@@ -317,7 +317,7 @@ namespace talraRel
             // stack is enabled, the context is a T whose has_action is true, and the parent is
             // enabled.
             assignmentActionStack.SetBinding(IsVisibleProperty, new Xamarin.Forms.Binding("action_title", converter: new VisibilityConverter()));
-            assignmentActionStack.SetBinding(IsEnabledProperty, new Xamarin.Forms.Binding("has_selectable_action"));
+            assignmentActionStack.SetBinding(VisualElement.IsEnabledProperty, new Xamarin.Forms.Binding("has_selectable_action"));
             assignmentActionStack.GestureRecognizers.Add(new TapGestureRecognizer
             {
                 Command = new Command(() =>

@@ -413,7 +413,40 @@ namespace Android.Widget
 	public class Spinner : AdapterView<ISpinnerAdapter>
 	{
 		public Spinner(Context context) : base(context) { }
-		public Spinner(Context context, IAttributeSet attrs) : base(context, attrs) { }
+		public Spinner(Context context, IAttributeSet attrs) : base(context, attrs)
+		{
+			// android:entries: the string array the spinner offers, a text row per item.
+			int entries = ResourceTable.Reference(attrs?.GetAttributeValue(null, "entries"));
+			if (entries != 0)
+			{
+				Adapter = new Entries(context, context.Resources.GetStringArray(entries));
+				Show(0);
+			}
+		}
+
+		// A spinner shows its selected item only.
+		public override void SetSelection(int position)
+		{
+			base.SetSelection(position);
+			Show(position);
+		}
+
+		void Show(int position)
+		{
+			for (int i = 0; i < ChildCount; i++)
+				GetChildAt(i).Visibility = i == position ? ViewStates.Visible : ViewStates.Gone;
+		}
+
+		sealed class Entries : BaseAdapter
+		{
+			readonly Context context;
+			readonly string[] items;
+			public Entries(Context context, string[] items) { this.context = context; this.items = items; }
+			public override int Count => items.Length;
+			public override Java.Lang.Object GetItem(int position) => Java.Lang.Object.Box(items[position]);
+			public override long GetItemId(int position) => position;
+			public override View GetView(int position, View convertView, ViewGroup parent) => new TextView(context) { Text = items[position] };
+		}
 	}
 
 	// Toasts appear in the host's event list.

@@ -184,7 +184,7 @@ namespace Server
             return true;
         }
 
-        /// <summary>POST assignment?confirm=True|False|(empty): confirms, gives back, or asks to be contacted about the assignments.</summary>
+        /// <summary>POST assignment?confirm=True|False|(empty): confirms, or asks to be contacted about the assignments (the app sends False for "Contact Me").</summary>
         static JsonNode Confirm(Call c)
         {
             var mine = c.Body.Strings().Select(id => Mine(c, id)).Where(a => a != null && Holds(a)).ToList();
@@ -192,11 +192,10 @@ namespace Server
             var confirm = c.Flag("confirm");
             foreach (var a in mine) {
                 if (confirm == true) { a["confirmed"] = true; a["at_risk_confirmed"] = true; a["modified_at"] = Store.Now; }
-                else if (confirm == false) Unreserve(c, a);
                 else a["contact_requested_at"] = Store.Now;
             }
             var n = mine.Count == 1 ? "1 assignment" : $"{mine.Count} assignments";
-            return confirm == true ? $"Thanks! {n} confirmed." : confirm == false ? $"{n} given back. Thanks for letting us know." : $"Our team will contact you about {n}.";
+            return confirm == true ? $"Thanks! {n} confirmed." : $"Our team will contact you about {n}.";
         }
 
         /// <summary>GET assignment?batch_id=&amp;type=confirmation|new.</summary>

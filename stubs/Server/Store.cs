@@ -64,8 +64,8 @@ namespace Server
         }
 
         /// <summary>
-        /// Gives the seed what the server mints itself: tokens, and deadlines and offer ends
-        /// counted from the first start.
+        /// Gives the seed what the server mints itself: tokens, and starts (starts_in), deadlines
+        /// and offer ends counted from the first start.
         /// </summary>
         void Prepare()
         {
@@ -76,6 +76,7 @@ namespace Server
             }
             foreach (var survey in Surveys) survey["modified_at"] = Stamp(now);
             foreach (var a in Assignments.Where(a => a.S("status") is "assigned" or "requested" or "in_progress")) {
+                if (a["starts_in"] != null) a["start_time"] ??= Stamp(now + Span(a["starts_in"]));
                 a["start_time"] ??= Stamp(now);
                 a["end_time"] ??= Stamp(now + Deadline(Survey(a.S("survey_id"))));
                 a["soft_end_time"] ??= a["end_time"].DeepClone();

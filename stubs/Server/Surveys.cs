@@ -110,7 +110,8 @@ namespace Server
                 ["msa_radius_miles"] = c.Db.Settings.D("msa_radius_miles"),
                 ["active_offers"] = Offers.Summaries(c, false, lat, lng),
                 ["request_clusters"] = Offers.Summaries(c, true, lat, lng),
-                ["assignment_bonuses"] = new JsonObject(),
+                ["assignment_bonuses"] = new JsonObject(c.Db.All("offers").Where(b => b.S("user_id") == c.UserId && b.List("bonuses").Any())
+                    .Select(b => KeyValuePair.Create(b.S("_id"), b["bonuses"].DeepClone()))),
             };
         }
 

@@ -33,6 +33,8 @@ namespace Device
 			public bool Inherited;
 			// The list row's cell, whose context actions a hold offers.
 			public Cell Cell;
+			// What a list row's cell shows, read apart (for press).
+			public List<Item> Inner;
 			// The view shown (labels, switches and checkboxes), for what stands beside it.
 			public Element View;
 		}
@@ -52,6 +54,8 @@ namespace Device
 			else
 			{
 				Add("activity", activity.GetType().Name, 0, null, "== " + activity.GetType().Name + " ==");
+				if (activity is ExternalActivity)
+					Add("app", activity.ToString(), 1, null, activity.ToString());
 				if (activity.ContentView != null)
 					ReadNative(activity.ContentView, 1);
 			}
@@ -365,7 +369,7 @@ namespace Device
 					var texts = inner.Where(i => i.Kind == "label").Select(i => i.Text).ToList();
 					// A tap gesture on the cell's view takes the row's taps.
 					Action tapView = viewCell.View.IsEnabled ? OwnTap(viewCell.View) : null;
-					Add(kind, string.Join(" ", texts), depth, tapView ?? tapRow, kind + ": " + string.Join(" | ", texts));
+					Add(kind, string.Join(" ", texts), depth, tapView ?? tapRow, kind + ": " + string.Join(" | ", texts)).Inner = inner;
 					// Then what in the row answers a tap of its own, and its fields.
 					foreach (Item i in inner)
 					{

@@ -28,6 +28,7 @@ namespace Device
                                   or checkbox), toast or notification, by its text
   tap row: <text>                 a list row only, where a group header shows the same text
   hold <row> = <action>           a long press on a list row, then one of its context actions
+  press <row> = <label>           a button inside a list row (the row's own action button)
   type <placeholder or label> = <text>   into an entry or editor
   enter <placeholder or label>    the keyboard's action key (Done, Send...) in that entry or editor
   check <n>                       the n-th switch or checkbox on the screen (1 is the first), e.g. in a grid
@@ -201,6 +202,8 @@ namespace Device
 					return Tap(rest);
 				case "hold":
 					return Hold(rest);
+				case "press":
+					return Press(rest);
 				case "type":
 					return TypeText(rest);
 				case "check":
@@ -421,6 +424,27 @@ namespace Device
 			if (item == null)
 				return "the row \"" + row + "\" has no action \"" + action + "\"";
 			((Xamarin.Forms.IMenuItemController)item).Activate();
+			return "";
+		}
+
+		// A button of a list row (a label whose tap belongs to a view inside the row, as the row's
+		// action button), not the row itself.
+		string Press(string rest)
+		{
+			int eq = rest.IndexOf('=');
+			if (eq < 0)
+				return "press <row> = <label>";
+			string row = rest.Substring(0, eq).Trim(), label = rest.Substring(eq + 1).Trim();
+			Render();
+			if (items.Any(i => i.Dialog))
+				return "a dialog is open: choose one of its buttons, or back";
+			Item target = Find(items.Where(i => i.Inner != null).ToList(), row);
+			if (target == null)
+				return "no row \"" + row + "\"";
+			Item button = Find(target.Inner.Where(i => i.Tap != null && i.Tap != target.Tap).ToList(), label);
+			if (button == null)
+				return "the row \"" + row + "\" has no button \"" + label + "\"";
+			button.Tap();
 			return "";
 		}
 
