@@ -392,14 +392,15 @@ namespace Xamarin.Forms.Platform.Android
 			OnChanged();
 		}
 
-		// A MasterDetailPage holds its pages outside Forms' own appearing chain: both show with it.
+		// A MasterDetailPage holds its pages outside Forms' own appearing chain: both show with it,
+		// whatever its own Appearing handlers did; a modal one of them pushed then covers them again.
 		static void OnFlyoutAppearing(object sender, EventArgs e)
 		{
 			var flyout = (FlyoutPage)sender;
-			if (!HasAppeared(flyout))
-				return;
 			flyout.Flyout?.SendAppearing();
 			flyout.Detail?.SendAppearing();
+			if (!HasAppeared(flyout))
+				OnFlyoutDisappearing(flyout, e);
 		}
 
 		static void OnFlyoutDisappearing(object sender, EventArgs e)

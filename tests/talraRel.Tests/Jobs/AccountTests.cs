@@ -207,6 +207,7 @@ namespace talraRel.Tests
             app.Do("pick Merchandising routes = Interested");
             app.Do("tap Next");
             app.WaitFor("label Onboarding");
+            app.Do("toggle I would like to be contacted by an onboarding specialist.");
             // The account is made when the preferences are saved, with what the steps took.
             JsonObject user = Server(db => db.UserByEmail(email).Copy());
             Assert.Equal("secret-pass1", user.S("password"));
@@ -217,6 +218,7 @@ namespace talraRel.Tests
             Assert.Contains("<string name=\"user_id\">" + user.S("_id") + "</string>", File.ReadAllText(Path.Combine(app.DataFolder, "shared_prefs", "com.survey.android_preferences.xml")));
             app.Do("tap Next");
             app.WaitFor(s => s.Contains("label Paid Training Projects") && s.Contains("row: "));
+            Assert.Equal("onboarding", Server(db => db["work_requests"].OfType<JsonObject>().Single(r => r.S("user_id") == user.S("_id")).S("kind")));
             app.Do("tap MAYBE LATER");
             app.WaitFor(s => s.Contains("(ProjectsPage)") && !s.Contains("(LandingPage)"));
             Assert.Empty(app.Crashes);
@@ -264,7 +266,7 @@ namespace talraRel.Tests
             Assert.Empty(app.Crashes);
         }
 
-        /// <summary>A phone whose last version check was three days ago (a new install waits two days).</summary>
+        /// <summary>A phone whose last version check was three days ago (a new install waits two days); the check runs before login.</summary>
         AppFixture PhoneCheckedDaysAgo()
         {
             string folder = Path.Combine(backend.Folder, "phone-" + Guid.NewGuid().ToString("N"));
@@ -280,7 +282,6 @@ namespace talraRel.Tests
             WithSetting("app_versions", "defunct_version", "4.32.0", () =>
             {
                 using var app = PhoneCheckedDaysAgo();
-                app.LogIn();
                 app.WaitFor("(DefunctPage)");
             });
         }
@@ -291,7 +292,6 @@ namespace talraRel.Tests
             WithSetting("app_versions", "deprecated_version", "4.32.0", () =>
             {
                 using var app = PhoneCheckedDaysAgo();
-                app.LogIn();
                 app.WaitFor("alert \"Updates Available\": Please upgrade to the latest Merchandiser version [Upgrade] [Later]");
             });
         }

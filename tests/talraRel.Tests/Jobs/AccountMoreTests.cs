@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Text.Json.Nodes;
+using Server;
+using SkiaSharp;
+using Xunit;
+
+namespace talraRel.Tests
+{
+    /// <summary>
+    /// Profile jobs left after AccountTests: the licence scan, a picture from the library, the
+    /// notification settings step, and the analytics opt-out of the settings page.
+    /// </summary>
+    [Collection("Backend")]
+    public class AccountMoreTests
+    {
+        // An AAMVA driver-licence record: header, one DL designator, the DL subfile.
+        const string Licence = "@\n\u001e\rANSI 636014040002DL00410120ZC01610024DLDAQD1234567\nDCSRIVERA\nDACALEX\nDBA08312030\nDBB01151990\nDAG100 W RANDOLPH ST\nDAICHICAGO\nDAJIL\nDAK606010000\nDCGUSA\r";
+
+        readonly BackendFixture backend;
+
+        public AccountMoreTests(BackendFixture backend)
+        {
+            this.backend = backend;
+        }
+
+        JsonObject Seed => backend.Db.Users.ById(BackendFixture.SeedUserId);
+
+        T Server<T>(Func<Store, T> read)
+        {
+            lock (backend.Db.Lock)
+                return read(backend.Db);
+        }
+
+        AppFixture Profile()
+        {
+            var app = AppFixture.Launch(backend);
+            app.LogIn();
+            for (int i = 0; i < 3; i++)
+                try { app.WaitFor("\nalert \"Expired Assignments\"", 2); app.Do("choose Okay"); } catch (Exception) { break; }
+            app.Do("tap Menu");
+            app.Do("tap MY PROFILE");
+            app.WaitFor(s => s.Contains("(ProfilePage)") && !s.Contains(" busy") && !s.Contains("Checking latest version"));
+            return app;
+        }
+
+        /// <summary>A camera picture holding the PDF417 code of the text in the middle of the frame, where the scanner looks.</summary>
+        string Pdf417Picture(string text)
+        {
+            var writer = new ZXing.BarcodeWriterPixelData
+            {
+                Format = ZXing.BarcodeFormat.PDF_417,
+                Options = new ZXing.Common.EncodingOptions { Width = 600, Height = 150, Margin = 10 }
+            };
+            ZXing.Rendering.PixelData pixels = writer.Write(text);
+            string picture = Path.Combine(backend.Folder, "licence-" + Guid.NewGuid().ToString("N") + ".png");
+            using (var code = new SKBitmap(pixels.Width, pixels.Height, SKColorType.Bgra8888, SKAlphaType.Premul))
+            using (var frame = new SKBitmap(pixels.Width, pixels.Height * 8))
+            using (var canvas = new SKCanvas(frame))
+            {
+                System.Runtime.InteropServices.Marshal.Copy(pixels.Pixels, 0, code.GetPixels(), pixels.Pixels.Length);
+                canvas.Clear(SKColors.White);
+                canvas.DrawBitmap(code, 0, pixels.Height * 3.5f);
+                File.WriteAllBytes(picture, frame.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+            }
+            return picture;
+        }
+
+        [Fact]
+        public void ALicenceIsScannedFromTheProfileAndSaved()
+        {
+            Server(db => Seed["allow_license_scan"] = true);
+            try
+            {
+                using var app = Profile();
+                app.Do("photo " + Pdf417Picture(Licence));
+                app.Do("tap Scan your License / State ID");
+                app.WaitFor("label License Scanned");
+                app.Do("tap Close");
+                Assert.Contains("label D1234567", app.WaitFor(s => !s.Contains("License Scanned") && !s.Contains(" busy")));
+                Assert.Null(Server(db => Seed["license_data"]));
+                app.Do("tap UPDATE ACCOUNT");
+                app.WaitFor("alert \"Information Updated\"");
+                JsonObject licence = Server(db => Seed["license_data"].AsObject().Copy());
+                Assert.Equal("D1234567", licence.S("id_number"));
+                Assert.Equal("RIVERA", licence.S("family_name"));
+                Assert.Equal("2030-08-31T00:00:00", licence.S("expiration_date"));
+                Assert.True(licence.B("is_drivers_license"));
+            }
+            finally
+            {
+                Server(db => { Seed.Remove("license_data"); return Seed.Remove("allow_license_scan"); });
+            }
+        }
+
+        [Fact]
+        public void AnIdCardIsReadAsOneAndOtherDataIsRefused()
+        {
+            var card = new LicenseDataModel();
+            card.Parse(Licence.Replace("DL0041", "ID0041").Replace("0024DLDAQ", "0024IDDAQ"));
+            Assert.True(card.is_ok, card.error);
+            Assert.False(card.is_drivers_license);
+            Assert.Equal("CHICAGO", card.city);
+
+            // A DL designator over an ID subfile is not taken as either.
+            var mixed = new LicenseDataModel();
+            mixed.Parse(Licence.Replace("0024DLDAQ", "0024IDDAQ"));
+            Assert.Equal("License data not found", mixed.error);
+            Assert.Null(mixed.id_number);
+        }
+
+        [Fact]
+        public void AProfilePictureFromTheLibraryIsUploaded()
+        {
+            string picture = Path.Combine(backend.Folder, "library.jpg");
+            using (var bitmap = new SKBitmap(64, 64))
+            {
+                bitmap.Erase(SKColors.Teal);
+                File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
+            }
+            string s3 = backend.S3Object("profilepictures/" + BackendFixture.SeedUserId + ".jpg");
+            if (File.Exists(s3))
+                File.Delete(s3);
+            using var app = Profile();
+            app.Do("gallery " + picture);
+            app.Do("tap Library");
+            app.WaitFor("toast Success: Profile Picture Updated");
+            using var uploaded = SKBitmap.Decode(s3);
+            SKColor middle = uploaded.GetPixel(uploaded.Width / 2, uploaded.Height / 2);
+            Assert.True(middle.Red < 40 && middle.Green > 100 && middle.Blue > 100, middle.ToString());
+        }
+
+        [Fact]
+        public void NotificationSettingsAreSavedFromTheProfile()
+        {
+            try
+            {
+                using var app = Profile();
+                app.Do("tap Notification Settings");
+                app.WaitFor("button [Update]");
+                app.Do("pick I prefer to be contacted via... = Phone (text)");
+                app.Do("toggle Opt out of new project pushes");
+                app.Do("tap Update");
+                app.WaitFor("alert \"Information Updated\"");
+                Assert.Equal("text", Server(db => Seed.S("preferred_contact_method")));
+                Assert.True(Server(db => Seed["notification_settings"].B("opted_out_of_promo_pushes")));
+            }
+            finally
+            {
+                Server(db => { Seed.Remove("notification_settings"); return Seed["preferred_contact_method"] = "email"; });
+            }
+        }
+    }
+}
