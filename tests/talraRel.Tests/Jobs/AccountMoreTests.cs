@@ -32,12 +32,18 @@ namespace talraRel.Tests
                 return read(backend.Db);
         }
 
-        AppFixture Profile()
+        AppFixture Home()
         {
             var app = AppFixture.Launch(backend);
             app.LogIn();
             for (int i = 0; i < 3; i++)
                 try { app.WaitFor("\nalert \"Expired Assignments\"", 2); app.Do("choose Okay"); } catch (Exception) { break; }
+            return app;
+        }
+
+        AppFixture Profile()
+        {
+            var app = Home();
             app.Do("tap Menu");
             app.Do("tap MY PROFILE");
             app.WaitFor(s => s.Contains("(ProfilePage)") && !s.Contains(" busy") && !s.Contains("Checking latest version"));
@@ -149,6 +155,94 @@ namespace talraRel.Tests
             {
                 Server(db => { Seed.Remove("notification_settings"); return Seed["preferred_contact_method"] = "email"; });
             }
+        }
+
+        /// <summary>The analytics hits the phone's trackers recorded so far.</summary>
+        static int Hits(AppFixture app)
+        {
+            object analytics = app.Static("Android", "Android.Gms.Analytics.GoogleAnalytics", "instance");
+            if (analytics == null)
+                return 0;
+            const System.Reflection.BindingFlags inside = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            int hits = 0;
+            foreach (object tracker in (System.Collections.IEnumerable)analytics.GetType().GetProperty("Trackers", inside).GetValue(analytics))
+                hits += ((System.Collections.ICollection)tracker.GetType().GetProperty("Hits", inside).GetValue(tracker)).Count;
+            return hits;
+        }
+
+        [Fact]
+        public void OptingOutOfAnalyticsStopsItsHitsFromTheNextStart()
+        {
+            string folder;
+            using (var app = Home())
+            {
+                folder = app.DataFolder;
+                Assert.True(Hits(app) > 0);
+                app.Do("tap Menu");
+                app.Do("tap settings.png");
+                app.WaitFor("button [LOG OUT]");
+                app.Do("toggle Opt Out of Google Analytics");
+                Assert.Contains("switch [on]", app.Read().Split("Opt Out of Google Analytics")[1]);
+            }
+            using (var again = AppFixture.Launch(backend, folder))
+            {
+                again.WaitFor("(ProjectsPage)");
+                again.Do("tap Menu");
+                again.Do("tap settings.png");
+                Assert.Contains("switch [on]", again.WaitFor("button [LOG OUT]").Split("Opt Out of Google Analytics")[1]);
+                Assert.Equal(0, Hits(again));
+            }
+        }
+
+        [Fact]
+        public void TheDeviceSettingsOfTheAppOpenFromSettings()
+        {
+            using var app = Home();
+            app.Do("tap Menu");
+            app.Do("tap settings.png");
+            app.WaitFor("button [LOG OUT]");
+            app.Do("tap APP SETTINGS (FOR DEVICE)");
+            app.WaitFor("== ExternalActivity ==");
+            var intents = (System.Collections.IList)app.Static("Android", "Android.Host", "ExternalIntents");
+            string opened;
+            lock (intents)
+                opened = intents[intents.Count - 1].ToString();
+            Assert.Equal("Intent { act=android.settings.APPLICATION_DETAILS_SETTINGS dat=package:com.survey.android }", opened);
+            app.Do("back");
+            app.WaitFor("button [LOG OUT]");
+        }
+
+        [Fact]
+        public void WithNoStoresNearANewRepAsksToBeContacted()
+        {
+            string email = "far-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
+            using var app = AppFixture.Launch(backend);
+            app.Do("location " + AppFixture.Chicago);
+            app.WaitFor("ENTER YOUR EMAIL TO BEGIN");
+            app.Do("type ENTER YOUR EMAIL TO BEGIN = " + email);
+            app.Do("tap BEGIN");
+            app.WaitFor("(LandingPage)");
+            foreach (string field in new[] { "First Name = Kim", "Last Name = Ode", "Phone Number = 3125550123", "Address = 2 N State St", "Zip = 60602", "Password = secret-pass2", "Confirm password = secret-pass2" })
+                app.Do("type " + field);
+            app.Do("tap Next");
+            app.WaitFor("label Scheduling");
+            app.Do("pick How did you hear about us? = Searched Google Play or iTunes");
+            app.Do("toggle I am at least 18 years old.");
+            app.Do("toggle I have read and agree");
+            app.Do("tap Next");
+            app.WaitFor("picker \"Merchandising routes\"");
+            app.Do("pick Surveys = Not interested");
+            app.Do("pick Merchandising = Not interested");
+            app.Do("tap Next");
+            app.WaitFor("label Onboarding");
+            app.Do("tap Next");
+            // The first empty lookup offers another look; the second, contact.
+            app.WaitFor("button [CHECK AGAIN]");
+            app.Do("tap CHECK AGAIN");
+            app.WaitFor("button [CONTACT ME]");
+            app.Do("tap CONTACT ME");
+            app.WaitFor(shown => shown.Contains("toast Success: Contact Requested") && !shown.Contains("button [CONTACT ME]"));
+            Assert.NotNull(Server(db => Account.Own(db.UserByEmail(email))["states"]?["registration_contact_requested"]));
         }
     }
 }

@@ -84,6 +84,13 @@ namespace talraRel.Tests
             }
         }
 
+        /// <summary>A static field's value of a type in the phone's own load context (an app or stand-in type).</summary>
+        public object Static(string assembly, string type, string field)
+        {
+            Type owner = AssemblyLoadContext.GetLoadContext(((object)screen).GetType().Assembly).LoadFromAssemblyName(new AssemblyName(assembly)).GetType(type, true);
+            return owner.GetField(field, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
+        }
+
         /// <summary>The exceptions that escaped the app on its main loop.</summary>
         public IReadOnlyList<string> Crashes => screen.Crashes;
 
