@@ -244,5 +244,50 @@ namespace talraRel.Tests
             app.WaitFor(shown => shown.Contains("toast Success: Contact Requested") && !shown.Contains("button [CONTACT ME]"));
             Assert.NotNull(Server(db => Account.Own(db.UserByEmail(email))["states"]?["registration_contact_requested"]));
         }
+
+        [Fact]
+        public void AFileThatIsNoPictureIsNotTakenAsTheProfilePicture()
+        {
+            string file = Path.Combine(backend.Folder, "notes.txt");
+            File.WriteAllText(file, "not a picture");
+            string s3 = backend.S3Object("profilepictures/" + BackendFixture.SeedUserId + ".jpg");
+            if (File.Exists(s3))
+                File.Delete(s3);
+            using var app = Profile();
+            app.Do("gallery " + file);
+            app.Do("tap Library");
+            app.WaitFor("alert \"Profile Image Unsuccessful\"");
+            Assert.False(File.Exists(s3));
+        }
+
+        static long Calendars(AppFixture app)
+        {
+            using var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(app.DataFolder, "system", "providers.db") + ";Pooling=False");
+            db.Open();
+            var count = db.CreateCommand();
+            count.CommandText = "SELECT COUNT(*) FROM calendars";
+            return (long)count.ExecuteScalar();
+        }
+
+        [Fact]
+        public void CalendarSyncSwitchedOffRemovesTheDeviceCalendar()
+        {
+            Server(db => (Account.Own(Seed)["states"] as JsonObject)?.Remove("calendar_sync_disabled"));
+            using var app = Home();
+            app.Do("tap Menu");
+            app.Do("tap WEEKLY AGENDA");
+            app.WaitFor("alert \"Assignment Calendar\"");
+            app.Do("choose Yes");
+            app.WaitFor("Calendar Created");
+            Assert.Equal(1, Calendars(app));
+            app.Do("tap Menu");
+            app.Do("tap settings.png");
+            app.WaitFor("button [LOG OUT]");
+            app.Do("toggle Enable Assignment Calendar Syncing");
+            app.WaitFor("alert \"Remove Calendar\"");
+            app.Do("choose Yes");
+            app.WaitFor(shown => Calendars(app) == 0);
+            Assert.NotNull(Server(db => Account.Own(Seed)["states"]?["calendar_sync_disabled"]));
+        }
     }
 }
