@@ -289,5 +289,55 @@ namespace talraRel.Tests
             app.WaitFor(shown => Calendars(app) == 0);
             Assert.NotNull(Server(db => Account.Own(Seed)["states"]?["calendar_sync_disabled"]));
         }
+
+        [Fact]
+        public void TheSinglePhotoCameraChosenInSettingsTakesAMultiPhotoQuestion()
+        {
+            const string front = "65a1f0c2b3d4e5f608000006";
+            JsonObject kept = Server(db => db.Assignments.ById(front).Copy());
+            string picture = Path.Combine(backend.Folder, "single.jpg");
+            using (var bitmap = new SKBitmap(64, 64))
+            {
+                bitmap.Erase(SKColors.Gray);
+                File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
+            }
+            try
+            {
+                using var app = Home();
+                app.Do("tap Menu");
+                app.Do("tap settings.png");
+                app.WaitFor("button [LOG OUT]");
+                app.Do("tap Always use the single-photo camera");
+                app.Do("location 41.8789 -87.6359");
+                app.Do("tap Menu");
+                app.Do("tap row: PROJECTS");
+                app.WaitFor("(ProjectsPage)");
+                app.Do("tap Assigned");
+                app.WaitFor("row: Store Front Photos");
+                app.Do("tap Corner Market #17");
+                app.WaitFor("label Start");
+                app.Do("tap Start");
+                app.WaitFor("STATUS: NOT STARTED");
+                app.Do("tap DONE");
+                app.WaitFor("You still have 1 unanswered question that is required.");
+                app.Do("choose Answer Now");
+                app.WaitFor("== Store Front == (SectionPage)");
+                app.Do("photo " + picture);
+                app.Do("tap Camera");
+                // The question takes several photos, yet the one-shot camera answers it.
+                Assert.DoesNotContain("#multi_image_capture", app.WaitFor("label Add another image..."));
+            }
+            finally
+            {
+                Server(db =>
+                {
+                    var list = db["assignments"];
+                    int at = list.IndexOf(db.Assignments.ById(front));
+                    list.RemoveAt(at);
+                    list.Insert(at, kept);
+                    return at;
+                });
+            }
+        }
     }
 }
