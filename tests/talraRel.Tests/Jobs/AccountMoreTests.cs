@@ -339,5 +339,19 @@ namespace talraRel.Tests
                 });
             }
         }
+
+        [Fact]
+        public void AnEmptyPasswordIsNotSent()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.WaitFor("ENTER YOUR EMAIL TO BEGIN");
+            app.Do("type ENTER YOUR EMAIL TO BEGIN = " + BackendFixture.SeedEmail);
+            app.Do("tap BEGIN");
+            app.WaitFor("== Password Login ==");
+            string before = Server(db => Account.Own(Seed).S("last_login"));
+            app.Do("tap LOGIN");
+            Assert.Contains("== Password Login ==", app.WaitFor("toast Warning: Invalid Password"));
+            Assert.Equal(before, Server(db => Account.Own(Seed).S("last_login")));
+        }
     }
 }
