@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 using Server;
 using SkiaSharp;
@@ -290,11 +291,22 @@ namespace talraRel.Tests
             Assert.NotNull(Server(db => Account.Own(Seed)["states"]?["calendar_sync_disabled"]));
         }
 
+        void Put(string assignment, JsonObject record) => Server(db =>
+        {
+            var list = db["assignments"];
+            int at = list.IndexOf(db.Assignments.ById(assignment));
+            list[at] = record.Copy();
+            return at;
+        });
+
         [Fact]
         public void TheSinglePhotoCameraChosenInSettingsTakesAMultiPhotoQuestion()
         {
             const string front = "65a1f0c2b3d4e5f608000006";
             JsonObject kept = Server(db => db.Assignments.ById(front).Copy());
+            // As the seed has it: assigned, not yet started (another test may have done the visit).
+            var seeded = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))["assignments"].AsArray().OfType<JsonObject>().Single(a => a.S("_id") == front);
+            Put(front, seeded);
             string picture = Path.Combine(backend.Folder, "single.jpg");
             using (var bitmap = new SKBitmap(64, 64))
             {
@@ -329,14 +341,7 @@ namespace talraRel.Tests
             }
             finally
             {
-                Server(db =>
-                {
-                    var list = db["assignments"];
-                    int at = list.IndexOf(db.Assignments.ById(front));
-                    list.RemoveAt(at);
-                    list.Insert(at, kept);
-                    return at;
-                });
+                Put(front, kept);
             }
         }
 
