@@ -349,7 +349,7 @@ namespace talraRel.Android
 						// Chat notifications use id 53, their own channel and a group with a
 						// summary, so they stack together rather than replacing the 55
 						// notifications.
-						NotificationUtils.Notify(this, title, message, intent, notificationId: 53, groupName: "notificationChatGroup", channelID: NotificationUtils.notificationChatChannel, addSummaryNotification: true, share_text: shareText);
+						NotificationUtils.Notify(this, title, message, intent, notificationId: 53, groupName: "notificationChatGroup", channelID: NotificationUtils.notificationChatChannel, allowReply: true, addSummaryNotification: true, share_text: shareText);
 					}
 				}
 			}

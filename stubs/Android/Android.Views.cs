@@ -269,6 +269,9 @@ namespace Android.Views
 
 		protected virtual LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
 
+		// The parent's own kind of layout params for a child inflated into it (Android's generateLayoutParams).
+		protected internal virtual LayoutParams GenerateLayoutParams(LayoutParams p) => p;
+
 		public virtual void RemoveView(View view)
 		{
 			if (!children.Remove(view)) return;
@@ -440,7 +443,7 @@ namespace Android.Views
 			if ((string)e.Attribute(android + "contentDescription") is string cd) view.ContentDescription = ResourceTable.Resolve(cd);
 			(view as Widget.TextView)?.ApplyAttributes(e);
 			if (view is ViewGroup group)
-				foreach (var child in e.Elements()) group.AddView(Create(child));
+				foreach (var child in e.Elements()) { var v = Create(child); v.LayoutParameters = group.GenerateLayoutParams(v.LayoutParameters); group.AddView(v); }
 			return view;
 		}
 
