@@ -142,6 +142,24 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void ProjectOpenWhenTheProcessDiesIsRestoredWithItsId()
+        {
+            string folder;
+            using (var app = LoggedInMover())
+            {
+                folder = app.DataFolder;
+                app.WaitFor("row: Window Poster Check");
+                app.Do("tap Window Poster Check");
+                app.WaitFor("(SurveyPage)");
+                app.WaitFor("row: Circle Books #5");
+            }
+            using var again = AppFixture.Launch(backend, folder);
+            again.WaitFor("(SurveyPage)");
+            again.WaitFor("label Window Poster Check");
+            Assert.Empty(again.Crashes);
+        }
+
+        [Fact]
         public void ForceUploadPushStartsTheUploadService()
         {
             using var app = LoggedInMover();
