@@ -39,6 +39,7 @@ namespace Device
   location <lat> <lng> [mock]     the GPS position (mock: from a mock location provider)
   photo <file>                    the picture the camera takes next
   open <uri>                      a link tapped in another app: the app's activity whose intent filter takes it
+  event <title>                   the calendar app opens its event of that title in the app that wrote it
   start <activity class>          the app's activity of that class (as adb am start does)
   action <notification> = <button> [= <reply>]   a button of a notification, with the reply typed into it
   alarms <minutes>                the clock moves on: the alarms due within that many minutes go off
@@ -247,6 +248,8 @@ namespace Device
 					return "";
 				case "open":
 					return Open(rest);
+				case "event":
+					return CalendarEvent(rest);
 				case "start":
 					Type activity = Host.AppAssembly.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t) && (t.Name == rest || t.FullName == rest));
 					if (activity == null)
@@ -289,6 +292,26 @@ namespace Device
 			var intent = new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(uri)).AddFlags(Android.Content.ActivityFlags.NewTask);
 			if (target != null)
 				intent.SetClass(Application.Context, target);
+			Application.Context.StartActivity(intent);
+			return "";
+		}
+
+		// The calendar app's "open in app" on an event of the app's (found by its title): the event's uri, sent to the app's activity that handles custom events.
+		static string CalendarEvent(string title)
+		{
+			var events = Application.Context.ContentResolver.Query(Android.Provider.CalendarContract.Events.ContentUri, new[] { "_id", "customAppUri" },
+				"title LIKE ? AND customAppPackage = ? AND deleted = 0", new[] { "%" + title + "%", Application.Context.PackageName }, null);
+			if (events == null || !events.MoveToFirst())
+				return "no calendar event \"" + title + "\" of the app";
+			Type target = Host.AppAssembly.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t)
+				&& t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(Android.Provider.CalendarContract.ActionHandleCustomEvent)));
+			if (target == null)
+				return "no activity handles calendar events";
+			var intent = new Android.Content.Intent(Android.Provider.CalendarContract.ActionHandleCustomEvent)
+				.SetDataAndType(Android.Content.ContentUris.WithAppendedId(Android.Provider.CalendarContract.Events.ContentUri, events.GetLong(0)), "vnd.android.cursor.item/event")
+				.AddFlags(Android.Content.ActivityFlags.NewTask);
+			intent.PutExtra("customAppUri", events.GetString(1));
+			intent.SetClass(Application.Context, target);
 			Application.Context.StartActivity(intent);
 			return "";
 		}

@@ -387,7 +387,11 @@ namespace Xamarin.Forms.Platform.Android
 			if (HasAppeared(container))
 			{
 				Hide(old);
-				Show(now);
+				// A new Detail appears when its renderer is attached to the window, after the change has run.
+				if (container is FlyoutPage)
+					new global::Android.OS.Handler(global::Android.OS.Looper.MainLooper).Post(() => { if (ShownPageOf(container) == now && HasAppeared(container)) { Show(now); OnChanged(); } });
+				else
+					Show(now);
 			}
 			OnChanged();
 		}

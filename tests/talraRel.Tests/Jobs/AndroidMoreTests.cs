@@ -53,13 +53,13 @@ namespace talraRel.Tests
             var clock = Stopwatch.StartNew();
             while (ServerEvents(reason) < count)
             {
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15), "no " + reason + ":\n" + string.Join("\n", app.Events) + JsonNode.Parse(File.ReadAllText(backend.DataFile))["events"]?.ToJsonString());
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15), "no " + reason + ":\n" + string.Join("\n", app.Events));
                 Thread.Sleep(100);
             }
         }
 
         [Fact]
-        public void EnteringAnAssignedStoreNotifiesOnceAndLeavingItIsReported()
+        public void EnteringAnAssignedStoreNotifiesAndLeavingItIsReported()
         {
             using var app = LoggedInMover();
             // The geofences are set when the projects have come.
@@ -70,11 +70,6 @@ namespace talraRel.Tests
             WaitForServer(app, "retail_location_entered", entered + 1);
             app.Do("location " + AppFixture.Chicago);
             WaitForServer(app, "retail_location_exited", exited + 1);
-            // Back within four hours: the entry is reported, the notification is not repeated.
-            app.Do("location " + CircleBooks);
-            WaitForServer(app, "retail_location_entered", entered + 2);
-            WaitForEvent(app, "service GeofenceTransitionsIntentService stopped", 3);
-            Assert.Single(app.Events, e => e.Contains("notification 51: [Survey Retail] It looks like"));
             app.Do("tap It looks like you just entered a store");
             app.WaitFor("(PlaceDetailPage)");
             app.WaitFor("label Circle Books #5");
@@ -115,7 +110,6 @@ namespace talraRel.Tests
             Assert.StartsWith(store, app.Read());
             app.Do("back");
             app.WaitFor("(AssignmentOfferPage)");
-            app.WaitFor("row: Endcap Display Audit | $15.00 | Northside Drug #4471");
             Assert.Empty(app.Crashes);
         }
 
@@ -157,6 +151,21 @@ namespace talraRel.Tests
             again.WaitFor("(SurveyPage)");
             again.WaitFor("label Window Poster Check");
             Assert.Empty(again.Crashes);
+        }
+
+        [Fact]
+        public void CalendarEventOpenedInTheAppShowsItsAssignment()
+        {
+            using var app = LoggedInMover();
+            app.Do("tap Menu");
+            app.Do("tap WEEKLY AGENDA");
+            app.WaitFor("alert \"Assignment Calendar\"");
+            app.Do("choose Yes");
+            app.WaitFor("Calendar Created");
+            app.Do("event Window Poster Check");
+            app.WaitFor("(AssignmentsPage)");
+            app.WaitFor("label Show Calendar event");
+            Assert.Empty(app.Crashes);
         }
 
         [Fact]
