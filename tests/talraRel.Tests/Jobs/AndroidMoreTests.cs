@@ -11,7 +11,8 @@ namespace talraRel.Tests
 {
     /// <summary>
     /// More of 001's own jobs: geofences, the inline chat reply, pushes routed while the app is in
-    /// front, the capture activities started for a question's result, app shortcuts.
+    /// front, a calendar event opened in the app, a page restored after the process died, and the
+    /// capture activities started for a question's result.
     /// </summary>
     [Collection("Backend")]
     public class AndroidMoreTests
@@ -35,10 +36,10 @@ namespace talraRel.Tests
             return app;
         }
 
-        static void WaitForEvent(AppFixture app, string text, int count = 1)
+        static void WaitForEvent(AppFixture app, string text)
         {
             var clock = Stopwatch.StartNew();
-            while (app.Events.Count(e => e.Contains(text)) < count)
+            while (!app.Events.Any(e => e.Contains(text)))
             {
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "no event " + text + ":\n" + string.Join("\n", app.Events));
                 Thread.Sleep(50);
