@@ -314,7 +314,7 @@ namespace talraRel {
       stack_action_content.SetBinding(IsVisibleProperty, "has_action");
       // With no selectable action the action area is disabled; the chevron shown beside the header
       // follows the same flag.
-      stack_action_content.SetBinding(IsEnabledProperty, "has_selectable_action");
+      stack_action_content.SetBinding(VisualElement.IsEnabledProperty, "has_selectable_action");
       BoxView meta_action_border_top = new BoxView { Style = UI.Styles.BorderLightV };
 
       TapGestureRecognizer cell_tap = new TapGestureRecognizer();
