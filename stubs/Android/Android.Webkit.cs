@@ -84,6 +84,7 @@ namespace Android.Webkit
 			if (url.StartsWith("file://"))
 			{
 				var path = url.Substring(7);
+				if (path.StartsWith("/android_asset/")) path = System.IO.Path.Combine(Android.Host.AssetsDir, path.Substring(15));
 				Show(n, url, File.Exists(path) ? File.ReadAllText(path) : "");
 				return;
 			}

@@ -60,6 +60,8 @@ namespace Android
 
 		// The app's Resources folder (copied beside the program), read for layouts and values.
 		public static string ResourcesDir { get; set; } = Path.Combine(AppContext.BaseDirectory, "Resources");
+		// The app's Assets folder (copied beside the program), what file:///android_asset/ reads.
+		public static string AssetsDir { get; set; } = Path.Combine(AppContext.BaseDirectory, "Assets");
 
 		static XDocument manifest;
 		static readonly XNamespace android = "http://schemas.android.com/apk/res/android";

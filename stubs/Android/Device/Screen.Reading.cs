@@ -209,6 +209,11 @@ namespace Device
 					if (pageText != "")
 						Add("web", pageText, depth, tap, "web " + pageText);
 					return;
+				case WebView web when (FormsScreen.RendererOf(web) as Xamarin.Forms.Platform.Android.WebViewRenderer)?.Control is Android.Webkit.WebView shown && shown.Progress == 100:
+					string urlText = PageText(shown.Text ?? "");
+					if (urlText != "")
+						Add("web", urlText, depth, tap, "web " + urlText);
+					return;
 				case ListView list:
 					ReadList(list, depth);
 					return;

@@ -24,6 +24,7 @@ namespace talraRel.Tests
             string about = app.WaitFor("== About ==");
             Assert.Contains("button [TERMS & CONDITIONS]", about);
             Assert.Contains("label v4.32.0", about);
+            app.WaitFor("Polly: BSD 3-Clause License");
             app.Do("back");
 
             app.Do("tap LATEST UPDATE NOTES");
