@@ -100,7 +100,7 @@ namespace Server
                 ["email_status"] = user == null ? "notfound" : string.IsNullOrEmpty(user.S("password")) ? "needspassword" : "loginallowed",
                 ["is_previously_registered"] = other != null,
                 ["previously_registered_email"] = other?.S("email"),
-                ["should_block_registration"] = other != null && other.B("disable_app"),
+                ["should_block_registration"] = other != null && (other.B("disable_app") || other.B("deactivated")),
                 ["disable_app"] = other != null && other.B("disable_app"),
                 ["show_shipping_step"] = registration.B("show_shipping_step"),
                 ["show_onboarding_request_step"] = registration.B("show_onboarding_request_step"),

@@ -266,6 +266,17 @@ namespace talraRel.Tests
             Assert.Empty(app.Crashes);
         }
 
+        [Fact]
+        public void ADeviceOfADeactivatedAccountIsRefusedRegistration()
+        {
+            string device = Guid.NewGuid().ToString("N").Substring(0, 16);
+            Server(db => { db["users"].Add(new JsonObject { ["_id"] = Store.NewId(), ["email"] = "former@example.com", ["device_id"] = device, ["deactivated"] = true }); return 0; });
+            using var app = FreshPhoneWithDeviceId(backend, device);
+            CheckEmail(app, "someone.else@example.com");
+            app.WaitFor("registered to a deactivated account");
+            Assert.DoesNotContain("(DisabledPage)", app.Read());
+        }
+
         /// <summary>A phone whose last version check was three days ago (a new install waits two days); the check runs before login.</summary>
         AppFixture PhoneCheckedDaysAgo()
         {
