@@ -54,6 +54,8 @@ namespace Android.App
 		internal int requestCode = -1;
 		internal Result resultCode = Result.Canceled;
 		internal Intent resultData;
+		// The state OnSaveInstanceState gave when the activity was last stopped; kept by the system, given to OnCreate when it is made again.
+		internal Bundle savedState;
 		internal bool created, started, resumed, finishing, destroyed;
 		bool windowFeatureNoTitle;
 
@@ -133,7 +135,7 @@ namespace Android.App
 		internal void PerformRestart() { OnRestart(); }
 		internal void PerformResume() { resumed = true; OnResume(); }
 		internal void PerformPause() { resumed = false; OnPause(); }
-		internal void PerformStop() { OnSaveInstanceState(new Bundle()); started = false; OnStop(); }
+		internal void PerformStop() { OnSaveInstanceState(savedState = new Bundle()); started = false; OnStop(); }
 		internal void PerformDestroy() { destroyed = true; OnDestroy(); }
 		internal void PerformNewIntent(Intent i) => OnNewIntent(i);
 		internal void PerformActivityResult(int code, Result result, Intent data) => OnActivityResult(code, result, data);
@@ -292,8 +294,16 @@ namespace Android.App
 			bool wasTop = Host.CurrentActivity == activity;
 			if (activity.Resumed) activity.PerformPause();
 			lock (Host.stack) Host.stack.Remove(activity);
+			// An activity below whose process died is made again, with its saved state, before it gets the result.
+			var under = Host.CurrentActivity;
+			if (wasTop && under != null && !under.created && !under.finishing)
+			{
+				under.PerformCreate(under.savedState);
+				Host.OnActivityChanged(under, "created");
+				under.PerformStart();
+			}
 			var caller = activity.caller;
-			if (caller != null && !caller.destroyed)
+			if (caller != null && caller.created && !caller.destroyed)
 				caller.PerformActivityResult(activity.requestCode, activity.resultCode, activity.resultData?.Delivered());
 			var below = Host.CurrentActivity;
 			if (wasTop && below != null && !below.Resumed && !below.finishing)
@@ -308,11 +318,67 @@ namespace Android.App
 		static void Destroy(Activity a)
 		{
 			if (a.destroyed) return;
+			if (!a.created) { lock (Host.stack) Host.stack.Remove(a); return; }
 			if (a.Resumed) a.PerformPause();
 			if (a.started) a.PerformStop();
 			lock (Host.stack) Host.stack.Remove(a);
 			a.PerformDestroy();
 			Host.OnActivityChanged(a, "destroyed");
+		}
+
+		// Where the system keeps the task while the app's process is dead.
+		static string TaskFile => System.IO.Path.Combine(Host.Dir("system"), "task");
+
+		// The system kills the app's process while another app is in front: no callback runs; the task's
+		// records (activity, intent, request, caller, the state saved when it stopped) are kept outside it.
+		internal static string Die()
+		{
+			var stack = Host.Activities.ToList();
+			if (!(stack.LastOrDefault() is ExternalActivity))
+				return "the app is in front; Android kills its process only while another app is";
+			var parcel = new Parcel();
+			parcel.WriteValue(stack.Count);
+			foreach (var a in stack)
+			{
+				parcel.WriteValue(a.GetType().AssemblyQualifiedName);
+				a.Intent.WriteToParcel(parcel, ParcelableWriteFlags.None);
+				parcel.WriteValue(a.requestCode);
+				parcel.WriteValue(a.caller == null ? -1 : stack.IndexOf(a.caller));
+				parcel.WriteValue(a.savedState != null);
+				a.savedState?.WriteToParcel(parcel, ParcelableWriteFlags.None);
+			}
+			System.IO.File.WriteAllBytes(TaskFile, parcel.Marshall());
+			lock (Host.stack) Host.stack.Clear();
+			Host.Record("process died");
+			return "";
+		}
+
+		// A new process takes the kept task: the activity in front is made and resumed; those below are made
+		// (with their saved state) when they come to the front again.
+		internal static bool Revive()
+		{
+			if (!System.IO.File.Exists(TaskFile)) return false;
+			var parcel = Parcel.Unmarshall(System.IO.File.ReadAllBytes(TaskFile));
+			System.IO.File.Delete(TaskFile);
+			var task = new List<Activity>();
+			for (int n = (int)parcel.ReadValue(); n > 0; n--)
+			{
+				var a = (Activity)Activator.CreateInstance(Type.GetType((string)parcel.ReadValue(), true));
+				a.Intent = (Intent)Intent.Creator.CreateFromParcel(parcel);
+				a.requestCode = (int)parcel.ReadValue();
+				int caller = (int)parcel.ReadValue();
+				a.caller = caller < 0 ? null : task[caller];
+				a.savedState = (bool)parcel.ReadValue() ? Bundle.ReadFromParcel(parcel) : null;
+				task.Add(a);
+			}
+			lock (Host.stack) Host.stack.AddRange(task);
+			var top = task.Last();
+			top.PerformCreate(top.savedState);
+			Host.OnActivityChanged(top, "created");
+			top.PerformStart();
+			top.PerformResume();
+			Host.OnActivityChanged(top, "resumed");
+			return true;
 		}
 
 		internal static ComponentName StartService(Context from, Intent intent, bool foreground)

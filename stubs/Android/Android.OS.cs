@@ -54,6 +54,51 @@ namespace Android.OS
 		internal void WriteValue(object value) => values.Add(value);
 		internal object ReadValue() => values[position++];
 
+		// The values as bytes (an enum as its number), as a parcel is flattened to be kept outside the process.
+		internal byte[] Marshall()
+		{
+			var stream = new System.IO.MemoryStream();
+			using (var w = new System.IO.BinaryWriter(stream))
+				foreach (var v in values)
+					switch (v)
+					{
+						case null: w.Write((byte)0); break;
+						case string s: w.Write((byte)1); w.Write(s); break;
+						case bool b: w.Write((byte)2); w.Write(b); break;
+						case Enum e: w.Write((byte)3); w.Write(Convert.ToInt32(e)); break;
+						case int i: w.Write((byte)3); w.Write(i); break;
+						case long l: w.Write((byte)4); w.Write(l); break;
+						case float f: w.Write((byte)5); w.Write(f); break;
+						case double d: w.Write((byte)6); w.Write(d); break;
+						case string[] a: w.Write((byte)7); w.Write(a.Length); foreach (var s in a) w.Write(s != null); foreach (var s in a) if (s != null) w.Write(s); break;
+						default: throw new InvalidOperationException("Parcel: can't marshall a " + v.GetType());
+					}
+			return stream.ToArray();
+		}
+
+		internal static Parcel Unmarshall(byte[] data)
+		{
+			var p = new Parcel();
+			using var r = new System.IO.BinaryReader(new System.IO.MemoryStream(data));
+			while (r.BaseStream.Position < data.Length)
+				switch (r.ReadByte())
+				{
+					case 0: p.values.Add(null); break;
+					case 1: p.values.Add(r.ReadString()); break;
+					case 2: p.values.Add(r.ReadBoolean()); break;
+					case 3: p.values.Add(r.ReadInt32()); break;
+					case 4: p.values.Add(r.ReadInt64()); break;
+					case 5: p.values.Add(r.ReadSingle()); break;
+					case 6: p.values.Add(r.ReadDouble()); break;
+					default:
+						var set = new bool[r.ReadInt32()];
+						for (int i = 0; i < set.Length; i++) set[i] = r.ReadBoolean();
+						p.values.Add(set.Select(b => b ? r.ReadString() : null).ToArray());
+						break;
+				}
+			return p;
+		}
+
 		// Writes a parcelable as its type name and its own fields.
 		internal void WriteParcelable(IParcelable p)
 		{

@@ -355,8 +355,9 @@ namespace Android.Provider
 namespace Android.App
 {
 	// Another app in front (camera, gallery, browser, settings, mail, maps, share sheet...). The camera
-	// and the gallery answer at once from the host's feeds (Host.CameraPicture, Host.PickedFiles); the
-	// others stay in front until the host presses Back, which returns Canceled as a real user would.
+	// and the gallery answer at once from the host's feeds (Host.CameraPicture, Host.PickedFiles); a camera
+	// given no picture yet waits until one is fed; the others stay in front until the host presses Back,
+	// which returns Canceled as a real user would.
 	public sealed class ExternalActivity : Activity
 	{
 		bool answered;
@@ -371,9 +372,14 @@ namespace Android.App
 			answered = true;
 			switch (Intent.Action)
 			{
-				case Provider.MediaStore.ActionImageCapture: Answer(TakePicture()); break;
+				case Provider.MediaStore.ActionImageCapture: if (Host.CameraPicture != null) Answer(TakePicture()); else answered = false; break;
 				case Intent.ActionGetContent: Answer(Pick()); break;
 			}
+		}
+
+		internal void PictureFed()
+		{
+			if (!answered && Resumed && Intent.Action == Provider.MediaStore.ActionImageCapture) { answered = true; Answer(TakePicture()); }
 		}
 
 		void Answer(Intent result)

@@ -108,12 +108,16 @@ namespace Android
 		// Starts the launcher activity as a home-screen tap does (posted to the main loop).
 		public static void Launch(Intent intent = null)
 		{
+			if (intent == null && ActivityThread.Revive()) return;
 			var type = LauncherActivity ?? throw new InvalidOperationException("No [Activity(MainLauncher = true)] in the app");
 			intent ??= new Intent(Intent.ActionMain);
 			intent.SetComponentType(type);
 			intent.AddCategory(Intent.CategoryLauncher);
 			Application.ApplicationContext.StartActivity(intent);
 		}
+
+		// The system kills the app's process while another app is in front (see ActivityThread.Die); "" when done, else why not.
+		public static string Die() => ActivityThread.Die();
 
 		// Presses the back key: the dialog in front takes it (a cancelable one is cancelled), else the front
 		// activity's OnBackPressed (which finishes it by default).
@@ -153,7 +157,13 @@ namespace Android
 		static Locations.Location location;
 
 		// The picture file the camera takes (a JPEG); the camera app and the camera devices copy it.
-		public static string CameraPicture { get; set; }
+		// Fed while the camera app waits in front, the camera takes it then.
+		public static string CameraPicture
+		{
+			get => cameraPicture;
+			set { cameraPicture = value; (CurrentActivity as ExternalActivity)?.PictureFed(); }
+		}
+		static string cameraPicture;
 		// The video file the camera records.
 		public static string CameraVideo { get; set; }
 		// The switch for the app's notifications in the device settings (off: nothing is posted, the app-op says ignored).

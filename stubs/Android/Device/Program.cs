@@ -38,7 +38,7 @@ namespace Device
 				string answer = screen.Run(command);
 				if (!string.IsNullOrEmpty(answer))
 					Console.WriteLine(answer);
-				if (command.Trim() == "quit")
+				if (command.Trim() == "quit" || command.Trim() == "die" && string.IsNullOrEmpty(answer))
 					return 0;
 			}
 			screen.Quit();

@@ -39,7 +39,7 @@ namespace Device
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
   location <lat> <lng> [mock] [old <minutes>]   the GPS position (mock: from a mock location provider; old: a fix taken minutes ago)
   pan <lat> <lng>                 drag the map on screen until its centre is there
-  photo <file>                    the picture the camera takes next
+  photo <file>                    the picture the camera takes next (at once if the camera waits in front)
   open <uri>                      a link tapped in another app: the app's activity whose intent filter takes it
   event <title>                   the calendar app opens its event of that title in the app that wrote it
   start <activity class>          the app's activity of that class (as adb am start does)
@@ -50,6 +50,8 @@ namespace Device
   gallery <file>                  a picture or video the gallery offers to be picked
   video <file>                    the video the camera records next
   notifications on|off            the app's notifications switch in the device settings
+  die                             Android kills the app's process while another app (the camera...) is in front; the
+                                  task is kept: launch the app again on the same data folder to go on
   wait <text>                     wait until the screen shows the text (30 s at most)
   show                            print the screen again
   quit                            close the app (pause, stop, destroy) and end";
@@ -181,6 +183,17 @@ namespace Device
 					return "";
 				case "show":
 					return Read();
+				case "die":
+					if (quit)
+						return "the app is closed";
+					string refused = null;
+					loop.Invoke(() => refused = Host.Die());
+					if (refused != "")
+						return refused;
+					quit = true;
+					loop.Quit();
+					thread.Join(TimeSpan.FromSeconds(5));
+					return "";
 				case "wait":
 					try
 					{

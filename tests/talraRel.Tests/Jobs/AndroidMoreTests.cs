@@ -249,5 +249,39 @@ namespace talraRel.Tests
             app.WaitFor(s => s.Contains("(SectionPage)") && s.Contains("label Unique barcodes captured: 1"));
             Assert.Empty(app.Crashes);
         }
+
+        [Fact]
+        public void PhotoTheCameraTakesAfterTheProcessDiedComesIntoItsQuestion()
+        {
+            string folder;
+            using (var app = LoggedInMover())
+            {
+                folder = app.DataFolder;
+                app.Do("tap Menu");
+                app.Do("tap settings.png");
+                app.WaitFor("button [LOG OUT]");
+                app.Do("tap Always use the single-photo camera");
+                app.Do("location " + CircleBooks);
+                app.Do("tap Menu");
+                app.Do("tap row: PROJECTS");
+                app.Do("tap Assigned");
+                app.WaitFor("row: Window Poster Check | $9.00 | Circle Books #5");
+                app.Do("tap Circle Books #5");
+                app.WaitFor("label Start");
+                app.Do("tap Start");
+                app.WaitFor("row: SHOP WINDOW");
+                app.Do("tap SHOP WINDOW");
+                app.WaitFor("button [Camera]");
+                app.Do("tap Camera");
+                app.WaitFor("another app: Intent { act=android.media.action.IMAGE_CAPTURE");
+                app.Do("die");
+            }
+            // The camera returns its picture to a new process: MainActivity made again with its saved state.
+            using var again = AppFixture.Launch(backend, folder);
+            again.WaitFor("another app: Intent { act=android.media.action.IMAGE_CAPTURE");
+            again.Do("photo " + Picture("late.jpg"));
+            again.WaitFor(s => s.Contains("(SectionPage)") && s.Contains("min-q-65a1f0c2b3d4e5a705000002"));
+            Assert.Empty(again.Crashes);
+        }
     }
 }
