@@ -1166,7 +1166,7 @@ namespace talraRel.Android
 							// With no callback, the images are persisted for restore instead of
 							// being lost.
 							PENDING_IMAGE_FILES = imagePaths;
-							SaveRestoreState();
+							GetRestorePreferences().Edit().PutStringSet(CameraActivity.DATA_IMAGE_FILES, imagePaths).Commit();
 						}
 					}
 				}

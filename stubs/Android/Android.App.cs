@@ -329,13 +329,20 @@ namespace Android.App
 		// Where the system keeps the task while the app's process is dead.
 		static string TaskFile => System.IO.Path.Combine(Host.Dir("system"), "task");
 
-		// The system kills the app's process while another app is in front: no callback runs; the task's
-		// records (activity, intent, request, caller, the state saved when it stopped) are kept outside it.
+		// The system kills the app's process while another app is in front (with the app in front, the user
+		// first leaves it for the home screen: its activity is paused and stopped). No callback runs then; the
+		// task's records (activity, intent, request, caller, the state saved when it stopped) are kept outside it.
 		internal static string Die()
 		{
 			var stack = Host.Activities.ToList();
-			if (!(stack.LastOrDefault() is ExternalActivity))
-				return "the app is in front; Android kills its process only while another app is";
+			if (stack.Count == 0)
+				return "the app is closed";
+			var top = stack.Last();
+			if (!(top is ExternalActivity))
+			{
+				if (top.Resumed) top.PerformPause();
+				if (top.started) top.PerformStop();
+			}
 			var parcel = new Parcel();
 			parcel.WriteValue(stack.Count);
 			foreach (var a in stack)

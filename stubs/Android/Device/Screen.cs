@@ -50,8 +50,9 @@ namespace Device
   gallery <file>                  a picture or video the gallery offers to be picked
   video <file>                    the video the camera records next
   notifications on|off            the app's notifications switch in the device settings
-  die                             Android kills the app's process while another app (the camera...) is in front; the
-                                  task is kept: launch the app again on the same data folder to go on
+  die                             Android kills the app's process while another app (the camera...) is in front, or
+                                  after the user left the app for the home screen; the task is kept: launch the app
+                                  again on the same data folder to go on
   wait <text>                     wait until the screen shows the text (30 s at most)
   show                            print the screen again
   quit                            close the app (pause, stop, destroy) and end";

@@ -250,9 +250,27 @@ namespace talraRel.Tests
             Assert.Empty(app.Crashes);
         }
 
+        // The poster question of the shop window step at Circle Books, its camera opened; then the process dies.
+        static void DieWhileTheCameraTakesThePoster(AppFixture app, string camera)
+        {
+            app.Do("location " + CircleBooks);
+            app.Do("tap Assigned");
+            app.WaitFor("row: Window Poster Check | $9.00 | Circle Books #5");
+            app.Do("tap Circle Books #5");
+            app.WaitFor("label Start");
+            app.Do("tap Start");
+            app.WaitFor("row: SHOP WINDOW");
+            app.Do("tap SHOP WINDOW");
+            app.WaitFor("button [Camera]");
+            app.Do("tap Camera");
+            app.WaitFor(camera);
+            app.Do("die");
+        }
+
         [Fact]
         public void PhotoTheCameraTakesAfterTheProcessDiedComesIntoItsQuestion()
         {
+            const string camera = "another app: Intent { act=android.media.action.IMAGE_CAPTURE";
             string folder;
             using (var app = LoggedInMover())
             {
@@ -261,26 +279,35 @@ namespace talraRel.Tests
                 app.Do("tap settings.png");
                 app.WaitFor("button [LOG OUT]");
                 app.Do("tap Always use the single-photo camera");
-                app.Do("location " + CircleBooks);
                 app.Do("tap Menu");
                 app.Do("tap row: PROJECTS");
-                app.Do("tap Assigned");
-                app.WaitFor("row: Window Poster Check | $9.00 | Circle Books #5");
-                app.Do("tap Circle Books #5");
-                app.WaitFor("label Start");
-                app.Do("tap Start");
-                app.WaitFor("row: SHOP WINDOW");
-                app.Do("tap SHOP WINDOW");
-                app.WaitFor("button [Camera]");
-                app.Do("tap Camera");
-                app.WaitFor("another app: Intent { act=android.media.action.IMAGE_CAPTURE");
-                app.Do("die");
+                DieWhileTheCameraTakesThePoster(app, camera);
             }
             // The camera returns its picture to a new process: MainActivity made again with its saved state.
             using var again = AppFixture.Launch(backend, folder);
-            again.WaitFor("another app: Intent { act=android.media.action.IMAGE_CAPTURE");
+            again.WaitFor(camera);
             again.Do("photo " + Picture("late.jpg"));
             again.WaitFor(s => s.Contains("(SectionPage)") && s.Contains("min-q-65a1f0c2b3d4e5a705000002"));
+            Assert.Empty(again.Crashes);
+        }
+
+        [Fact]
+        public void PhotosOfTheCaptureActivityAfterTheProcessDiedComeIntoTheirQuestion()
+        {
+            string folder;
+            using (var app = LoggedInMover())
+            {
+                folder = app.DataFolder;
+                DieWhileTheCameraTakesThePoster(app, "== LegacyMultiImageActivity ==");
+            }
+            // The capture activity made again with its saved state; MainActivity under it when it finishes.
+            using var again = AppFixture.Launch(backend, folder);
+            again.WaitFor("== LegacyMultiImageActivity ==");
+            again.Do("photo " + Picture("later.jpg"));
+            again.Do("tap #multi_image_capture");
+            again.WaitFor("label +1");
+            again.Do("tap #multi_image_finish");
+            again.WaitFor(s => s.Contains("(SectionPage)") && s.Contains("label Add more images...") && s.Contains("min-q-65a1f0c2b3d4e5a705000002"));
             Assert.Empty(again.Crashes);
         }
     }
