@@ -105,7 +105,8 @@ namespace Android
 		public static event Action<Activity, string> ActivityChanged;
 		internal static void OnActivityChanged(Activity a, string what) { ActivityChanged?.Invoke(a, what); Record("activity " + a.GetType().Name + " " + what); }
 
-		// Starts the launcher activity as a home-screen tap does (posted to the main loop).
+		// Starts the launcher activity as a home-screen tap does (posted to the main loop); after the process died
+		// (Die), the new process takes the kept task instead.
 		public static void Launch(Intent intent = null)
 		{
 			if (intent == null && ActivityThread.Revive()) return;
@@ -116,7 +117,8 @@ namespace Android
 			Application.ApplicationContext.StartActivity(intent);
 		}
 
-		// The system kills the app's process while another app is in front (see ActivityThread.Die); "" when done, else why not.
+		// The system kills the app's process while another app is in front, or after the user left the app (see
+		// ActivityThread.Die); "" when done, else why not.
 		public static string Die() => ActivityThread.Die();
 
 		// Presses the back key: the dialog in front takes it (a cancelable one is cancelled), else the front
