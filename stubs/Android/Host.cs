@@ -124,6 +124,27 @@ namespace Android
 			else CurrentActivity?.OnBackPressed();
 		}, 0);
 
+		// Presses the home key: the front activity pauses and stops, the app goes to the background.
+		public static void Home() => OS.Looper.MainLooper.Post(() =>
+		{
+			var top = CurrentActivity;
+			if (top == null || !top.started) return;
+			if (top.Resumed) top.PerformPause();
+			top.PerformStop();
+			OnActivityChanged(top, "stopped");
+		}, 0);
+
+		// The app brought back from the recent apps: its front activity restarts, starts and resumes.
+		public static void Recents() => OS.Looper.MainLooper.Post(() =>
+		{
+			var top = CurrentActivity;
+			if (top == null || top.started) return;
+			top.PerformRestart();
+			top.PerformStart();
+			top.PerformResume();
+			OnActivityChanged(top, "resumed");
+		}, 0);
+
 		// ----- What was shown or done outside the app -----
 
 		// One line per thing a user would have seen or the system would have done (toasts, dialogs, notifications,

@@ -36,6 +36,8 @@ namespace Device
   toggle <label>                  the switch or checkbox of the label's row
   choose <button>                 a button of the open alert, action sheet or dialog
   back                            the back key
+  home                            the home key: the app goes to the background
+  recents                         the app brought back from the recent apps to the foreground
   push key=value ...              a push message to the app (values with spaces in ""quotes"")
   location <lat> <lng> [mock] [old <minutes>]   the GPS position (mock: from a mock location provider; old: a fix taken minutes ago)
   pan <lat> <lng>                 drag the map on screen until its centre is there
@@ -223,6 +225,12 @@ namespace Device
 					return Choose(rest);
 				case "back":
 					Host.Back();
+					return "";
+				case "home":
+					Host.Home();
+					return "";
+				case "recents":
+					Host.Recents();
 					return "";
 				case "push":
 					var data = Pairs(rest);
