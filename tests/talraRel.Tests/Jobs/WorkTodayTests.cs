@@ -80,6 +80,7 @@ namespace talraRel.Tests
             worker.Do("tap Assigned");
             worker.WaitFor("group: REVISIONS NEEDED (1)");
             worker.Do("tap Court Avenue Deli #2");
+            worker.WaitFor("label Continue  (tap)");
             worker.Do("tap Continue");
             worker.WaitFor("You are modifying a previous assignment.");
 
