@@ -103,8 +103,12 @@ namespace Android.Gms.Vision
 
 		internal void ReceiveFrame(Frame frame)
 		{
-			SparseArray items = Detect(frame);
-			processor?.ReceiveDetections(new Detections(items ?? new SparseArray(), frame.GetMetadata(), IsOperational));
+			// One frame at a time, as a detector takes them.
+			lock (this)
+			{
+				SparseArray items = Detect(frame);
+				processor?.ReceiveDetections(new Detections(items ?? new SparseArray(), frame.GetMetadata(), IsOperational));
+			}
 		}
 
 		public interface IProcessor
@@ -169,7 +173,8 @@ namespace Android.Gms.Vision
 		{
 			string shownPicture = null;
 			Frame frame = null;
-			while (running)
+			// A camera stopped and started again leaves its earlier thread, which ends here.
+			while (running && thread == Thread.CurrentThread)
 			{
 				string picture = Host.CameraPicture;
 				if (picture != shownPicture)
