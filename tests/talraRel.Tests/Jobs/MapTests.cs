@@ -23,15 +23,7 @@ namespace talraRel.Tests
         }
 
         /// <summary>A phone logged in on the Projects tab, the seed's expired-assignments notice closed.</summary>
-        AppFixture Home()
-        {
-            var app = AppFixture.Launch(backend);
-            app.LogIn();
-            app.WaitFor("alert \"Expired Assignments\"");
-            app.Do("choose Okay");
-            app.WaitFor(s => !s.Contains("alert \"Expired Assignments\"") && s.Contains("row: Store Front Photos"));
-            return app;
-        }
+        AppFixture Home() => WorkTests.Home(backend);
 
         [Fact]
         public void MapShowsTheStorePinsAndDiscoversProjectsWhereItIsMoved()

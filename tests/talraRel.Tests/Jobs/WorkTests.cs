@@ -21,7 +21,7 @@ namespace talraRel.Tests
         }
 
         /// <summary>A phone logged in on the Projects tab, the seed's expired-assignments notice closed.</summary>
-        AppFixture Home()
+        internal static AppFixture Home(BackendFixture backend)
         {
             var app = AppFixture.Launch(backend);
             app.LogIn();
@@ -30,6 +30,8 @@ namespace talraRel.Tests
             app.WaitFor(s => !s.Contains("alert \"Expired Assignments\"") && s.Contains("row: Store Front Photos"));
             return app;
         }
+
+        AppFixture Home() => Home(backend);
 
         [Fact]
         public void MenuShowsTheOffersBadgeAndOpensItsPages()
