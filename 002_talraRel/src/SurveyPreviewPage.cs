@@ -11,7 +11,7 @@ namespace talraRel
 {
     public class SurveyPreviewPage : CustomPage
     {
-        CustomListView listView = new CustomListView() { VerticalOptions = LayoutOptions.FillAndExpand, BackgroundColor = UI.White };
+        CustomListView listView = new CustomListView(null, true) { VerticalOptions = LayoutOptions.FillAndExpand, BackgroundColor = UI.White };
 
         bool badgeShowing = false;
 

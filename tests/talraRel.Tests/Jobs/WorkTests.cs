@@ -179,7 +179,8 @@ namespace talraRel.Tests
             app.Do("tap Northside Drug #4471");
             app.WaitFor("label Preview  (tap)");
             app.Do("tap Preview");
-            app.WaitFor("label Endcap Display Audit - Northside Drug #4471");
+            string preview = app.WaitFor("label Endcap Display Audit - Northside Drug #4471");
+            Assert.Contains("row: Is the seasonal endcap set up?", preview);
             app.Do("tap Authorization");
             app.WaitFor("dialog AlertDialog [Dismiss | Share]");
             Assert.Empty(app.Crashes);
