@@ -254,7 +254,7 @@ namespace talraRel
                 }
             };
 
-            list = new CustomListView() 
+            list = new CustomListView(null, true) 
             {
                 ItemsSource = agenda.assignment_groupings,
                 ItemTemplate = new DataTemplate(() => 

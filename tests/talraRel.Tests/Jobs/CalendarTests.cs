@@ -42,5 +42,19 @@ namespace talraRel.Tests
             Assert.Contains("label Availability Set", app.WaitFor("label Weekly Summary"));
             Assert.Empty(app.Crashes);
         }
+
+        [Fact]
+        public void ADaysAssignedVisitOpensItsActionSheet()
+        {
+            using var app = PaymentsTests.Open(backend, "WEEKLY AGENDA");
+            app.WaitFor("alert \"Assignment Calendar\"");
+            app.Do("choose No");
+            app.WaitFor("label Weekly Summary");
+            app.Do("tap " + System.DateTime.Today.ToString("ddd d").ToUpperInvariant());
+            app.WaitFor("group: NEW ASSIGNMENTS");
+            app.Do("tap Maple Street Grocer #112");
+            app.WaitFor("label Extend Deadline  (tap)");
+            Assert.Empty(app.Crashes);
+        }
     }
 }
