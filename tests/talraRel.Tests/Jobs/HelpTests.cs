@@ -40,6 +40,16 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void PreviousUpdateNotesShowTheVersionsNotes()
+        {
+            using var app = PaymentsTests.Open(backend, "HELP");
+            app.WaitFor("button [PREVIOUS UPDATE NOTES]");
+            app.Do("tap PREVIOUS UPDATE NOTES");
+            app.WaitFor("web v4.32.0 Section Based Help: For many projects");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void EmergencyDiagnosticsUploadsTheDataFiles()
         {
             using var app = PaymentsTests.Open(backend, "HELP");
