@@ -128,7 +128,6 @@ namespace talraRel
                     {
                         Text = $"PROJECT"
                     },
-                    recentUploadStatusTitle,
                 }
             };
 

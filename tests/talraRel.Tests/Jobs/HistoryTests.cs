@@ -2,7 +2,7 @@ using Xunit;
 
 namespace talraRel.Tests
 {
-    /// <summary>Assignment history from the side menu: the payouts and their visits, and the payment status glossary.</summary>
+    /// <summary>Assignment history from the side menu: the payouts and their visits, and a recent upload downloaded again.</summary>
     [Collection("Backend")]
     public class HistoryTests
     {
@@ -14,7 +14,7 @@ namespace talraRel.Tests
         }
 
         [Fact]
-        public void HistoryListsThePayoutsWithTheirVisitsAndExplainsTheStatuses()
+        public void HistoryListsThePayoutsWithTheirVisits()
         {
             using var app = PaymentsTests.Open(backend, "ASSIGNMENT HISTORY");
             string history = app.WaitFor("row: Payout of $12.00");
@@ -25,10 +25,6 @@ namespace talraRel.Tests
             Assert.Contains("label Last Paid on Dec. 20, 2024", detail);
             Assert.Contains("row: Endcap Display Audit | $12.00 | Bolt Hardware #31", detail);
             app.Do("back");
-
-            app.Do("tap PAYMENT STATUS");
-            string glossary = app.WaitFor("== Status Info ==");
-            Assert.Contains("Approved and ready to be paid.", glossary);
             Assert.Empty(app.Crashes);
         }
 
