@@ -2736,7 +2736,7 @@ namespace talraRel
 
                     return estimate;
                 } catch (Exception e) {
-                    TrackingHelper.TrackHandledException(e, TrackingHelper.ExceptionSeverity.WARNING);
+                    TrackingHelper.TrackHandledException(e);
                     return estimate;
                 }
             }

@@ -157,7 +157,7 @@ namespace talraRel
                     }
                     catch (Exception e)
                     {
-                        TrackingHelper.TrackHandledException(e, TrackingHelper.ExceptionSeverity.WARNING);
+                        TrackingHelper.TrackHandledException(e);
                     }
                     return;
                 })

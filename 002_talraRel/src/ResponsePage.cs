@@ -800,7 +800,7 @@ namespace talraRel
                         }
                     }
                 }else{
-                    TrackingHelper.TrackHandledException(new ArgumentException("Sections was null in response page"), TrackingHelper.ExceptionSeverity.WARNING);
+                    TrackingHelper.TrackHandledException(new ArgumentException("Sections was null in response page"));
                 }
                 try
                 {
@@ -815,7 +815,7 @@ namespace talraRel
                 {
                     // sometimes there will be an error when pushing a new view controller while
                     // this view controller is still animating between state
-                    TrackingHelper.TrackHandledException(exc, TrackingHelper.ExceptionSeverity.WARNING);
+                    TrackingHelper.TrackHandledException(exc);
                 }
             });
 
