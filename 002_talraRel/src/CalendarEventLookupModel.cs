@@ -171,7 +171,11 @@ namespace talraRel
             return success;
         }
 
-        public Task CancelSyncCalendarEvents() { calendar_sync_enabled = false; return Save(true, false, null, nameof(CancelSyncCalendarEvents)); }
+        public Task CancelSyncCalendarEvents()
+        {
+            calendar_sync_enabled = false;
+            return Save(true, false, null, nameof(CancelSyncCalendarEvents));
+        }
 
         public async Task<bool> RemoveCalendarAndEvents()
         {
