@@ -58,7 +58,7 @@ namespace talraRel.Android
 							case CustomEntry.AutoFillType.LastName:
 								Control?.SetAutofillHints(new string[] { global::Android.Views.View.AutofillHintName });
 								break;
-							// FirstName gets the same full-name hint as Name. AutoFill values not
+							// FirstName gets the same full-name hint as LastName. AutoFill values not
 							// listed here set no hint.
 							case CustomEntry.AutoFillType.FirstName:
 								Control?.SetAutofillHints(new string[] { global::Android.Views.View.AutofillHintName });

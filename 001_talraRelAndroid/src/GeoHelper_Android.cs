@@ -219,7 +219,7 @@ namespace talraRel.Android
             {
                 isMock = location.IsFromMockProvider;
             }
-            // BeginInvoke raises the event asynchronously, so handlers run off this thread and
+            // Task.Run raises the event asynchronously, so handlers run off this thread and
             // after this method may have returned.
             System.Threading.Tasks.Task.Run(() => PositionChanged?.Invoke(this, new PositionEventArgs(new Position
             {

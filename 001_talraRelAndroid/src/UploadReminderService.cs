@@ -42,7 +42,7 @@ namespace talraRel.Android
 			//packaging the intent
 			Intent notifyIntent = new Intent(this, typeof(MainActivity));
 			// Tells MainActivity which page to open when the notification is tapped, by the
-			// assembly-qualified name of UploadPage.
+			// DATA_OPEN_UPLOADS type, which opens the uploads page.
 			notifyIntent.PutExtra("type", MainActivity.DATA_OPEN_UPLOADS);
 			NotificationUtils.Notify(
 			   this,

@@ -963,7 +963,7 @@ namespace talraRel
                 Item.answers = TransitionUtilities.CompileAnswers(Questions.Where(x => !x.is_transition_hidden).ToList(), Item._id, Item.product, Item.answers, Item.barcode).ToArray();
             }
 
-            // Unlike the disappear save, this does not pass save_position.
+            // The same save as the disappear save: runAsync by default and no backup copy.
             await App.Responses.Save(task_identifier: "detail_bg");
         }
 	}

@@ -213,7 +213,7 @@ namespace talraRel
 			// Stamped before saving so the saved record carries the time this question was left.
 			// Unlike the background path, this line has no null guard on response.
 			response.last_answered_at = DateTime.UtcNow;
-			// Saves explicitly on leaving the page; the background path saves with explicitSave
+			// Saves with runAsync on leaving the page; the background path saves with runAsync
 			// false.
 			await App.Responses.Save(runAsync: true, archive: true, task_identifier: "question_disappear");
 		}

@@ -314,7 +314,7 @@ namespace talraRel
 		}
 
 		private IEnumerable<SurveyModel> GetSortedGrouping(IGrouping<string, SurveyModel> group, Dictionary<string, ProjectsListSort> sorts) {
-			// With no sort entry, or with none, the group keeps its title order from the earlier
+			// With no sort entry, or with name, the group keeps its title order from the earlier
 			// OrderBy.
 			if (!sorts.HasItems() || !sorts.ContainsKey(group.Key.ToUpper()) || sorts[group.Key.ToUpper()] == ProjectsListSort.name) {
 				return group;
