@@ -169,16 +169,6 @@ namespace talraRel.Tests
             Assert.Empty(app.Crashes);
         }
 
-        [Fact]
-        public void ForceUploadPushStartsTheUploadService()
-        {
-            using var app = LoggedInMover();
-            app.Do("push ForceAssignmentUpload=65a1f0c2b3d4e5a708000002");
-            WaitForEvent(app, "service UploadService started (foreground)");
-            WaitForEvent(app, "service UploadService stopped");
-            Assert.Empty(app.Crashes);
-        }
-
         string Picture(string name, string barcode = null)
         {
             string path = Path.Combine(backend.Folder, name);

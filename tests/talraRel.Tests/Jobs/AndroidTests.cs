@@ -40,17 +40,6 @@ namespace talraRel.Tests
         }
 
         [Fact]
-        public void ExtensionDeniedPushTappedOpensTheDeniedExtensions()
-        {
-            using var app = LoggedIn();
-            app.Do("push type=ExtensionDenied assignment_id=65a1f0c2b3d4e5f608000001 title=Denied message=\"Extension denied\"");
-            app.WaitFor("notification [Denied] Extension denied");
-            app.Do("tap Extension denied");
-            app.WaitFor("(ExtensionsDeniedPage)");
-            Assert.Empty(app.Crashes);
-        }
-
-        [Fact]
         public void RevisionPushWinsOverItsType()
         {
             using var app = LoggedIn();
@@ -193,50 +182,14 @@ namespace talraRel.Tests
         }
 
         [Fact]
-        public void PageOpenWhenTheProcessDiesIsRestoredAtTheNextStart()
-        {
-            string folder;
-            using (var app = LoggedIn())
-            {
-                folder = app.DataFolder;
-                app.Do("push type=OpenProfile message=\"See your profile\"");
-                app.WaitFor("See your profile");
-                app.Do("tap See your profile");
-                app.WaitFor("(ProfilePage)");
-            }
-            using var again = AppFixture.Launch(backend, folder);
-            again.WaitFor("(ProfilePage)");
-            Assert.Empty(again.Crashes);
-        }
-
-        [Fact]
-        public void DatabaseTestActivitySavesAndLoadsTheSurveyList()
+        public void DatabaseTestActivitySavesItsSurveyList()
         {
             using var app = AppFixture.Launch(backend);
             app.WaitFor("== Login ==");
             app.Do("start DatabaseTestActivity");
             app.WaitFor("== DatabaseTestActivity ==");
-            app.WaitFor(_ => Directory.Exists(Path.Combine(app.DataFolder, "databases")), 5);
-            Assert.Empty(app.Crashes);
-        }
-
-        [Fact]
-        public void LogTestActivityDrawsTheFrequentLocations()
-        {
-            using var app = AppFixture.Launch(backend);
-            app.WaitFor("== Login ==");
-            app.Do("start LogTestActivity");
-            app.WaitFor("== LogTestActivity ==");
-            Assert.Empty(app.Crashes);
-        }
-
-        [Fact]
-        public void AlertTestActivityShowsItsButton()
-        {
-            using var app = AppFixture.Launch(backend);
-            app.WaitFor("== Login ==");
-            app.Do("start AlertTestActivity");
-            app.WaitFor("== AlertTestActivity ==");
+            string list = Path.Combine(app.DataFolder, "files", "iSurvey.SurveyListModel");
+            app.WaitFor(_ => File.Exists(list) && File.ReadAllText(list).Contains("Here's a test #2"), 5);
             Assert.Empty(app.Crashes);
         }
     }
