@@ -262,6 +262,12 @@ namespace Server
             Call.Map(app, db, "POST", "assignmentoffer", Accept);
             Call.Map(app, db, "GET", "assignmentoffer", c => c.Q("batch_id") == null ? Summaries(c, false, 0, 0)
                 : Batch(c, c.Q("batch_id"), false) is JsonObject b ? View(c.Db, b) : c.Fail(404));
+            Call.Map(app, db, "DELETE", "assignmentoffer", c => {
+                var batch = Batch(c, c.Q("batch_id"), false);
+                if (batch == null) return false;
+                batch["dismissed"] = true;
+                return true;
+            });
             Call.Map(app, db, "POST", "requestcluster", RequestCluster);
             Call.Map(app, db, "GET", "requestcluster", c => c.Q("batch_id") == null ? Summaries(c, true, c.Num("latitude"), c.Num("longitude"))
                 : Batch(c, c.Q("batch_id"), true) is JsonObject b ? View(c.Db, b) : c.Fail(404));

@@ -154,6 +154,28 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void DeclinedOfferLeavesTheOffersList()
+        {
+            var batch = new JsonObject
+            {
+                ["_id"] = Store.NewId(), ["user_id"] = P + "01000001", ["message"] = "A tag check at Peoria Market #5 today.", ["end_time"] = Store.Stamp(DateTime.UtcNow.AddDays(1)),
+                ["offers"] = new JsonArray(new JsonObject { ["_id"] = Store.NewId(), ["survey_id"] = P + "02000001", ["place_id"] = P + "03000005", ["amount"] = 11.0, ["status"] = "" }),
+            };
+            Read(db => { db["offers"].Add(batch); return 0; });
+            using var app = LogIn();
+            app.Do("tap Menu");
+            app.Do("tap SPECIAL OFFERS");
+            app.WaitFor("group: OFFERED ROUTES");
+            app.Do("tap A tag check at Peoria Market #5 today.");
+            app.WaitFor("row: Shelf Tag Check | $11.00 | Peoria Market #5");
+            app.Do("tap NO THANKS");
+            app.Do("choose Yes");
+            app.WaitFor(s => s.Contains("(ProjectsPage)") && !s.Contains("A tag check at Peoria Market #5 today."));
+            Assert.True(Read(db => batch.B("dismissed")));
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void StoreWithALineIsJoinedFromItsRowButton()
         {
             using var app = Project("Shelf Tag Check", "row: Peoria Market #3");
