@@ -1,10 +1,12 @@
-// Stands in for the app's backend: uploaded survey results, revisions, visit progress, order sheets and messages (user notes).
+// Stands in for the app's backend and its web app: uploaded survey results, revisions, visit progress, order sheets, messages (user notes) and example responses.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace Server
 {
@@ -20,6 +22,14 @@ namespace Server
             Call.Map(app, db, "POST", "usernotes", AddNote);
             Call.Map(app, db, "GET", "usernotes", Notes);
             Call.Map(app, db, "PUT", "usernotes", c => c.Db.Setting("user_notes").Copy());
+            app.MapGet("/exampleresponse", (RequestDelegate)(context => {
+                var query = Call.ParseQuery(context.Request.QueryString.Value);
+                string html;
+                lock (db.Lock) html = Example(db, query.GetValueOrDefault("survey_id"), query.GetValueOrDefault("response_id"), query.GetValueOrDefault("section_id"));
+                context.Response.StatusCode = html == null ? 404 : 200;
+                context.Response.ContentType = "text/html";
+                return context.Response.WriteAsync(html ?? "");
+            }));
         }
 
         static JsonObject Mine(Call c, string id) => c.Db.All("results").Where(r => r.S("user_id") == c.UserId).ById(id);
@@ -126,6 +136,30 @@ namespace Server
                 html.Append("</tr>");
             }
             return new JsonObject { ["html"] = html.Append("</table></body></html>").ToString() };
+        }
+
+        /// <summary>
+        /// GET /exampleresponse?survey_id=&amp;response_id=[&amp;section_id=] (the web app): a stored
+        /// result as a page, the survey's title and each answered question with its answer; photos
+        /// and videos link to their S3 keys.
+        /// </summary>
+        static string Example(Store db, string surveyId, string resultId, string sectionId)
+        {
+            static string E(string s) => WebUtility.HtmlEncode(s ?? "");
+            static string[] Texts(JsonNode n) => n is JsonArray list ? list.Select(v => v?.ToString()).ToArray() : n == null ? new string[0] : new[] { n.ToString() };
+            var survey = db.Survey(surveyId);
+            var result = db.All("results").Where(r => r.S("survey_id") == surveyId).ById(resultId);
+            if (survey == null || result == null) return null;
+            var html = new StringBuilder($"<html><body style=\"font-family:Roboto, Arial, sans-serif;\"><h3>{E(survey.S("title"))}</h3>");
+            foreach (var q in survey.List("sections").Where(s => string.IsNullOrEmpty(sectionId) || s.S("_id") == sectionId).SelectMany(s => s.List("questions"))) {
+                var answer = result.List("answers").FirstOrDefault(a => a.S("question_id") == q.S("_id") || a.S("question_key") == q.S("key"));
+                if (answer == null) continue;
+                var media = Texts(answer["photo"]).Concat(Texts(answer["video"])).Where(k => !string.IsNullOrEmpty(k)).ToList();
+                var shown = media.Any() ? string.Join(" ", media.Select(k => $"<a href=\"/seltalorbucket/{E(k)}\">{E(k)}</a>"))
+                    : E(string.Join(", ", Texts(answer["value"]).Select(v => q.List("choices").FirstOrDefault(ch => ch.S("value") == v)?.S("label") ?? v)));
+                html.Append($"<p><b>{E(q.S("text"))}</b><br/>{shown}</p>");
+            }
+            return html.Append("</body></html>").ToString();
         }
 
         static JsonNode AddNote(Call c)

@@ -85,8 +85,8 @@ namespace Device
 		/// <summary>
 		/// What a tester sets before the app starts: the device's data folder (null keeps
 		/// PCLStorage's default: $TALRAREL_DATA, else ~/.talraRel), and on the debug page the
-		/// custom API target, Google's base URL, and S3's endpoint for the AWS SDK, all on the
-		/// server at the given address.
+		/// custom API target, Google's base URL, the web app's root (API.WEB_APP_ROOT_URL) and S3's
+		/// endpoint for the AWS SDK, all on the server at the given address.
 		/// </summary>
 		public static void Configure(string dataFolder, string server)
 		{
@@ -96,6 +96,7 @@ namespace Device
 			talraRel.Helpers.Settings.APITarget = "Custom";
 			talraRel.Helpers.Settings.APICustomTarget = root + "/api/";
 			talraRel.Helpers.Settings.GoogleApiBaseUrl = root + "/maps/api/";
+			talraRel.API.WEB_APP_ROOT_URL = root;
 			System.Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", root);
 		}
 

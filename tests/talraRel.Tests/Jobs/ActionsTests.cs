@@ -150,6 +150,9 @@ namespace talraRel.Tests
             using var app = Assigned("Peoria Market #1", "label Preview  (tap)");
             app.Do("tap Preview");
             app.WaitFor("== A complete tag check == (WebPage)");
+            // The example result's page, from the server's web app.
+            string page = app.WaitFor("web Shelf Tag Check Take a photo of each aisle's shelf tags. tags-aisle1.jpg tags-aisle2.jpg");
+            Assert.Contains("Which tags did not match the register price? Aisle 2: cereal tag shows $3.49, register $3.99.", page);
             Assert.Empty(app.Crashes);
         }
 
