@@ -9,8 +9,8 @@ namespace Server
 {
     public static class Account
     {
-        /// <summary>Fields a posted profile cannot set; the server mints or checks them.</summary>
-        static readonly string[] Guarded = { "_id", "token", "password", "email", "error_message", "email_status", "last_profile_update", "last_checked", "registration_date", "referral_code", "server" };
+        /// <summary>Fields a posted profile cannot set; the server mints, checks or keeps them apart (the preferences).</summary>
+        static readonly string[] Guarded = { "_id", "token", "password", "email", "error_message", "email_status", "last_profile_update", "last_checked", "registration_date", "referral_code", "server", "project_preference_list" };
 
         public static void Map(WebApplication app, Store db)
         {
@@ -162,10 +162,16 @@ namespace Server
             var initials = (body.S("first_name") + body.S("last_name")).Where(char.IsLetter).Take(5);
             user["referral_code"] = (string.Concat(initials) + user.S("_id")[^4..]).ToUpperInvariant();
             // The preferences chosen in the registration steps come with the new account.
-            foreach (var p in body["project_preference_list"].List("preferences").Where(p => p.S("project_type") != null && p.S("preference") != null))
-                ((Own(user)["preferences"] ??= new JsonObject()).AsObject())[p.S("project_type")] = p.S("preference");
+            SavePreferences(user, body);
             c.Db["users"].Add(user);
             return View(user);
+        }
+
+        /// <summary>A profile's project_preference_list goes to the one store of the user's preferences (GET/POST projectpreference, recommended).</summary>
+        static void SavePreferences(JsonObject user, JsonObject profile)
+        {
+            foreach (var p in profile["project_preference_list"].List("preferences").Where(p => p.S("project_type") != null && p.S("preference") != null))
+                ((Own(user)["preferences"] ??= new JsonObject()).AsObject())[p.S("project_type")] = p.S("preference");
         }
 
         /// <summary>
@@ -188,6 +194,7 @@ namespace Server
                 return refused;
             }
             Merge(user, body);
+            SavePreferences(user, body);
             if (!string.IsNullOrEmpty(email)) user["email"] = email;
             if (!string.IsNullOrEmpty(body.S("password"))) user["password"] = body.S("password");
             var now = DateTime.UtcNow;

@@ -151,10 +151,18 @@ namespace talraRel.Tests
                 app.WaitFor("alert \"Information Updated\"");
                 Assert.Equal("text", Server(db => Seed.S("preferred_contact_method")));
                 Assert.True(Server(db => Seed["notification_settings"].B("opted_out_of_promo_pushes")));
+                app.Do("choose Okay");
+                app.Do("back");
+                app.Do("tap Preferences");
+                app.WaitFor("picker \"Merchandising routes\"");
+                app.Do("pick Merchandising routes = Not interested");
+                app.Do("tap Update");
+                app.WaitFor("alert \"Information Updated\"");
+                Assert.Equal("not_interested", Server(db => Account.Own(Seed)["preferences"].S("MerchandisingMultiple")));
             }
             finally
             {
-                Server(db => { Seed.Remove("notification_settings"); return Seed["preferred_contact_method"] = "email"; });
+                Server(db => { Seed.Remove("notification_settings"); Account.Own(Seed).Remove("preferences"); return Seed["preferred_contact_method"] = "email"; });
             }
         }
 
