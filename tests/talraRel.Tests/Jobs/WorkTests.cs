@@ -217,6 +217,8 @@ namespace talraRel.Tests
             app.Do("tap APPLY FILTERS");
             string stores = app.WaitFor("row: Bolt Hardware #31 | $12.00 | 1 Job Available!");
             Assert.Contains("row: Lakeview Pharmacy #9 | $8.00 | 1 Job Available!", stores);
+            // One store, one row: both projects of Union Foods #208.
+            Assert.Contains("row: Union Foods #208 | $23.00 | 2 Jobs Available!", stores);
             Assert.Empty(app.Crashes);
         }
 

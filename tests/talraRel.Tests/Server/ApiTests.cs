@@ -70,7 +70,7 @@ namespace talraRel.Tests
             await backend.SignIn();
             await API.RefreshSurveys(force: true);
             var survey = App.Surveys.surveys.Single(s => s._id == FrontSurvey);
-            var place = survey.places.Single(p => p._id == "65a1f0c2b3d4e5f603000006");
+            var place = survey.places.Single(p => p._id == "65a1f0c2b3d4e5f603000003");
             Assert.False(place.assignment_non_null._id.IsValidObjectId());
 
             var status = await App.Api.Request(survey, place, TimeSpan.Zero, "action_claim", true);
@@ -89,7 +89,7 @@ namespace talraRel.Tests
             var user = await backend.SignIn();
             await API.RefreshSurveys(force: true);
             var survey = App.Surveys.surveys.Single(s => s._id == EndcapSurvey);
-            var place = survey.places.Single(p => p._id == "65a1f0c2b3d4e5f603000004");
+            var place = survey.places.Single(p => p._id == "65a1f0c2b3d4e5f603000002");
             var response = survey.CreateResponseSurvey(place, place.assignment_non_null, user, App.Position);
             var photo = $"endcap-{Guid.NewGuid():N}.jpg";
             var bytes = Enumerable.Range(0, 70_000).Select(i => (byte)(i * 7)).ToArray();
