@@ -70,7 +70,7 @@ namespace Server
                 var pid = place.S("_id");
                 if (onlyPlace != null && pid != onlyPlace) continue;
                 var here = c.Db.Assignments.Where(a => a.S("survey_id") == id && a.S("place_id") == pid).ToList();
-                var mine = here.Where(a => a.S("user_id") == c.UserId && a.S("status") != "expired").ToList();
+                var mine = here.Where(a => a.S("user_id") == c.UserId && Assignments.Holds(a)).ToList();
                 if (onlyPlace == null && located && radius > 0 && !mine.Any() && Geo.Meters(lat, lng, place.D("latitude"), place.D("longitude")) > radius) continue;
                 place["survey_id"] = id;
                 place["reward_cents"] = Reward(survey, place);
@@ -100,8 +100,8 @@ namespace Server
                 };
             }
             double lat = c.Num("latitude"), lng = c.Num("longitude");
-            var surveys = c.Db.Surveys.Where(s => Visible(c, s)).Select(s => View(c, s, lat, lng)).Where(s => s.List("places").Any())
-                .OrderBy(s => lat == 0 && lng == 0 ? 0 : Geo.Meters(lat, lng, s.List("places").First().D("latitude"), s.List("places").First().D("longitude")));
+            var surveys = c.Db.Surveys.Where(s => Visible(c, s)).Select(s => View(c, s, lat, lng)).Where(s => s.List("places").Any() || !c.Db.Survey(s.S("_id")).List("places").Any())
+                .OrderBy(s => lat == 0 && lng == 0 ? 0 : Geo.Meters(lat, lng, s.List("places").FirstOrDefault().D("latitude"), s.List("places").FirstOrDefault().D("longitude")));
             return new JsonObject {
                 ["surveys"] = J.Array(surveys),
                 ["category_descriptions"] = c.Db.Settings["category_descriptions"]?.DeepClone(),

@@ -10,7 +10,7 @@ namespace talraRel.Tests
 {
     /// <summary>
     /// Profile jobs left after AccountTests: the licence scan, a picture from the library, the
-    /// notification settings step, and the analytics opt-out of the settings page.
+    /// notification settings and preferences steps, and the analytics opt-out of the settings page.
     /// </summary>
     [Collection("Backend")]
     public class AccountMoreTests

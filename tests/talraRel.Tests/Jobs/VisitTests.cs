@@ -209,6 +209,54 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void TheExpiredAlertNamesOnlyTheUnfinishedVisit()
+        {
+            using var app = AppFixture.Launch(backend);
+            app.LogIn();
+            string shown = app.WaitFor("alert \"Expired Assignments\"");
+            string alert = shown.Substring(shown.IndexOf("alert \"Expired Assignments\""));
+            Assert.Contains("(1) Endcap Display Audit", alert);
+            Assert.DoesNotContain("Store Front Photos", alert);
+            app.Do("choose Okay");
+            app.Do("tap Assigned");
+            string assigned = app.WaitFor("row: Endcap Display Audit");
+            Assert.DoesNotContain("Lakeview Pharmacy #9", assigned);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
+        public void AProjectWithoutStoresIsViewedAnsweredAndUploaded()
+        {
+            using var app = AppFixture.Launch(backend);
+            LogInAt(app, AppFixture.Chicago);
+            app.WaitFor("row: Shopping Habits Survey");
+            app.Do("tap Shopping Habits Survey");
+            app.WaitFor("(SurveyPage_NoPlaces)");
+            app.Do("tap START / CONTINUE");
+            app.WaitFor("row: HABITS | STATUS: NOT STARTED | 2 ITEMS REMAINING");
+            app.Do("tap HABITS");
+            app.WaitFor("label Once a month  (tap)");
+            app.Do("tap Every two weeks");
+            app.Do("type 2. Which store do you shop at most? (Required) = Union Foods");
+            app.Do("tap DONE");
+            app.WaitFor("(ResponsePage)");
+            app.Do("tap DONE");
+            app.WaitFor("Is this response ready for upload?");
+            app.Do("choose Yes");
+            app.WaitFor("toast Success: Assignment Completed!");
+            app.Do("tap Menu");
+            app.Do("tap UPLOAD ASSIGNMENTS");
+            app.WaitFor(s => s.Contains("AVAILABLE UPLOADS (1)") && s.Contains("button [UPLOAD]" + System.Environment.NewLine));
+            app.Do("tap UPLOAD");
+            app.Do("choose Yes");
+            app.WaitFor("AVAILABLE UPLOADS (0)");
+            var result = JsonNode.Parse(File.ReadAllText(backend.DataFile))["results"].AsArray().Last(r => (string)r["survey_id"] == "65a1f0c2b3d4e5f602000005");
+            Assert.Equal("biweekly", (string)result["answers"].AsArray().Single(a => (string)a["question_key"] == "habits_often")["value"]);
+            Assert.Equal("Union Foods", (string)result["answers"].AsArray().Single(a => (string)a["question_key"] == "habits_store")["value"]);
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void AnExpiredAssignmentCannotBeStarted()
         {
             using var app = AppFixture.Launch(backend);

@@ -18,6 +18,7 @@ namespace talraRel.Tests
         const string CerealSurvey = "65a1f0c2b3d4e5f602000001";
         const string EndcapSurvey = "65a1f0c2b3d4e5f602000002";
         const string FrontSurvey = "65a1f0c2b3d4e5f602000003";
+        const string HabitsSurvey = "65a1f0c2b3d4e5f602000005";
 
         static readonly Position Chicago = new Position { Latitude = 41.8781, Longitude = -87.6298, Accuracy = 10 };
 
@@ -56,7 +57,7 @@ namespace talraRel.Tests
             Assert.True(await API.RefreshSurveys(force: true));
 
             var surveys = App.Surveys.surveys;
-            Assert.Equal(new[] { CerealSurvey, EndcapSurvey, FrontSurvey }.OrderBy(x => x), surveys.Select(s => s._id).OrderBy(x => x));
+            Assert.Equal(new[] { CerealSurvey, EndcapSurvey, FrontSurvey, HabitsSurvey }.OrderBy(x => x), surveys.Select(s => s._id).OrderBy(x => x));
             foreach (var survey in surveys)
                 Assert.Equal(survey.places.OrderBy(Distance).Select(p => p._id), survey.places.Select(p => p._id));
             var assigned = surveys.Single(s => s._id == CerealSurvey).places.Single(p => p._id == "65a1f0c2b3d4e5f603000001");
