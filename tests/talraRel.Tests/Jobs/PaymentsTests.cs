@@ -28,9 +28,10 @@ namespace talraRel.Tests
             app.LogIn(email);
             if (first != null)
                 app.Do(first);
-            // The user's past visits are announced as expired once the projects are in.
-            app.WaitFor("alert \"Expired Assignments\"");
-            app.Do("choose Okay");
+            // Once the projects are in, the seed user's unfinished visit is announced as expired.
+            app.WaitFor(email == BackendFixture.SeedEmail ? "alert \"Expired Assignments\"" : "row: Store Front Photos");
+            if (email == BackendFixture.SeedEmail)
+                app.Do("choose Okay");
             app.Do("tap Menu");
             app.Do("tap " + item);
             return app;

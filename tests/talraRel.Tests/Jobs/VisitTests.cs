@@ -229,7 +229,7 @@ namespace talraRel.Tests
         {
             using var app = AppFixture.Launch(backend);
             LogInAt(app, AppFixture.Chicago);
-            app.WaitFor("row: Shopping Habits Survey");
+            app.WaitFor("row: Shopping Habits Survey | ~2 min | $2.00 | Two quick questions about where you shop. | View Survey");
             app.Do("tap Shopping Habits Survey");
             app.WaitFor("(SurveyPage_NoPlaces)");
             app.Do("tap START / CONTINUE");
