@@ -184,6 +184,7 @@ namespace Android.Content
 			extras?.WriteToParcel(dest, flags);
 		}
 
+		[Register("CREATOR")]
 		public static IParcelableCreator Creator { get; } = new IntentCreator();
 		sealed class IntentCreator : Java.Lang.Object, IParcelableCreator
 		{

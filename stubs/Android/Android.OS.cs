@@ -111,7 +111,7 @@ namespace Android.OS
 		{
 			var type = Type.GetType((string)values[position++], true);
 			var member = type.GetMembers(BindingFlags.Public | BindingFlags.Static)
-				.FirstOrDefault(m => m.GetCustomAttribute<ExportFieldAttribute>()?.Name == "CREATOR" || m.Name == "CREATOR")
+				.FirstOrDefault(m => m.GetCustomAttribute<ExportFieldAttribute>()?.Name == "CREATOR" || m.GetCustomAttribute<RegisterAttribute>()?.Name == "CREATOR" || m.Name == "CREATOR")
 				?? throw new InvalidOperationException("BadParcelableException: " + type.FullName + " has no CREATOR");
 			var creator = (IParcelableCreator)(member is MethodInfo mi ? mi.Invoke(null, null)
 				: member is FieldInfo fi ? fi.GetValue(null) : ((PropertyInfo)member).GetValue(null));

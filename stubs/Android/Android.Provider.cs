@@ -363,7 +363,8 @@ namespace Android.App
 		bool answered;
 
 		// What a host shows: the intent this "app" was opened with.
-		public override string ToString() => "another app: " + (Intent?.Action == Intent.ActionChooser ? "chooser for " + Intent.GetParcelableExtra(Intent.ExtraIntent) : Intent?.ToString());
+		public override string ToString() => "another app: " + (Intent?.Action == Intent.ActionChooser && Intent.GetParcelableExtra(Intent.ExtraIntent) is Intent shared
+			? "chooser for " + shared + (shared.HasExtra(Intent.ExtraText) ? "\ntext: " + shared.GetStringExtra(Intent.ExtraText) : "") : Intent?.ToString());
 
 		protected override void OnResume()
 		{
