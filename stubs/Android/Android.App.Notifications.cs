@@ -121,12 +121,11 @@ namespace Android.App
 		public void SetRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation) =>
 			Add(new Alarm { Type = type, TriggerAtMillis = triggerAtMillis, IntervalMillis = intervalMillis, Operation = operation });
 
-		// Drops the alarms of that operation; the operation is then gone too, as nothing holds it.
+		// Drops the alarms of that operation; the operation itself stays usable.
 		public void Cancel(PendingIntent operation)
 		{
 			int n;
 			lock (alarms) n = alarms.RemoveAll(x => x.Operation == operation);
-			operation.Cancel();
 			if (n > 0) Host.Record("alarm cancelled: " + operation);
 		}
 

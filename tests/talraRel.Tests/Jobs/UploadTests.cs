@@ -254,15 +254,16 @@ namespace talraRel.Tests
         }
 
         [Fact]
-        public void AnUploadTheServerAsksForIsSentByTheDailyCheckEvenIfNotMarkedReady()
+        public void AnUploadTheServerAsksForIsRemindedAndSentByTheDailyAlarmEvenIfNotMarkedReady()
         {
+            lock (backend.Db.Lock)
+                backend.Db.Assignments.First(a => a.S("_id") == Assignment(4))["upload_requested"] = true;
             using var app = Started(4);
             Complete(app, "No");
             app.WaitFor(s => !s.Contains("ready for upload"));
-            lock (backend.Db.Lock)
-                backend.Db.Assignments.First(a => a.S("_id") == Assignment(4))["upload_requested"] = true;
-            app.Do("push type=ResponseReminders");
-            WaitForEvent(app, "service DailyService started");
+            app.Do("home");
+            app.Do("alarms 1441");
+            app.WaitFor("notification [Upload Reminder] You have started visits that haven't been uploaded - Tap here to view.");
             WaitUntil(() => Result(4)?["media_uploaded_at"] != null, "the requested upload");
             Assert.True(File.Exists(backend.S3Object(Photo(Result(4)))));
             Assert.Empty(app.Crashes);
