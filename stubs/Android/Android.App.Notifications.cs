@@ -61,6 +61,9 @@ namespace Android.App
 			lock (live) { cancelled = true; live.Remove(this); }
 		}
 
+		// Whether a later Get finds it: the system keeps it while something holds it (an alarm does).
+		internal bool Held { set { lock (live) { live.Remove(this); if (value && !cancelled) live.Add(this); } } }
+
 		// Starts the intent as its creator would have (with extra fill-in values, as a notification reply adds).
 		public void Send() => Send(null);
 
@@ -112,6 +115,7 @@ namespace Android.App
 				alarms.RemoveAll(x => x.Operation == a.Operation);
 				alarms.Add(a);
 			}
+			a.Operation.Held = true;
 			Host.Record("alarm set: " + a);
 		}
 
@@ -121,11 +125,12 @@ namespace Android.App
 		public void SetRepeating(AlarmType type, long triggerAtMillis, long intervalMillis, PendingIntent operation) =>
 			Add(new Alarm { Type = type, TriggerAtMillis = triggerAtMillis, IntervalMillis = intervalMillis, Operation = operation });
 
-		// Drops the alarms of that operation; the operation itself stays usable.
+		// Drops the alarms of that operation; the operation stays usable, but no longer held by an alarm.
 		public void Cancel(PendingIntent operation)
 		{
 			int n;
 			lock (alarms) n = alarms.RemoveAll(x => x.Operation == operation);
+			operation.Held = false;
 			if (n > 0) Host.Record("alarm cancelled: " + operation);
 		}
 
