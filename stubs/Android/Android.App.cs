@@ -264,10 +264,10 @@ namespace Android.App
 				(launchMode == LaunchMode.SingleTop || launchMode == LaunchMode.SingleTask || launchMode == LaunchMode.SingleInstance
 				 || (intent.Flags & (ActivityFlags.SingleTop | ActivityFlags.ClearTop)) != 0))
 			{
-				var wasResumed = top.Resumed;
-				if (wasResumed) top.PerformPause();
+				if (top.Resumed) top.PerformPause();
+				else if (!top.started) { top.PerformRestart(); top.PerformStart(); }
 				top.PerformNewIntent(intent);
-				if (wasResumed) top.PerformResume();
+				top.PerformResume();
 				Host.OnActivityChanged(top, "new intent");
 				return;
 			}

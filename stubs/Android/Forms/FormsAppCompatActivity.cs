@@ -7,7 +7,8 @@ namespace Xamarin.Forms.Platform.Android
 	/// <summary>
 	/// Loads a Forms application into the activity and follows the activity's life: the first
 	/// start starts the application, a stop puts it to sleep, a later start resumes it; the
-	/// window comes up on the first resume (pages appear) and goes with the activity.
+	/// window comes up on the first resume (pages appear) and goes with the activity; the shown
+	/// pages disappear when it pauses and appear again when it resumes.
 	/// </summary>
 	public class FormsAppCompatActivity : AppCompatActivity
 	{
@@ -43,6 +44,15 @@ namespace Xamarin.Forms.Platform.Android
 		{
 			base.OnResume();
 			FormsScreen.SetWindowShown(true);
+			if (application != null && PlatformConfiguration.AndroidSpecific.AppCompat.Application.GetSendAppearingEventOnResume(application))
+				FormsScreen.SendLifecycle(true);
+		}
+
+		protected override void OnPause()
+		{
+			base.OnPause();
+			if (application != null && PlatformConfiguration.AndroidSpecific.AppCompat.Application.GetSendDisappearingEventOnPause(application))
+				FormsScreen.SendLifecycle(false);
 		}
 
 		protected override void OnStop()

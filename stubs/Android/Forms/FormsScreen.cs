@@ -205,6 +205,18 @@ namespace Xamarin.Forms.Platform.Android
 			OnChanged();
 		}
 
+		/// <summary>The activity pauses (false) or resumes (true) with its window up: the shown pages disappear or appear again.</summary>
+		internal static void SendLifecycle(bool appearing)
+		{
+			if (!windowShown)
+				return;
+			if (appearing)
+				Show(navigation.Top);
+			else
+				navigation.Top?.SendDisappearing();
+			OnChanged();
+		}
+
 		static void OnApplicationPropertyChanging(object sender, PropertyChangingEventArgs e)
 		{
 			if (e.PropertyName == nameof(Application.MainPage) && application.MainPage != null)

@@ -40,6 +40,17 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void PaymentsPushTappedWithTheAppInFrontOpensThePaymentCenter()
+        {
+            using var app = LoggedIn();
+            app.Do("push type=OpenPayments message=\"You were paid\"");
+            app.WaitFor("notification [Survey Retail] You were paid");
+            app.Do("tap You were paid");
+            app.WaitFor("(NewPaymentsPage)");
+            Assert.Empty(app.Crashes);
+        }
+
+        [Fact]
         public void ExtensionDeniedPushTappedOpensTheDeniedExtensions()
         {
             using var app = LoggedIn();
