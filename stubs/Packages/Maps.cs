@@ -1,8 +1,10 @@
-// Stand-in for the Xamarin.Forms.Maps package: map geometry, the Map view with its pins, and a geocoder.
+// Stand-in for the Xamarin.Forms.Maps package: map geometry, the Map view with its pins, and a geocoder (Google's, asked over HTTP).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net.Http;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 
 // The map renderer (stubs/Android) sets the region its camera shows.
@@ -136,10 +138,21 @@ namespace Xamarin.Forms.Maps
 		}
 	}
 
-	/// <summary>No geocoding service is reachable here: every position answers no address.</summary>
+	/// <summary>
+	/// Google's reverse geocoding at the app's Google API base URL (its setting, else
+	/// maps.googleapis.com): each address as Android's Geocoder gives it, a line each for the
+	/// street, the city with state and zip, and the country.
+	/// </summary>
 	public class Geocoder
 	{
-		public Task<IEnumerable<string>> GetAddressesForPositionAsync(Position position) =>
-			Task.FromResult(Enumerable.Empty<string>());
+		static readonly HttpClient http = new HttpClient();
+
+		public async Task<IEnumerable<string>> GetAddressesForPositionAsync(Position position)
+		{
+			string root = Plugin.Settings.CrossSettings.Current.GetValueOrDefault("google_api_base_url_key", "https://maps.googleapis.com/maps/api/");
+			var answer = JsonNode.Parse(await http.GetStringAsync(root + FormattableString.Invariant($"geocode/json?latlng={position.Latitude},{position.Longitude}")));
+			return answer["results"].AsArray().Select(r => ((string)r["formatted_address"]).Split(", "))
+				.Select(parts => string.Join("\n", parts[0], string.Join(", ", parts[1..^1]), parts[^1])).ToList();
+		}
 	}
 }

@@ -1,4 +1,4 @@
-// Stands in for the Google Directions API: routes computed from the coordinates alone (haversine legs at a town driving speed).
+// Stands in for the Google Directions API (routes computed from the coordinates alone: haversine legs at a town driving speed) and its reverse geocoding (the nearest store's address).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,8 +15,30 @@ namespace Server
         /// <summary>35 km/h, a plausible speed for driving between stores in town.</summary>
         public const double MetersPerSecond = 35 / 3.6;
 
-        public static void Map(WebApplication app) =>
+        public static void Map(WebApplication app, Store db)
+        {
             app.MapGet("/maps/api/directions/json", (HttpContext context) => TypedResults.Text(Route(Call.ParseQuery(context.Request.QueryString.Value)).ToJsonString(J.Options), "application/json"));
+            app.MapGet("/maps/api/geocode/json", (HttpContext context) => { lock (db.Lock) return TypedResults.Text(Geocode(db, Call.ParseQuery(context.Request.QueryString.Value)).ToJsonString(J.Options), "application/json"); });
+        }
+
+        /// <summary>The reverse geocode of latlng: the address of the nearest store of the projects within 5 km, else no result.</summary>
+        public static JsonObject Geocode(Store db, IDictionary<string, string> query)
+        {
+            query.TryGetValue("latlng", out var l);
+            var at = Point(l);
+            var store = at == null ? null : db.Surveys.SelectMany(s => s.List("places")).Select(p => (p, m: Geo.Meters(at.Value.lat, at.Value.lng, p.D("latitude"), p.D("longitude"))))
+                .Where(x => x.m <= 5000).OrderBy(x => x.m).Select(x => x.p).FirstOrDefault();
+            if (store == null)
+                return new JsonObject { ["results"] = new JsonArray(), ["status"] = at == null ? "INVALID_REQUEST" : "ZERO_RESULTS" };
+            return new JsonObject {
+                ["results"] = new JsonArray(new JsonObject {
+                    ["formatted_address"] = $"{store.S("address")}, {store.S("city")}, {store.S("state")} {store.S("zip")}, USA",
+                    ["geometry"] = new JsonObject { ["location"] = Location((store.D("latitude"), store.D("longitude"))) },
+                    ["types"] = J.Array(new[] { "street_address" }),
+                }),
+                ["status"] = "OK",
+            };
+        }
 
         static (double lat, double lng)? Point(string text)
         {

@@ -1,4 +1,4 @@
-// Stands in for the app's backend, S3 and the Google Directions API: the web host and how an API call is read and answered.
+// Stands in for the app's backend, S3 and the Google Directions and Geocoding APIs: the web host and how an API call is read and answered.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -35,7 +35,7 @@ namespace Server
     {
         /// <summary>
         /// The server on url (the app's API under /api/, S3 objects at /{bucket}/{key}, Google
-        /// Directions at /maps/api/directions/json). Its data is kept in dataFile, which starts
+        /// Directions at /maps/api/directions/json, reverse geocoding at /maps/api/geocode/json). Its data is kept in dataFile, which starts
         /// as a copy of seedFile (by default the seed.json beside the program).
         /// </summary>
         public static WebApplication Build(string dataFile, string url, string seedFile = null)
@@ -54,7 +54,7 @@ namespace Server
             Assignments.Map(app, db);
             Results.Map(app, db);
             Payments.Map(app, db);
-            Directions.Map(app);
+            Directions.Map(app, db);
             S3.Map(app, db);
             return app;
         }

@@ -17,7 +17,7 @@ namespace Server
     {
         static readonly FileExtensionContentTypeProvider types = new FileExtensionContentTypeProvider();
 
-        /// <summary>Every path the API and Directions routes leave, for GET, HEAD and PUT (unknown api/ and maps/ paths get 404).</summary>
+        /// <summary>Every path the API and Google routes leave, for GET, HEAD and PUT (unknown api/ and maps/ paths get 404).</summary>
         public static void Map(WebApplication app, Store db) =>
             app.MapMethods("/{**key}", new[] { "GET", "HEAD", "PUT" }, (RequestDelegate)(context => Handle(context, db)));
 

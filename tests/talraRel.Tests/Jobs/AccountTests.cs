@@ -191,7 +191,8 @@ namespace talraRel.Tests
             app.Do("type Last Name = Lee");
             app.Do("type Phone Number = 3125550199");
             app.Do("type Address = 1 N State St");
-            app.Do("type Zip = 60602");
+            // Corner Market #17's zip, from the geocoder's address of the position.
+            app.WaitFor("entry \"00000\": 60606");
             app.Do("type Password = secret-pass1");
             app.Do("type Confirm password = secret-pass1");
             app.Do("tap Next");
@@ -211,7 +212,7 @@ namespace talraRel.Tests
             // The account is made when the preferences are saved, with what the steps took.
             JsonObject user = Server(db => db.UserByEmail(email).Copy());
             Assert.Equal("secret-pass1", user.S("password"));
-            Assert.Equal("60602", user["contact_info"].S("zipcode"));
+            Assert.Equal("60606", user["contact_info"].S("zipcode"));
             Assert.Equal("app_store_search", user.S("app_referral_type"));
             Assert.True(user.B("has_car"));
             Assert.Equal("interested", Account.Own(user)["preferences"].S("MerchandisingMultiple"));
