@@ -1882,6 +1882,7 @@ namespace talraRel
 										  select x)
 				{
 					TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
+					inventory_template.items.AsNotNull().ForEach(y => y.shown_in_sections?.RemoveAll(k => k == s.key));
 					// A section without item filters shows every template item.
 					if(!s.inventory_item_filters.HasItems())
 					{

@@ -89,7 +89,37 @@ namespace talraRel.Tests
             string list = app.WaitFor("row: Still Water 1L");
             Assert.DoesNotContain("Cola 2L", list);
             Assert.DoesNotContain("Oat Crunch", list);
+            // Coolers: the cola and the lemonade in place of the water; none again: the water alone, as at first.
+            app.Do("back");
+            AnswerCoolers(app, "Yes", "row: DRINKS | STATUS: NOT STARTED | 4 ITEMS REMAINING");
+            app.Do("tap DRINKS");
+            list = app.WaitFor("row: Lemonade 1L");
+            Assert.Contains("row: Cola 2L", list);
+            Assert.DoesNotContain("Still Water", list);
+            app.Do("back");
+            AnswerCoolers(app, "No", "row: DRINKS | STATUS: NOT STARTED | 2 ITEMS REMAINING");
             Assert.Empty(app.Crashes);
+        }
+
+        /// <summary>The entry step answered, then opened and left until the list of steps (refreshed at most every 2 s) shows the row.</summary>
+        static void AnswerCoolers(AppFixture app, string choice, string row)
+        {
+            app.Do("tap ENTRY");
+            app.WaitFor("label 1. Does the store have coolers? (Required)");
+            app.Do("tap " + choice);
+            app.Do("tap DONE");
+            for (int tries = 0; tries < 5 && !Shown(app, row); tries++)
+            {
+                if (!app.Read().Contains("(ResponsePage)"))
+                {
+                    app.Do("back");
+                    continue;
+                }
+                app.Do("tap ENTRY");
+                app.WaitFor("(SectionPage)");
+                app.Do("back");
+            }
+            app.WaitFor(row);
         }
 
         [Fact]
