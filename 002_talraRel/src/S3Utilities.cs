@@ -234,7 +234,6 @@ namespace talraRel
 
                 // Filter responses that have a recent force upload request
                 force_upload_responses = force_upload_responses.Where(x => !RecentForceUploads.Contains(x.place_assignment_id)).ToList();
-                if (!force_upload_responses.HasItems()) return new List<ModelSummary>();
 
                 foreach (var response in force_upload_responses)
                 {
@@ -246,7 +245,7 @@ namespace talraRel
                 var force_upload_assignment_ids = force_upload_responses.Select(x => x.place_assignment_id);
 
                 // 3. The requested assignment ids that have no corresponding results (as obtained in step 2) are communicated to the server as assignment_progress updates with the result_missing status
-                var ids_without_results = assignment_ids.Where(x => !force_upload_assignment_ids.Contains(x)).ToList();
+                var ids_without_results = assignment_ids.Where(x => !force_upload_assignment_ids.Contains(x) && !RecentForceUploads.Contains(x)).ToList();
                 if (ids_without_results.HasItems())
                 {
                     Log.DebugWrite($"S3Utilities.ForceUploadResponses()-> Found {ids_without_results.Count} non-existing results for force upload requests.");
