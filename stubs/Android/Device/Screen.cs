@@ -434,9 +434,11 @@ namespace Device
 			bool rowOnly = text.StartsWith("row: ");
 			if (rowOnly)
 				text = text.Substring(5);
-			Item target = Find(items.Where(i => i.Tap != null && (!rowOnly || i.Kind == "row")).ToList(), text);
+			Item target = Find(items.Where(i => (i.Tap != null || i.Kind == "button" || i.Kind == "toolbar") && (!rowOnly || i.Kind == "row")).OrderBy(i => i.Tap == null).ToList(), text);
 			if (target == null)
 				return Find(items, text) != null ? "\"" + text + "\" is shown but does not answer a tap" : "nothing shown as \"" + text + "\"";
+			if (target.Tap == null)
+				return "\"" + text + "\" is disabled";
 			target.Tap();
 			return "";
 		}
