@@ -496,6 +496,7 @@ namespace talraRel
 
                     if (!continueUpload)
                     {
+                        uploadButton.IsEnabled = ShouldEnableUpload();
                         return;
                     }
                 }

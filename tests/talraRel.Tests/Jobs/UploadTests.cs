@@ -140,6 +140,9 @@ namespace talraRel.Tests
             using var app = Started(1);
             OpenUploads(app);
             app.WaitFor("AVAILABLE UPLOADS (1)");
+            // Nothing toggled, UPLOAD is disabled: the tap says so and taps nothing else ("Looking for an uploaded assignment?").
+            Assert.Contains("is disabled", Assert.ThrowsAny<Exception>(() => app.Do("tap UPLOAD")).Message);
+            Assert.Contains("(UploadPage)", app.Read());
             app.Do("check 1");
             app.WaitFor("alert \"Required Questions Remain\"");
             Assert.Contains("switch [off]", app.Read());
@@ -155,9 +158,7 @@ namespace talraRel.Tests
             app.Do("choose Cancel");
             app.Do("network wifi");
             Assert.Null(Result(1));
-            // The cancelled upload leaves UPLOAD disabled until a toggle changes.
-            app.Do("check 1");
-            app.Do("check 1");
+            // Cancelled, UPLOAD is enabled again.
             Upload(app);
             // The row follows the photo's bytes as S3 takes them, to the end.
             string shown = app.WaitFor("Project Uploaded!");
@@ -271,7 +272,12 @@ namespace talraRel.Tests
         [Fact]
         public void AForceUploadPushSendsThatAssignment()
         {
-            using var app = Started(5);
+            using var app = AppFixture.Launch(backend);
+            app.LogIn("uploader5@example.com");
+            // No answers on the phone yet: the server learns that the result is missing.
+            app.Do("push ForceAssignmentUpload=" + Assignment(5));
+            WaitUntil(() => { lock (backend.Db.Lock) return backend.Db.Assignments.First(a => a.S("_id") == Assignment(5))["progress_reports"]?.ToJsonString().Contains("\"result_missing\"") == true; }, "result_missing reported");
+            Start(app);
             Complete(app, "No");
             app.WaitFor(s => !s.Contains("ready for upload"));
             app.Do("push ForceAssignmentUpload=" + Assignment(5));
