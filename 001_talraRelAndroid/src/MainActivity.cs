@@ -534,7 +534,7 @@ namespace talraRel.Android
 		}
 
 		// Runs on every OnResume. The media paths are always reloaded, but the page request is
-		// rebuilt only when no notification navigation is pending.
+		// rebuilt only when no notification navigation is pending and no restorable page is open.
 		void RestoreSaveState()
 		{
 			ISharedPreferences preferences = GetRestorePreferences();
@@ -553,7 +553,7 @@ namespace talraRel.Android
 			// The name was written by SaveRestoreState. If it no longer resolves to a type,
 			// nothing is restored.
 			Type pageTypeObject = string.IsNullOrEmpty(pageType) ? null : Type.GetType(pageType);
-			if (pageTypeObject != null) {
+			if (pageTypeObject != null && RestoreUtils.GetRestore() == null) {
 				App.PageRequest = new PageInfo {
 					pageType = pageTypeObject,
 					data = new PageData {

@@ -184,8 +184,6 @@ namespace talraRel.Tests
             using var app = Started(2);
             Complete(app, "Yes");
             app.WaitFor("Assignment Completed!");
-            // The app reopens the step that was open when the camera was called (see VisitTests).
-            app.WaitFor("== Store Front == (SectionPage)");
             OpenUploads(app);
             try
             {
@@ -311,7 +309,6 @@ namespace talraRel.Tests
             Start(app);
             Complete(app, "Yes");
             app.WaitFor("Assignment Completed!");
-            app.WaitFor("== Store Front == (SectionPage)");
             OpenUploads(app);
             Upload(app);
             app.WaitFor("alert \"Favorites\": Do you want to add \"Corner Market #17\" to your favorite stores?");
@@ -326,7 +323,6 @@ namespace talraRel.Tests
             using var app = Started(7);
             Complete(app, "Yes", photos: 4);
             app.WaitFor("Assignment Completed!");
-            app.WaitFor("== Store Front == (SectionPage)");
             OpenUploads(app);
             try
             {

@@ -95,9 +95,8 @@ namespace talraRel.Tests
             app.WaitFor("Is this response ready for upload?");
             app.Do("choose Yes");
             app.WaitFor("Assignment Completed!");
-            // Back on the list, the app reopens the step that was open when the camera was called
-            // (MainActivity's restore state, taken on OnPause and OnResume).
-            app.WaitFor("== Store Front == (SectionPage)");
+            // The visit stays closed: the step saved when the camera paused the app is not restored in the same process.
+            Assert.Throws<System.TimeoutException>(() => app.WaitFor("(SectionPage)", 5));
             app.Do("tap Menu");
             app.WaitFor("row: UPLOAD ASSIGNMENTS");
             app.Do("tap UPLOAD ASSIGNMENTS");
