@@ -332,8 +332,7 @@ namespace talraRel.Tests
                 app.Do("tap Menu");
                 app.Do("tap row: PROJECTS");
                 app.WaitFor("(ProjectsPage)");
-                app.Do("tap Assigned");
-                app.WaitFor("row: Store Front Photos");
+                app.OpenAssigned("row: Store Front Photos");
                 app.Do("tap Corner Market #17");
                 app.WaitFor("label Start");
                 app.Do("tap Start");

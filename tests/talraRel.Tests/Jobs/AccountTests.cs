@@ -136,8 +136,7 @@ namespace talraRel.Tests
             try
             {
                 using var app = Home();
-                app.Do("tap Assigned");
-                app.WaitFor("row: Breakfast Cereal Shelf Check");
+                app.OpenAssigned("row: Breakfast Cereal Shelf Check");
                 app.Do("tap Breakfast Cereal Shelf Check");
                 app.WaitFor("label Start");
                 app.Do("tap Start");

@@ -196,8 +196,7 @@ namespace talraRel.Tests
         {
             using var app = LoggedInMover();
             app.Do("location " + CanalNews);
-            app.Do("tap Assigned");
-            app.WaitFor("row: Window Poster Check | $9.00 | Canal News #12");
+            app.OpenAssigned("row: Window Poster Check | $9.00 | Canal News #12");
             app.Do("tap Canal News #12");
             app.WaitFor("label Start");
             app.Do("tap Start");
@@ -244,8 +243,7 @@ namespace talraRel.Tests
         static void DieWhileTheCameraTakesThePoster(AppFixture app, string camera)
         {
             app.Do("location " + CircleBooks);
-            app.Do("tap Assigned");
-            app.WaitFor("row: Window Poster Check | $9.00 | Circle Books #5");
+            app.OpenAssigned("row: Window Poster Check | $9.00 | Circle Books #5");
             app.Do("tap Circle Books #5");
             app.WaitFor("label Start");
             app.Do("tap Start");

@@ -72,6 +72,19 @@ namespace talraRel.Tests
             return WaitFor("(ProjectsPage)");
         }
 
+        /// <summary>
+        /// The Assigned tab, once it shows the text and a user's moment has passed: its appearing
+        /// reloads the phone's responses, and a visit started before that load ends is lost when
+        /// the loaded list replaces it.
+        /// </summary>
+        public string OpenAssigned(string shows)
+        {
+            Do("tap Assigned");
+            string shown = WaitFor(shows);
+            System.Threading.Thread.Sleep(1000);
+            return shown;
+        }
+
         /// <summary>What the phone did outside the app's screen so far (Android.Host.Events: services, alarms, notifications), oldest first.</summary>
         public IReadOnlyList<string> Events
         {

@@ -56,8 +56,7 @@ namespace talraRel.Tests
             var app = AppFixture.Launch(backend);
             app.LogIn("counter@example.com");
             app.Do("location " + CapitolGrocer);
-            app.Do("tap Assigned");
-            app.WaitFor("row: Cereal Inventory Count");
+            app.OpenAssigned("row: Cereal Inventory Count");
             app.Do("tap Cereal Inventory Count");
             app.WaitFor("label Start");
             app.Do("tap Start");

@@ -30,8 +30,7 @@ namespace talraRel.Tests
             var app = AppFixture.Launch(backend);
             app.LogIn(User);
             app.Do("location " + position);
-            app.Do("tap Assigned");
-            app.WaitFor(store);
+            app.OpenAssigned(store);
             app.Do("tap " + store);
             app.WaitFor("label Start  (tap)");
             app.Do("tap Start");
@@ -153,8 +152,7 @@ namespace talraRel.Tests
             using var app = AppFixture.Launch(backend);
             app.LogIn(User);
             app.Do("location " + LoopMart);
-            app.Do("tap Assigned");
-            app.WaitFor("Loop Mart #12");
+            app.OpenAssigned("Loop Mart #12");
             // The last fix, 10 minutes old, is in Milwaukee; the start waits for a new one.
             app.Do("location 43.0389 -87.9065 old 10");
             app.Do("tap Loop Mart #12");

@@ -41,8 +41,7 @@ namespace talraRel.Tests
         static void Start(AppFixture app)
         {
             app.Do("location " + CornerMarket);
-            app.Do("tap Assigned");
-            app.WaitFor("row: Store Front Photos | $8.00 | Corner Market #17");
+            app.OpenAssigned("row: Store Front Photos | $8.00 | Corner Market #17");
             app.Do("tap row: Corner Market #17");
             app.WaitFor("label Start");
             app.Do("tap Start");

@@ -68,8 +68,7 @@ namespace talraRel.Tests
         {
             using var app = AppFixture.Launch(backend);
             LogInAt(app, CornerMarket);
-            app.Do("tap Assigned");
-            app.WaitFor("row: Store Front Photos | $8.00 | Corner Market #17");
+            app.OpenAssigned("row: Store Front Photos | $8.00 | Corner Market #17");
             app.Do("tap Corner Market #17");
             app.WaitFor("label Start");
             app.Do("tap Start");
@@ -127,8 +126,7 @@ namespace talraRel.Tests
             using (var app = AppFixture.Launch(backend))
             {
                 LogInAt(app, MapleStreet);
-                app.Do("tap Assigned");
-                app.WaitFor("row: Breakfast Cereal Shelf Check");
+                app.OpenAssigned("row: Breakfast Cereal Shelf Check");
                 app.Do("tap Breakfast Cereal Shelf Check");
                 app.WaitFor("label Start");
                 app.Do("tap Start");
@@ -260,8 +258,7 @@ namespace talraRel.Tests
         {
             using var app = AppFixture.Launch(backend);
             LogInAt(app, AppFixture.Chicago);
-            app.Do("tap Assigned");
-            app.WaitFor("row: Endcap Display Audit");
+            app.OpenAssigned("row: Endcap Display Audit");
             app.Do("tap Endcap Display Audit");
             app.WaitFor("label Start");
             app.Do("tap Start");

@@ -191,8 +191,7 @@ namespace talraRel.Tests
         {
             using var app = Home();
             app.Do("location 43.0389 -87.9065");
-            app.Do("tap Assigned");
-            app.WaitFor("row: Breakfast Cereal Shelf Check | $15.00 | Maple Street Grocer #112");
+            app.OpenAssigned("row: Breakfast Cereal Shelf Check | $15.00 | Maple Street Grocer #112");
             app.Do("tap Maple Street Grocer #112");
             app.WaitFor("label Start  (tap)");
             app.Do("tap Start");
