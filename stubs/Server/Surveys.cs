@@ -62,7 +62,6 @@ namespace Server
             var view = survey.Copy();
             var id = survey.S("_id");
             bool located = lat != 0 || lng != 0;
-            double radius = c.Db.Settings.D("msa_radius_miles") * 1609.344;
             var places = (view["places"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
             (view["places"] as JsonArray)?.Clear();
             var kept = new List<JsonObject>();
@@ -71,7 +70,7 @@ namespace Server
                 if (onlyPlace != null && pid != onlyPlace) continue;
                 var here = c.Db.Assignments.Where(a => a.S("survey_id") == id && a.S("place_id") == pid).ToList();
                 var mine = here.Where(a => a.S("user_id") == c.UserId && Assignments.Holds(a)).ToList();
-                if (onlyPlace == null && located && radius > 0 && !mine.Any() && Geo.Meters(lat, lng, place.D("latitude"), place.D("longitude")) > radius) continue;
+                if (onlyPlace == null && !mine.Any() && !Near(c, lat, lng, place)) continue;
                 place["survey_id"] = id;
                 place["reward_cents"] = Reward(survey, place);
                 place["assignments"] = J.Array(mine.Select(a => Assignments.View(c.Db, a)));
@@ -84,6 +83,13 @@ namespace Server
             view["is_read"] = Account.Has(c.User, "read", id);
             view["attachments"] ??= new JsonArray();
             return view;
+        }
+
+        /// <summary>Within the metro radius of the position, or no position or radius to go by.</summary>
+        static bool Near(Call c, double lat, double lng, JsonObject place)
+        {
+            double radius = c.Db.Settings.D("msa_radius_miles") * 1609.344;
+            return (lat == 0 && lng == 0) || radius <= 0 || Geo.Meters(lat, lng, place.D("latitude"), place.D("longitude")) <= radius;
         }
 
         /// <summary>GET survey/: the projects around the position; or one place of a project for a place notification.</summary>
@@ -174,7 +180,7 @@ namespace Server
             var prefs = Account.Own(c.User)["preferences"] as JsonObject ?? new JsonObject();
             var open = c.Db.Surveys.Where(s => Visible(c, s) && prefs.S(s.S("project_type") ?? "") != "not_interested")
                 .SelectMany(s => s.List("places").Select(p => (s, p)))
-                .Where(x => !c.Db.Assignments.Any(a => a.S("survey_id") == x.s.S("_id") && a.S("place_id") == x.p.S("_id") && (Assignments.Holds(a) || a.S("user_id") == c.UserId)))
+                .Where(x => Near(c, lat, lng, x.p) && !c.Db.Assignments.Any(a => a.S("survey_id") == x.s.S("_id") && a.S("place_id") == x.p.S("_id") && (Assignments.Holds(a) || a.S("user_id") == c.UserId)))
                 .OrderBy(x => Geo.Meters(lat, lng, x.p.D("latitude"), x.p.D("longitude")))
                 .Take(Math.Max(1, (int)c.Long("recommended_count"))).ToList();
             var surveys = open.GroupBy(x => x.s).Select(g => {

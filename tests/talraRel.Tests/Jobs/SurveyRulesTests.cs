@@ -95,6 +95,16 @@ namespace talraRel.Tests
             list = app.WaitFor("row: Lemonade 1L");
             Assert.Contains("row: Cola 2L", list);
             Assert.DoesNotContain("Still Water", list);
+            // An item opens its page, and its answer is kept.
+            app.Do("tap Lemonade 1L");
+            app.WaitFor("label How many are on the shelf? (Required)");
+            app.Do("type Enter text here = 6");
+            app.Do("tap DONE");
+            app.WaitFor("(InventoryPage)");
+            app.Do("tap Lemonade 1L");
+            app.WaitFor("entry \"Enter text here\": 6");
+            app.Do("tap DONE");
+            app.WaitFor("(InventoryPage)");
             app.Do("back");
             AnswerCoolers(app, "No", "row: DRINKS | STATUS: NOT STARTED | 2 ITEMS REMAINING");
             Assert.Empty(app.Crashes);
