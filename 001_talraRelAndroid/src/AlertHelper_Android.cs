@@ -196,6 +196,7 @@ namespace talraRel.Android
 						{
 							dialog.Dismiss();
 						}
+						return;
 					}
 
 					if (dialog != null)
