@@ -83,6 +83,12 @@ namespace talraRel.Android
 			}
 
 			CheckUpdatesModel checkUpdated = await App.Api.CheckUpdates(); //check to see what changes are pending
+			if (checkUpdated == null)
+			{
+				sActiveService = null;
+				ServiceUtils.OnServiceEnding<BackgroundFetchService>(this);
+				return;
+			}
 			DateTime checkTime = DateTime.Now;
 			bool surveysUpdated = false;
 
