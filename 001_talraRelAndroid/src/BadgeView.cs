@@ -31,7 +31,7 @@ namespace talraRel.Android
         {
             this.model = model;
             // Loads the payload HTML directly; no base URL is given.
-            this.webView.LoadData(model.html, "text/html", "UTF-8");
+            this.webView.LoadDataWithBaseURL(null, model.html, "text/html", "UTF-8", null);
         }
 
         public void ShareBadge()

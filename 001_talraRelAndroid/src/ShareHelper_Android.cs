@@ -290,7 +290,7 @@ namespace talraRel.Android
             view.SetMinimumHeight(2973);
             view.SetMinimumWidth(2102);
             view.Settings.JavaScriptEnabled = true;
-            view.LoadData(html, "text/html; charset=utf-8", "UTF-8");
+            view.LoadDataWithBaseURL(null, html, "text/html; charset=utf-8", "UTF-8", null);
             view.Download += (sender, e) => { };
 
             var write = false;

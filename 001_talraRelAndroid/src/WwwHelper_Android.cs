@@ -45,7 +45,7 @@ namespace talraRel.Android
                     // The script runs as a function body, so it must use a return statement for
                     // onResult to receive a value.
                     string html = "<html><body><script>CSharp.onResult((function(){" + js + "}).call(this));</script></body></html>";
-                    jsWrapper.webView.LoadData(html, "text/html", null);
+                    jsWrapper.webView.LoadDataWithBaseURL(null, html, "text/html", null, null);
                 }
                 else
                 {
@@ -142,7 +142,7 @@ namespace talraRel.Android
                     // globals and logic are joined into one function body, so globals must end in
                     // a way that lets logic follow it as separate statements.
                     string html = "<html><body><script>CSharp.onListResult((function(){" + globals + logic + "}).call(this));</script></body></html>";
-                    jsWrapper.webView.LoadData(html, "text/html", null);
+                    jsWrapper.webView.LoadDataWithBaseURL(null, html, "text/html", null, null);
                 }
                 else
                 {
@@ -186,7 +186,7 @@ namespace talraRel.Android
                     jsWrapper.jsListInterface = new JsListInterface(MainActivity.CONTEXT) { callback = callback, excludeEmpty = excludeEmpty, delim = delimeter };
                     jsWrapper.webView.AddJavascriptInterface(jsWrapper.jsListInterface, "CSharp");
                     string html = "<html><body><script>CSharp.onListResult((function(){" + globals + logic + "}).call(this));</script></body></html>";
-                    jsWrapper.webView.LoadData(html, "text/html", null);
+                    jsWrapper.webView.LoadDataWithBaseURL(null, html, "text/html", null, null);
                 }
                 else
                 {
