@@ -104,8 +104,8 @@ namespace talraRel.Android
 						}
 						//create calendar
 						calId = CreateCalendar(cal.title.ToString());
-						//return success
-						localTaskSource.TrySetResult(calId.ToString());
+						//return success, or failure when the calendar could not be created
+						localTaskSource.TrySetResult(calId == -1 ? string.Empty : calId.ToString());
 					}
 				}
 				else
@@ -666,8 +666,6 @@ namespace talraRel.Android
 			{
 				ex.TrackHandledException();
 			}
-
-			var assignmentid = global::Android.Content.ContentUris.ParseId(global::Android.Net.Uri.Parse(scheme));
 
 			return null;
 		}
