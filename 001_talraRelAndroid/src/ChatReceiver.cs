@@ -51,6 +51,7 @@ namespace talraRel.Android
                 // Empty replies are neither sent nor echoed into the notification.
                 if (replyText.IsValid())
                 {
+                    var pendingResult = GoAsync();
                     bool success = false;
                     try
                     {
@@ -64,6 +65,7 @@ namespace talraRel.Android
                     {
                         //Reply to the notification - this will allow another reply
                         NotificationUtils.Reply(context, AuthorName, replyText, success, GetPreviousMessages(intent));
+                        pendingResult.Finish();
                     }
                 }
             }

@@ -221,6 +221,14 @@ namespace Android.Content
 	public abstract class BroadcastReceiver : Java.Lang.Object
 	{
 		public abstract void OnReceive(Context context, Intent intent);
+
+		// The process is never killed here, so the broadcast needs no holding open.
+		public PendingResult GoAsync() => new PendingResult();
+
+		public sealed class PendingResult : Java.Lang.Object
+		{
+			public void Finish() { }
+		}
 	}
 
 	// Preferences: a name's values kept in shared_prefs/<name>.xml in Android's own format.
