@@ -140,6 +140,7 @@ namespace talraRel.Android
 
 			var localFrame = default(Frame);
 			YuvImage yuv = null;
+			Bitmap snapshot = null;
 			var finalOri = FrameRotation.Rotation0;
 
 			try
@@ -202,7 +203,7 @@ namespace talraRel.Android
 					yuv.CompressToJpeg(new Rect(x1, y1, x2, y2), 100, outp);
 
 					var decgoBytes = outp.ToArray();
-					var snapshot = BitmapFactory.DecodeByteArray(decgoBytes, 0, decgoBytes.Length);
+					snapshot = BitmapFactory.DecodeByteArray(decgoBytes, 0, decgoBytes.Length);
 
 
 					if (snapshot != null)
@@ -392,6 +393,11 @@ namespace talraRel.Android
             }
             if (yuv != null)
                 yuv.Dispose();
+            if (snapshot != null)
+            {
+                snapshot.Recycle();
+                snapshot.Dispose();
+            }
             return result;
         }
 
