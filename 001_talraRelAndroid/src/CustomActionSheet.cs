@@ -25,13 +25,13 @@ namespace talraRel.Android
 		AlertDialog dlg;
 
 		/// <summary>
-		/// The task never completes if no context is available or dialog creation fails, since
-		/// nothing sets a result on those paths.
+		/// The task completes with the cancel text if no context is available or dialog creation
+		/// fails.
 		/// </summary>
 		public Task<string> DisplayActionSheet (Page p, string title, string cancel, params string[] buttons)
 		{
 			if (tcs != null) {
-				tcs.Task.Dispose ();
+				tcs.TrySetResult (strCancel);
 			}
 
 			if (dlg != null) {
@@ -52,9 +52,14 @@ namespace talraRel.Android
 						dlg.Show();
 					}
 				}
+				else
+				{
+					tcs.TrySetResult (cancel);
+				}
 			}
 			catch (Exception ex)
 			{
+				tcs.TrySetResult (cancel);
 				p.DisplayAlert ("Error", ex.Message, "OK");
 			}
 
