@@ -24,9 +24,13 @@ namespace talraRel.Android
 		static DailyService Instance;
 		const int foregroundId = 4;
 
-		// Because of async void, this method returns at the first await, and the IntentService can
-		// treat the work as finished while it is still running.
-		protected override async void OnHandleIntent(Intent intent)
+		// The work is waited on here, so the IntentService treats it as finished only once it has
+		// ended.
+		protected override void OnHandleIntent(Intent intent)
+		{
+			Task.Run(() => HandleIntentAsync(intent)).GetAwaiter().GetResult();
+		}
+		private async Task HandleIntentAsync(Intent intent)
 		{
 			MainActivity.InitCalendar();
 			// The static instance skips any run that starts while another one is in progress.
@@ -161,6 +165,7 @@ namespace talraRel.Android
 			{
 				AlarmManager manager = (AlarmManager)context.GetSystemService(Context.AlarmService);
 				manager.Cancel(pendingIntent);
+				pendingIntent.Cancel();
 			}
 		}
 

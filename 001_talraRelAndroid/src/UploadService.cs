@@ -368,6 +368,7 @@ namespace talraRel.Android
             if (pendingIntent != null)
             {
                 service.Cancel(pendingIntent);
+                pendingIntent.Cancel();
             }
         }
 
