@@ -569,7 +569,17 @@ namespace talraRel.Android
                                             exist++;
                                             continue;
                                         }
-                                        if (CopyFile(source, destination))
+                                        bool copied;
+                                        try
+                                        {
+                                            copied = CopyFile(source, destination);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            TrackingHelper.TrackHandledException(e);
+                                            copied = false;
+                                        }
+                                        if (copied)
                                         {
                                             moved++;
                                             path.Add(destination.AbsolutePath);
@@ -1052,10 +1062,15 @@ namespace talraRel.Android
                 if (isAppInstalled)
                 {
                     Intent myIntent = pm.GetLaunchIntentForPackage(uri);
-                    context.StartActivity(myIntent);
+                    if (myIntent != null)
+                        context.StartActivity(myIntent);
                 }
             }
             catch (ActivityNotFoundException e)
+            {
+                TrackingHelper.TrackHandledException(e, TrackingHelper.ExceptionSeverity.Moderate);
+            }
+            catch (global::Android.Content.PM.PackageManager.NameNotFoundException e)
             {
                 TrackingHelper.TrackHandledException(e, TrackingHelper.ExceptionSeverity.Moderate);
             }
