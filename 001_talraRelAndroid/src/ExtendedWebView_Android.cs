@@ -196,7 +196,9 @@ namespace talraRel.Android
             }
 
             var file = await folder.GetFileAsync(fileName);
-            return await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite);
+            var output = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite);
+            output.SetLength(0);
+            return output;
         }
 
         static int count = 1;
