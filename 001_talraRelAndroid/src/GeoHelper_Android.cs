@@ -164,13 +164,12 @@ namespace talraRel.Android
 
 		public void StartListening(uint minTime, double minDistance)
         {
-			// The manager is fetched only when context is still unset, so a context set earlier by
-			// another member leaves the manager as whatever those members cached.
+			// The manager is fetched when no other member has cached it yet.
 			if (this.context == null)
 			{
 				this.context = MainActivity.CONTEXT;
-				this.locationManager = (LocationManager)this.context?.GetSystemService(Context.LocationService);
 			}
+			this.locationManager = this.locationManager ?? (LocationManager)this.context?.GetSystemService(Context.LocationService);
 
 			// Repeated calls do not register again; minTime and minDistance of later calls are
 			// ignored until StopListening.
@@ -377,7 +376,7 @@ namespace talraRel.Android
         {
 			// Takes the client again from the activity, because updates must be removed from the
 			// client now in use.
-			googleClient = MainActivity.CONTEXT.googleApiClient;
+			googleClient = MainActivity.CONTEXT?.googleApiClient ?? googleClient;
 			this.isListening = false;
 
             if (this.googleClient != null && this.googleClient.IsConnected)
