@@ -34,10 +34,15 @@ namespace talraRel.Android
         }
 
         /// <summary>
-        /// Async void: the IntentService treats the work as finished at the first await, so later
-        /// steps may run after OnHandleIntent has returned.
+        /// Blocks the worker thread until the async handling completes, so the service is not
+        /// considered finished before the work is done.
         /// </summary>
-        protected override async void OnHandleIntent(Intent intent)
+        protected override void OnHandleIntent(Intent intent)
+        {
+            HandleIntentAsync(intent).GetAwaiter().GetResult();
+        }
+
+        private async System.Threading.Tasks.Task HandleIntentAsync(Intent intent)
         {
             try
             {
