@@ -40,13 +40,13 @@ namespace talraRel.Android
 		}
 
 		/// <summary>
-		/// With the enter initial trigger, a device already inside a fence gets an event as soon as
-		/// the fences are added.
+		/// With the dwell initial trigger, a device already inside a fence gets a dwell event once
+		/// the loitering delay has passed after the fences are added.
 		/// </summary>
 		public static GeofencingRequest GetGeofenceRequest(List<IGeofence> geofences)
 		{
 			return new GeofencingRequest.Builder()
-				.SetInitialTrigger(GeofencingRequest.InitialTriggerEnter)
+				.SetInitialTrigger(GeofencingRequest.InitialTriggerDwell)
 				.AddGeofences(geofences)
 				.Build();
 		}
