@@ -76,9 +76,9 @@ namespace talraRel.Android
 
             try
             {
-                // FileOutputStream(file) truncates existing content, so appendData has no effect
-                // and every save replaces the whole file.
-                using (FileOutputStream fOut = new FileOutputStream(file))
+                // appendData adds to existing content; otherwise every save replaces the whole
+                // file.
+                using (FileOutputStream fOut = new FileOutputStream(file, appendData))
                 {
                     // ASCII encoding replaces any non-ASCII character with '?', so such text is
                     // not preserved on a round trip through Load.

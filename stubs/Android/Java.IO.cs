@@ -96,6 +96,7 @@ namespace Java.IO
 	public class FileOutputStream : OutputStream
 	{
 		public FileOutputStream(File file) : this(file.Path) { }
+		public FileOutputStream(File file, bool append) { stream = Open(file.Path, append ? FileMode.Append : FileMode.Create, FileAccess.Write); }
 		public FileOutputStream(string path) { stream = Open(path, FileMode.Create, FileAccess.Write); }
 		public FileOutputStream(FileDescriptor fd) : this(fd.Path) { }
 		public Java.Nio.Channels.FileChannel Channel => new Java.Nio.Channels.FileChannel((FileStream)stream);
