@@ -556,6 +556,8 @@ namespace talraRel.Android
 						{"path", fromPath},
 						{"topath", toPath}
 					});
+				bitmap.Recycle();
+				return string.Empty;
 			}
 
 			// recycle bitmap
@@ -1091,6 +1093,7 @@ namespace talraRel.Android
 				var err = new System.InvalidOperationException(
 					"Full size photo view was requested but context isn't available.");
 				TrackingHelper.TrackHandledException(err, new Dictionary<string, string>{{"question_id", question?._id}});
+				return;
 			}
 			Intent intent = new Intent(context, typeof(talraRel.Android.Activities.FullSizeImageViewActivity));
 			
