@@ -254,12 +254,13 @@ namespace talraRel.Android
 
 			// Verify if bundle values are sent when notification is clicked in accordance to this method of restoring
 			// Else if MainActivity is cleared out, detect intent extras and restore from that
+			bool? schemeHandled = null;
 			if (bundle != null) {
 				RestoreFromBundle(bundle);
 			} else if (Intent?.Extras != null) {
 				RestoreFromBundle(Intent.Extras);
 			} else if (!string.IsNullOrEmpty(Intent?.DataString)) {
-				ProcessIntentScheme(Intent?.DataString);
+				schemeHandled = ProcessIntentScheme(Intent?.DataString);
 			}
 
 			// The id is cleared before dispatch so a repeated pass cannot open the same survey
@@ -373,9 +374,9 @@ namespace talraRel.Android
 				App.Geo.StartListening(App.GEOLOCATION_INTERVAL_MS, App.GEOLOCATION_INTERVAL_METERS);
 			}
 
-			// ProcessIntentScheme runs here even when the data string was handled above. A true
+			// ProcessIntentScheme runs here unless the data string was already handled above. A true
 			// result marks the launch as push.
-			if (ProcessIntentScheme(Intent?.DataString)) {
+			if (schemeHandled ?? ProcessIntentScheme(Intent?.DataString)) {
 				App.GAHelper?.SetLaunchMethod(AppLaunchMethod.Push);
 			} else {
 				App.GAHelper?.SetLaunchMethod(GAHelper_Android.ProcessLaunchMethod(Intent));
@@ -901,7 +902,7 @@ namespace talraRel.Android
 			// below removes that alarm.
 			var pendingUpload = AD.App.PendingIntent.GetService(this, 0, uploadServiceIntent, AD.App.PendingIntentFlags.CancelCurrent);
 			var alarm = (AlarmManager)GetSystemService(AlarmService);
-			if (pendingUpload != null) alarm.Cancel(pendingUpload);
+			if (pendingUpload != null) { alarm.Cancel(pendingUpload); pendingUpload.Cancel(); }
 			isUploadScheduled = false;
 		}
 
@@ -1089,16 +1090,34 @@ namespace talraRel.Android
 						// dialog stays up until the copy callback runs on the main thread.
 						if (file.Length() > BYTE_SIZE_THRESHOLD) {
 							Task.Run(() => {
-								CopyFile(ContentResolver.OpenInputStream(data.Data), newPath, () => {
-									CHOOSE_VIDEO_CALLBACK.OnChooseVideo(newPath);
-									if (alert != null && alert.IsShowing) {
-										alert.Dismiss();
-									}
-								});
+								try {
+									CopyFile(ContentResolver.OpenInputStream(data.Data), newPath, () => {
+										if (System.IO.File.Exists(newPath)) {
+											CHOOSE_VIDEO_CALLBACK.OnChooseVideo(newPath);
+										} else {
+											CHOOSE_VIDEO_CALLBACK.OnChooseVideoFail("Couldn't attach video");
+										}
+										if (alert != null && alert.IsShowing) {
+											alert.Dismiss();
+										}
+									});
+								} catch (Exception ex) {
+									TrackingHelper.TrackHandledException(ex);
+									Device.BeginInvokeOnMainThread(() => {
+										CHOOSE_VIDEO_CALLBACK.OnChooseVideoFail("Couldn't attach video");
+										if (alert != null && alert.IsShowing) {
+											alert.Dismiss();
+										}
+									});
+								}
 							});
 						} else {
 							CopyFile(ContentResolver.OpenInputStream(data.Data), newPath, () => {
-								CHOOSE_VIDEO_CALLBACK.OnChooseVideo(newPath);
+								if (System.IO.File.Exists(newPath)) {
+									CHOOSE_VIDEO_CALLBACK.OnChooseVideo(newPath);
+								} else {
+									CHOOSE_VIDEO_CALLBACK.OnChooseVideoFail("Couldn't attach video");
+								}
 								if (alert != null && alert.IsShowing) {
 									alert.Dismiss();
 								}
@@ -1191,19 +1210,24 @@ namespace talraRel.Android
 		public static void CopyFile(Stream stream, string path, Action callback = null)
 		{
 			Task.Run(() => {
-				using (var output = new Java.IO.File(path))
-				using (Java.IO.OutputStream outputStream = new Java.IO.FileOutputStream(output))
-				{
-					byte[] buffer = new byte[1024];
-					int length;
-					// Copies in 1,024-byte chunks until Read returns 0.
-					while ((length = stream.Read(buffer, 0, 1024)) > 0)
+				try {
+					using (var output = new Java.IO.File(path))
+					using (Java.IO.OutputStream outputStream = new Java.IO.FileOutputStream(output))
 					{
-						outputStream.Write(buffer, 0, length);
+						byte[] buffer = new byte[1024];
+						int length;
+						// Copies in 1,024-byte chunks until Read returns 0.
+						while ((length = stream.Read(buffer, 0, 1024)) > 0)
+						{
+							outputStream.Write(buffer, 0, length);
+						}
+						stream.Close();
+						outputStream.Flush();
+						outputStream.Close();
 					}
-					stream.Close();
-					outputStream.Flush();
-					outputStream.Close();
+				} catch (Exception ex) {
+					TrackingHelper.TrackHandledException(ex);
+					try { System.IO.File.Delete(path); } catch {}
 				}
 
 				if (callback != null) {
