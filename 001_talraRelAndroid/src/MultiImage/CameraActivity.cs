@@ -371,9 +371,9 @@ namespace talraRel.Android.MultiImage
 				// filename
 				int fileIndex = file.LastIndexOf ('/') + 1;
 				int fileLength = file.Length - fileIndex + 1;
-				// fileIndex - fileLength always equals 2*LastIndexOf('/') + 2 - Length; e.g.
-				// "a/b.jpg" (slash at 1, length 7) gives 4 - 7 = -3.
-				string filename = $"min-{file.Substring (fileIndex - fileLength)}";
+				// fileLength - 1 is the length of the name after the last slash; e.g.
+				// "a/b.jpg" (slash at 1, length 7) gives "b.jpg".
+				string filename = $"min-{file.Substring (fileIndex, fileLength - 1)}";
 				return $"{filename}";
 			} else {
 				return $"min-{file}";
