@@ -104,6 +104,7 @@ namespace talraRel.Android.MultiImage
 		public void SurfaceDestroyed(ISurfaceHolder holder)
 		{
             this.Log("SurfaceDestroyed()");
+            ReleaseCamera();
 		}
 
         public void OnCapturePress(object sender, EventArgs e)
@@ -162,8 +163,8 @@ namespace talraRel.Android.MultiImage
 
         private void OnCameraStateChange(global::Android.Hardware.Camera2.CameraDevice device, CameraState state)
         {
-            // Other states are ignored, so a disconnect or error leaves cameraDevice and the
-            // capture button unchanged.
+            // Any other state closes the reported device and, if it is the current one, releases
+            // the camera.
             if (state == CameraState.OPENED)
             {
                 cameraDevice = device;
@@ -173,6 +174,11 @@ namespace talraRel.Android.MultiImage
                 // "preview already running".
                 StopPreview();
                 StartPreview();
+            }
+            else
+            {
+                device?.Close();
+                if (device == cameraDevice) ReleaseCamera();
             }
         }
 
@@ -196,6 +202,12 @@ namespace talraRel.Android.MultiImage
 
         private void ReleaseCamera()
         {
+            StopPreview();
+            captureSession?.Close();
+            captureSession = null;
+            cameraDevice?.Close();
+            cameraDevice = null;
+            captureButton.Enabled = false;
         }
 
         protected override void SetSupportedSize()
@@ -243,6 +255,7 @@ namespace talraRel.Android.MultiImage
                 cameraCaptureCallback = cameraCaptureCallback ?? new CameraCaptureCallback(OnCameraCaptureChange);
                 // Repeats the preview request until replaced or the session closes.
                 captureSession.SetRepeatingRequest(request, cameraCaptureCallback, null);
+                isPreviewRunning = true;
             }
             catch (CameraAccessException ex)
             {
