@@ -16,7 +16,19 @@ namespace talraRel.Android
 
         // Handles taps on the assignment action buttons in the background, possibly with the app
         // not running, so user and API state are loaded here if missing.
-        protected override async void OnHandleIntent(global::Android.Content.Intent intent)
+        protected override void OnHandleIntent(global::Android.Content.Intent intent)
+        {
+            try
+            {
+                HandleIntentAsync(intent).GetAwaiter().GetResult();
+            }
+            catch (System.Exception e)
+            {
+                global::Android.Util.Log.Error("NotificationActionService", e.ToString());
+            }
+        }
+
+        private async System.Threading.Tasks.Task HandleIntentAsync(global::Android.Content.Intent intent)
         {
             string action = string.Empty;
             if (intent != null)
