@@ -344,7 +344,7 @@ namespace talraRel.Android
 
             NotificationManager notificationManager = context.GetSystemService(Context.NotificationService) as NotificationManager;
 
-			Notification.Builder builder = new Notification.Builder(context);
+			Notification.Builder builder = GetBuilder(context);
 
 			PendingIntent defaultAssignmentIntent = null;
 			// From API 20 tapping the body does nothing; the user must pick one of the action
