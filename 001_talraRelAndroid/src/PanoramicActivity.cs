@@ -156,6 +156,7 @@ namespace talraRel.Android
             if (sensorManager != null)
             {
                 accelerometer = sensorManager.GetDefaultSensor(SensorType.Accelerometer);
+                magnetometer = sensorManager.GetDefaultSensor(SensorType.RotationVector);
             }
 
             SetContentView(Resource.Layout.panoramic);
@@ -192,12 +193,27 @@ namespace talraRel.Android
         protected override void OnPause()
         {
             base.OnPause();
+            if (sensorManager != null)
+            {
+                sensorManager.UnregisterListener(this);
+            }
             StopPreview();
+            ReleaseCamera();
+            camera = null;
         }
 
         protected override void OnResume()
         {
             base.OnResume();
+            if (sensorManager != null)
+            {
+                if (accelerometer != null) sensorManager.RegisterListener(this, accelerometer, SensorDelay.Ui);
+                if (magnetometer != null) sensorManager.RegisterListener(this, magnetometer, SensorDelay.Ui);
+            }
+            if (isSurfaceCreated && camera == null && GetCamera())
+            {
+                safeForCapture = true;
+            }
             StartPreview();
         }
 
@@ -808,7 +824,11 @@ namespace talraRel.Android
                         global::Android.Hardware.Camera.Parameters cameraParams = camera.GetParameters();
                         // Set view size.
 
-                        SetSupportedSize(previewView.Width, previewView.Height, previewView.Width, previewView.Height);
+                        int displayDegrees = GetCurrentDisplayOrientationDegrees();
+                        bool swapSize = displayDegrees == 90 || displayDegrees == 270;
+                        int viewWidth = swapSize ? previewView.Height : previewView.Width;
+                        int viewHeight = swapSize ? previewView.Width : previewView.Height;
+                        SetSupportedSize(viewWidth, viewHeight, viewWidth, viewHeight);
                         // Set parameters if we have valid supported dimensions.
                         if (supportedTargetWidth != 0 && supportedTargetHeight != 0)
                         {

@@ -151,10 +151,11 @@ namespace Android.Hardware
 		void OnSensorChanged(SensorEvent e);
 	}
 
-	// The device's accelerometer and rotation vector; nothing is registered with them by the app, so no readings flow.
+	// The device's accelerometer and rotation vector; the Device program feeds them no readings, so a registered listener gets none.
 	public class SensorManager : Java.Lang.Object
 	{
 		public Sensor GetDefaultSensor(SensorType type) => new Sensor(type);
+		public bool RegisterListener(ISensorEventListener listener, Sensor sensor, SensorDelay samplingPeriod) => true;
 		public void UnregisterListener(ISensorEventListener listener) { }
 	}
 }
