@@ -138,7 +138,7 @@ namespace talraRel.Android
 					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 52, share_text: shareText);
 					return;
 				}
-				else if (type.Equals("NewAssignments"))
+				else if (type.Equals("NewAssignments") && !Utilities.IsValid(newBatchId))
 				{
 					// This branch has no return, so the message text then also reaches the
 					// diagnostics check and the chat-message path below, and the event is tracked.
@@ -374,7 +374,7 @@ namespace talraRel.Android
 			{
 				var surveys = App.Surveys ?? await Model.Load<SurveyListModel>(false);
                 App.Surveys = surveys;
-				assignmentSurveyPlace = App.Surveys.GetAssignmentSurveyPlace(assignment_id);
+				assignmentSurveyPlace = App.Surveys?.GetAssignmentSurveyPlace(assignment_id);
 				if (assignmentSurveyPlace?.place != null)
 				{
 					assignmentSurveyPlace.place.assignment_non_null.confirmation_reqeusted = true;
