@@ -307,9 +307,8 @@ namespace talraRel.Android
                 view.Draw(page.Canvas);
                 doc.FinishPage(page);
 
-                // GetOutputStream always writes "merch_summary.pdf", so with any other fileName
-                // the path attached below points to a file that was not written.
-                var outputStream = await GetOutputStream(context);
+                // The PDF is written under fileName, so the path attached below is the written file.
+                var outputStream = await GetOutputStream(context, $"{fileName}.pdf");
                 var path = global::PCLStorage.FileSystem.Current.LocalStorage.Path + $"/{fileName}.pdf";
                 doc.WriteTo(outputStream);
                 outputStream.Close();
@@ -319,7 +318,8 @@ namespace talraRel.Android
                 emailIntent.SetType("application/pdf");
                 emailIntent.PutExtra(Intent.ExtraSubject, $"{subject} {DateTime.Now.ToString("MMMM dd, yyyy")}");
                 var file = new File(path);
-                emailIntent.PutExtra(Intent.ExtraStream, global::Android.Net.Uri.Parse(path));
+                emailIntent.PutExtra(Intent.ExtraStream, ImageHelper_Android.GetUri(context, file));
+                emailIntent.AddFlags(ActivityFlags.GrantReadUriPermission);
                 emailIntent.PutExtra(Intent.ExtraText, "");
                 emailIntent.SetData(global::Android.Net.Uri.Parse("mailto:"));
                 emailIntent.AddFlags(ActivityFlags.NewTask);
@@ -345,12 +345,11 @@ namespace talraRel.Android
         }
 
         /// <summary>
-        /// Opens local "merch_summary.pdf", creating it if missing. The file is opened rather than
-        /// truncated, so an older, longer file could keep trailing bytes.
+        /// Opens local fileName, creating it if missing. The file is truncated after opening, so
+        /// no trailing bytes of an older file remain.
         /// </summary>
-        private async Task<System.IO.Stream> GetOutputStream(Context context)
+        private async Task<System.IO.Stream> GetOutputStream(Context context, string fileName)
         {
-            string fileName = "merch_summary.pdf";
             var directory = global::PCLStorage.FileSystem.Current.LocalStorage;
 
             if (await directory.CheckExistsAsync(fileName) != global::PCLStorage.ExistenceCheckResult.FileExists)
@@ -358,7 +357,9 @@ namespace talraRel.Android
                 await directory.CreateFileAsync(fileName, global::PCLStorage.CreationCollisionOption.FailIfExists);
             }
             var file = await directory.GetFileAsync(fileName);
-            return await file.OpenAsync(global::PCLStorage.FileAccess.ReadAndWrite);
+            var stream = await file.OpenAsync(global::PCLStorage.FileAccess.ReadAndWrite);
+            stream.SetLength(0);
+            return stream;
         }
 
         public class CustomWebViewClient : WebViewClient
