@@ -177,7 +177,7 @@ namespace talraRel.Android
             {
                 // Canadian postal codes mix letters and digits, so the numeric-only input type
                 // used for other countries would block them.
-                this.text_zipcode.InputType = global::Android.Text.InputTypes.Null;
+                this.text_zipcode.InputType = global::Android.Text.InputTypes.ClassText;
             }
             else
             {
