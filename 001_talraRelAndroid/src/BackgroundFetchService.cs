@@ -29,9 +29,14 @@ namespace talraRel.Android
         //channel based notification id for forground process flag
         const int foregroundId = 2;
 
-		// The method is async void, so IntentService may consider the intent handled at the first
-		// await; sActiveService is what guards against overlap.
-		protected override async void OnHandleIntent(Intent intent)
+		// The work is waited on here, so IntentService considers the intent handled only once it
+		// has ended; sActiveService is what guards against overlap.
+		protected override void OnHandleIntent(Intent intent)
+		{
+			HandleIntentAsync(intent).GetAwaiter().GetResult();
+		}
+
+		private async System.Threading.Tasks.Task HandleIntentAsync(Intent intent)
 		{
 			// The foreground start comes first so the service keeps running while awaiting network
 			// calls.

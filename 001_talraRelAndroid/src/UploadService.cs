@@ -48,7 +48,12 @@ namespace talraRel.Android
 
         // Order of checks: a single assignment, then diagnostics, then forced uploads, then the
         // general queue. Each path ends the foreground state before it returns.
-        protected override async void OnHandleIntent(Intent intent)
+        protected override void OnHandleIntent(Intent intent)
+        {
+            HandleIntentAsync(intent).GetAwaiter().GetResult();
+        }
+
+        private async Task HandleIntentAsync(Intent intent)
         {
             await ServiceUtils.OnServiceStarting(this, UploadService.foregroundId, "Project Upload in Progress", "Your completed project assignments are currently being uploaded.");
 
@@ -174,14 +179,14 @@ namespace talraRel.Android
 
             if (isOnWifi)
             {
-                // Listeners are attached only when a notification was posted, so on O and above a
-                // Wi-Fi run shows no progress from this instance.
+                // The notification is posted here only below O; listeners are attached either way,
+                // so progress is shown and ownership is released when uploads end.
                 if (notification != null)
                 {
                     notificationManager.Notify(UploadService.notificationId, notification);
-
-                    addUploadListeners();
                 }
+
+                addUploadListeners();
 
                 using (var _ = new TimeTrackingHelper(x => App.GAHelper?.TrackTiming(nameof(UploadService), x, "Upload"), "UploadService.Upload"))
                 {
