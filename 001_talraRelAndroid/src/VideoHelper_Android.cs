@@ -75,9 +75,9 @@ namespace talraRel.Android
             try
             {
                 Bitmap thumb = ThumbnailUtils.CreateVideoThumbnail(path, ThumbnailKind.MiniKind);
-                // For another extension the path does not change, so the video file itself would
-                // be overwritten.
-                path = path.Replace(".mov", ".jpg").Replace(".mp4", ".jpg");
+                // Any extension, whatever its case, is replaced by .jpg, so the video file itself
+                // is never overwritten.
+                path = System.IO.Path.ChangeExtension(path, ".jpg");
                 // OpenOrCreate does not truncate, so a shorter new JPEG could leave trailing bytes
                 // from an older file.
                 using (var fileStream = new FileStream(path, FileMode.OpenOrCreate))

@@ -167,8 +167,7 @@ namespace talraRel
                                 // base name, e.g. "q-3-1_u-9_r-<guid>.mp4" has
                                 // "q-3-1_u-9_r-<guid>.jpg", so it is removed as well.
                                 if(App.IsAndroid) {
-                                    string thumbnailFile = question.answer.Replace(".mov", ".jpg")
-                                                                          .Replace(".mp4", ".jpg");
+                                    string thumbnailFile = System.IO.Path.ChangeExtension(question.answer, ".jpg");
 
                                     exists = await folder.CheckExistsAsync(thumbnailFile);
 
