@@ -123,7 +123,7 @@ namespace talraRel.Android
             if (scan.NewlyRecognizedCodes?.FirstOrDefault() != null)
             {
                 if (scan.NewlyRecognizedCodes.FirstOrDefault()?.RecognizedText?.HasItems() == true)
-                    textView.Text = string.Join("\n", scan.NewlyRecognizedCodes.SelectMany(x => x.RecognizedText.Select(y => y.ToString())));
+                    textView.Text = string.Join("\n", scan.NewlyRecognizedCodes.SelectMany(x => x?.RecognizedText?.Select(y => y.ToString()) ?? Enumerable.Empty<string>()));
                 else
                     textView.Text = $"Scanned {scan.NewlyRecognizedCodes.FirstOrDefault()?.Data}";
             }
