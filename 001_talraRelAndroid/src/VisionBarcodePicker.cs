@@ -195,7 +195,7 @@ namespace talraRel.Android
                 cameraSource.Start(surface.Holder);
                 ToggleWake(true);
                 isScanning = true;
-                // Cleared here and then set again just below; an intended scan that could not
+                // Cleared here and left clear below; only an intended scan that could not
                 // start yet stays pending until SetHolder retries it.
                 wasScanning = false;
             }
@@ -223,7 +223,7 @@ namespace talraRel.Android
 
             // Marks the request so SurfaceCreated or SurfaceChanged restarts the scan once a
             // holder and permission are available.
-            this.wasScanning = true;
+            this.wasScanning = !isScanning;
         }
 
         /// <summary>
