@@ -137,7 +137,7 @@ namespace talraRel.Android
                 jsWrapper.webView.Settings.JavaScriptEnabled = true;
                 if ((int)Build.VERSION.SdkInt < 19)
                 {
-                    jsWrapper.jsListInterface = new JsListInterface(MainActivity.CONTEXT) { callback = callback, excludeEmpty = true, delim = ',' };
+                    jsWrapper.jsListInterface = new JsListInterface(MainActivity.CONTEXT) { callback = callback, excludeEmpty = true, delim = ',', wrapper = jsWrapper };
                     jsWrapper.webView.AddJavascriptInterface(jsWrapper.jsListInterface, "CSharp");
                     // globals and logic are joined into one function body, so globals must end in
                     // a way that lets logic follow it as separate statements.
@@ -183,7 +183,7 @@ namespace talraRel.Android
                 jsWrapper.webView.Settings.JavaScriptEnabled = true;
                 if ((int)Build.VERSION.SdkInt < 19)
                 {
-                    jsWrapper.jsListInterface = new JsListInterface(MainActivity.CONTEXT) { callback = callback, excludeEmpty = excludeEmpty, delim = delimeter };
+                    jsWrapper.jsListInterface = new JsListInterface(MainActivity.CONTEXT) { callback = callback, excludeEmpty = excludeEmpty, delim = delimeter, wrapper = jsWrapper };
                     jsWrapper.webView.AddJavascriptInterface(jsWrapper.jsListInterface, "CSharp");
                     string html = "<html><body><script>CSharp.onListResult((function(){" + globals + logic + "}).call(this));</script></body></html>";
                     jsWrapper.webView.LoadDataWithBaseURL(null, html, "text/html", null, null);
@@ -309,8 +309,9 @@ namespace talraRel.Android
         {
             if (jsWrapper?.resultCallback != null)
             {
-                jsWrapper?.resultCallback(result.ToString());
+                jsWrapper?.resultCallback(result?.ToString());
             }
+            if (jsWrapper != null) Xamarin.Forms.Device.BeginInvokeOnMainThread(() => { try { WwwHelper_Android.jsWrappers?.Remove(jsWrapper); } catch { } });
         }
 
         public void Run()
@@ -321,6 +322,7 @@ namespace talraRel.Android
     public class JsListInterface : Java.Lang.Object, Java.Lang.IRunnable
     {
         private Context context;
+        public JsWrapper wrapper { get; set; }
         public Action<List<string>> callback { get; set; }
         public List<string> result { get; set; }
         public bool excludeEmpty { get; set; } = true;
@@ -347,6 +349,7 @@ namespace talraRel.Android
             if (this.result == null) this.result = new List<string>();
             // Bridge calls arrive off the UI thread, so the callback is moved to the main thread.
             if (callback != null) Xamarin.Forms.Device.BeginInvokeOnMainThread(() => { callback(this.result); return; });
+            if (wrapper != null) Xamarin.Forms.Device.BeginInvokeOnMainThread(() => { try { WwwHelper_Android.jsWrappers?.Remove(wrapper); } catch { } });
         }
         public void Run()
         {
