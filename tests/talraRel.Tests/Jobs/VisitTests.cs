@@ -197,7 +197,7 @@ namespace talraRel.Tests
             again.Do("tap Record");
             again.WaitFor("#MagicButton");
             again.Do("tap #MagicButton");
-            again.WaitFor("label 01:00");
+            again.WaitFor("label 00:15");
             again.Do("tap #MagicButton");
             again.WaitFor(s => s.Contains("(ResponsePage_Linear)") && s.Contains(".jpg  (tap)"));
             again.Do("tap NEXT");

@@ -313,7 +313,7 @@ namespace talraRel.Droid
 			recorder.SetVideoEncodingBitRate(RECORDING_BITRATE);
 
 			// A missing or zero length extra falls back to 60 seconds, so 30 gives a 30000 ms
-			// recorder limit. The on-screen countdown always uses the default, not this length.
+			// recorder limit. The on-screen countdown uses this length too.
 			length = length == 0 ? DEFAULT_MAX_VIDEO_LENGTH_SECONDS : length;
 			recorder.SetMaxDuration(length * 1000);
 			
@@ -370,10 +370,10 @@ namespace talraRel.Droid
 				timer.Cancel();
 
 			// Starts the display at the full limit, e.g. 60000 ms shows "01:00". Each tick then
-			// shows (60 - ticks) seconds.
-			UpdateTimerText(DEFAULT_MAX_VIDEO_LENGTH_SECONDS * 1000);
+			// shows (length - ticks) seconds.
+			UpdateTimerText(length * 1000);
 			timer = new Java.Util.Timer();
-			timerTask = new VideoRecordTimer(DEFAULT_MAX_VIDEO_LENGTH_SECONDS);
+			timerTask = new VideoRecordTimer(length);
 			timerTask.OnInterval += (intervalCount, completeCount) => {
 				Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
 				{
@@ -387,7 +387,7 @@ namespace talraRel.Droid
 			};
 			
 			// The first tick comes after one second, then one per second, so OnComplete fires
-			// about 60 seconds after the start.
+			// about length seconds after the start.
 			timer.ScheduleAtFixedRate(timerTask, 1000, 1000);
 
 			timerLayout.Visibility = ViewStates.Visible;
@@ -416,7 +416,7 @@ namespace talraRel.Droid
 
 					var alert = new AlertDialog.Builder(this)
 						.SetMessage(string.Format("Maximum record time reached ({0} seconds).",
-							DEFAULT_MAX_VIDEO_LENGTH_SECONDS))
+							length))
 						.SetPositiveButton("Complete Recording", (sender, e) =>
 						{
 							FinishRecording();
@@ -625,7 +625,8 @@ namespace talraRel.Droid
 		{
 			isSurfaceCreated = true;
 
-			GetCamera();
+			if (GetCamera())
+				usingFrontCamera = false;
 
 			magicButton.Enabled = true;
 		}
@@ -728,8 +729,10 @@ namespace talraRel.Droid
 			// their defaults.
 			supportedTargetWidth = 0;
 			supportedTargetHeight = 0;
-			var targetWidth = video.Width;
-			var targetHeight = video.Height;
+			// Sizes are reported in landscape, so a portrait view is compared turned.
+			bool swapSize = GetCurrentOrientationDegrees() % 180 == 90;
+			var targetWidth = swapSize ? video.Height : video.Width;
+			var targetHeight = swapSize ? video.Width : video.Height;
 
 			foreach (Camera.Size size in videoSizes)
 			{
@@ -747,9 +750,10 @@ namespace talraRel.Droid
 				}
 			}
 
-			// lastDiff carries over from the video pass, so a preview size is taken only if it is
-			// strictly closer than the best video size. The preview fields are not reset here and
-			// can keep earlier values.
+			// The preview pass starts afresh, independent of the best video size.
+			lastDiff = Int32.MaxValue;
+			supportedPreviewWidth = 0;
+			supportedPreviewHeight = 0;
 			foreach (Camera.Size size in previewSizes)
 			{
 				if (size.Width <= targetWidth && size.Height <= targetHeight)
