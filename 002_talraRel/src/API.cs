@@ -1021,10 +1021,10 @@ namespace talraRel
 
             using (new TimeTrackingHelper(time => { App.GAHelper?.TrackTiming("API", time, "TokenLogin", null); }, "API.TokenLogin Time")) {
                 try {
-                    TrackingHelper.TrackEvent("Login", "Attempt", token, false,
+                    TrackingHelper.TrackEvent("Login", "Attempt", user_id, false,
                         new Dictionary<string, string> {
                             { "user_id", user_id },
-                            { "token", token }
+                            { "token", token.IsValid() ? "provided" : "missing" }
                         }
                     );
 
@@ -1063,7 +1063,7 @@ namespace talraRel
                             { "organization_id", user.organization_id }
                         });
 
-                    string url = $@"userlogin?email={user.email}&organization_id={user.organization_id}&device_id={App.DeviceId}&captcha_response={captcha_response}";
+                    string url = $@"userlogin?email={Uri.EscapeDataString(user.email ?? "")}&organization_id={user.organization_id}&device_id={App.DeviceId}&captcha_response={Uri.EscapeDataString(captcha_response ?? "")}";
                     checkedRegistration = await Execute<UserModel>(url, null, "GET");
 
                     TrackingHelper.TrackEvent("CheckEmailRegistration", "Result", checkedRegistration.ToString(), new Dictionary<string, string> {
@@ -1119,7 +1119,7 @@ namespace talraRel
 
                     // The call succeeds only when the body deserializes to HttpStatusCode.OK. Any
                     // other value, or an empty reply, gives false.
-                    return await Execute<HttpStatusCode>("userlogin?" + $"email={user.email}&organization_id={user.organization_id}&via_text={via_text.ToString()}", (HttpStatusCode)0, "PUT", forcePost: true) == HttpStatusCode.OK;
+                    return await Execute<HttpStatusCode>("userlogin?" + $"email={Uri.EscapeDataString(user.email ?? "")}&organization_id={user.organization_id}&via_text={via_text.ToString()}", (HttpStatusCode)0, "PUT", forcePost: true) == HttpStatusCode.OK;
                 }
             } catch {
                 return false;
@@ -1217,7 +1217,9 @@ namespace talraRel
             try {
                 user = await Execute<UserModel>("user", user, "PUT", forcePost: true);
                 user.last_checked = DateTime.Now;
-                Token = user.token;
+                if (user.IsLoggedIn()) {
+                    Token = user.token;
+                }
             } catch {
                 // ignored
             }
@@ -1423,7 +1425,7 @@ namespace talraRel
             UserEmailUpdateModel u = null;
 
             try {
-                u = await Execute<UserEmailUpdateModel>($"useremail?new_email={new_email}", null, "PUT", true, forcePost: true);
+                u = await Execute<UserEmailUpdateModel>($"useremail?new_email={Uri.EscapeDataString(new_email ?? "")}", null, "PUT", true, forcePost: true);
             } catch {
                 // ignored
             }
@@ -1435,7 +1437,7 @@ namespace talraRel
             UserEmailUpdateModel u = null;
 
             try {
-                u = await Execute<UserEmailUpdateModel>($"useremail?new_email={new_email}&confirm_via_text=true", null, "PUT", true, forcePost: true);
+                u = await Execute<UserEmailUpdateModel>($"useremail?new_email={Uri.EscapeDataString(new_email ?? "")}&confirm_via_text=true", null, "PUT", true, forcePost: true);
             } catch {
                 // ignored
             }
@@ -2047,7 +2049,7 @@ namespace talraRel
             PayoutEmailUpdateModel u = null;
 
             try {
-                u = await Execute<PayoutEmailUpdateModel>($@"payoutemail?new_email={new_email}&payout_id={payout_id}", null, "PUT", true, forcePost: true);
+                u = await Execute<PayoutEmailUpdateModel>($@"payoutemail?new_email={Uri.EscapeDataString(new_email ?? "")}&payout_id={payout_id}", null, "PUT", true, forcePost: true);
             } catch {
                 // ignored
             }
