@@ -110,7 +110,7 @@ namespace talraRel
                 {
                     // Any status other than assigned or requested means the visit was not
                     // obtained. The worker can then jump to the projects tab.
-                    if (await page?.DisplayAlert("Assignment Response", "\nHey, this visit isn't available any more however we have a lot more work available for you.", "See Available Assignments", "Cancel"))
+                    if (page != null && await page.DisplayAlert("Assignment Response", "\nHey, this visit isn't available any more however we have a lot more work available for you.", "See Available Assignments", "Cancel"))
                     {
                         App.RootPage?.NavigateToPage(new HomePage() { queueTab = HomePage.HomeTab.PROJECTS });
                     }
