@@ -297,6 +297,7 @@ namespace talraRel
                         if (project_place != null)
                         {
                             var active_responses = App.Responses?.GetActiveResponses(survey, project_place);
+                            if (active_responses == null) { continue; }
                             foreach (var active_survey in active_responses)
                             {
                                 if (active_survey != null)
@@ -385,6 +386,7 @@ namespace talraRel
                     if (project_place != null)
                     {
                         var active_responses = App.Responses?.GetActiveResponses(survey, project_place);
+                        if (active_responses == null) { continue; }
                         foreach (var active_survey in active_responses)
                         {
                             if (active_survey != null)
@@ -466,7 +468,7 @@ namespace talraRel
                 CalendarLookup = calendarLookupTask.Result;
             }
 
-            Api.Token = User.token;
+            Api.Token = User?.token;
             if (Api.AppVersion == null)
             {
                 Api.AppVersion = Version;
@@ -768,7 +770,7 @@ namespace talraRel
                                 Surveys = surveysTask.Result;
                             }
 
-                            var updatedSurvey = Surveys.surveys.AsNotNull().FirstOrDefault(x => x._id == PageRequest.data.survey_id);
+                            var updatedSurvey = Surveys?.surveys.AsNotNull().FirstOrDefault(x => x._id == PageRequest.data.survey_id);
                             if (updatedSurvey != null)
                             {
                                 if (updatedSurvey.is_msg)
