@@ -132,10 +132,20 @@ namespace talraRel
                     null,
                     true);
             }
+            else if (!is_success)
+            {
+                await notificator.Notify(
+                    ToastNotificationType.Error,
+                    "Request Unsuccessful",
+                    string.IsNullOrEmpty(declined_message) ? "The request was not successful, please try again." : declined_message,
+                    TimeSpan.FromSeconds(20),
+                    null,
+                    true);
+            }
             else if (is_request_required)
             {
 
-                // Unlike is_first, anything other than 1, including 0, takes the wait-list branch.
+                // Failures are handled above, so anything other than 1 here takes the wait-list branch.
                 if (place_in_line == 1)
                 {
                     await notificator.Notify(
