@@ -116,7 +116,7 @@ namespace talraRel
                                     if (connected)
                                     {
                                          //uses Google docs to lighten attachment type load
-                                        webview.Source = new UrlWebViewSource { Url = "https://docs.google.com/gview?embedded=true&url=" + attachment.url };
+                                        webview.Source = new UrlWebViewSource { Url = "https://docs.google.com/gview?embedded=true&url=" + Uri.EscapeDataString(attachment.url ?? "") };
                                     }
                                     else
                                     {
@@ -323,7 +323,7 @@ namespace talraRel
 				}
 				else
 				{
-					webview.Source = new UrlWebViewSource { Url = "https://docs.google.com/gview?embedded=true&url=" + attachment.url };
+					webview.Source = new UrlWebViewSource { Url = "https://docs.google.com/gview?embedded=true&url=" + Uri.EscapeDataString(attachment.url ?? "") };
 				}
 			}
 			else
