@@ -124,23 +124,23 @@ namespace talraRel
                             success &= await App.CalendarHelper.RemoveEvent(cal, ev.external_id);
                         }
                     }
+                }
 
-                    //Recreate events whose mapped calendar event is missing and update the mapping
-                    foreach (var assignment in assignments.AsNotNull().Where(x => GetEventMapping(x) != null))
+                //Recreate events whose mapped calendar event is missing and update the mapping
+                foreach (var assignment in assignments.AsNotNull().Where(x => GetEventMapping(x) != null))
+                {
+                    var mapping = GetEventMapping(assignment);
+
+                    // A mapping whose event is no longer in the calendar gets a fresh event;
+                    // the mapping is rewritten in place so no second mapping is added.
+                    if (!current_events.AsNotNull().Any(x => x.external_id == mapping.event_id))
                     {
-                        var mapping = GetEventMapping(assignment);
+                        var new_event_id = await App.CalendarHelper.CreateCalendarEvent(cal, CalendarEvent.FromAssignment(assignment));
 
-                        // A mapping whose event is no longer in the calendar gets a fresh event;
-                        // the mapping is rewritten in place so no second mapping is added.
-                        if (!current_events.Any(x => x.external_id == mapping.event_id))
-                        {
-                            var new_event_id = await App.CalendarHelper.CreateCalendarEvent(cal, CalendarEvent.FromAssignment(assignment));
-
-                            if (!string.IsNullOrEmpty(new_event_id))
-                                mapping.event_id = new_event_id;
-                            else
-                                success = false;
-                        }
+                        if (!string.IsNullOrEmpty(new_event_id))
+                            mapping.event_id = new_event_id;
+                        else
+                            success = false;
                     }
                 }
 
