@@ -209,10 +209,10 @@ namespace talraRel
             if (agendaList != null && agendaList.daily_agendas != null)
             {
                 // A day is placed by its availability date, converted to local time, when one
-                // exists. Otherwise its `day` is used. The window runs from `start` up to the
-                // start plus six days.
+                // exists. Otherwise its `day` is used. The window runs from `start` up to, but not
+                // including, the start plus seven days.
                 return agendaList.daily_agendas.Where((x) => 
-                     (x.daily_availability == null ? x.day : x.daily_availability.date.ToLocalTime()).CompareTo(start) >= 0 && (x.daily_availability == null ? x.day : x.daily_availability.date.ToLocalTime()).CompareTo(start.AddDays(6)) <= 0
+                     (x.daily_availability == null ? x.day : x.daily_availability.date.ToLocalTime()).CompareTo(start) >= 0 && (x.daily_availability == null ? x.day : x.daily_availability.date.ToLocalTime()).CompareTo(start.AddDays(7)) < 0
                 ).ToList();
             }
             else

@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+using Server;
 using Xunit;
 
 namespace talraRel.Tests
@@ -35,11 +37,18 @@ namespace talraRel.Tests
             app.Do("back");
             app.WaitFor("Availability is saved successfully.");
             app.WaitFor("== Weekly Agenda ==");
+            // A day saved with a time of day: this week's Sunday, in the afternoon.
+            var sunday = System.DateTime.Today.AddDays(6 - ((int)System.DateTime.Today.DayOfWeek + 6) % 7);
+            lock (backend.Db.Lock)
+                ((JsonArray)Account.Own(backend.Db.Users.ById(BackendFixture.SeedUserId))["availability"]).Add(new JsonObject
+                    { ["date"] = Store.Stamp(sunday.AddHours(15).ToUniversalTime()), ["morning_availability"] = 1 });
 
             app.Do("tap Menu");
             app.Do("tap WEEKLY AGENDA");
             app.WaitFor("Calendar Synched");
-            Assert.Contains("label Availability Set", app.WaitFor("label Weekly Summary"));
+            week = app.WaitFor("label Weekly Summary");
+            Assert.Contains("label Availability Set", week);
+            Assert.Contains("label " + sunday.ToString("ddd d").ToUpperInvariant() + "  (tap)" + System.Environment.NewLine + "  label Availability Set", week);
             Assert.Empty(app.Crashes);
         }
 
