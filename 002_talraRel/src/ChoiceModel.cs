@@ -28,8 +28,9 @@ namespace talraRel
 				{
 					_selected = value;
 					NotifyPropertyChanged("selected");
-					// color depends on selected, so both notifications are raised.
+					// color and enable_editor depend on selected, so their notifications are raised too.
 					NotifyPropertyChanged("color");
+					NotifyPropertyChanged("enable_editor");
 				}
 			}
 		}
