@@ -69,10 +69,11 @@ namespace talraRel
 					_selectedButton.TextColor = TintColor;
 					_selectedButton.Command = _listClickedCommand;
 					_listButtons.Add(_selectedButton);
+					_selectedButton = null;
 				}
 				_selectedItem = value;
 
-				var btn = _listButtons.FirstOrDefault(x => x.identifier == SelectedItem);
+				var btn = _listButtons?.FirstOrDefault(x => x.identifier == SelectedItem);
 				if (btn != null)
 				{
 					_selectedButton = btn;
