@@ -122,7 +122,7 @@ namespace talraRel
 					}
 				}
 				// Newest first; this order carries into the survey groups built below.
-				local_recent_results.Sort((ResultFeedbackModel x, ResultFeedbackModel y) => x.finished_at < y.finished_at ? 1 : -1);
+				local_recent_results.Sort((ResultFeedbackModel x, ResultFeedbackModel y) => y.finished_at.CompareTo(x.finished_at));
 
 
 				if (payouts != null)
@@ -130,7 +130,7 @@ namespace talraRel
 					//mark NOT completed results with payment status from payout
 					foreach (PayoutModel payout in payouts)
 					{
-						if (payout != null)
+						if (payout != null && payout.visits != null)
 						{
 							foreach (ResultFeedbackModel visit in payout.visits)
 							{
@@ -180,7 +180,7 @@ namespace talraRel
 				List<PayoutModel> localPayouts = payouts.AsNotNull().ToList();
 				// Month buckets rely on this descending sort: a month starts a new bucket whenever
 				// it differs from the previous payout's month.
-				localPayouts.Sort((PayoutModel first, PayoutModel second) => first.date > second.date ? -1 : 1);
+				localPayouts.Sort((PayoutModel first, PayoutModel second) => second.date.CompareTo(first.date));
 				List<List<PayoutModel>> monthlyPayouts = new List<List<PayoutModel>>();
 				string monthOfLastPayout = string.Empty;
 				foreach (PayoutModel payout in localPayouts)

@@ -127,9 +127,8 @@ namespace talraRel
             {
                 // A null entry list yields an empty result rather than an exception.
                 var all_payouts = payout_entries.AsNotNull().ToList();
-                // The comparer sorts newest first and never returns 0, so the order of entries
-                // with equal dates is not fixed.
-                all_payouts.Sort((first, second) => first.local_payment_date > second.local_payment_date ? -1 : 1);
+                // The comparer sorts newest first.
+                all_payouts.Sort((first, second) => second.local_payment_date.CompareTo(first.local_payment_date));
 
                 var groupings = new List<List<PayoutHistoryEntryModel>>();
                 var last_month_year = string.Empty;
