@@ -11,7 +11,7 @@ namespace talraRel {
 			var labelB = new CustomLabel(UI.Styles.LabelProjectSubTitleA);
 			labelB.SetBinding(Label.TextProperty, new Binding("description"));
 			// The description label collapses when the converter treats the description as empty.
-			labelB.SetBinding(IsVisibleProperty, new Binding("description", converter: new VisibilityConverter()));
+			labelB.SetBinding(VisualElement.IsVisibleProperty, new Binding("description", converter: new VisibilityConverter()));
 
 			var cellView = new StackLayout {
 				Orientation = StackOrientation.Vertical,
