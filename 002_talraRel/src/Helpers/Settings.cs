@@ -1048,7 +1048,7 @@ namespace talraRel.Helpers
 				try
 				{
 					// Returns 0 when nothing is stored.
-					return AppSettings.GetValueOrDefault(WorkTodayRecurrenceKey, 0);
+					return AppSettings.GetValueOrDefault(WorkTodayRecurrenceKey, 0.0);
 				}
 				catch
 				{
