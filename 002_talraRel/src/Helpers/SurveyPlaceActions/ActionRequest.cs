@@ -216,8 +216,16 @@ namespace talraRel.Helpers.SurveyPlaceActions
                 }
             }
 
-            // status is dereferenced here without a null check, so a null from the request call
-            // throws at this point.
+            // A null status from the request call clears the busy state and ends the flow.
+            if (status == null)
+            {
+                if (page != null)
+                {
+                    UI.NotBusy(page);
+                }
+                return false;
+            }
+
             if (status.recommendations != null)
             {
                 status.recommendations.initial_survey_place = new SurveyPlace { survey = surveyPlace.survey, place = surveyPlace.place };
