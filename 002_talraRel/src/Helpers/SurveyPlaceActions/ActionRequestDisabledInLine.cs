@@ -37,6 +37,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
                         else
                         {
                             action_title = "Requested";
+                            action_subtitle = "(Waiting in line)";
                             return true;
                         }
                     }
