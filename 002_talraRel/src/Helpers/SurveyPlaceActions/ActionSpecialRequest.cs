@@ -33,11 +33,10 @@ namespace talraRel.Helpers.SurveyPlaceActions
 
         public override async Task<bool> OnActionSelected(ISurveyPlace surveyPlace, ContentPage page)
         {
-            // Matching here uses the ids from the context assignment, not the survey, place and
-            // slot used for availability, so the two checks can disagree.
-            if (App.Surveys.request_clusters.Any(x => x.survey_places.HasItems() && x.survey_places.Any(y => y.survey_id == surveyPlace.assignment.survey_id && y.place_id == surveyPlace.assignment.place_id && y.assignment_slot_id == surveyPlace.assignment.assignment_slot_id)))
+            // Matching here uses the same survey, place and slot ids as the availability check.
+            if (App.Surveys.request_clusters.Any(x => x.survey_places != null && x.survey_places.HasItems() && x.survey_places.Any(y => y.survey_id == surveyPlace.survey._id && y.place_id == surveyPlace.place._id && y.assignment_slot_id == surveyPlace.assignment_slot?._id)))
             {
-                var cluster = App.Surveys.request_clusters.First(x => x.survey_places.HasItems() && x.survey_places.Any(y => y.survey_id == surveyPlace.assignment.survey_id && y.place_id == surveyPlace.assignment.place_id && y.assignment_slot_id == surveyPlace.assignment?.assignment_slot_id));
+                var cluster = App.Surveys.request_clusters.First(x => x.survey_places != null && x.survey_places.HasItems() && x.survey_places.Any(y => y.survey_id == surveyPlace.survey._id && y.place_id == surveyPlace.place._id && y.assignment_slot_id == surveyPlace.assignment_slot?._id));
 
                 await page.Navigation.PushAsync(new RequestClusterPage(cluster._id, false), App.ShouldAnimate);
             }
