@@ -253,7 +253,7 @@ namespace talraRel.Helpers.SurveyPlaceActions
                     return false;
                 }
                 // Show the warning message for most cases, exit onAction if user does not want to continue
-                if (page != null && !await Utilities.AlertFromWarnings(page, title, warnings, place.is_expired ? string.Empty : message)) // The message ("Do you want to start this assignment anyway?") doesn't make sense if the assignment has expired, just don't show it
+                if (page == null ? isBlockingWarning : !await Utilities.AlertFromWarnings(page, title, warnings, place.is_expired ? string.Empty : message)) // The message ("Do you want to start this assignment anyway?") doesn't make sense if the assignment has expired, just don't show it
                 {
                     // Declining still saves a cleared new-store timestamp.
                     if (saveRequired)
