@@ -365,7 +365,13 @@ namespace talraRel
 					return;
 
 				// Media times are written back even when there is nothing else to apply.
-				surveyList.saved_survey_media_times = new Dictionary<string, DateTime>(savedSurveyMediaTimes);
+				var mergedTimes = surveyList.saved_survey_media_times != null ? new Dictionary<string, DateTime>(surveyList.saved_survey_media_times) : new Dictionary<string, DateTime>();
+				foreach (var time in savedSurveyMediaTimes)
+				{
+					if (!mergedTimes.ContainsKey(time.Key) || mergedTimes[time.Key] < time.Value)
+						mergedTimes[time.Key] = time.Value;
+				}
+				surveyList.saved_survey_media_times = mergedTimes;
 
 				if (!surveyList.surveys.HasItems() || !surveyDownloadCache.HasItems())
 					return;
