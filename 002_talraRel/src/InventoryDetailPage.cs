@@ -633,9 +633,9 @@ namespace talraRel
 			doneButton.Command = new Command(async () =>
 			{
 				doneButton.IsEnabled = false;
-				// Required questions greyed out by presence don't count as unanswered. This uses
-				// section directly, so it throws when the page was opened without a section.
-				var unanswered = section.visible_questions.Count(q => q.response_type != "readonly" && !q.isAnswered && q.is_required && !q.is_disabled_not_carried && !q.is_disabled_out_of_stock);
+				// Required questions greyed out by presence don't count as unanswered. Without a
+				// section, the first "inventory" section is used, as for the questions.
+				var unanswered = (section ?? response.sections?.FirstOrDefault(x => x != null && x.type == "inventory"))?.visible_questions.Count(q => q.response_type != "readonly" && !q.isAnswered && q.is_required && !q.is_disabled_not_carried && !q.is_disabled_out_of_stock) ?? 0;
 				if (unanswered > 0)
 				{
 					string unansweredMessage = "";
@@ -863,14 +863,19 @@ namespace talraRel
 		        Item.answers = TransitionUtilities.CompileAnswers(Questions.Where(x => !x.is_transition_hidden).ToList(), Item._id, Item.product, Item.answers, Item.barcode).ToArray();
 	        }
             Device.BeginInvokeOnMainThread(() => {
-                // Reads section directly, so this throws for pages opened without a section;
+                // Without a section, the first "inventory" section is used, as for the questions;
                 // questionCount is unused.
-                var questionCount = section.visible_questions.Count;
-                response.SetQuestionVisibilityForSections(new List<SectionModel>{section}, () => {
+                var currentSection = section ?? response.sections?.FirstOrDefault(x => x != null && x.type == "inventory");
+                if (currentSection == null)
+                {
+                    return;
+                }
+                var questionCount = currentSection.visible_questions.Count;
+                response.SetQuestionVisibilityForSections(new List<SectionModel>{currentSection}, () => {
                     foreach(var item in QuestionViews) {
                         // Views are matched to questions by key; a question missing from the
                         // section leaves its view unchanged.
-                        var question = section.questions.FirstOrDefault(x => x.key == item.Key);
+                        var question = currentSection.questions.FirstOrDefault(x => x.key == item.Key);
                         if (question != null) {
                             item.Value.IsVisible = question?.is_transition_hidden == false && question.IsSupported;
                         }
