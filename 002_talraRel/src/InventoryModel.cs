@@ -34,12 +34,12 @@ namespace talraRel
 
 			// required_questions is deferred and re-enumerated for every answer check.
 			var required_questions = section.visible_questions.Where(x => x.is_required);
-			var required_question_count = section_items.Count(x => x.answers != null && x.answers.Any(a => required_questions.Any(r => r._id == a.question_id)));
+			var required_question_count = section_items.Count(x => x.answers != null && x.answers.Any(a => required_questions.Any(r => r._id == a.question_id)) && x.answers.Any(a => (!String.IsNullOrEmpty(a.value?.ToString()) || a.barcode_list.HasItems()) && section.visible_questions.AsNotNull().Any(q => q._id == a.question_id)));
 			// An answer counts when it has a non-empty value or any barcodes.
 			var required_answered_count = section_items.Count(x => x.answers != null && x.answers.Any(a => required_questions.Any(r => r._id == a.question_id && (!String.IsNullOrEmpty(a.value?.ToString()) || a.barcode_list.HasItems()))));
 
 			// Remaining is the number of items with no answer to a visible question, plus the
-			// items that have a required answer slot left unfilled. For example, with 10 items, 7
+			// answered items that have a required answer slot left unfilled. For example, with 10 items, 7
 			// answered, and 2 required slots of which 1 is filled, the result is 10 - 7 + 1 = 4.
 			return section_items.Count - section_items.Count(x => x.answers != null && x.answers.Any(a => (!String.IsNullOrEmpty(a.value?.ToString()) || a.barcode_list.HasItems()) && section.visible_questions.AsNotNull().Any(q => q._id == a.question_id))) +
 				(required_question_count - required_answered_count);
@@ -202,9 +202,9 @@ namespace talraRel
 			// the uppercased category, or by the first letter of the product, with "" when none
 			// exists. Barcode matching is case-sensitive against the lowered filter.
 			return new ObservableCollection<Grouping<string, InventoryItemModel>>(
-					item_list.OrderBy(i => section.sort_by_category ? i.category : i.product)
+					item_list.OrderBy(i => section?.sort_by_category == true ? i.category : i.product)
 					.Where(i => String.IsNullOrEmpty(filter) || ((filter == "needed" && i.needed > 0 && i.filled == null) || (!String.IsNullOrEmpty(filter) && filter != "needed" && (Utilities.OnNull(i.product, "").ToLower().Contains(filter) || Utilities.OnNull(i.barcode, "").Contains(filter) || Utilities.OnNull(i.category, "").ToLower().Contains(filter)))))
-					.GroupBy(i => section.sort_by_category ? Utilities.OnNull(i.category, "").ToUpper() : (i.product == null || i.product.Length < 1) ? "" : i.product.Substring(0, 1).ToUpper())
+					.GroupBy(i => section?.sort_by_category == true ? Utilities.OnNull(i.category, "").ToUpper() : (i.product == null || i.product.Length < 1) ? "" : i.product.Substring(0, 1).ToUpper())
 					.Select(g => new Grouping<string, InventoryItemModel>(g.Key, g)));
 		}
 

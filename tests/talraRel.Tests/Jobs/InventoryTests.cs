@@ -316,10 +316,13 @@ namespace talraRel.Tests
             done.answers = new[] { new AnswerModel { question_id = "q1", value = "3" } };
             var partly = I("partly", null, 0);
             partly.answers = new[] { new AnswerModel { question_id = "q2", value = "note" } };
-            var inventory = new InventoryModel { items = Items(done, partly, I("none", null, 0)) };
+            var none = I("none", null, 0);
+            var inventory = new InventoryModel { items = Items(done, partly, none) };
 
             Assert.Equal(1, inventory.GetItemsRemaining(section, null));
             Assert.Equal("STATUS: STARTED", string.Concat(inventory.GetStatus(section, null).Spans.Select(x => x.Text)));
+            none.answers = new[] { new AnswerModel { question_id = "q1", value = "" } };
+            Assert.Equal(1, inventory.GetItemsRemaining(section, null));
             inventory.items.RemoveAt(2);
             partly.answers = new[] { new AnswerModel { question_id = "q1", value = "0" } };
             Assert.Equal(0, inventory.GetItemsRemaining(section, null));

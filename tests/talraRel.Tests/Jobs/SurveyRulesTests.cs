@@ -90,7 +90,7 @@ namespace talraRel.Tests
             Assert.DoesNotContain("Oat Crunch", list);
             // Coolers: the cola and the lemonade in place of the water; none again: the water alone, as at first.
             app.Do("back");
-            AnswerCoolers(app, "Yes", "row: DRINKS | STATUS: NOT STARTED | 4 ITEMS REMAINING");
+            AnswerCoolers(app, "Yes", "row: DRINKS | STATUS: NOT STARTED | 2 ITEMS REMAINING");
             app.Do("tap DRINKS");
             list = app.WaitFor("row: Lemonade 1L");
             Assert.Contains("row: Cola 2L", list);
@@ -106,7 +106,7 @@ namespace talraRel.Tests
             app.Do("tap DONE");
             app.WaitFor("(InventoryPage)");
             app.Do("back");
-            AnswerCoolers(app, "No", "row: DRINKS | STATUS: NOT STARTED | 2 ITEMS REMAINING");
+            AnswerCoolers(app, "No", "row: DRINKS | STATUS: NOT STARTED | 1 ITEM REMAINING");
             Assert.Empty(app.Crashes);
         }
 
