@@ -128,9 +128,8 @@ namespace talraRel {
 			} else {
 				Title = "Inventory";
 			}
-			// This dereferences section.key, so a null section that was only logged above will
-			// throw here whenever the template has items.
-			section_filtered_items = response?.inventory_template?.items.AsNotNull().Where(x => x.shown_in_sections.AsNotNull().Contains(section.key)).ToList();
+			// A null section that was only logged above is looked up here with a null key.
+			section_filtered_items = response?.inventory_template?.items.AsNotNull().Where(x => x.shown_in_sections.AsNotNull().Contains(section?.key)).ToList();
 			section_filtered_items.AsNotNull().ForEach(item => {
 				item.section = this.section;
 			});
@@ -147,6 +146,7 @@ namespace talraRel {
 					// time the bound item changes, and only user-added items get it.
 					cell.BindingContextChanged += (sender2, e2) => {
 						InventoryItemModel item = (InventoryItemModel)cell.BindingContext;
+						cell.ContextActions.Clear();
 						if (item != null && item.is_user_added_item){
 							MenuItem deleteOption = new MenuItem { Text = "Delete", IsDestructive = true };
 							deleteOption.SetBinding(MenuItem.CommandParameterProperty, new Binding("."));
@@ -247,7 +247,7 @@ namespace talraRel {
                         notificator.Notify(ToastNotificationType.Error, "Error", "There was an issue retrieving the order sheet for this project, please check your connection and try again.", TimeSpan.FromSeconds(8));
                     }
                 }),
-                IsVisible = section.order_sheet_supported
+                IsVisible = section != null && section.order_sheet_supported
             };
             var add_button = new CustomButton {
                 Padding = marginSpacing,
@@ -506,7 +506,7 @@ namespace talraRel {
         void SetFloatingMenu() {
             // The stock filter exists only when the section has a presence question, so
             // floatingButton, floating and floatingMenuItems stay null otherwise.
-            if ((section.visible_questions.Any(x => x.is_presence_question))) {
+            if (section != null && section.visible_questions.Any(x => x.is_presence_question)) {
                 floatingButton = new Button() { Padding = new Thickness(10, 0, 10, 0) };
                 floatingButton.BackgroundColor = UI.Highlight;
                 floatingButton.TranslationX = -16;
@@ -581,8 +581,13 @@ namespace talraRel {
             HideFloatingMenu();
 
             if (menuItem != null) {
-                // Earlier selections are not cleared, so several items can be flagged and
-                // Appearing reapplies the first flagged one.
+                // Earlier selections are cleared, so only one item is flagged and Appearing
+                // reapplies it.
+                if (floatingMenuItems != null) {
+                    foreach (var other in floatingMenuItems) {
+                        other.IsSelected = false;
+                    }
+                }
                 menuItem.IsSelected = true;
 
                 try {
@@ -599,12 +604,12 @@ namespace talraRel {
                     } else {
                         if (menuItem.Name.ToLower() == "not completed") {
 							// "Not Completed" looks for items whose color is black and takes them
-							// from the whole template, not just this section.
-							items = response.inventory_template?.items.Where(x => x.color == Color.Black).ToList();
+							// from this section's list only.
+							items = section_filtered_items?.Where(x => x.color == Color.Black).ToList();
 						} else {
                             // SingleOrDefault throws if one item has two matching answers; the
                             // catch below logs it and leaves the list as it was.
-                            foreach (var answer in response.inventory_template?.items.Select(x => x.answers.SingleOrDefault(y => y.question_id == presenceQuestion._id && y.value.ToString() == menuItem.ClassId))) {
+                            foreach (var answer in response.inventory_template?.items.Select(x => x.answers.SingleOrDefault(y => y.question_id == presenceQuestion._id && y.value?.ToString() == menuItem.ClassId))) {
                                 if (answer != null) {
                                     // Items are taken from this section's list only, which the
                                     // answer-from-template loop does not guarantee by itself.
@@ -749,7 +754,7 @@ namespace talraRel {
                 };
                 // Recomputing visibility and shims is needed only when some question has a
                 // transition that leads back to its own key.
-                if (section.questions.AsNotNull().Any(x => x.transitions.HasItems() && x.transitions.Any(t => t.destination == x.key))) {
+                if (section?.questions.AsNotNull().Any(x => x.transitions.HasItems() && x.transitions.Any(t => t.destination == x.key)) == true) {
                     var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
                     response.SetQuestionVisibilityForSections(new List<SectionModel> { section }, () => {
                         response.ComputeShimsForSections(response.sections.Where(x => x.is_currently_shown).ToList(), async () => {
