@@ -316,11 +316,17 @@ namespace talraRel
 
         public async Task SetStep(ProfileStep step)
         {
-            // Swapping Content to the bare layout detaches the scroll view; nothing here ever puts
-            // it back, so later steps stay unscrollable.
+            // Swapping Content to the bare layout detaches the scroll view; a later step that
+            // allows scrolling puts it back.
             if (step.disableScrollView)
             {
+                scrollView.Content = null;
                 Content = layout;
+            }
+            else if (Content != scrollView)
+            {
+                Content = scrollView;
+                scrollView.Content = layout;
             }
             // Timing is recorded for the outgoing step before currentStep is replaced; reversing
             // these lines would time the new step from a stale start.
@@ -340,7 +346,8 @@ namespace talraRel
             await step.Set(registrationModel);
 
             // set scroll back to top
-            await scrollView.ScrollToAsync(0, 0, false);
+            if (!step.disableScrollView)
+                await scrollView.ScrollToAsync(0, 0, false);
         }
 
         void TrackStep()
