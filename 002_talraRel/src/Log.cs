@@ -68,15 +68,18 @@ namespace talraRel
 			}
 			else
 			{
-				try
+				lock (sLocker)
 				{
-					sLogQueue.Enqueue(new LogEntry { message = message, timestamp = DateTime.UtcNow });
-				}
-				catch (Exception)
-				{
-				}
+					try
+					{
+						sLogQueue.Enqueue(new LogEntry { message = message, timestamp = DateTime.UtcNow });
+					}
+					catch (Exception)
+					{
+					}
 
-				StartLogging();
+					StartLogging();
+				}
 			}
 		}
 
@@ -115,25 +118,28 @@ namespace talraRel
 						// Each pass takes everything queued so far and writes it as one batch, so
 						// entries stay in enqueue order.
 						entries.Clear();
-						if (sLogQueue != null)
+						lock (sLocker)
 						{
-							while (sLogQueue.Count > 0)
+							if (sLogQueue != null)
 							{
-								entries.Add(sLogQueue.Dequeue());
+								while (sLogQueue.Count > 0)
+								{
+									entries.Add(sLogQueue.Dequeue());
+								}
 							}
-						}
-						else
-						{
-							TrackingHelper.TrackHandledException(new LogException("Log queue is null"), TrackingHelper.ExceptionSeverity.WARNING);
-						}
+							else
+							{
+								TrackingHelper.TrackHandledException(new LogException("Log queue is null"), TrackingHelper.ExceptionSeverity.WARNING);
+							}
 
-						// An empty queue ends the task and clears sLogTask, letting the next Write
-						// start a new one.
-						if (entries.Count == 0)
-						{
-							running = false;
-							sLogTask = null;
-							return;
+							// An empty queue ends the task and clears sLogTask, letting the next Write
+							// start a new one.
+							if (entries.Count == 0)
+							{
+								running = false;
+								sLogTask = null;
+								return;
+							}
 						}
 
 						var logFileName = GetLogFileName();
