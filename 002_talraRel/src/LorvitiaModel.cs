@@ -423,11 +423,11 @@ namespace talraRel
         {
             var hasSelectedChoice = false;
             var choices = PreferenceChoices;
-            if (p != null && preferences?.FirstOrDefault(x => x.project_type == p.project_type) != null)
+            if (p != null && preferences?.FirstOrDefault(x => x != null && x.project_type == p.project_type) != null)
             {
                 // Matches the first preference with the same project_type. With duplicate types,
                 // the later entries are ignored.
-                var preference = preferences.First(x => x.project_type.Equals(p.project_type));
+                var preference = preferences.First(x => x != null && x.project_type.Equals(p.project_type));
                 ChoiceModel choice = null;
                 if (preference.preference.IsValid())
                 {
