@@ -191,7 +191,7 @@ namespace talraRel
             {
                 assignmentHistory = await App.Api.GetAssignmentHistory();
 
-                if (assignmentHistory.status_descriptions.HasItems())
+                if (assignmentHistory != null && assignmentHistory.status_descriptions.HasItems())
                 {
                     EarningsModel.PayoutModel.STATUS_DESCRIPTIONS = assignmentHistory.status_descriptions;
                 }
