@@ -215,10 +215,9 @@ namespace talraRel {
                     }
                 }
             };
-            // These read App.User directly, unlike the null check above, so a null App.User
-            // reaches here and throws during construction.
-            requestPaymentButton = new CustomButton (){ Text = "REQUEST PAYMENT", IsEnabled = true, HorizontalOptions = LayoutOptions.FillAndExpand, IsBanner = true, IsVisible = !App.User.disable_payment_request };
-            updatePaypalButton = new CustomButton () { Text = "UPDATE PAYPAL EMAIL", IsEnabled = true, HorizontalOptions = LayoutOptions.FillAndExpand, IsBanner = true, IsVisible = App.User.disable_payment_request };
+            // A null App.User is treated as payment requests not being disabled.
+            requestPaymentButton = new CustomButton (){ Text = "REQUEST PAYMENT", IsEnabled = true, HorizontalOptions = LayoutOptions.FillAndExpand, IsBanner = true, IsVisible = App.User?.disable_payment_request != true };
+            updatePaypalButton = new CustomButton () { Text = "UPDATE PAYPAL EMAIL", IsEnabled = true, HorizontalOptions = LayoutOptions.FillAndExpand, IsBanner = true, IsVisible = App.User?.disable_payment_request == true };
             updatePaypalButton.Command = new Command<object>(async (dummy) => {
                 await UpdatePayoutEmail();
             });
@@ -389,7 +388,7 @@ namespace talraRel {
                 Text = "(You can update your default PayPal email at anytime from the Profile page)",
                 FontSize = 11,
                 HorizontalTextAlignment = TextAlignment.Center,
-                IsVisible = IsPaypalCashout() && !App.User.disable_payment_request
+                IsVisible = IsPaypalCashout() && App.User?.disable_payment_request != true
             };
             requestPaymentLayout = new StackLayout () {
                 Padding = new Thickness (10, 8),
@@ -402,7 +401,7 @@ namespace talraRel {
                         Text = "You will be automatically paid any available funds during the next payment period. Make sure that you have a valid PayPal email set on your account!",
                         FontSize = 11,
                         HorizontalTextAlignment = TextAlignment.Center,
-                        IsVisible = App.User.disable_payment_request
+                        IsVisible = App.User?.disable_payment_request == true
                     },
                     requestPaymentButton,
                     updatePaypalButton
@@ -459,7 +458,7 @@ namespace talraRel {
         async Task UpdatePayoutEmail() {
             // Go for it
             updatePaypalButton.IsEnabled = false;
-            var payoutEmail = email?.Text;
+            var payoutEmail = email?.Text ?? string.Empty;
 
             // paypalme verification
             if (IsPaypalMeLink(payoutEmail) && App.User != null && App.User.IsPaypalCashout()) {
@@ -585,9 +584,9 @@ namespace talraRel {
 
             // The stored default takes priority over the address from the last payout. An empty
             // string is used instead of null so the entry is shown blank.
-            this.email.Text = App.User.paypal_email ?? earnings.paypal_email ?? "";
+            this.email.Text = App.User?.paypal_email ?? earnings.paypal_email ?? "";
             email.IsVisible = IsPaypalCashout ();
-            paypal_email_message.IsVisible = IsPaypalCashout() && !App.User.disable_payment_request;
+            paypal_email_message.IsVisible = IsPaypalCashout() && App.User?.disable_payment_request != true;
 
             // Exactly one of the two is visible: the request controls when the balance is
             // eligible, or the minimum-payout notice otherwise.
