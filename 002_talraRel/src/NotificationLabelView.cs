@@ -501,7 +501,11 @@ namespace talraRel
                 var animation = new Animation(
                     (progress) => HeightRequest = Math.Min(Height, sTargetHeight * (1 - progress)), 0, 1, Easing.CubicOut);
 
-                this.Animate("hide", animation, length: 350, finished: (progress, repeat) => OnHideComplete(onHidden));
+                this.Animate("hide", animation, length: 350, finished: (progress, repeat) =>
+                {
+                    if (!_isShowing)
+                        OnHideComplete(onHidden);
+                });
             }
         }
 
