@@ -22,7 +22,7 @@ namespace talraRel
 
 		public override string ToString()
 		{
-			return string.Format("[PageInfo: pageType={0}, data={1}, priority={2}]", pageType.ToString(), data.ToString(), priority);
+			return string.Format("[PageInfo: pageType={0}, data={1}, priority={2}]", pageType.ToString(), data?.ToString(), priority);
 		}
 	}
 
