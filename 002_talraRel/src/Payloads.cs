@@ -137,7 +137,7 @@ namespace talraRel
                     return false;
                 }
                 // Null on either side compares as "" through OnNull.
-                return user.contact_info == null
+                return user?.contact_info == null
                     || Utilities.OnNull(view.input_address, "").ToLower() != Utilities.OnNull(user.contact_info.shipping_street1, "").ToLower()
                     || Utilities.OnNull(view.input_city, "").ToLower() != Utilities.OnNull(user.contact_info.shipping_city, "").ToLower()
                     || Utilities.OnNull(view.input_state, "").ToLower() != Utilities.OnNull(user.contact_info.shipping_state, "").ToLower()
