@@ -159,7 +159,8 @@ namespace talraRel
                 // The entry is updated in place, so other views holding the same entry see the new
                 // email.
                 entry.paypal_email = email;
-                lblPayPal.FormattedText = entry.paypal_email;
+                lblPayPal.FormattedText = entry.paypal_email_formatted;
+                lblPayPal.IsVisible = entry.paypal_email.IsValid();
             };
 
             // Blocks a second push while the first navigation is still awaiting, which would

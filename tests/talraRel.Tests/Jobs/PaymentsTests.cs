@@ -81,7 +81,7 @@ namespace talraRel.Tests
             app.Do("choose No");
             app.WaitFor("alert \"Success\": Your payout e-mail is now sam.payouts@example.com; the payout will be sent there.");
             app.Do("choose Ok");
-            Assert.Contains("label sam.payouts@example.com", app.WaitFor("== Payment Details =="));
+            Assert.Contains("label Paypal Email Used: sam.payouts@example.com", app.WaitFor("== Payment Details =="));
             Assert.Empty(app.Crashes);
         }
 
