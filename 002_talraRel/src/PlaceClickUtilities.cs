@@ -86,9 +86,8 @@ namespace talraRel
 				is_parent = isParent
 			};
 
-			// A direct cast throws InvalidCastException for a page that is not a CustomPage, so
-			// the null check below only catches a null page, which was already rejected above.
-			var customPage = (CustomPage)page;
+			// A page that is not a CustomPage gives null here, so the method returns false.
+			var customPage = page as CustomPage;
 			if (customPage != null)
 			{
 				var popup = new SurveyPlacePopup(customPage, new PopupContext(status));
