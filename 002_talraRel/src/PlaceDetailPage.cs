@@ -336,7 +336,7 @@ namespace talraRel
 
                     // Revision responses are also added when their survey exists but no longer
                     // lists this place.
-                    surveysForPlace = surveysForPlace.Concat(App.Responses.active_responses.AsNotNull().Where(x => x.place?._id == place._id && x.is_revision && !surveyList.surveys.AsNotNull().Any(y => y._id == x._id && y.places.Any(p => p._id == place._id))).Select(x => new SurveyPlace
+                    surveysForPlace = surveysForPlace.Concat(App.Responses.active_responses.AsNotNull().Where(x => x.place?._id == place._id && x.is_revision && surveyList.surveys.AsNotNull().Any(y => y._id == x._id) && !surveyList.surveys.AsNotNull().Any(y => y._id == x._id && y.places.Any(p => p._id == place._id))).Select(x => new SurveyPlace
                     {
                         survey = x,
                         place = x.place,
