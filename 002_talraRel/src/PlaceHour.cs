@@ -17,13 +17,13 @@ namespace talraRel
 			ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
 			ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
 
-			// The day name is hidden when no hours are listed, even if the day is marked closed.
+			// The day name is hidden when no hours are listed, unless the day is marked closed.
 			Children.Add
 			(
 				new CustomLabel(UI.Styles.PlaceDetailInfoRegular)
 				{
 					Text = DayOfWeek(businessHour.day_of_week),
-					IsVisible = businessHour.hours != null && businessHour.hours.HasItems(),
+					IsVisible = businessHour.closed == true || (businessHour.hours != null && businessHour.hours.HasItems()),
 					HorizontalOptions = LayoutOptions.Start,
 					FontFamily = (int)DateTime.Today.DayOfWeek == businessHour.day_of_week ? UI.FontCondensedDemiBold : UI.FontCondensed
 				}, 0, 0
@@ -46,7 +46,7 @@ namespace talraRel
 								IsVisible = businessHour.closed
 							}
 						}
-					}
+					}, 1, 0
 				);
 			}
 			else if (businessHour.hours != null && businessHour.hours.HasItems())
