@@ -253,7 +253,7 @@ namespace talraRel
         {
             get
             {
-                if (has_start_time)
+                if (!has_start_time)
                 {
                     return string.Empty;
                 }
