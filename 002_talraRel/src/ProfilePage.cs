@@ -1567,6 +1567,8 @@ namespace talraRel
 				rankingDisplay.Update(msa_name, ranking, percentile, enabled);
 			}
 
+			rankingContainer.IsVisible = true;
+
 			if (rankingDivider != null)
 			{
 				rankingDivider.IsVisible = rankingContainer.IsVisible;
