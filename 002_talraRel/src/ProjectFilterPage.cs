@@ -69,8 +69,8 @@ namespace talraRel
                     shippingCheckbox.checkbox.BindingContext = projectFilter;
                     printingCheckbox.checkbox.BindingContext = projectFilter;
                     sellInsRequirementCheckbox.checkbox.BindingContext = projectFilter;
-                    // The zip entry is not rebound here, so it stays bound to the previous model
-                    // until the next Appearing.
+                    // The zip entry is rebound as well, so it follows the new model.
+                    zipEntry.entry.BindingContext = projectFilter;
                     favoritesCheckbox.checkbox.BindingContext = projectFilter;
                     UpdateUi();
                     Changed();
