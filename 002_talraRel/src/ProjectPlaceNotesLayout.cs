@@ -61,9 +61,8 @@ namespace talraRel
 						Command = new Command(async (n)=>{
 							ProjectPlaceNotesModel remove_note = n as ProjectPlaceNotesModel;
 							if(remove_note!=null && !string.IsNullOrEmpty(remove_note.note_id)){
-								// If the cache is null, the conditional access yields a null task
-								// and awaiting it throws.
-								await App.ProjectPlaceNotes?.RemoveNote(survey_id,place_id,remove_note.note_id);
+								var remove_task = App.ProjectPlaceNotes?.RemoveNote(survey_id,place_id,remove_note.note_id);
+								if(remove_task!=null) await remove_task;
 								UpdateDisplay();
 							}
 						})
@@ -98,7 +97,8 @@ namespace talraRel
 					Text = "Add",
 					Command = new Command(async ()=>{
 						// The editor text is passed as is, including empty or null.
-						await App.ProjectPlaceNotes?.AddNote(survey_id,place_id,new_note_entry.Text);
+						var add_task = App.ProjectPlaceNotes?.AddNote(survey_id,place_id,new_note_entry.Text);
+						if(add_task!=null) await add_task;
 						UpdateDisplay();
 					})
 				}
