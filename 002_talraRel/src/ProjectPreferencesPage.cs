@@ -89,12 +89,15 @@ namespace talraRel
                 UI.Busy(this);
 
                 DisableUI();
-                prefs = await App.Api.GetProjectPreferences();
-                // On failure, prefs may still hold a response object whose error_message is set.
-                // UpdateUI still runs and will build rows if that object also carries preferences.
-                if (prefs == null || Utilities.IsValid(prefs.error_message))
+                var loaded = await App.Api.GetProjectPreferences();
+                var failed = loaded == null || Utilities.IsValid(loaded.error_message);
+                // On a failed reload the previously loaded list is kept so the shown rows and prefs
+                // stay in step. On a failed first load, prefs may hold a response object whose
+                // error_message is set; UpdateUI will build rows if that object carries preferences.
+                prefs = failed && prefs != null ? prefs : loaded;
+                if (failed)
                 {
-                    var message = prefs?.error_message ?? "There was an issue loading your project preferences. Please check your connection and try again.";
+                    var message = loaded?.error_message ?? "There was an issue loading your project preferences. Please check your connection and try again.";
                     notificator.Notify(ToastNotificationType.Error, "Error", message, TimeSpan.FromSeconds(8), null, true);
                 }
                 UpdateUI(); 
@@ -434,11 +437,11 @@ namespace talraRel
 				Children =
 				{
 					referralInfoLayout,
-					referralInfoLayout, 
 					referralStack,
 					referralDisplayStack,
                     new BoxView(){ Style = UI.Styles.BorderH },
                     referralEarningsLayout,
+                    referralRewardsLayout,
 					rewardTaskDivider
 				}
 			};
@@ -479,6 +482,8 @@ namespace talraRel
 			// must only be changed on the UI thread.
 			Device.BeginInvokeOnMainThread(() =>
 			{
+				if (referrals == null)
+					return;
 				referralEarningsLabel.Text = referrals.referral_reward_total_formatted;
                 referralRegisteredLabel.Text = $"{referrals.referral_count.ToString()} User(s) Registered";
                 // AsNotNull gives the list a non-null source even when the response has no

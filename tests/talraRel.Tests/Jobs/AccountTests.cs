@@ -416,6 +416,8 @@ namespace talraRel.Tests
             string page = app.WaitFor("User(s) Registered");
             Assert.Contains("(ReferralPage)", page);
             Assert.Contains("label ALEXR001", page);
+            Assert.Contains("label Referral Payments", page);
+            Assert.Contains("label Bonus when a friend finishes the first visit", page);
             app.Do("tap Invite Friends");
             Assert.Contains("Sign up with my referral code ALEXR001", app.WaitFor("another app: chooser for Intent { act=android.intent.action.SEND"));
         }
