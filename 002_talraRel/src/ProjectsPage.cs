@@ -413,6 +413,7 @@ namespace talraRel
 							if (!offerGroups.HasItems())
 							{
 								Filter(new ProjectFilterModel(), true);
+								return;
 							}
 							else
 							{
