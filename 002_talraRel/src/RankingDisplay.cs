@@ -270,6 +270,8 @@ namespace talraRel {
 					});
 				}
 			}
+			foreach(View view in views)
+				action_buttons_layout.Children.Add(view);
 		}
 
 		FormattedString GetMessage() {
