@@ -444,9 +444,9 @@ namespace talraRel
                     // its assignment is still on the page.
                     foreach (var result in response.results)
                     {
-                        // FirstOrDefault can return null here, and .assignment is read from it
-                        // directly.
-                        AssignmentModel offer_assignment = assignmentContexts.AsNotNull().FirstOrDefault(x => x?.assignment != null && x.assignment.survey_id == result.survey_id && x.assignment.place_id == result.place_id).assignment;
+                        // FirstOrDefault can return null here, so .assignment is read through a
+                        // null-conditional access.
+                        AssignmentModel offer_assignment = assignmentContexts.AsNotNull().FirstOrDefault(x => x?.assignment != null && x.assignment.survey_id == result.survey_id && x.assignment.place_id == result.place_id)?.assignment;
 
                         if (offer_assignment != null)
                         {
