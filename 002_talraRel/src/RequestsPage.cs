@@ -224,6 +224,7 @@ namespace talraRel
                 API.OnSurveyUpdatesStartedEvent += OnSurveysUpdatingStart;
                 SurveyListModel.OnSurveysSyncedEvent += OnSurveysUpdatingEnd;
                 StartTimer();
+                UpdateSurveyDisplay();
 
                 trackingHelper.Start(this);
             };
