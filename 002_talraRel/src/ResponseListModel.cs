@@ -115,7 +115,7 @@ namespace talraRel
                 // to a survey or place match.
                 if (!String.IsNullOrEmpty(assignment_id))
                 {
-                    SurveyModel response = active_responses.FirstOrDefault(x => x.place?.assignment_non_null._id == assignment_id);
+                    SurveyModel response = active_responses.FirstOrDefault(x => x.place?.assignment_non_null._id == assignment_id && (x.place.response_assignment_slot == null || x.place.response_assignment_slot._id == assignment_slot_id));
                     if (response == null)
                     {
                         return null;
@@ -313,6 +313,7 @@ namespace talraRel
                 if(App.User != null && App.User._id.IsValid() && revision.result_answers != null && revision.result_answers.user_id.IsValid() && App.User._id != revision.result_answers.user_id)
                 {
                     TrackingHelper.TrackHandledException(new InvalidOperationException("Logged in user does not match revision user"), new Dictionary<string, string>{{"response_id", response_id}, {"response_user_id", revision.result_answers.user_id}, {"user_id", App.User._id}}, TrackingHelper.ExceptionSeverity.WARNING);
+                    OnResponseRestoreEnded?.Invoke(null);
                     return false;
                 }
 
