@@ -1659,9 +1659,9 @@ namespace talraRel
             var update = new AssignmentUpdateModel {
                 survey_id = response._id,
                 user_id = response.user_id,
-                place_id = response.place._id,
+                place_id = response.place?._id,
                 status = status,
-                _id = response.place.assignment_non_null._id
+                _id = response.place?.assignment_non_null._id
 
             };
             // Fire and forget. The caller cannot see whether the update reached the server.

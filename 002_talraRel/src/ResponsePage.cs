@@ -165,9 +165,9 @@ namespace talraRel
             TrackingHelper.TrackEvent("Survey", "Response", "Done", new Dictionary<string, string>
             {
                 { "survey_id", response._id },
-                { "place_id", response.place._id }
+                { "place_id", response.place?._id }
             });
-            Log.Write("ResponsePage.Done()-> Marked as completed: survey - {0}, place - {1}", response._id, response.place._id);
+            Log.Write("ResponsePage.Done()-> Marked as completed: survey - {0}, place - {1}", response._id, response.place?._id);
             App.Api.UpdateAssignmentStatus(response, "visit_finished", "none");
 
             // refresh a stale position before sending the location
