@@ -101,9 +101,8 @@ namespace talraRel
                         CurrentPage = next_page;
                     });
                 }
-                // Runs on the callback's thread, possibly before the queued page swap has happened
-                // on the main thread.
-                next.IsEnabled = true;
+                // Queued on the main thread after the page swap above, so it runs once the swap is done.
+                Device.BeginInvokeOnMainThread(() => next.IsEnabled = true);
             });
         }
 
