@@ -42,9 +42,9 @@ namespace talraRel
 
 		public string alert_message{
 			get{
-				// Blank only when there is an alert and a previous check time exists; otherwise
+				// Blank when there is no alert or no previous check time exists; otherwise
 				// shows "Since" with the last check time.
-				return has_alert && Settings.LastRecentResultsCheck != default ( DateTime ) ? "" : $"Since {Settings.LastRecentResultsCheck.ToLocalTime().ToAbbreviatedMonthTimeString()}";
+				return !has_alert || Settings.LastRecentResultsCheck == default ( DateTime ) ? "" : $"Since {Settings.LastRecentResultsCheck.ToLocalTime().ToAbbreviatedMonthTimeString()}";
 			}
 		}
 
