@@ -231,7 +231,7 @@ namespace talraRel
                     }
                     else // else... no limit.. can do as many as we want
                     {
-                        claim_counts.Add(model._id, 0);
+                        claim_counts.Add(model._id, int.MaxValue);
                     }
                     eligiblePlaces = eligiblePlaces.Concat(model.survey_places);
                 }
@@ -306,6 +306,11 @@ namespace talraRel
                         {
                             var start = planController[j];
 
+                            if (claim_counts[start.survey._id] <= 0)
+                            {
+                                continue;
+                            }
+
                             // Next, we go into our big tracker we just made and find the surveys that we care about, ordered in ascending distance (search space is reduced already to 50 in query above)
                             Tuple<string, List<DistanceTracker>> distanceTracker = distanceTracking.First(x => x.Item1 == start.place._id);
 
@@ -322,14 +327,15 @@ namespace talraRel
                             foreach(var survey_id in closePlaces.Select(x => x.survey._id).Distinct())
                             {
                                 // if we have more space, take the closest places
-                                if (claim_counts[survey_id] > 0)
+                                if (claim_counts[survey_id] < int.MaxValue)
                                 {
+                                    int remaining = claim_counts[survey_id] - (survey_id == start.survey._id ? 1 : 0);
                                     var thisSurveyCloseSurveyPlaces = closePlaces.Where(x => x.survey._id == survey_id);
 
                                     // closePlaces is already ordered by distance from start, so
                                     // Take keeps the nearest allowed places for this survey. The
                                     // rest are removed from the pool.
-                                    var surveyPlaces = thisSurveyCloseSurveyPlaces.Take(claim_counts[survey_id]);
+                                    var surveyPlaces = thisSurveyCloseSurveyPlaces.Take(Math.Max(0, remaining));
                                     var excluded = thisSurveyCloseSurveyPlaces.Except(surveyPlaces);
                                     closePlaces = closePlaces.Except(excluded);
                                 }
@@ -372,6 +378,11 @@ namespace talraRel
                                      },
                                      hide_distance = true
                                  });
+
+                                foreach (var gp in genPlaces)
+                                {
+                                    claim_counts[gp.survey._id]--;
+                                }
 
                                 // We remove the places we use that we no longer need
                                 planController = planController.Except(genPlaces).ToList();
