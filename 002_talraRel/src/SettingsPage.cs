@@ -218,8 +218,8 @@ namespace talraRel
 		            // applied to that instance, not assigned back to App.CalendarLookup.
 		            var calLookup = App.CalendarLookup ?? await Model.Load<CalendarEventLookupModel>();
 		            calLookup.calendar_sync_enabled = e.Value;
-		            // Turning sync off never saves the lookup here, and only removes the device
-		            // calendar if the user confirms; turning it on saves it.
+		            // Turning sync off saves the lookup and only removes the device calendar if
+		            // the user confirms; turning it on saves it.
 		            if (!e.Value)
 		            {
                         await App.Api.LogStateChange(UserStateEnum.calendar_sync_disabled);
@@ -227,6 +227,7 @@ namespace talraRel
 		                {
 		                    await calLookup.RemoveCalendarAndEvents();
 		                }
+                        await calLookup.Save(true, false, null, "CalendarToggle");
 		            }
                     else
                     {
