@@ -237,7 +237,7 @@ namespace talraRel
 		{
 			if (context != null) {
 				ShiftModel model = context;
-				if (model.assigned_time < model.assigned_expiration) {
+				if (model.assigned_time < model.assigned_expiration && DateTime.UtcNow < model.assigned_expiration) {
 					timeRemaining.Text = model.assigned_time_remaining_string;
 				} else {
 					timeRemaining.Text = "";
