@@ -55,10 +55,9 @@ namespace talraRel
                     {
                         new StackLayout()
                         {
-                            // This assignment also sets the popup's own IsVisible. After the loop
-                            // it holds the value computed for the last event only.
+                            // The message row shows only when this event has a message.
                             Orientation = StackOrientation.Horizontal,
-                            IsVisible = base.IsVisible = !string.IsNullOrEmpty(detail.message),
+                            IsVisible = !string.IsNullOrEmpty(detail.message),
                             Children =
                             {
                                 new CustomLabel(UI.Styles.LabelBoldSmall)
