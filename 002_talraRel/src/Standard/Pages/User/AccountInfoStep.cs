@@ -353,7 +353,6 @@ namespace talraRel.Standard.Pages.User
 										&& txtZip.entry.IsEnabled
 										&& string.IsNullOrEmpty(txtZip.entry.Text))
 									{
-										txtZip.entry.Text = localGeo.zip;
 										if (pickerCountry?.picker != null
 										    && pickerCountry.picker.IsEnabled)
 										{
@@ -362,6 +361,7 @@ namespace talraRel.Standard.Pages.User
 											// ContactInfoModel.Countries.
 											pickerCountry.picker.SelectedIndex = (int)localGeo.country;
 										}
+										txtZip.entry.Text = localGeo.zip;
 									}
 								}
 							});
@@ -455,7 +455,6 @@ namespace talraRel.Standard.Pages.User
 						// timestamp is reported as an error.
 						if (newUser != null
 							&& (newUser.last_profile_update != default(DateTime)
-							    && changeModel.last_profile_update != default(DateTime)
 							    && newUser.last_profile_update != changeModel.last_profile_update))
 						{
 							await page.DisplayAlert("Information Updated", null, "Okay");

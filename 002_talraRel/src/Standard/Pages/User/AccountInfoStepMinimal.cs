@@ -393,7 +393,7 @@ namespace talraRel.Standard.Pages.User
                         // A save counts only when the server returns a last_profile_update that is
                         // set and differs from the one sent; anything else, null included, shows
                         // the error.
-                        if (newUser != null && newUser.last_profile_update != default && changeModel.last_profile_update != default && newUser.last_profile_update != changeModel.last_profile_update)
+                        if (newUser != null && newUser.last_profile_update != default && newUser.last_profile_update != changeModel.last_profile_update)
                         {
                             await page.DisplayAlert("Information Updated", null, "Okay");
 

@@ -207,7 +207,7 @@ namespace talraRel.Standard.Pages.User
             phoneInfoTitle.Children.Add (new Image () { Source = ImageSource.FromFile (App.IsIos ? "help.png" : "help_black.png"), HorizontalOptions = LayoutOptions.End }, 1, 0);
             phoneInfoTitle.GestureRecognizers.Add (new TapGestureRecognizer {
                 Command = new CustomCommand (async (obj) => {
-                    await page?.DisplayAlert ("Phone Confirmed", "If this is checked, you have confirmed your phone number with us. You should have received a text message asking for phone confirmation when you registered and / or updated your phone number from your profile.", "Ok");
+                    if (page != null) await page.DisplayAlert ("Phone Confirmed", "If this is checked, you have confirmed your phone number with us. You should have received a text message asking for phone confirmation when you registered and / or updated your phone number from your profile.", "Ok");
                 })
             });
 
@@ -254,7 +254,7 @@ namespace talraRel.Standard.Pages.User
             noShortcodeTitle.Children.Add (new Image () { Source = ImageSource.FromFile (App.IsIos ? "help.png" : "help_black.png"), HorizontalOptions = LayoutOptions.End }, 1, 0);
             noShortcodeTitle.GestureRecognizers.Add (new TapGestureRecognizer {
                 Command = new CustomCommand (async (obj) => {
-                    await page?.DisplayAlert ("No Shortcode", "If this is checked, we have determined that your phone or service plan does not support SMS shortcodes and we will attempt to message you from a regular phone number instead. While this should not cause any issues, please contact support if you are not receiving text messages from us that are shown on the \"Messages\" page in the app.", "Ok");
+                    if (page != null) await page.DisplayAlert ("No Shortcode", "If this is checked, we have determined that your phone or service plan does not support SMS shortcodes and we will attempt to message you from a regular phone number instead. While this should not cause any issues, please contact support if you are not receiving text messages from us that are shown on the \"Messages\" page in the app.", "Ok");
                 })
             });
             RegistrationCheckbox shortcodeDisabledInfoCheckbox = new RegistrationCheckbox ("Shortcode messages disabled", contentView: noShortcodeTitle) {
@@ -354,7 +354,7 @@ namespace talraRel.Standard.Pages.User
                         // Success is judged by last_profile_update moving: both stamps must be set
                         // (not default) and differ. A returned user with an unchanged stamp is
                         // treated as a failed update.
-                        if (newUser != null && newUser.last_profile_update != default (DateTime) && changeModel.last_profile_update != default (DateTime) && newUser.last_profile_update != changeModel.last_profile_update) {
+                        if (newUser != null && newUser.last_profile_update != default (DateTime) && newUser.last_profile_update != changeModel.last_profile_update) {
                             await page.DisplayAlert ("Information Updated", null, "Okay");
                             callback?.SetModel (newUser);
                             StepFinished (true);

@@ -182,7 +182,7 @@ namespace talraRel.Standard.Pages.User
                     var newUser = await API.RequestUserUpdate(changeModel, false, false);
                     // Counts as saved only when both timestamps are set and the server's differs
                     // from the one sent, meaning the server recorded a new profile update.
-                    if (newUser != null && newUser.last_profile_update != default(DateTime) && changeModel.last_profile_update != default(DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
+                    if (newUser != null && newUser.last_profile_update != default(DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
                     {
                         await DisplayAlert("Paypal Added", null, "Okay");
                         Updated?.Invoke(newUser);

@@ -205,7 +205,7 @@ namespace talraRel.Standard.Pages.User
 						// A save counts as successful only when both timestamps are set and the
 						// server's last_profile_update differs from the copy's. A reply with an
 						// unchanged timestamp is reported as an error.
-						if (newUser != null && newUser.last_profile_update != default(DateTime) && changeModel.last_profile_update != default(DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
+						if (newUser != null && newUser.last_profile_update != default(DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
 						{
 							await DisplayAlert("Information Updated", null, "Okay");
 							// Listeners get the user returned by the server, not the locally

@@ -331,7 +331,7 @@ namespace talraRel.Standard.Pages.User
                         UserModel newUser = await API.RequestUserUpdate(changeModel);
 
                         // check that the user got updated
-                        if (newUser != null && newUser.last_profile_update != default(DateTime) && changeModel.last_profile_update != default(DateTime)
+                        if (newUser != null && newUser.last_profile_update != default(DateTime)
                     && (newUser.last_profile_update != changeModel.last_profile_update))
                         {
                             await page.DisplayAlert("Information Updated", null, "Okay");
