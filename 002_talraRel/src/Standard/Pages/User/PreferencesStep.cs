@@ -209,10 +209,10 @@ namespace talraRel.Standard.Pages.User
             // none.
             projectPreferences = model?.project_preference_list ?? await App.Api.GetProjectPreferences();
 
-            if(projectPreferences != null)
+            if(projectPreferences != null && model != null)
             {
-                // Stored back on the model so the copy taken next carries the list. If model is
-                // null but the fetch succeeds, this line throws.
+                // Stored back on the model so the copy taken next carries the list. A null model
+                // is skipped.
                 model.project_preference_list = projectPreferences;
             }
             
@@ -284,7 +284,7 @@ namespace talraRel.Standard.Pages.User
                         // The save counts as successful only when the server returns a different
                         // non-default last_profile_update; the same timestamp or a default one is
                         // shown as an error.
-                        if (newUser != null && newUser.last_profile_update != default(DateTime) && changeModel.last_profile_update != default(DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
+                        if (newUser != null && newUser.last_profile_update != default(DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
                         {
                             await page.DisplayAlert("Information Updated", null, "Okay");
                             if (this.callback != null)
