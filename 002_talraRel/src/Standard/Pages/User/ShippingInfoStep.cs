@@ -215,7 +215,7 @@ namespace talraRel.Standard.Pages.User
                             // Success requires a returned user whose last_profile_update is
                             // non-default and differs from the one sent. A null response or an
                             // unchanged timestamp shows the error alert, and the step stays open.
-                            if (newUser != null && newUser.last_profile_update != default(System.DateTime) && changeModel.last_profile_update != default(System.DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
+                            if (newUser != null && newUser.last_profile_update != default(System.DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
                             {
                                 await page.DisplayAlert("Information Updated", null, "Okay");
                                 if (callback != null)
