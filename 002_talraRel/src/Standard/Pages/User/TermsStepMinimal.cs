@@ -297,7 +297,7 @@ namespace talraRel.Standard.Pages.User
 							var newUser = await API.RequestUserUpdate(changeModel);
 							// Success needs a new, non-default server timestamp that differs from
 							// the copy's. Otherwise the user stays on this step.
-							if (newUser != null && newUser.last_profile_update != default(DateTime) && changeModel.last_profile_update != default(DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
+							if (newUser != null && newUser.last_profile_update != default(DateTime) && newUser.last_profile_update != changeModel.last_profile_update)
 							{
                                 await page.DisplayAlert("Information Updated", null, "Okay");
 								// The caller receives the server's version of the user.
