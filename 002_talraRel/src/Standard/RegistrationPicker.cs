@@ -162,7 +162,7 @@ namespace talraRel.Standard
 				{
 					// Matching is by value, so with duplicate values the first match's index is
 					// returned.
-					return choices.FindIndex(x => x.value == selected.value);
+					return choices.FindIndex(x => x != null && x.value == selected.value);
 				}
 				// With nothing selected, 0 is reported, so the picker shows the first item.
 				return 0;
