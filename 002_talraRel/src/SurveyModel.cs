@@ -1154,7 +1154,7 @@ namespace talraRel
 						{
 							duration_time = duration_time.Add(follow_up_event.event_time - last_event.event_time);
 						}
-						else if(last_event != null && last_event.is_enter_event)
+						else if(last_event != null && last_event.is_enter_event && follow_up_event == follow_up_events.LastOrDefault())
 						{
 							duration_time = duration_time.Add(DateTime.UtcNow - last_event.event_time);
 						}
@@ -1787,7 +1787,10 @@ namespace talraRel
 				return;
 
 			if(!has_dynamic_reward)
+			{
 				callback(new List<DynamicRewardModel>());
+				return;
+			}
 
 			App.WebHelper = App.WebHelper ?? DependencyService.Get<IWwwHelper>(DependencyFetchTarget.GlobalInstance);
 			SurveyTransitions.FindActiveTargetsCallback(App.WebHelper, transition_dynamic_rewards, transition_answers, transition_attributes, delegate (List<ITransitionTarget> visible_targets)
@@ -1869,7 +1872,7 @@ namespace talraRel
 		}
 
 
-		public void SetInventoryItemVisibilityForSections(List<SectionModel> sections, Action callback)
+		public async void SetInventoryItemVisibilityForSections(List<SectionModel> sections, Action callback)
 		{
 			if(inventory_template != null)
 			{
@@ -1882,6 +1885,7 @@ namespace talraRel
 										  select x)
 				{
 					TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
+					tasks.Add(tcs.Task);
 					inventory_template.items.AsNotNull().ForEach(y => y.shown_in_sections?.RemoveAll(k => k == s.key));
 					// A section without item filters shows every template item.
 					if(!s.inventory_item_filters.HasItems())
@@ -1944,7 +1948,7 @@ namespace talraRel
 				}
 
 
-				Task.WaitAll(tasks.ToArray());
+				await Task.WhenAll(tasks);
 
 				callback();
 
@@ -2636,7 +2640,7 @@ namespace talraRel
 
 				// The assignment amount is used only when the place has no slots or exactly one
 				// slot. With several slots the survey-level reward is used instead.
-				if(place.assignment_slots == null || place.assignment_slots.Count == 1)
+				if(place.assignment_slots == null || place.assignment_slots.Count <= 1)
 				{
 
 					result = (int)(place.assignment_non_null.amount * 100);

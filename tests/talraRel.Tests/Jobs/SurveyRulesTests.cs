@@ -288,6 +288,19 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void ARepeatedEntryDoesNotCountTheVisitTimeTwice()
+        {
+            var t0 = System.DateTime.UtcNow.AddHours(-1);
+            GeofenceValidationEvent E(int seconds, GeoValidationEventReason reason, bool enter) => new GeofenceValidationEvent { event_time = t0.AddSeconds(seconds), event_reason = reason, is_enter_event = enter };
+            var visit = new SurveyModel { validation_events = new System.Collections.Generic.List<GeofenceValidationEvent> {
+                E(0, GeoValidationEventReason.geofence_entered, true), E(1, GeoValidationEventReason.response_started, true),
+                E(120, GeoValidationEventReason.geofence_entered, true), E(180, GeoValidationEventReason.geofence_entered, true),
+                E(300, GeoValidationEventReason.geofence_exited, false) } };
+            // Inside from the first entry after the start (2 min) to the exit (5 min).
+            Assert.Equal(System.TimeSpan.FromMinutes(3), visit.visit_validation_timer);
+        }
+
+        [Fact]
         public void NativeRulesWithoutTheStoreAttributeHideItsStep()
         {
             var survey = Coolers("yes");
