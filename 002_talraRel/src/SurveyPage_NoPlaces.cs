@@ -100,9 +100,11 @@ namespace talraRel
 			};
 			btnStart.Command = new Command(async () =>
 				{
-					// Disabled while starting so repeated taps cannot start several responses; if
-					// StartOrContinue or navigation throws, it stays disabled.
+					// Disabled while starting so repeated taps cannot start several responses; it is
+					// enabled again when starting finishes or fails.
 					btnStart.IsEnabled = false;
+					try
+					{
 					var response = await App.Responses.StartOrContinue(survey, null, null, App.Position, App.User);
                     Log.Write("SurveyPage_NoPlaces()-> Survey Start/Continue {0}", survey._id);
                     TrackingHelper.TrackEvent("Survey", "Start/Continue", null, new Dictionary<string, string> { { "survey_id", survey._id } });
@@ -115,7 +117,15 @@ namespace talraRel
 					{
 						await Navigation.PushAsync(new ResponsePage(response), App.ShouldAnimate);
 					}
-					btnStart.IsEnabled = true;
+					}
+					catch (Exception ex)
+					{
+						Log.Write("SurveyPage_NoPlaces()-> Survey Start/Continue failed {0}", ex.Message);
+					}
+					finally
+					{
+						btnStart.IsEnabled = true;
+					}
 				});
 			#endregion
 
