@@ -165,8 +165,13 @@ namespace talraRel
             }
 
             actionInProgress = true;
-            await action.onSelected(page, note);
-            // If onSelected throws, this line is skipped and the popup ignores every later action.
+            try
+            {
+                await action.onSelected(page, note);
+            }
+            catch (Exception)
+            {
+            }
             actionInProgress = false;
         }
     }
@@ -194,7 +199,13 @@ namespace talraRel
             // An action without a handler only closes the popup.
             if(action.onSelected != null)
             {
-                await action.onSelected(page, request);
+                try
+                {
+                    await action.onSelected(page, request);
+                }
+                catch (Exception)
+                {
+                }
             }
             
             actionInProgress = false;

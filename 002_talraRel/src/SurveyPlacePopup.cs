@@ -209,14 +209,21 @@ namespace talraRel
                 return false;
             }
 
-            // Blocks taps from any tab or button during the await. It is reset only on normal
-            // completion, so an exception from the action leaves further actions blocked for this
-            // popup.
+            // Blocks taps from any tab or button during the await. An exception from the action
+            // counts as a failed action, so the flag is still reset below.
             actionInProgress = true;
 
             bool popupSuccess = IsPopupSuccess;
 
-            var success = await action.OnActionSelected(context.survey_place, page);
+            bool success;
+            try
+            {
+                success = await action.OnActionSelected(context.survey_place, page);
+            }
+            catch (Exception)
+            {
+                success = false;
+            }
 
             // Success is sticky. Once one action has succeeded, a later failure cannot clear
             // IsPopupSuccess.
