@@ -28,7 +28,7 @@ namespace talraRel
 
                 // A logged-out user or a missing geo service also dismisses the page, so the user
                 // is never stuck on it.
-                if (!App.User.IsLoggedIn() || App.Geo == null || App.Geo.IsGeolocationEnabled)
+                if (App.User == null || !App.User.IsLoggedIn() || App.Geo == null || App.Geo.IsGeolocationEnabled)
                 {
                     try
                     {

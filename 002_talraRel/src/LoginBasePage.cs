@@ -36,7 +36,7 @@ namespace talraRel
             // modal stack.
             this.Appearing += async (sender, e) =>
             {
-                if (App.User.IsLoggedIn())
+                if (App.User != null && App.User.IsLoggedIn())
                 {
                     try
                     {

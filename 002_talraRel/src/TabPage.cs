@@ -245,7 +245,7 @@ namespace talraRel
 				}
 
 				// if we are logged in and geo is off, trigger geo check
-				if (App.User.IsLoggedIn ())
+				if (App.User != null && App.User.IsLoggedIn ())
 				{
 					await PerformGeoCheck ();
 				}
