@@ -190,10 +190,10 @@ namespace talraRel
                     sb.Append(answer.question_key);
                     sb.Append("']=");
 
-                    if (answer.value.GetType() == typeof(Newtonsoft.Json.Linq.JArray))
+                    if (answer.value.GetType() == typeof(Newtonsoft.Json.Linq.JArray) || answer.value is string[])
                     {
                         var items = new List<string>();
-                        foreach (Newtonsoft.Json.Linq.JToken value in answer.value as Newtonsoft.Json.Linq.JArray)
+                        foreach (object value in (System.Collections.IEnumerable)answer.value)
                         {
                             items.Add("'" + value.ToString().CleanForJS() + "'");
                         }
