@@ -290,7 +290,7 @@ namespace talraRel
 			// ImgError swaps a failed image for the placeholder bundled with the app. It then
 			// clears onerror so that a failing placeholder cannot retrigger the handler in a loop.
 			// The fallback is also limited to the page width.
-			html.AppendLine("<script type=\"text/javascript\">function ImgError(source){\nsource.src = \"file://" + App.DeviceInfo.GetBundlePath() + "/description_image_placeholder.png\";\nsource.onerror = \"\";\nsource.style.maxWidth=\"100%\"; source.style.height=\"auto\";\nreturn true;\n}</script>");
+			html.AppendLine("<script type=\"text/javascript\">function ImgError(source){\nsource.src = \"file://" + deviceInfo?.GetBundlePath() + "/description_image_placeholder.png\";\nsource.onerror = \"\";\nsource.style.maxWidth=\"100%\"; source.style.height=\"auto\";\nreturn true;\n}</script>");
 			html.AppendLine("</head>");
 			html.Append("<body style=\"");
 			html.Append("margin: 0; ");
