@@ -104,6 +104,8 @@ namespace talraRel {
 
 		public void setStartUpload(long sizeBytes = 0) {
 			BackgroundColor = Color.FromRgba(255, 255, 255, 220);
+			progressBar.Scale = 1;
+			progressSize.Scale = 1;
 
 			progressWidth = Convert.ToInt16(Width * .8);
 			progressBackground.WidthRequest = progressWidth;
