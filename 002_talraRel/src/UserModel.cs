@@ -220,12 +220,12 @@ namespace talraRel
         {
             get
             {
-                // An unset or unknown value shows as index 0, the five-mile choice, though the
+                // An unset or unknown value shows as -1, so no choice appears selected while the
                 // miles getter treats that same value as 25.
                 if (String.IsNullOrEmpty(this.preferred_travel_distance) 
                     || !preferred_travel_choices.Any(x => x.value == this.preferred_travel_distance))
                 {
-                    return 0;
+                    return -1;
                 }
                 else
                 {
