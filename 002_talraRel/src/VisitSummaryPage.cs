@@ -97,7 +97,7 @@ namespace talraRel
 
             string responseString = Newtonsoft.Json.JsonConvert.SerializeObject(surveyResponse);
 
-            string userString = string.Empty;
+            string userString = "null";
             if (App.User != null)
             {
                 userString = Newtonsoft.Json.JsonConvert.SerializeObject(App.User);
