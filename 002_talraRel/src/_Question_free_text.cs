@@ -245,10 +245,11 @@ namespace talraRel
             if (entry is null)
                 return;
 
+            var wasEnabled = entry.IsEnabled;
             entry.IsEnabled = false;
 
             // Default answers are not cached, so Enable never brings a default value back.
-            if (!IsDefaultValue(entry.Text))
+            if (wasEnabled && !IsDefaultValue(entry.Text))
                 cachedAnswer = entry.Text;
 
             // A disabled entry shows answerValue, not what was typed. The typed answer lives in
