@@ -69,7 +69,7 @@ namespace talraRel
                 var imageSourceAction = await this.page.DisplayActionSheet("Add Images", "Cancel", null, "Library", "Camera");
                 if (imageSourceAction == "Camera")
                     await AddImages(true);
-                else
+                else if (imageSourceAction == "Library")
                     await AddImages(false);
             };
             this.question = question;
@@ -339,6 +339,7 @@ namespace talraRel
 
                     if (lastImageThumbnail != null)
                     {
+                        DeletePreview(lastImage);
                         if (stackLayout.Children.Contains(lastImageThumbnail))
                             stackLayout.Children.Remove(lastImageThumbnail);
 
@@ -809,8 +810,8 @@ namespace talraRel
                 temp.AddRange(pathsWithoutOverlap);
                 question.images_list = temp.ToArray();
 
-                // No OnValueChanged is raised on this path. Only the list and the layout are
-                // updated.
+                // The list is updated, listeners are notified and the layout is redrawn.
+                OnValueChanged?.Invoke();
                 Draw(true);
                 return;
             }
