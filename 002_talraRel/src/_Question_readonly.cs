@@ -117,7 +117,7 @@ namespace talraRel
 
         public void ToggleCollapse()
         {
-            if (stackWebView != null)
+            if (stackWebView != null && titleLabel != null)
             {
                 // On the first tap the body is added and the flag flipped once more, so the flips
                 // below leave it visible with the opened title.
