@@ -536,10 +536,10 @@ namespace talraRel
                     return string.Empty;
                 }
 
-                // Both branches are divided by 100 on the next line, so the value is treated as
-                // cents.
-                var current_amount = has_reward_range ? reward_range_min_cents : amount;
-                return string.Format("{0:C}", current_amount / 100.0);
+                // The range minimum is held in cents and divided by 100, while amount is used as
+                // it is.
+                var current_amount = has_reward_range ? reward_range_min_cents / 100.0 : amount;
+                return string.Format("{0:C}", current_amount);
             }
         }
 
