@@ -131,8 +131,8 @@ namespace Survey.TransitionLogic {
                 matchedValues = items.Where(x => x.store_number != 0 && x.store_number == target.store_number && string.IsNullOrEmpty(x.brand)).ToList();
 
             //Look for the top-level brand template
-            } else if (items.Any(x => x.store_number == 0 && string.IsNullOrEmpty(x.brand) == false && x.brand == target.brand)) {
-                matchedValues = items.Where(x => x.store_number == 0 && string.IsNullOrEmpty(x.brand) == false && x.brand == target.brand).ToList();
+            } else if (items.Any(x => x.store_number == 0 && string.IsNullOrEmpty(x.brand) == false && x.brand.ToLower() == (target.brand ?? "").ToLower())) {
+                matchedValues = items.Where(x => x.store_number == 0 && string.IsNullOrEmpty(x.brand) == false && x.brand.ToLower() == (target.brand ?? "").ToLower()).ToList();
             } else {
                 // Fallback is the generic template with no brand and store number 0, which may be
                 // an empty list.

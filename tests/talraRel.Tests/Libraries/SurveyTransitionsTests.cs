@@ -154,6 +154,7 @@ namespace talraRel.Tests
             Assert.Equal(new[] { brandNumber }, For("Acme", null, 7));
             Assert.Equal(new[] { number }, For("Zed", "S-1", 8));
             Assert.Equal(new[] { brand }, For("Acme", null, 5));
+            Assert.Equal(new[] { brand }, For("ACME", null, 5));
             Assert.Equal(new[] { generic }, For("Zed", null, 5));
             Assert.Null(SurveyTransitions.FilterInventoryTemplate(null, brand));
         }
