@@ -61,6 +61,11 @@ namespace talraRel.Tests
             app.WaitFor("label Weekly Summary");
             app.Do("tap " + System.DateTime.Today.ToString("ddd d").ToUpperInvariant());
             app.WaitFor("group: NEW ASSIGNMENTS");
+            // Its header folds the group up; a second tap opens it again, each row back once.
+            app.Do("tap NEW ASSIGNMENTS");
+            app.WaitFor(shown => !shown.Contains("Maple Street Grocer #112"));
+            app.Do("tap NEW ASSIGNMENTS");
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(app.WaitFor("Maple Street Grocer #112"), "Maple Street Grocer #112"));
             app.Do("tap Maple Street Grocer #112");
             app.WaitFor("label Extend Deadline  (tap)");
             Assert.Empty(app.Crashes);
