@@ -407,7 +407,7 @@ namespace talraRel.Android
         /// </summary>
         global::Android.Content.Res.Resources GetResources()
         {
-            global::Android.Content.Res.Resources resources = ((Context)CONTEXT)?.Resources;
+            global::Android.Content.Res.Resources resources = CONTEXT?.Resources;
             if (resources == null)
             {
                 resources = Context?.Resources;

@@ -305,7 +305,7 @@ namespace talraRel.Android
 		/// </summary>
 		string Copy(string fromPath, string toPath)
 		{
-			var cr = ((Context) MainActivity.CONTEXT)?.ContentResolver;
+			var cr = MainActivity.CONTEXT?.ContentResolver;
 			if (cr != null)
 			{
 				try
@@ -770,7 +770,7 @@ namespace talraRel.Android
 			    galleryIntent.SetType("image/*");
 			    galleryIntent.SetAction(Intent.ActionGetContent);
 
-			    ((global::Android.App.Activity) MainActivity.CONTEXT).StartActivityForResult(galleryIntent, MainActivity.REQUEST_CHOOSE_IMAGE);	
+			    MainActivity.CONTEXT.StartActivityForResult(galleryIntent, MainActivity.REQUEST_CHOOSE_IMAGE);	
 			});
 	    }
 
@@ -861,7 +861,7 @@ namespace talraRel.Android
 					// The camera app needs read permission on the provided URI in order to write
 					// the capture.
 					environment_takeImage.SetFlags(ActivityFlags.GrantReadUriPermission);
-					((global::Android.App.Activity) MainActivity.CONTEXT).StartActivityForResult(environment_takeImage, MainActivity.REQUEST_TAKE_IMAGE);	
+					MainActivity.CONTEXT.StartActivityForResult(environment_takeImage, MainActivity.REQUEST_TAKE_IMAGE);	
 				});
 			});
 		}
@@ -917,7 +917,7 @@ namespace talraRel.Android
 					intent.PutExtra(PanoramicActivity.DATA_QUESTION_ID, questionId);
 					intent.PutExtra(PanoramicActivity.DATA_PLACE_ID, placeId);
 
-					((global::Android.App.Activity) MainActivity.CONTEXT).StartActivityForResult(intent, MainActivity.REQUEST_TAKE_PANORAMIC_IMAGE);
+					MainActivity.CONTEXT.StartActivityForResult(intent, MainActivity.REQUEST_TAKE_PANORAMIC_IMAGE);
 				});
 			});
 		}
@@ -963,7 +963,7 @@ namespace talraRel.Android
 					intent.PutExtra(CameraActivity.DATA_IMAGE_SCALE, imageScale);
 					intent.PutExtra(CameraActivity.DATA_INCLUDE_TEXT_RECOGNITION, include_text_recognition);
                     
-					((global::Android.App.Activity) MainActivity.CONTEXT).StartActivityForResult(intent, MainActivity.REQUEST_TAKE_MULTI_IMAGE);
+					MainActivity.CONTEXT.StartActivityForResult(intent, MainActivity.REQUEST_TAKE_MULTI_IMAGE);
 				});
 			});
 		}

@@ -100,7 +100,7 @@ namespace talraRel.Android
 
             //otherwise, request and wait for response
             MainActivity.PERMISSION_CALLBACK = callback;
-            ((Activity)MainActivity.CONTEXT).RequestPermissions(permissions, MainActivity.REQUEST_PERMISSION_ACCESS);
+            MainActivity.CONTEXT.RequestPermissions(permissions, MainActivity.REQUEST_PERMISSION_ACCESS);
         }
 
         //filter out permissions we have already been granted

@@ -230,7 +230,7 @@ namespace talraRel.Android
             var shareIntent = Intent.CreateChooser(intent, "Share via");
             try
             {
-                ((Context)MainActivity.CONTEXT ?? global::Xamarin.Forms.Forms.Context).StartActivity(shareIntent);
+                (MainActivity.CONTEXT ?? global::Xamarin.Forms.Forms.Context).StartActivity(shareIntent);
             }
             catch (System.Exception e)
             {

@@ -61,7 +61,7 @@ namespace talraRel.Android
                 intentChooseVideoFromGallery = new Intent();
                 intentChooseVideoFromGallery.SetType("video/*");
                 intentChooseVideoFromGallery.SetAction(Intent.ActionGetContent);
-                ((Activity)MainActivity.CONTEXT).StartActivityForResult(intentChooseVideoFromGallery, MainActivity.REQUEST_CHOOSE_VIDEO);
+                MainActivity.CONTEXT.StartActivityForResult(intentChooseVideoFromGallery, MainActivity.REQUEST_CHOOSE_VIDEO);
             });
         }
 
@@ -122,7 +122,7 @@ namespace talraRel.Android
                     MainActivity.PENDING_MEDIA_QUESTION = question_id;
                     MainActivity.TAKE_VIDEO_CALLBACK = callback;
 
-                    ((Activity)MainActivity.CONTEXT).StartActivityForResult(recordVideoActivity, MainActivity.REQUEST_TAKE_VIDEO);
+                    MainActivity.CONTEXT.StartActivityForResult(recordVideoActivity, MainActivity.REQUEST_TAKE_VIDEO);
                 });
             });
         }
