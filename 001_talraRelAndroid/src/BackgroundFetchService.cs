@@ -203,7 +203,7 @@ namespace talraRel.Android
             Intent intent = new Intent(context, typeof(BackgroundFetchService));
             // NoCreate returns null when no matching intent with request code 66 exists, which
             // means no alarm is set.
-            return PendingIntent.GetService(context, 66, intent, PendingIntentFlags.NoCreate) != null;
+            return PendingIntent.GetService(context, MainActivity.PendingServiceId.BACKGROUND_FETCH, intent, PendingIntentFlags.NoCreate) != null;
         }
 
         static void SetSchedule(Context context)
@@ -219,7 +219,7 @@ namespace talraRel.Android
             Intent intent = new Intent(context, typeof(BackgroundFetchService));
             // Request code 66 must match IsScheduleSet, or scheduling would be repeated on every
             // call.
-            PendingIntent pendingIntent = PendingIntent.GetService(context, 66, intent, PendingIntentFlags.CancelCurrent);
+            PendingIntent pendingIntent = PendingIntent.GetService(context, MainActivity.PendingServiceId.BACKGROUND_FETCH, intent, PendingIntentFlags.CancelCurrent);
 
             AlarmManager manager = (AlarmManager)context.GetSystemService(Context.AlarmService);
 

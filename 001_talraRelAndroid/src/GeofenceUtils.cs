@@ -71,7 +71,7 @@ namespace talraRel.Android
 			intent.PutExtra("dataGeofenceBundle", bundle);
 			// The fixed request code 513 with UpdateCurrent keeps a single intent whose place
 			// extras are replaced on each call.
-			return PendingIntent.GetService(context, 513, intent, PendingIntentFlags.UpdateCurrent);
+			return PendingIntent.GetService(context, MainActivity.PendingServiceId.GEOFENCE, intent, PendingIntentFlags.UpdateCurrent);
 		}
 
 		public static List<PlaceModel> GetMockPlaces()

@@ -885,7 +885,7 @@ namespace talraRel.Android
 					// Request code 0 and the same UploadService intent must match in IsAlarmSet
 					// and StopScheduleUploads. Otherwise the lookup and the cancel will not find
 					// this PendingIntent.
-					var pendingUpload = AD.App.PendingIntent.GetService(this, 0, uploadServiceIntent, AD.App.PendingIntentFlags.CancelCurrent);
+					var pendingUpload = AD.App.PendingIntent.GetService(this, PendingServiceId.UPLOAD, uploadServiceIntent, AD.App.PendingIntentFlags.CancelCurrent);
 					long milliseconds = Java.Util.Calendar.Instance.TimeInMillis;
 					// The first run is one interval from now, then every 20 minutes. The Rtc alarm
 					// type does not wake the device.
@@ -900,7 +900,7 @@ namespace talraRel.Android
 			var uploadServiceIntent = new AD.Content.Intent(this, typeof(UploadService));
 			// CancelCurrent builds a fresh PendingIntent matching the scheduled one, so the cancel
 			// below removes that alarm.
-			var pendingUpload = AD.App.PendingIntent.GetService(this, 0, uploadServiceIntent, AD.App.PendingIntentFlags.CancelCurrent);
+			var pendingUpload = AD.App.PendingIntent.GetService(this, PendingServiceId.UPLOAD, uploadServiceIntent, AD.App.PendingIntentFlags.CancelCurrent);
 			var alarm = (AlarmManager)GetSystemService(AlarmService);
 			if (pendingUpload != null) { alarm.Cancel(pendingUpload); pendingUpload.Cancel(); }
 			isUploadScheduled = false;
@@ -942,7 +942,7 @@ namespace talraRel.Android
 			uploadServiceIntent = new AD.Content.Intent(this, typeof(UploadService));
 			// NoCreate returns null when no matching PendingIntent exists, so this checks for one
 			// without creating it.
-			return AD.App.PendingIntent.GetService(this, 0, uploadServiceIntent, PendingIntentFlags.NoCreate) != null;
+			return AD.App.PendingIntent.GetService(this, PendingServiceId.UPLOAD, uploadServiceIntent, PendingIntentFlags.NoCreate) != null;
 		}
 
 		protected override void OnNewIntent(AD.Content.Intent intent)

@@ -135,7 +135,7 @@ namespace talraRel.Android
 					replyChatIntent.PutExtra(ChatReceiver.DATA_LAST_TIME, AndroidUtilities.ToJavaDateLocal(DateTime.UtcNow).Time);
 
                     //build intent to track notification "reply" actions
-                    PendingIntent replyChatPendingIntent = PendingIntent.GetBroadcast(context, 513, replyChatIntent, PendingIntentFlags.UpdateCurrent);
+                    PendingIntent replyChatPendingIntent = PendingIntent.GetBroadcast(context, MainActivity.PendingServiceId.NOTIFICATION_REPLY, replyChatIntent, PendingIntentFlags.UpdateCurrent);
 
 					// The reply text is read back in ChatReceiver under DATA_TEXT_REPLY, so the
 					// key must match on both sides.
@@ -314,7 +314,7 @@ namespace talraRel.Android
 				
                 // Request code 1 keeps this service intent apart from other pending intents;
                 // UpdateCurrent means a newer assignment's id replaces an older one still showing.
-                PendingIntent replyPendingIntent = PendingIntent.GetService(context, 1, replyIntent, PendingIntentFlags.UpdateCurrent);
+                PendingIntent replyPendingIntent = PendingIntent.GetService(context, MainActivity.PendingServiceId.NOTIFICATION_ACTION, replyIntent, PendingIntentFlags.UpdateCurrent);
 
 				Intent showConfirmationsIntent = new Intent(context, typeof(MainActivity));
 				showConfirmationsIntent.PutExtra("dataLaunchMethod", (int)dataLaunchMode.FromNotification);

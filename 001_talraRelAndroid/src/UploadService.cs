@@ -367,7 +367,7 @@ namespace talraRel.Android
         void KillService()
         {
             var intent = new Intent(this, typeof(UploadService));
-            var pendingIntent = PendingIntent.GetService(this, 0, intent, PendingIntentFlags.CancelCurrent);
+            var pendingIntent = PendingIntent.GetService(this, MainActivity.PendingServiceId.UPLOAD, intent, PendingIntentFlags.CancelCurrent);
             AlarmManager service = base.GetSystemService(Context.AlarmService) as AlarmManager;
 
             if (pendingIntent != null)
