@@ -373,7 +373,7 @@ namespace talraRel.Android
                     var notificationTitle = string.IsNullOrEmpty(title) ? "Survey Retail" : title;
                     // The fixed id 51 makes each new notification replace the previous one rather
                     // than stacking.
-                    NotificationUtils.Notify(context, notificationTitle, text, notificationIntent, 51, null);
+                    NotificationUtils.Notify(context, notificationTitle, text, notificationIntent, NotificationUtils.notificationStandardCode, null);
                 }
             }
         }

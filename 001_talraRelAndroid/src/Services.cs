@@ -86,7 +86,7 @@ namespace talraRel.Android
 
 				// Id 52 is shared by the revision, external URL, survey and assignment
 				// notifications, so a newer one of these replaces an older one still on screen.
-				NotificationUtils.Notify(this, title, body, intent, notificationId: 52, share_text: shareText);
+				NotificationUtils.Notify(this, title, body, intent, notificationId: NotificationUtils.notificationSurveyCode, share_text: shareText);
 				return;
 			}
 			else if (Utilities.IsValid(forceAssignmentUpload))
@@ -121,21 +121,21 @@ namespace talraRel.Android
 					intent.SetData(global::Android.Net.Uri.Parse(externalUrl));
 					var body = !string.IsNullOrEmpty(msg.ToString()) ? msg.ToString() : externalUrl;
 
-					NotificationUtils.Notify(this, notificationTitle, body, intent, notificationId: 52, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, body, intent, notificationId: NotificationUtils.notificationSurveyCode, share_text: shareText);
 					return;
 				}
 				else if (!string.IsNullOrEmpty(surveyId))
 				{
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("survey_id", surveyId);
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 52, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationSurveyCode, share_text: shareText);
 					return;
 				}
 				else if (!string.IsNullOrEmpty(assignmentId) && string.IsNullOrEmpty(type))
 				{
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("assignment_id", assignmentId);
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 52, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationSurveyCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("NewAssignments") && !Utilities.IsValid(newBatchId))
@@ -151,7 +151,7 @@ namespace talraRel.Android
 
 					// Id 55 is shared by most screen-opening types, so only the latest of them
 					// stays visible.
-					NotificationUtils.Notify(this, notificationTitle, Utilities.OnNull(msg.ToString(), "Assignments available"), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, Utilities.OnNull(msg.ToString(), "Assignments available"), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("OpenHistory"))
@@ -159,7 +159,7 @@ namespace talraRel.Android
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("type", "OpenHistory");
 
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("OpenPlaceDetail"))
@@ -169,7 +169,7 @@ namespace talraRel.Android
 					intent.PutExtra("place_id", placeId);
 					intent.PutExtra("place_survey_id", placeSurveyId);
 
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("OpenProfile"))
@@ -177,7 +177,7 @@ namespace talraRel.Android
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("type", "OpenProfile");
 
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("OpenReferral"))
@@ -185,7 +185,7 @@ namespace talraRel.Android
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("type", "OpenReferral");
 
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("ExtensionDenied"))
@@ -203,7 +203,7 @@ namespace talraRel.Android
 
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("type", "ExtensionDenied");
-					NotificationUtils.Notify(this, Utilities.OnNull(notificationTitle, "Extension Request Denied"), msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, Utilities.OnNull(notificationTitle, "Extension Request Denied"), msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("ConfirmAssignment") || type.Equals("ConfirmAssignments"))
@@ -227,7 +227,7 @@ namespace talraRel.Android
 
 					// Offers use their own id 57, so an offer is not replaced by the type
 					// notifications that use 55.
-					NotificationUtils.Notify(this, title, body, intent, notificationId: 57, share_text: shareText);
+					NotificationUtils.Notify(this, title, body, intent, notificationId: NotificationUtils.notificationAssignmentCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("ResponseReminders"))
@@ -254,7 +254,7 @@ namespace talraRel.Android
 					intent.PutExtra("OpenRecommendedPlaces", true);
 					var body = Utilities.IsValid(msg.ToString()) ? msg.ToString() : "New recommended places nearby!";
 
-					NotificationUtils.Notify(this, notificationTitle, body, intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, body, intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("OpenPayments"))
@@ -262,7 +262,7 @@ namespace talraRel.Android
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("type", "OpenPayments");
 
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("OpenUploads"))
@@ -270,7 +270,7 @@ namespace talraRel.Android
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("type", "OpenUploads");
 
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("NewAssignments") && Utilities.IsValid(newBatchId))
@@ -280,7 +280,7 @@ namespace talraRel.Android
 					intent.PutExtra("type", "NewAssignments");
 					var body = Utilities.IsValid(msg.ToString()) ? msg.ToString() : "New assignments are available.";
 
-					NotificationUtils.Notify(this, notificationTitle, body, intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, body, intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("UserOnProbation"))
@@ -299,7 +299,7 @@ namespace talraRel.Android
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("type", "OpenProfile");
 
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 				else if (type.Equals("UserOffProbation"))
@@ -315,7 +315,7 @@ namespace talraRel.Android
 					var intent = new Intent(this, typeof(MainActivity));
 					intent.PutExtra("type", "OpenProfile");
 
-					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: 55, share_text: shareText);
+					NotificationUtils.Notify(this, notificationTitle, msg.ToString(), intent, notificationId: NotificationUtils.notificationNoticeCode, share_text: shareText);
 					return;
 				}
 			}
@@ -349,7 +349,7 @@ namespace talraRel.Android
 						// Chat notifications use id 53, their own channel and a group with a
 						// summary, so they stack together rather than replacing the 55
 						// notifications.
-						NotificationUtils.Notify(this, title, message, intent, notificationId: 53, groupName: "notificationChatGroup", channelID: NotificationUtils.notificationChatChannel, allowReply: true, addSummaryNotification: true, share_text: shareText);
+						NotificationUtils.Notify(this, title, message, intent, notificationId: NotificationUtils.notificationChatCode, groupName: "notificationChatGroup", channelID: NotificationUtils.notificationChatChannel, allowReply: true, addSummaryNotification: true, share_text: shareText);
 					}
 				}
 			}
