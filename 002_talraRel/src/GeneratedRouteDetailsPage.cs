@@ -33,7 +33,7 @@ namespace talraRel
 					var t = route?.waypoints == null || !route.waypoints.is_roundtrip ? "" : " (Round-Trip)";
 					// 1609.344 meters per mile, so 16093.44 meters shows as "10.0 miles"; the
 					// round-trip suffix follows when the route loops back.
-					var s = route?.waypoints == null ? "" : $"\n[{(route.waypoints.DistanceMeters / 1609.344).ToString("N1")} miles{t}]";
+					var s = route?.waypoints == null ? "" : $"\n[{(route.waypoints.DistanceMeters / PlaceModel.MilesToMeters).ToString("N1")} miles{t}]";
 					var m = route?.waypoints == null ? "" : $"\n[~{(route.waypoints.DurationSeconds / 60d).ToString("N0")} minutes{t}]";
 
 					await Navigation.PushAsync (new MapPage (statuses, route?.waypoints) { NoticeText = $"Displaying {places.Count} assignments offered to you.{s}{m}", NoticeBackgroundColor = Color.FromHex("5790ca") }, App.ShouldAnimate);
@@ -99,7 +99,7 @@ namespace talraRel
 						);
 
 						var type = route?.waypoints == null || !route.waypoints.is_roundtrip ? "" : " (Round-Trip)";
-						var totalMiles = route?.waypoints == null ? "" : $"\n\nEst. Travel Distance: {(route.waypoints.DistanceMeters / 1609.344).ToString("N1")} miles{type}";					
+						var totalMiles = route?.waypoints == null ? "" : $"\n\nEst. Travel Distance: {(route.waypoints.DistanceMeters / PlaceModel.MilesToMeters).ToString("N1")} miles{type}";					
 						var minutesWithTraffic = route?.waypoints == null ? "" : $"\n\nEst. Travel Time: ~{(route.waypoints.DurationSeconds / 60d).ToString("N0")} minutes{type}";
 
 						// The header only gets the estimates when its text already exists, which

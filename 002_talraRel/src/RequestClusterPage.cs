@@ -272,7 +272,7 @@ namespace talraRel
                     var result = MapPage.GetPlaceStatuses(MapBatch.Concat(places).ToList());
                     var roundTrip = offerBatch?.waypoints?.is_roundtrip == true ? " (Round-Trip)" : "";
                     // Meters to miles: 1609.344 m per mile, so 16093.44 m shows as "10.0 miles".
-                    var waypointText = offerBatch?.waypoints != null ? string.Format("\n[{0} miles{1}]", (offerBatch.waypoints.DistanceMeters / 1609.344).ToString("N1"), roundTrip) : "";
+                    var waypointText = offerBatch?.waypoints != null ? string.Format("\n[{0} miles{1}]", (offerBatch.waypoints.DistanceMeters / PlaceModel.MilesToMeters).ToString("N1"), roundTrip) : "";
                     // Seconds to whole minutes: 2730 s shows as "~46 minutes".
                     var travelTime = offerBatch?.waypoints != null ? string.Format("\n[~{0} minutes{1}]", (offerBatch.waypoints.DurationSeconds / 60d).ToString("N0"), roundTrip) : "";
 

@@ -1065,9 +1065,8 @@ namespace talraRel
 		{
 			get
 			{
-				double MilesToMeters = 1609.344;
 				// Nearby means within 20 miles, converted to meters for FlatEarth.
-				return available_places.Any((PlaceModel p) => PlaceModel.FlatEarth(App.Position, p) < 20.0 * MilesToMeters);
+				return available_places.Any((PlaceModel p) => PlaceModel.FlatEarth(App.Position, p) < 20.0 * PlaceModel.MilesToMeters);
 			}
 		}
 		[Newtonsoft.Json.JsonIgnore]

@@ -814,12 +814,12 @@ namespace talraRel
 
 		public static double MetersToMiles(this double meters)
         {
-			return meters / 1609.344;
+			return meters / PlaceModel.MilesToMeters;
         }
 
 		public static double MilesToMeters(this double miles)
 		{
-			return miles * 1609.344;
+			return miles * PlaceModel.MilesToMeters;
 		}
 
 		public static string MilesToDistanceString(this double miles)
