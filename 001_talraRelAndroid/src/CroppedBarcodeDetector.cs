@@ -202,8 +202,8 @@ namespace talraRel.Android
 					yuv = new YuvImage(dataArray, format, width, height, null);
 					yuv.CompressToJpeg(new Rect(x1, y1, x2, y2), 100, outp);
 
-					var decgoBytes = outp.ToArray();
-					snapshot = BitmapFactory.DecodeByteArray(decgoBytes, 0, decgoBytes.Length);
+					var jpegBytes = outp.ToArray();
+					snapshot = BitmapFactory.DecodeByteArray(jpegBytes, 0, jpegBytes.Length);
 
 
 					if (snapshot != null)
@@ -307,11 +307,11 @@ namespace talraRel.Android
                                     var jpegQuality = scanSettings.jpeg_quality_android != 0f ? scanSettings.jpeg_quality_android : 0.9f;
                                     yuv.CompressToJpeg(new Rect(0, 0, yuv.Width, yuv.Height), (int)(jpegQuality * 100f), outp);
 
-                                    var decgoBytes = outp.ToArray();
+                                    var jpegBytes = outp.ToArray();
 
 
                                     //- Save data to file
-                                    fos.Write(decgoBytes);
+                                    fos.Write(jpegBytes);
                                     fos.Flush();
                                 }
                                 pictureFile.Length();
