@@ -145,12 +145,12 @@ namespace talraRel.Android
 
 			try
 			{
-				var fmeta = frame.GetMetadata();
-				var width = fmeta.Width;
-				var height = fmeta.Height;
-				finalOri = fmeta.Rotation;
+				var metadata = frame.GetMetadata();
+				var width = metadata.Width;
+				var height = metadata.Height;
+				finalOri = metadata.Rotation;
 
-				var format = (ImageFormatType)fmeta.Format;
+				var format = (ImageFormatType)metadata.Format;
 				// The band is scanHeightPercentage of the frame height, centred. For a 1280x720
 				// frame at 0.3: 216 px, y from 252 to 468.
 				var heightInPx = (int)(height * this.scanHeightPercentage);
