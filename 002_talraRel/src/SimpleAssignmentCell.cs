@@ -244,14 +244,14 @@ namespace talraRel
             confirmationTimeLabel.SetBinding(IsVisibleProperty,
                 new Xamarin.Forms.Binding("assignment.confirmation_start_time_string", converter: new VisibilityConverter()));
 
-            CustomLabel assignmentTypographyConfirmationArrivalLabel = new CustomLabel(UI.Styles.LabelBoldMedium)
+            CustomLabel assignmentConfirmationArrivalLabel = new CustomLabel(UI.Styles.LabelBoldMedium)
             {
                 LineBreakMode = LineBreakMode.WordWrap,
                 TextColor = UI.Highlight,
             };
-            assignmentTypographyConfirmationArrivalLabel.SetBinding(Label.TextProperty,
+            assignmentConfirmationArrivalLabel.SetBinding(Label.TextProperty,
                 new Xamarin.Forms.Binding("assignment.slot_confirmation_arrival_message"));
-            assignmentTypographyConfirmationArrivalLabel.SetBinding(IsVisibleProperty,
+            assignmentConfirmationArrivalLabel.SetBinding(IsVisibleProperty,
                 new Xamarin.Forms.Binding("assignment.slot_confirmation_arrival_message", converter: new VisibilityConverter()));
 
             CustomLabel assignmentCompleteTimeLabel = new CustomLabel(UI.Styles.LabelCondensedMedium)
@@ -413,7 +413,7 @@ namespace talraRel
                                 assignmentProjectShortDescriptionView,
                                 assignmentNextShiftTimeLabel,
                                 confirmationTimeLabel,
-                                assignmentTypographyConfirmationArrivalLabel,
+                                assignmentConfirmationArrivalLabel,
                                 assignmentCompleteTimeLabel,
                             },
                         },
