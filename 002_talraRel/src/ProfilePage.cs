@@ -1412,7 +1412,7 @@ namespace talraRel
 
 			ratingContainer.Children.Add(ratingGrid);
 
-			int rowIndex = 0, rocIndex = 0;
+			int rowIndex = 0, offsetColIndex = 0;
 
 			ratingGrid.Children.Clear();
 			ratingOffsetGrid.Children.Clear();
@@ -1421,17 +1421,17 @@ namespace talraRel
 
 			foreach (var rrating in ratingsToShow)
 			{
-				bool renderOffset = offsetColumnsToShow > 0 && !(rocIndex == offsetColumnsToShow);
+				bool renderOffset = offsetColumnsToShow > 0 && !(offsetColIndex == offsetColumnsToShow);
 				var rv = GetRatingView(rrating, renderOffset);
 
 				if (renderOffset)
 				{
-					if (rocIndex == 0)
+					if (offsetColIndex == 0)
 					{
 						ratingOffsetGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) });
 					}
-					ratingOffsetGrid.Children.Add(rv, rocIndex, 0);
-					rocIndex++;
+					ratingOffsetGrid.Children.Add(rv, offsetColIndex, 0);
+					offsetColIndex++;
 				}
 				else
 				{
