@@ -91,16 +91,16 @@ namespace talraRel
                 var notifier = DependencyService.Get<IToastNotificator>();
                 if (assignment.status == AssignmentStatus.assigned.ToString())
                 {
-                    string ummm = "You have successfully accepted the assignment";
+                    string message = "You have successfully accepted the assignment";
                     if (assignment.project != null && !string.IsNullOrEmpty(assignment.project.title))
                     {
-                        ummm += string.Format(" for: {0}", assignment.project.title);
+                        message += string.Format(" for: {0}", assignment.project.title);
                     }
                     if (assignment.place != null && !string.IsNullOrEmpty(assignment.place.name))
                     {
-                        ummm += string.Format(" at {0}", assignment.place.name);
+                        message += string.Format(" at {0}", assignment.place.name);
                     }
-                    notifier?.Notify(ToastNotificationType.Success, "Assignment Accepted", ummm, System.TimeSpan.FromSeconds(8));
+                    notifier?.Notify(ToastNotificationType.Success, "Assignment Accepted", message, System.TimeSpan.FromSeconds(8));
                 }
                 else if (assignment.status == AssignmentStatus.requested.ToString())
                 {

@@ -130,10 +130,10 @@ namespace talraRel
 			bonuses.SetBinding(BindableStackLayout.ItemsSourceProperty, new Binding("bonuses"));
 			bonuses.SetBinding(StackLayout.IsVisibleProperty, new Binding("has_bonus"));
 
-			var tappy = new TapGestureRecognizer();
+			var bonusesTap = new TapGestureRecognizer();
 			// The popup is awaited only so the handler stays alive until it closes. Nothing is
 			// done with its result, and the tapped bonus is not passed to it.
-			tappy.Tapped += async (sender, e) =>
+			bonusesTap.Tapped += async (sender, e) =>
 			{
 				if (page != null)
 				{
@@ -142,7 +142,7 @@ namespace talraRel
 					await popup.Task;
 				}
 			};
-			bonuses.GestureRecognizers.Add(tappy);
+			bonuses.GestureRecognizers.Add(bonusesTap);
 
 			//View route stuff
 			var routeCustom = new CustomLabel(NamedSize.Medium)

@@ -669,7 +669,7 @@ namespace talraRel
 
                 if (travelEstimate.distance > 0)
                 {
-                    double milesd = Utilities.MetersToMiles(travelEstimate.distance);
+                    double miles = Utilities.MetersToMiles(travelEstimate.distance);
 
                     Device.BeginInvokeOnMainThread(() =>
                     {
@@ -677,9 +677,9 @@ namespace talraRel
                         {
                             // Distances under 0.1 mi show as "< 0.1 mi". Otherwise one decimal is
                             // shown, for example 2414 m is about "1.5 mi".
-                            travelDistanceCalculatedLabel.Text = (milesd < 0.1)
+                            travelDistanceCalculatedLabel.Text = (miles < 0.1)
                                 ? "< 0.1 mi"
-                                : $"{milesd.ToString("N1")} mi";
+                                : $"{miles.ToString("N1")} mi";
                             travelDistanceLayout.IsVisible = true;
                         }
                     });

@@ -1136,8 +1136,8 @@ namespace talraRel
                 return false;
             }
 
-            var kls = (PlaceModel)obj;
-            return kls.GetHashCode() == this.GetHashCode();
+            var other = (PlaceModel)obj;
+            return other.GetHashCode() == this.GetHashCode();
         }
 
         // override object.GetHashCode

@@ -1419,10 +1419,10 @@ namespace talraRel
 
 			ratingGrid.RowDefinitions = new RowDefinitionCollection { };
 
-			foreach (var rrating in ratingsToShow)
+			foreach (var rating in ratingsToShow)
 			{
 				bool renderOffset = offsetColumnsToShow > 0 && !(offsetColIndex == offsetColumnsToShow);
-				var rv = GetRatingView(rrating, renderOffset);
+				var rv = GetRatingView(rating, renderOffset);
 
 				if (renderOffset)
 				{

@@ -67,7 +67,7 @@ namespace talraRel
                 return;
             }
 
-            ProjectPlaceNotesModel plnSM = new ProjectPlaceNotesModel()
+            ProjectPlaceNotesModel placeNote = new ProjectPlaceNotesModel()
             {
                 survey_id = survey_id,
                 place_id = place_id,
@@ -80,7 +80,7 @@ namespace talraRel
                 notes = new List<ProjectPlaceNotesModel>();
             }
 
-            notes.Add(plnSM);
+            notes.Add(placeNote);
 
             await Save(runAsync: true, archive: false, sourceFile: null, task_identifier: null);
         }

@@ -73,12 +73,12 @@ namespace talraRel
 			};
 			ccsStack.SetBinding (IsVisibleProperty, "showExpandCollapse");
 
-			BoxView bxv = new BoxView {
+			BoxView bottomDivider = new BoxView {
 				Style = UI.Styles.BorderH
 			};
 			// The bottom divider is hidden on the last item, so no line is drawn under the final
 			// row.
-			bxv.SetBinding (IsVisibleProperty, "is_last_item", converter: new InverseBoolConverter ());
+			bottomDivider.SetBinding (IsVisibleProperty, "is_last_item", converter: new InverseBoolConverter ());
 
 			View = new StackLayout { 
 				Padding = new Thickness (0),
@@ -93,7 +93,7 @@ namespace talraRel
 						}
 					},
 					pdFrame,
-					bxv
+					bottomDivider
 				}
 			};
 		}

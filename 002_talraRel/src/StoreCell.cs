@@ -16,7 +16,7 @@ namespace talraRel
 
             // The star sits flush to the name: its negative right margin of -5 cancels the 5 on
             // the left, so it takes no extra horizontal space.
-            var podstar = new Image
+            var favoriteStar = new Image
             {
                 Source = "favoriteOn.png",
                 Margin = new Thickness(5,0,-5,0),
@@ -25,7 +25,7 @@ namespace talraRel
                 VerticalOptions = LayoutOptions.Center
             };
 
-            podstar.SetBinding(Image.IsVisibleProperty, "place.place.is_user_favorite");
+            favoriteStar.SetBinding(Image.IsVisibleProperty, "place.place.is_user_favorite");
 
 
             var jobs = new CustomLabel(UI.Styles.LabelBoldMedium)
@@ -63,7 +63,7 @@ namespace talraRel
                 Spacing = 0,
                 Children =
                 {
-                    podstar,
+                    favoriteStar,
                     new StackLayout
                     {
                         Spacing = 0,
