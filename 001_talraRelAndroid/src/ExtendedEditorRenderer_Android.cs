@@ -64,7 +64,7 @@ namespace talraRel.Android
                         break;
                 }
                 if (view.Expands)
-                    Control.EditorAction += fo;
+                    Control.EditorAction += OnControlEditorAction;
 
                 if (!string.IsNullOrEmpty(view.Placeholder))
                 {
@@ -73,7 +73,7 @@ namespace talraRel.Android
             }
             
         }
-        private void fo(object sender, global::Android.Widget.TextView.EditorActionEventArgs ev) {
+        private void OnControlEditorAction(object sender, global::Android.Widget.TextView.EditorActionEventArgs ev) {
             ev.Handled = false;
             // Only the Send and Done actions are handled here; other actions fall through to
             // default handling.
