@@ -19,7 +19,6 @@ using Polly;
 using Polly.Retry;
 
 using Xamarin.Forms;
-using XamarinPolicy = Polly.Policy;
 
 using ModernHttpClient;
 
@@ -2306,7 +2305,7 @@ namespace talraRel
 
                         // One retry after Math.Pow(4, 1) = 4 seconds. The policy retries only when
                         // the delegate throws.
-                        AsyncRetryPolicy retryPolicy = XamarinPolicy.Handle<Exception>()
+                        AsyncRetryPolicy retryPolicy = Policy.Handle<Exception>()
                             .WaitAndRetryAsync(
                                 retryCount: 1,
                                 sleepDurationProvider: retryAttempt =>
@@ -2420,7 +2419,7 @@ namespace talraRel
                 apiUrl = BuildUrl(apiUrl, urlParams);
                 try {
                     using (var httpClient = new HttpClient(new NativeMessageHandler()) { Timeout = new TimeSpan(0, 0, 45) }) {
-                        AsyncRetryPolicy retryPolicy = XamarinPolicy.Handle<Exception>()
+                        AsyncRetryPolicy retryPolicy = Policy.Handle<Exception>()
                             .WaitAndRetryAsync(
                                 retryCount: 1,
                                 sleepDurationProvider: retryAttempt =>
