@@ -77,7 +77,7 @@ namespace talraRel.Android
             StatFs stat = new StatFs(PCLStorage.FileSystem.Current.LocalStorage.Path);
             if (stat != null)
             {
-                return stat.AvailableBytes <= 100000000;
+                return stat.AvailableBytes <= App.STORAGE_THRESHOLD_BYTES;
             }
             return false;
         }
