@@ -1076,7 +1076,6 @@ namespace talraRel.Android
 						alert.SetCancelable(false);
 						alert.Show();
 
-						long BYTE_SIZE_THRESHOLD = FFMPEG_ENCODE_THRESHOLD_BYTES;
 						string orientation = "";
 						// Rotation metadata is read only on API 17 and above.
 						if ((int)AD.OS.Build.VERSION.SdkInt >= 17) {
@@ -1088,7 +1087,7 @@ namespace talraRel.Android
 
 						// Both branches copy from the content stream to the new path. The progress
 						// dialog stays up until the copy callback runs on the main thread.
-						if (file.Length() > BYTE_SIZE_THRESHOLD) {
+						if (file.Length() > FFMPEG_ENCODE_THRESHOLD_BYTES) {
 							Task.Run(() => {
 								try {
 									CopyFile(ContentResolver.OpenInputStream(data.Data), newPath, () => {
