@@ -889,7 +889,7 @@ namespace talraRel.Android
 					long milliseconds = Java.Util.Calendar.Instance.TimeInMillis;
 					// The first run is one interval from now, then every 20 minutes. The Rtc alarm
 					// type does not wake the device.
-					alarm.SetRepeating(AlarmType.Rtc, (long)milliseconds + UPLOADER_SERVICE_INTERVAL, UPLOADER_SERVICE_INTERVAL, pendingUpload);
+					alarm.SetRepeating(AlarmType.Rtc, milliseconds + UPLOADER_SERVICE_INTERVAL, UPLOADER_SERVICE_INTERVAL, pendingUpload);
 				}
 				isUploadScheduled = true;
 			}
