@@ -53,30 +53,29 @@ namespace talraRel
             Checkmark infoCheck = null;
             StackLayout checkStack = null;
 
-            // media_uploaded and data_uploaded are cast to bool, so a null value throws here.
             mediaTitle = new CustomLabel(UI.Styles.LabelProjectSubTitleA)
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalTextAlignment = TextAlignment.Center,
                 Text = "Media",
-                TextColor = ((bool)response.media_uploaded) ? UI.Green : UI.PlaceholderGrey
+                TextColor = response.media_uploaded ? UI.Green : UI.PlaceholderGrey
             };
 
             mediaCheck = new Checkmark()
             {
-                isChecked = (bool)response.media_uploaded
+                isChecked = response.media_uploaded
             };
 
             infoTitle = new CustomLabel(UI.Styles.LabelProjectSubTitleA)
             {
                 VerticalTextAlignment = TextAlignment.Center,
                 Text = "Info",
-                TextColor = ((bool)response.data_uploaded) ? UI.Green : UI.PlaceholderGrey
+                TextColor = response.data_uploaded ? UI.Green : UI.PlaceholderGrey
             };
 
             infoCheck = new Checkmark()
             {
-                isChecked = (bool)response.data_uploaded
+                isChecked = response.data_uploaded
             };
 
             checkStack = new StackLayout()
