@@ -6,9 +6,9 @@ namespace talraRel
 {
     public interface IShareHelper
     {
-        void Share(AttachmentModel fileName);
-        bool Print(AttachmentModel fileName);
-        bool IsPrintable(AttachmentModel fileName);
+        void Share(AttachmentModel attachment);
+        bool Print(AttachmentModel attachment);
+        bool IsPrintable(AttachmentModel attachment);
         bool OpenFileIntent(string fileName);
         /// <summary>
         /// The file name and subject fall back to the defaults shown.
