@@ -249,13 +249,13 @@ namespace talraRel
 			if(visit_time_constraints.HasItems())
 			{
 				var constraints = visit_time_constraints.OrderBy(x => x, new VisitTimeConstraint.SortComparer());
-				// Despite the name, this is true when any day-specific constraint exists, which
+				// True when any day-specific constraint exists, which
 				// makes the everyday entry read as "All Other Days".
-				var everyDayConstraintsExist = constraints.Any(x => x.day?.ToLower() != "everyday");
+				var daySpecificConstraintsExist = constraints.Any(x => x.day?.ToLower() != "everyday");
 
 				foreach(var item in constraints)
 				{
-					if(item.day?.ToLower() == "everyday" && everyDayConstraintsExist)
+					if(item.day?.ToLower() == "everyday" && daySpecificConstraintsExist)
 					{
 
 						value +=$" - {($"All Other Days: {(item.time_description)}")}{"<br/><br/>"}";
@@ -268,7 +268,7 @@ namespace talraRel
 
 
 				}
-				if(everyDayConstraintsExist)
+				if(daySpecificConstraintsExist)
 				{
 
 					// If there are day-specific constraints but no everyday entry, the remaining
