@@ -262,9 +262,9 @@ namespace talraRel
 
             var newScanIds = barcode_list?.Select(x => x.data).ToList();
             var currentScan = barcode_list?.LastOrDefault();
-            // Despite its name this holds entries found on only one side: stored codes not
+            // Entries found on only one side: stored codes not
             // rescanned plus scanned codes not yet stored.
-            var barcodesAlreadyInList = current_scans.Where(x => !newScanIds.Contains(x?.data)).Concat(barcode_list.Where(x => !currentScanIds.Contains(x.data))).ToList();
+            var unmatchedBarcodes = current_scans.Where(x => !newScanIds.Contains(x?.data)).Concat(barcode_list.Where(x => !currentScanIds.Contains(x.data))).ToList();
             var duplicateBarcodes = current_scans.Where(x => newScanIds.Contains(x?.data));
             var newDuplicatesToAdd = new List<BarcodeAnswer>();
             foreach (var duplicateScan in duplicateBarcodes)
@@ -283,7 +283,7 @@ namespace talraRel
                     newDuplicatesToAdd.Add(duplicateScan);
                 }
             }
-            var newBarcodeList = barcodesAlreadyInList.Concat(newDuplicatesToAdd).ToList();
+            var newBarcodeList = unmatchedBarcodes.Concat(newDuplicatesToAdd).ToList();
             // True when the latest scanned code differs from the one from the previous call, so
             // holding the camera on a known code does not vibrate repeatedly.
             bool uniqueScanAchieved = currentScan != null && lastBarcode == null || (currentScan != null && lastBarcode != null && currentScan.data != lastBarcode.data);
