@@ -88,7 +88,7 @@ namespace talraRel
 		}
 
 		public static readonly BindableProperty MenuBottomTranslationProperty =
-			BindableProperty.Create(nameof(MenuBottomTranslation), typeof(double), typeof(FloatingMenu), (Double)(-84), BindingMode.TwoWay,
+			BindableProperty.Create(nameof(MenuBottomTranslation), typeof(double), typeof(FloatingMenu), menuBottomPadding, BindingMode.TwoWay,
 			null, (bindable, oldValue, newValue) =>
 			{
 				var menu = bindable as FloatingMenu;

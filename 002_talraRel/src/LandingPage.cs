@@ -386,7 +386,7 @@ namespace talraRel
             {
                 // Android markers are 6 units shorter: 18 - 6 = 12 high against a width of 18.
                 progressMarkers[i].HeightRequest = ProgressMarkerSize - (App.IsAndroid ? 6 : 0);
-                progressMarkers[i].WidthRequest = 18;
+                progressMarkers[i].WidthRequest = ProgressMarkerSize;
                 // Current step is green, finished steps a border grey, steps ahead a placeholder
                 // grey.
                 progressMarkers[i].BackgroundColor = i == currentIndex ? UI.Green : i < currentIndex ? UI.EntryBorderGrey : UI.PlaceholderGrey;

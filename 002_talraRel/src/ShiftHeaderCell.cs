@@ -133,7 +133,7 @@ namespace talraRel
 			descriptionStack = new StackLayout {
 				BackgroundColor = UI.White,
 				Margin = new Thickness (0, 0, 0, 0),
-				Padding = new Thickness (15, 10),
+				Padding = new Thickness (DESCRIPTION_PADDING, 10),
 				Children = {
 					description
 				}

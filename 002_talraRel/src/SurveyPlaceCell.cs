@@ -759,7 +759,7 @@ namespace talraRel
                 // Outside iOS, a collapsed list shows only the first three slots. With 5 slots
                 // collapsed, indexes 3 and 4 get a null model and are detached. Expanding shows
                 // all 5. On iOS all slots always show.
-                if (!App.IsIos && !BindingContext.is_slots_expanded && (index + 1) > 3)
+                if (!App.IsIos && !BindingContext.is_slots_expanded && (index + 1) > SurveyPlaceContext.AssignmentSlotsBeforeCollapse)
                 {
                     model = null;
                 }
