@@ -199,11 +199,11 @@ namespace talraRel
 			localFileName = localFileName.IndexOf('?') == -1 ? localFileName : localFileName.Substring(0, localFileName.IndexOf('?'));
 			// Encoded CR and LF entities are stripped before matching so URLs broken across lines
 			// in the HTML still parse.
-			GroupCollection score_matcher = Regex.Match(url.Replace("&#13;", "").Replace("&#10;", ""), @"^https?://s3\.amazonaws\.com\/([^/]+)/(.+)$")?.Groups;
-			if (score_matcher != null && score_matcher.Count == 3)
+			GroupCollection s3UrlGroups = Regex.Match(url.Replace("&#13;", "").Replace("&#10;", ""), @"^https?://s3\.amazonaws\.com\/([^/]+)/(.+)$")?.Groups;
+			if (s3UrlGroups != null && s3UrlGroups.Count == 3)
             {
-                var bucketName = score_matcher[1].Value;
-                var path = score_matcher[2].Value;
+                var bucketName = s3UrlGroups[1].Value;
+                var path = s3UrlGroups[2].Value;
                 path = path == null || path.Length == 0 || path.IndexOf('?') == -1 ? path : path.Substring(0, path.IndexOf('?'));
 
                 var idErrorMsg = String.Empty;
@@ -260,11 +260,11 @@ namespace talraRel
                     modifiedSince = surveys.saved_survey_media_times[url];
                 }
 
-                GroupCollection score_matcher = Regex.Match(url, @"^https?://s3\.amazonaws\.com\/([^/]+)/(.+)$").Groups;
-                if (score_matcher.Count == 3)
+                GroupCollection s3UrlGroups = Regex.Match(url, @"^https?://s3\.amazonaws\.com\/([^/]+)/(.+)$").Groups;
+                if (s3UrlGroups.Count == 3)
                 {
-					var bucketName = score_matcher[1].Value;
-					var path = score_matcher[2].Value;
+					var bucketName = s3UrlGroups[1].Value;
+					var path = s3UrlGroups[2].Value;
 					path = !(path != null && path.IndexOf('?') != -1 && path.Length > 0) ? path : path.Substring(0, path.IndexOf('?'));
 
 					var result = await S3Utilities.Download(path, localFileName, modifiedSince, bucketName, folder.Path);
