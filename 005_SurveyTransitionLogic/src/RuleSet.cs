@@ -139,7 +139,7 @@ namespace Survey.TransitionLogic
 			{
 				var key = ruleParts.First(x => x.Contains("answer.")).Replace("answer.", "");
 
-				var vpvc = valueProviders.FirstOrDefault(y => y != null && y.key == key);
+				var valueProvider = valueProviders.FirstOrDefault(y => y != null && y.key == key);
 
 				// A trailing "?" on "answer.key" means "is answered at all", and the provider is
 				// looked up again without the "?".
@@ -147,7 +147,7 @@ namespace Survey.TransitionLogic
 				if (checkAnswered)
 				{
 					key = key.Replace("?", "");
-					vpvc = valueProviders.FirstOrDefault(y => y != null && y.key == key);
+					valueProvider = valueProviders.FirstOrDefault(y => y != null && y.key == key);
 				}
 
 				var answer = answers.FirstOrDefault(x => x.key == key);
@@ -164,7 +164,7 @@ namespace Survey.TransitionLogic
 			        answer.values = new string[] {};
 			    }
 
-				if (vpvc == null)
+				if (valueProvider == null)
 				{
 					return false;
 				}
@@ -185,8 +185,8 @@ namespace Survey.TransitionLogic
                         var value = ruleParts.Last().Replace("'", "").Trim();
                         // "is not" passes only when the respondent chose some choice of this
                         // provider and none of their answers is the named one.
-                        if (vpvc.transition_choices.Where(x => value.Equals(x.value)).All(y => !answer.values.Contains(y.value)) &&
-                            vpvc.transition_choices.Any(y => answer.values.Contains(y.value)))
+                        if (valueProvider.transition_choices.Where(x => value.Equals(x.value)).All(y => !answer.values.Contains(y.value)) &&
+                            valueProvider.transition_choices.Any(y => answer.values.Contains(y.value)))
                         {
                             return true;
                         }
@@ -194,7 +194,7 @@ namespace Survey.TransitionLogic
 					else if (ruleParts.Any(x => x.Trim() == "is"))
 					{
 						var value = ruleParts.Last().Replace("'", "").Trim();
-						if (vpvc.transition_choices.Where(x => value.Equals(x.value)).Any(y => answer.values.Contains(y.value)))
+						if (valueProvider.transition_choices.Where(x => value.Equals(x.value)).Any(y => answer.values.Contains(y.value)))
 						{
 							return true;
 						}
@@ -203,7 +203,7 @@ namespace Survey.TransitionLogic
 					    // For "in", the value is the first token, e.g. "'x' in answer.q".
 					    var value = ruleParts.First().Replace("'", "").Trim();
 
-						if (vpvc.transition_choices.Where(x => value.Equals(x.value)).Any(y => answer.values.Contains(y.value)))
+						if (valueProvider.transition_choices.Where(x => value.Equals(x.value)).Any(y => answer.values.Contains(y.value)))
                         {
                             return true;
                         }
