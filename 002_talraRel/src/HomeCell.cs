@@ -241,8 +241,8 @@ namespace talraRel {
         // The sender is the StackLayout this recognizer is attached to, so its BindingContext is
         // the cell's HomeContext; "as" gives null for any other context, and the handler receives
         // that null.
-        var metad = ((StackLayout) sender).BindingContext as HomeContext;
-        OnInfoTapped?.Invoke(metad);
+        var homeContext = ((StackLayout) sender).BindingContext as HomeContext;
+        OnInfoTapped?.Invoke(homeContext);
       };
       StackLayout stack_meta_info = new StackLayout {
         Spacing = 0,
@@ -320,8 +320,8 @@ namespace talraRel {
       TapGestureRecognizer cell_tap = new TapGestureRecognizer();
       cell_tap.Tapped += (sender, e) => {
         // Same pattern as the info tap: a null or foreign context reaches OnCellTapped as null.
-        var metad = ((StackLayout) sender).BindingContext as HomeContext;
-        OnCellTapped?.Invoke(metad);
+        var homeContext = ((StackLayout) sender).BindingContext as HomeContext;
+        OnCellTapped?.Invoke(homeContext);
       };
       // The tap recognizer covers the whole card, including the info and action areas, which have
       // their own recognizers.
