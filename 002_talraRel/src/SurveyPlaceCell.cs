@@ -700,17 +700,17 @@ namespace talraRel
         /// </summary>
         void UpdateAssignmentSlots()
         {
-            var BindingContext = this.BindingContext as SurveyPlaceContext;
+            var context = this.BindingContext as SurveyPlaceContext;
 
             // With no slots the method returns at once and leaves attached slot views as they are.
             // The container itself is hidden by its has_assignment_slots binding.
-            if (BindingContext == null || !BindingContext.has_assignment_slots || this.slotContainer == null) return;
+            if (context == null || !context.has_assignment_slots || this.slotContainer == null) return;
             if (slotViews == null)
             {
                 slotViews = new List<AssignmentSlotView>();
             }
 
-            var newSlots = BindingContext.assignment_slots;
+            var newSlots = context.assignment_slots;
 
             var index = 0;
             var newCount = newSlots.Count;
@@ -759,7 +759,7 @@ namespace talraRel
                 // Outside iOS, a collapsed list shows only the first three slots. With 5 slots
                 // collapsed, indexes 3 and 4 get a null model and are detached. Expanding shows
                 // all 5. On iOS all slots always show.
-                if (!App.IsIos && !BindingContext.is_slots_expanded && (index + 1) > SurveyPlaceContext.AssignmentSlotsBeforeCollapse)
+                if (!App.IsIos && !context.is_slots_expanded && (index + 1) > SurveyPlaceContext.AssignmentSlotsBeforeCollapse)
                 {
                     model = null;
                 }
@@ -768,7 +768,7 @@ namespace talraRel
                 // only when its model reference changes, so unchanged slots are not re-bound.
                 if (isNew || slotView.SlotContext != model)
                 {
-                    slotView.SetSlotContext(model, BindingContext);
+                    slotView.SetSlotContext(model, context);
 
                     // Checking Parent keeps a view from being added twice or removed from a
                     // container it is not in. Re-attached views are appended at the end of the
