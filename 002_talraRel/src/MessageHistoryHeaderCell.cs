@@ -23,7 +23,7 @@ namespace talraRel
 				HorizontalOptions = LayoutOptions.CenterAndExpand
 			};
 
-			var StackLayout = new StackLayout()
+			var headerRow = new StackLayout()
 			{
 				BackgroundColor = UI.OffWhite,
 				Orientation = StackOrientation.Horizontal,
@@ -34,18 +34,18 @@ namespace talraRel
 				}
 			};
 
-			var StackLayout2 = new StackLayout()
+			var headerContainer = new StackLayout()
 			{
 				BackgroundColor = UI.OffWhite,
 				Orientation = StackOrientation.Vertical,
 				Spacing = 0,
 				Children =
 				{
-					StackLayout
+					headerRow
 				}
 			};
 
-			View = StackLayout2;
+			View = headerContainer;
 		}
 
 		public delegate void ContextDelegate(object context);
