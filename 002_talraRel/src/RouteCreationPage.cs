@@ -256,18 +256,18 @@ namespace talraRel
 
                 List<Tuple<string, List<DistanceTracker>>> distanceTracking = new List<Tuple<string, List<DistanceTracker>>>();
 
-                List<SurveyPlace> planController = eligiblePlaces.ToList();
+                List<SurveyPlace> remainingPlaces = eligiblePlaces.ToList();
 
                 // A route needs at least two places. A single eligible place yields the "no
                 // routes" toast instead.
-                if (planController.Count > 1)
+                if (remainingPlaces.Count > 1)
                 {
-                    for (int i = 0; i < planController.Count; i++)
+                    for (int i = 0; i < remainingPlaces.Count; i++)
                     {
-                        var sp = planController[i];
-                        for (int j = 0; j < planController.Count; j++)
+                        var sp = remainingPlaces[i];
+                        for (int j = 0; j < remainingPlaces.Count; j++)
                         {
-                            var by = planController[j];
+                            var by = remainingPlaces[j];
                             if(sp != by) // don't do the same one
                             {
                                 // first we add our outer parameter place as needed
@@ -302,9 +302,9 @@ namespace talraRel
                     for (double distSeek = 5; distSeek <= selected_radius; distSeek += 5) // Increasing increments of 5 miles, starting from 5, to the desired distance radius
                     {
                         // Here we start iterating only the origins list
-                        for (int j = 0; j < planController.Count; j++)
+                        for (int j = 0; j < remainingPlaces.Count; j++)
                         {
-                            var start = planController[j];
+                            var start = remainingPlaces[j];
 
                             if (claim_counts[start.survey._id] <= 0)
                             {
@@ -318,7 +318,7 @@ namespace talraRel
                             var close = distanceTracker.Item2.Where(x => x.distance < Utilities.MilesToMeters(distSeek));
 
                             // And we build a list of places that only contains the close ones by .place._id
-                            var closePlaces = planController.Where(x => close.Any(y => y.place_id == x.place._id));
+                            var closePlaces = remainingPlaces.Where(x => close.Any(y => y.place_id == x.place._id));
                             // Order by distance, efficient because we got them at O(n_min_squared) already to get the data
                             closePlaces = closePlaces.OrderBy(x => distanceTracker.Item2.First(y => y.place_id == x.place._id).distance);
 
@@ -385,7 +385,7 @@ namespace talraRel
                                 }
 
                                 // We remove the places we use that we no longer need
-                                planController = planController.Except(genPlaces).ToList();
+                                remainingPlaces = remainingPlaces.Except(genPlaces).ToList();
 
                                 // Now let's start this loop over with a new start point
                                 // This allows all locations to have possibility now, as opposed to just creating ones from the same point
