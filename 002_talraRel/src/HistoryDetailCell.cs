@@ -254,9 +254,8 @@ namespace talraRel
                 })
             });
 
-            // hLine uses the vertical border style despite its name. It is the card's left edge in
-            // both layouts, and vLine2 is the right edge.
-            BoxView hLine = new BoxView
+            // vLine1 is the card's left edge in both layouts, and vLine2 is the right edge.
+            BoxView vLine1 = new BoxView
             {
                 Style = Styles.BorderLightV
             };
@@ -270,7 +269,7 @@ namespace talraRel
                 {
                     new BoxView
                     {
-                        // A top border line, a 1-unit left edge from hLine, a right edge from
+                        // A top border line, a 1-unit left edge from vLine1, a right edge from
                         // vLine2, and the 2-high line at the bottom together frame the white card.
                         Style = Styles.BorderLightH
                     },
@@ -357,7 +356,7 @@ namespace talraRel
                     Spacing = 0,
                     Children =
                     {
-                        hLine,
+                        vLine1,
                         layContainer,
                         vLine2
                     }
@@ -383,8 +382,8 @@ namespace talraRel
                     {
                         new ColumnDefinition
                         {
-                            // The two Absolute columns of width 1 hold hLine and vLine2 as the
-                            // card's left and right borders. hLine is added without a position, so
+                            // The two Absolute columns of width 1 hold vLine1 and vLine2 as the
+                            // card's left and right borders. vLine1 is added without a position, so
                             // it lands in column 0, row 0, and the star column between them gives
                             // the card all the remaining width.
                             Width = new GridLength(1, GridUnitType.Absolute)
@@ -400,7 +399,7 @@ namespace talraRel
                     },
                     Children =
                     {
-                        hLine,
+                        vLine1,
                         { layContainer, 1, 0 },
                         { vLine2, 2, 0 }
                     }
