@@ -190,7 +190,6 @@ namespace talraRel.Android
 					// Rewinds the buffer before copying, so the whole grayscale plane is read no
 					// matter where its position was left.
 					data.Position();
-					var forLength = data.Remaining();
 					data.Position(0); //return to beginning
 					var dataArray = new byte[data.Remaining()];
 					data.Get(dataArray, 0, dataArray.Length);

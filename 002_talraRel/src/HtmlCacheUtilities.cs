@@ -466,8 +466,6 @@ namespace talraRel
                                 }
                                 tasks.Add(Task.Run(async () =>
                                 {
-                                    var tid = Thread.CurrentThread.ManagedThreadId;
-                                    var saveStope = DateTime.UtcNow;
                                     var innerResult = new S3Utilities.DownloadResult();
                                     try
                                     {
