@@ -133,8 +133,7 @@ namespace talraRel.Android
                         datePickerDialogField.Name.Equals("mDaySpinner"))
                         {
                             datePickerDialogField.Accessible = true;
-                            Java.Lang.Object dayPicker = new Java.Lang.Object();
-                            dayPicker = datePickerDialogField.Get(picker);
+                            Java.Lang.Object dayPicker = datePickerDialogField.Get(picker);
                             if (dayPicker != null)
                             {
                                 ((View)dayPicker).Visibility = dayVisible;
@@ -145,8 +144,7 @@ namespace talraRel.Android
                         datePickerDialogField.Name.Equals("mMonthSpinner"))
                         {
                             datePickerDialogField.Accessible = true;
-                            Java.Lang.Object monthPicker = new Java.Lang.Object();
-                            monthPicker = datePickerDialogField.Get(picker);
+                            Java.Lang.Object monthPicker = datePickerDialogField.Get(picker);
                             if (monthPicker != null)
                             {
                                 ((View)monthPicker).Visibility = monthVisible;
@@ -157,8 +155,7 @@ namespace talraRel.Android
                         datePickerDialogField.Name.Equals("mYearSpinner"))
                         {
                             datePickerDialogField.Accessible = true;
-                            Java.Lang.Object yearPicker = new Java.Lang.Object();
-                            yearPicker = datePickerDialogField.Get(picker);
+                            Java.Lang.Object yearPicker = datePickerDialogField.Get(picker);
                             if (yearPicker != null)
                             {
                                 ((View)yearPicker).Visibility = yearVisible;
