@@ -115,7 +115,7 @@ namespace talraRel
                     {
                         BucketName = _Bucket,
                         Key = destName,
-                        CannedACL = S3CannedACL.PublicRead,
+                        CannedACL = S3CannedACL.Private,
                         ContentBody = stringBody
                     };
 
@@ -227,7 +227,7 @@ namespace talraRel
 
                 // 1. Fetch the Responses that need to be force uploaded
                 App.Responses = App.Responses ?? await Model.Load<ResponseListModel>(nullReturnAllowed: true); // Refresh from storage
-                var force_upload_responses = App.Responses.responses
+                var force_upload_responses = App.Responses?.responses
                                                   .AsNotNull()
                                                   .Where(x => x != null && x.place_assignment_id.IsValid() && assignment_ids.Contains(x.place_assignment_id))
                                                   .ToList();
