@@ -66,8 +66,8 @@ namespace talraRel
 		{
             var existing_response = App.Responses?.GetResponse(null, null, context, null);
             // Falls back to the existing response when no survey in the loaded list matches the
-            // assignment id.
-            var survey = App.Surveys?.surveys?.FirstOrDefault(x => x._id == context._id) ?? existing_response;
+            // assignment's survey id.
+            var survey = App.Surveys?.surveys?.FirstOrDefault(x => x._id == context.survey_id) ?? existing_response;
             var place = existing_response?.place ?? survey?.places?.FirstOrDefault(x => x._id == context.place_id);
             var assignment = context;
             var should_continue = false;
