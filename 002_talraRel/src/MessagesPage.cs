@@ -185,8 +185,8 @@ namespace talraRel
                }
 
                this.isLoading = false;
-               this.listView.EndRefresh();
             }
+            this.listView.EndRefresh();
          });
 
          var noteHeader = new CustomLabel(NamedSize.Medium)
@@ -768,6 +768,7 @@ namespace talraRel
          if (response != null && response.HasItems())
          {
             this.messages.AddRange(response);
+            this.localNotes.RemoveAll(x => response.Any(y => y.timestamp == x.timestamp && y.text == x.text));
             return true;
          }
          else if (response != null)
@@ -781,9 +782,9 @@ namespace talraRel
 
       public void UpdateDisplay(bool scrollToBottom = true, UserNoteModel scrollToItem = null)
       {
-         // Server messages and notes created on this device are merged on every redraw. Local
-         // notes are never removed here, so a sent note keeps showing from localNotes even after a
-         // later page returns it from the server.
+         // Server messages and notes created on this device are merged on every redraw. A local
+         // note is dropped from localNotes once a page returns it from the server, so it shows
+         // once.
          List<UserNoteModel> allNotes = this.messages.AsNotNull().Concat(this.localNotes.AsNotNull()).ToList();
          this.empty.IsVisible = !allNotes.HasItems() && !this.loadError.IsVisible;
          // Sort ascending by timestamp
