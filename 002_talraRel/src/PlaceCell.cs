@@ -413,8 +413,7 @@ namespace talraRel
             }
             .SetBinding(VisualElement.IsVisibleProperty, "show_shipment_required");
 
-            // Child order here is the on-screen order; timeRemaining is not in the tree, so only
-            // its text and visibility are maintained.
+            // Child order here is the on-screen order.
             StackLayout innerSurveyCell = new StackLayout
             {
                 Orientation = StackOrientation.Vertical,
@@ -427,6 +426,7 @@ namespace talraRel
                     address,
                     location,
                     distance,
+                    timeRemaining,
                     assignmentInProgresstimer,
                     visitTimes,
                     extraMessage,

@@ -65,8 +65,8 @@ namespace talraRel
 
 					try
 					{
-						// Times are 24-hour "HHmm" strings, so "1730" shows as "5PM"; minutes are
-						// dropped by the "htt" format.
+						// Times are 24-hour "HHmm" strings, so "1730" shows as "5:30PM" and "0900"
+						// as "9AM".
 						open = DateTime.ParseExact(hour.open, "HHmm", null);
 						close = DateTime.ParseExact(hour.close, "HHmm", null);
 					}
@@ -76,7 +76,7 @@ namespace talraRel
 					(
 						new CustomLabel(UI.Styles.PlaceDetailInfoRegular)
 						{
-							Text = $"{ (open != DateTime.MinValue ? open.ToString("htt") : hour.open)} - { (close != DateTime.MinValue ? close.ToString("htt") : hour.close) }",
+							Text = $"{ (open != DateTime.MinValue ? open.ToString(open.Minute == 0 ? "htt" : "h:mmtt") : hour.open)} - { (close != DateTime.MinValue ? close.ToString(close.Minute == 0 ? "htt" : "h:mmtt") : hour.close) }",
 							IsVisible = businessHour.closed != true,
 							FontFamily = (int)DateTime.Today.DayOfWeek == businessHour.day_of_week ? UI.FontCondensedDemiBold : UI.FontCondensed
 						}

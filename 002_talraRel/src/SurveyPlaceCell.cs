@@ -663,6 +663,7 @@ namespace talraRel
                                     dateString,
                                     distance,
                                     recurringString,
+                                    timeRemaining,
                                     assignmentInProgresstimer,
                                     visitTimeConstraints,
                                     surveyRevisionText,
@@ -784,9 +785,9 @@ namespace talraRel
         }
 
         /// <summary>
-        /// Public so a caller can refresh the in-progress timer text, for example on a periodic
-        /// tick. It does nothing without a context. When the timer is not shown, the text is left
-        /// as it was.
+        /// Public so a caller can refresh the time remaining and in-progress timer texts, for
+        /// example on a periodic tick. It does nothing without a context. When the in-progress
+        /// timer is not shown, its text is left as it was.
         /// </summary>
         public void UpdateTime()
         {
@@ -794,6 +795,11 @@ namespace talraRel
             var surveyPlace = placeContext?.survey_place;
             if (surveyPlace != null)
             {
+                if (surveyPlace.place != null)
+                {
+                    timeRemaining.Text = surveyPlace.place.assigned_time_remaining_string;
+                    timeRemaining.TextColor = surveyPlace.place.assigned_time_color;
+                }
                 if (surveyPlace.should_show_in_progress_timer)
                 {
                     // This reads surveyPlace.place without a null check, so it relies on

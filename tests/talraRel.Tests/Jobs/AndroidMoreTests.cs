@@ -73,7 +73,10 @@ namespace talraRel.Tests
             WaitForServer(app, "retail_location_exited", exited + 1);
             app.Do("tap It looks like you just entered a store");
             app.WaitFor("(PlaceDetailPage)");
-            app.WaitFor("label Circle Books #5");
+            string detail = app.WaitFor("label Circle Books #5");
+            Assert.Contains(" | Remaining: ", detail);
+            app.Do("tap More Info");
+            app.WaitFor("label 9:30AM - 5PM");
             Assert.Empty(app.Crashes);
         }
 
