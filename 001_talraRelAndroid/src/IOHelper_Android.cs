@@ -35,7 +35,7 @@ namespace talraRel.Android
         public bool SaveSync(string itemPath, string folder, string fileName, string data, bool appendData = false, bool useExternal = false)
         {
             // data.OnNull() keeps the log line from throwing on null data, but the write below
-            // still calls Encoding.ASCII.GetBytes(data), so a null data reaches the catch and
+            // still calls Encoding.UTF8.GetBytes(data), so a null data reaches the catch and
             // counts as a write failure.
             Log.DebugWrite($"IOHelper_Android.Save() -> Start save {fileName}, length: {data.OnNull().Length}");
             File file = null;
@@ -80,9 +80,7 @@ namespace talraRel.Android
                 // file.
                 using (FileOutputStream fOut = new FileOutputStream(file, appendData))
                 {
-                    // ASCII encoding replaces any non-ASCII character with '?', so such text is
-                    // not preserved on a round trip through Load.
-                    fOut.Write(Encoding.ASCII.GetBytes(data));
+                    fOut.Write(Encoding.UTF8.GetBytes(data));
                 }
                 success = true;
             }
@@ -112,7 +110,7 @@ namespace talraRel.Android
         }
 
         /// <summary>
-        /// Returns the file contents as ASCII, or an empty string when nothing could be read. An
+        /// Returns the file contents as UTF-8, or an empty string when nothing could be read. An
         /// empty main file counts as a failure, so with checkBackup set, "&lt;fileName&gt;_backup"
         /// in the same folder is tried next.
         /// </summary>
@@ -136,17 +134,19 @@ namespace talraRel.Android
 
             if (file != null && file.Exists())
             {
-                // Reads in 1024-byte chunks. Decoding each chunk separately is fine for ASCII,
-                // since every byte maps to one character.
+                // Reads in 1024-byte chunks through one decoder, so a character split between two
+                // chunks is kept whole.
                 byte[] bytes = new byte[1024];
                 try
                 {
                     using (FileInputStream fIn = new FileInputStream(file))
                     {
+                        var decoder = Encoding.UTF8.GetDecoder();
                         int length;
                         while ((length = fIn.Read(bytes)) != -1)
                         {
-                            sb.Append(Encoding.ASCII.GetString(bytes, 0, length));
+                            var chars = new char[decoder.GetCharCount(bytes, 0, length)];
+                            sb.Append(chars, 0, decoder.GetChars(bytes, 0, length, chars, 0));
                         }
                     }
 
@@ -202,10 +202,12 @@ namespace talraRel.Android
                     {
                         using (FileInputStream fIn = new FileInputStream(file))
                         {
+                            var decoder = Encoding.UTF8.GetDecoder();
                             int length;
                             while ((length = fIn.Read(bytes)) != -1)
                             {
-                                sb.Append(Encoding.ASCII.GetString(bytes, 0, length));
+                                var chars = new char[decoder.GetCharCount(bytes, 0, length)];
+                                sb.Append(chars, 0, decoder.GetChars(bytes, 0, length, chars, 0));
                             }
                         }
 
