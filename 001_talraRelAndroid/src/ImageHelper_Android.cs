@@ -706,9 +706,10 @@ namespace talraRel.Android
 			var heightRatio = height > reqHeight ? height/reqHeight : 1d;
 			var widthRatio = width > reqWidth ? width/reqWidth : 1d;
 
-			// Truncates the larger ratio. For example, 4000x3000 against 2048x2048 gives ratios of
-			// 1.95 and 1.46, so the sample size is 1.
-			return (int)System.Math.Max(heightRatio, widthRatio);
+			// Rounds the larger ratio up to a power of two, as the decoder rounds any other value
+			// down to one. For example, 4000x3000 against 2048x2048 gives ratios of 1.95 and 1.46,
+			// so the sample size is 2.
+			return 1 << (int)System.Math.Ceiling(System.Math.Log2(System.Math.Max(heightRatio, widthRatio)));
 		}
 
 		/// <summary>

@@ -120,7 +120,7 @@ namespace talraRel.Tests
         public void AProfilePictureFromTheLibraryIsUploaded()
         {
             string picture = Path.Combine(backend.Folder, "library.jpg");
-            using (var bitmap = new SKBitmap(64, 64))
+            using (var bitmap = new SKBitmap(500, 400))
             {
                 bitmap.Erase(SKColors.Teal);
                 File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
@@ -135,6 +135,8 @@ namespace talraRel.Tests
             using var uploaded = SKBitmap.Decode(s3);
             SKColor middle = uploaded.GetPixel(uploaded.Width / 2, uploaded.Height / 2);
             Assert.True(middle.Red < 40 && middle.Green > 100 && middle.Blue > 100, middle.ToString());
+            // Scaled to fit the profile picture's 300 x 300.
+            Assert.True(uploaded.Width <= 300 && uploaded.Height <= 300, uploaded.Width + " x " + uploaded.Height);
         }
 
         [Fact]
