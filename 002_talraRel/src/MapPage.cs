@@ -814,7 +814,7 @@ namespace talraRel
 				if (string.IsNullOrEmpty (survey_id) || (status.All (x => x == MapPlaceStatus.REQUESTED) || status.All (x => x == MapPlaceStatus.ASSIGNED))) {
 					return false;
 				}
-				var survey = App.Surveys.surveys.FirstOrDefault (x => x._id == survey_id);
+				var survey = surveys.surveys.FirstOrDefault (x => x._id == survey_id);
 				if (survey == null || !survey.is_demo) {
 					return false;
 				}
@@ -823,7 +823,7 @@ namespace talraRel
 				if (string.IsNullOrEmpty (survey_id) || (status.All (x => x == MapPlaceStatus.REQUESTED) || status.All (x => x == MapPlaceStatus.ASSIGNED))) {
 					return false;
 				}
-				var survey = App.Surveys.surveys.FirstOrDefault (x => x._id == survey_id);
+				var survey = surveys.surveys.FirstOrDefault (x => x._id == survey_id);
 				if (survey == null || !survey.is_reset) {
 					return false;
 				}
